@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace TalnoVio.Desktop;
+
+public partial class CollectiblesView : UserControl
+{
+}

@@ -1,0 +1,6 @@
+using Avalonia.Controls;
+using Avalonia.Layout;
+
+namespace TalnoVio.Desktop;
+
+public partial class SmartMoneyView : UserControl {}

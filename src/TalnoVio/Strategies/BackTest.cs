@@ -1,0 +1,17 @@
+namespace TalnoVio.Strategies;
+
+public sealed record BacktestTrade(DateTime Entry, DateTime Exit, double EntryPrice, double ExitPrice,
+                                   double PnlPct, string Reason, bool Open);
+
+public sealed record BacktestResult(string Symbol, DateTime From, DateTime To,
+    double ReturnPct, double BuyHoldPct, int Trades, double WinRatePct, double AvgTradePct,
+    double MaxDrawdownPct, double ExposurePct,
+    List<BacktestTrade> TradeList,
+    List<(DateTime Date, double Value)> Equity,
+    List<(DateTime Date, double Value)> BuyHold)    // just buying the stock instead
+{
+    /// <summary>
+    /// Positive when the strategy returned more than buying and holding over the same span.
+    /// </summary>
+    public double EdgePct => ReturnPct - BuyHoldPct;   // beating holding is the whole game
+}
