@@ -16,6 +16,8 @@ public enum AlertKind
     News,         // a real-world news item move
     Problem,      // a weekly character problem (kids are overcharged / robbed)
     Card,         // a weekly / monthly card ran (free sale or mystery box)
+    Due,          // something the user set is due now (shown as a reminder toast)
+    Fill,         // an order the user placed was filled (shown as a reminder toast)
 }
 
 /// <summary>

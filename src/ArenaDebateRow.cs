@@ -3,9 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Timers;
 using Avalonia.Controls;
-using Throne.Arena;
-using Throne.LogTrace;
-using Throne.Utils;
 using Timer = System.Timers.Timer;
 
 namespace TalnoVio.Desktop;

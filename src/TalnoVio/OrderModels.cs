@@ -1,4 +1,3 @@
-using BotBroker.Alpaca;
 
 namespace TalnoVio;
 

@@ -82,7 +82,7 @@ public static class Scanner
     {
         // Only Signals strategies that have at least one entry condition can fire. The Enabled
         // flag is not checked here.
-        var rules = strategies.Where(s => s.Kind == StrategyKind.Signals && s.Entry.Count > 0).ToList();
+        var rules = strategies.Where(s => s.Kind == StrategyKind.Rules && s.Entry.Count > 0).ToList();
         // Symbols are de-duplicated ignoring case, so "spy" and "SPY" are fetched only once.
         var list = symbols.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 

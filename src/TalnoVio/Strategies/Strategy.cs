@@ -6,7 +6,7 @@ namespace TalnoVio.Strategies;
 public enum StrategyKind
 {
     /// <summary>Trade on entry/exit conditions the user defines.</summary>
-    Signals,
+    Rules,
     /// <summary>Buy a fixed amount every N days, ignoring the market.</summary>
     Dca,
     /// <summary>Range-bound accumulation: buy on the way down, sell on the way up.</summary>
@@ -125,7 +125,7 @@ public sealed class Strategy
     public string Name { get; set; } = "New strategy";
     public string Description { get; set; } = "";
     public string Category { get; set; } = "";
-    public StrategyKind Kind { get; set; } = StrategyKind.Signals;
+    public StrategyKind Kind { get; set; } = StrategyKind.Rules;
     /// <summary>
     /// New strategies start disabled.
     /// </summary>
