@@ -14,4 +14,6 @@ public sealed record BacktestResult(string Symbol, DateTime From, DateTime To,
     /// Positive when the strategy returned more than buying and holding over the same span.
     /// </summary>
     public double EdgePct => ReturnPct - BuyHoldPct;   // beating holding is the whole game
+    /// <summary>Where the price stood around the signal and what data it came from, for the scan list.</summary>
+    public string PriceContext { get; init; } = "";
 }
