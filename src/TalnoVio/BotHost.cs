@@ -40,6 +40,26 @@ public sealed class BotHost
     /// </summary>
     public bool CanRun => Sources.Count > 0 || Engine.Kalshi != null;
 
+    /// <summary>One bot cycle: Kalshi bets, signal sources, exits, signal buys and the user's own bots.</summary>
+    public Task RunAsync(CancellationToken ct) => Engine.RunCycleAsync(ct);
+
+    /// <summary>The market brief for the AI agents: the market clock, the mode, and the smart-money
+    /// buying the bot is tracking (scores summed per symbol, strongest first).</summary>
+    public string EnrichedBrief(string clock)
+    {
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine("MARKET: " + clock);
+        sb.AppendLine($"ACCOUNT MODE: {ModeLabel}.");
+        var buys = State.Signals.Where(s => s.Side == Side.Buy && !s.Consumed)
+            .GroupBy(s => Util.Norm(s.Symbol))
+            .Select(g => (Symbol: g.First().Symbol, Score: g.Sum(s => s.Score), Who: string.Join(", ", g.Select(s => $"{s.Source} {s.Actor}").Distinct().Take(3))))
+            .OrderByDescending(g => g.Score).Take(12).ToList();
+        sb.AppendLine("SMART MONEY BUYING (Congress, insiders, funds, whales):");
+        foreach (var b in buys) sb.AppendLine($"  {b.Symbol} score {b.Score:0.0} ({b.Who})");
+        if (buys.Count == 0) sb.AppendLine("  (nothing fresh)");
+        return sb.ToString();
+    }
+
     /// <summary>Writes rule progress (done / status) straight back to appsettings.json, so bets that have
     /// already completed don't fire again on the next run.</summary>
     private static void SaveRuleStatus(string path, List<BetRule> rules)
