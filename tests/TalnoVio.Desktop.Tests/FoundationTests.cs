@@ -129,3 +129,62 @@ public class ChainAndSecTests
         Assert.Throws<InvalidOperationException>(() => new Form4Reader("me@example.com"));
     }
 }
+
+/// <summary>Tarot, the licence gate and the bell's classification, which keep their files in the user data folder.</summary>
+public class TarotLicenceAlertTests
+{
+    [Fact]
+    public void Tarot_SpreadDraw_YesNo_Numerology_AndDailyCard()
+    {
+        var universal = Tarot.Spreads.Single(s => s.Id == "universal");
+        var drawn = Tarot.Shuffle(Tarot.DeckFor(universal)).Take(universal.Positions.Length).ToList();
+        Assert.Equal(6, drawn.DistinctBy(c => c.Id).Count());
+        Assert.All(drawn, c => Assert.True(c.Major));
+        Assert.Equal(78, Tarot.Deck.Count);
+
+        TarotCard Card(string name) => Tarot.Deck.Single(c => c.Name == name);
+        Assert.Equal(("YES", "NO"), (Tarot.YesNo(Card("The Sun"), false), Tarot.YesNo(Card("The Sun"), true)));
+        Assert.Equal(("NO", "MAYBE"), (Tarot.YesNo(Card("The Tower"), false), Tarot.YesNo(Card("The Tower"), true)));
+        Assert.Equal("MAYBE", Tarot.YesNo(Card("The Moon"), false));
+
+        Assert.Equal(6, Tarot.LifePath(new DateTime(1990, 12, 29)));   // 3 + 11 + 1
+        Assert.Equal(11, Tarot.LifePath(new DateTime(2000, 2, 7)));    // 2 + 7 + 2: a master number stays 11
+        Assert.Equal(2, Tarot.SoulUrge("Anna"));
+
+        var first = Tarot.DailyCard();
+        var again = Tarot.DailyCard();
+        Assert.Equal((first.CardId, first.Reversed), (again.CardId, again.Reversed));
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), Tarot.Load().DailyDate);
+    }
+
+    [Fact]
+    public void Licensing_NoKeyIsFree_AndATamperedKeyIsRefused()
+    {
+        Assert.Equal(LicenseTier.Free, Licensing.Current.Effective);
+        Assert.False(Licensing.IsPro);
+        static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var payload = B64(System.Text.Encoding.UTF8.GetBytes("{\"tier\":\"God\",\"owner\":\"me\",\"exp\":null,\"id\":\"x\"}"));
+        var forged = $"THR1.{payload}.{B64(new byte[64])}";
+        Assert.Null(Licensing.Validate(forged, out var error));
+        Assert.Contains("signature", error);
+        Assert.False(Licensing.Activate(forged, out _));
+        Assert.False(Licensing.Activate("not a key", out var msg));
+        Assert.Contains("THR1", msg);
+        Assert.False(File.Exists(Path.Combine(BotHost.UserDataDir, "license.key")));
+        Assert.False(Licensing.IsPro);
+    }
+
+    [Fact]
+    public void Alerts_ClassifyLogLines()
+    {
+        Assert.Equal((AlertKind.Trade, "💰 Sold"), Kind(Alerts.Classify("TRADE", "[SIM] SELL all NVDA ($1,200.00, -8.1%) - stop-loss", false)));
+        Assert.Equal((AlertKind.Trade, "🎯 Bet placed"), Kind(Alerts.Classify("TRADE", "Kalshi: bought 10 YES on FED-MAR", false)));
+        var setup = Alerts.Classify("INFO", "🔎 SETUP: AAPL Golden cross (70% wins over 10 trades, score 6.1)", false);
+        Assert.Equal((AlertKind.Setup, "throne://symbol/AAPL"), (setup!.Value.Kind, setup.Value.Link));
+        Assert.Null(Alerts.Classify("INFO", "New signal: House Jane Doe: BUY MSFT $50,000 (score 3.0)", false));
+        Assert.Equal(AlertKind.Signal, Alerts.Classify("INFO", "New signal: House Jane Doe: BUY MSFT $50,000 (score 3.0)", true)!.Value.Kind);
+        Assert.Equal(AlertKind.Problem, Alerts.Classify("ERROR", "Failed to close TSLA: timeout", false)!.Value.Kind);
+        Assert.Null(Alerts.Classify("ERROR", "Something odd", false));
+        static (AlertKind, string) Kind((AlertKind Kind, string Title, string Body, string? Link)? c) => (c!.Value.Kind, c.Value.Title);
+    }
+}
