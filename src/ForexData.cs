@@ -340,7 +340,7 @@ public static class ForexData
                 ?? throw new InvalidOperationException("No OANDA account on this token.");
         }
 
-        public async Task<(double balance, double nav, double upl, double marginUsed, string ccy)> SummaryAsync()
+        public async Task<(double Balance, double Equity, double Upl, double MarginUsed, string Ccy)> SummaryAsync()
         {
             JsonNode acct = (await Get("/v3/accounts/" + _s.AccountId + "/summary"))["account"]!;
             // Account numbers come back as strings, so they are parsed with the invariant culture.
@@ -349,7 +349,7 @@ public static class ForexData
             return (D("balance"), D("NAV"), D("unrealizedPL"), D("marginUsed"), acct["currency"]?.ToString() ?? "USD");
         }
 
-        public async Task<List<(string id, string pair, double units, double entry, double upl)>> TradesAsync()
+        public async Task<List<(string Id, string Pair, double Units, double Entry, double Pnl)>> TradesAsync()
         {
             JsonArray arr = (await Get("/v3/accounts/" + _s.AccountId + "/openTrades"))["trades"]?.AsArray() ?? [];
             return arr.Select(x =>

@@ -180,7 +180,7 @@ public partial class ForexView : UserControl
                 {
                     var trades = await api.TradesAsync();
                     PosList.ItemsSource = trades.Select(t => new FxPosRow(t.Id, t.Pair, t.Units > 0 ? "LONG" : "SHORT", t.Units > 0 ? Green : Red,
-                        $"{Math.Abs(t.Units):N0} units @ {t.Entry}", $"{(t.Unrealized >= 0 ? "+" : "-")}${Math.Abs(t.Unrealized):N2}", t.Unrealized >= 0 ? Green : Red, true)).ToList();
+                        $"{Math.Abs(t.Units):N0} units @ {t.Entry}", $"{(t.Pnl >= 0 ? "+" : "-")}${Math.Abs(t.Pnl):N2}", t.Pnl >= 0 ? Green : Red, true)).ToList();
                     PosSummary.Text = $"{trades.Count} open · OANDA {(_oanda.Live ? "LIVE" : "practice")}";
                 }
             }

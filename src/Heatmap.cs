@@ -210,5 +210,3 @@ public static class Heatmap
         }
     }
 }
-
-public sealed record Industry(string Group, string Name, string[] Tickers, string NewsQuery, string Note);

@@ -120,7 +120,7 @@ public static class IndustriesData
 /// <summary>One industry's measured state: sector trends plus the recent headlines behind them.</summary>
 public sealed record IndustryPulse(Industry Industry, double? Ret1M, double? Ret3M, double? Ret1Y,
     int NewsThisWeek, int NewsLastWeek, bool BuzzComplete, double Tone,
-    List<(DateTime t, string title, string source, string link)> Headlines,
+    List<(DateTime When, string Title, string Source, string Url)> Headlines,
     Dictionary<string, double?> TickerRet1M)
 {
     /// <summary>

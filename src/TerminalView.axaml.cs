@@ -80,8 +80,8 @@ public partial class TerminalView : UserControl
             }).ToList())).ToList();
         // Only quotes that loaded are counted, and a change of exactly zero falls in neither
         // count.
-        var ups = quotes.Values.Count(q => q.Change > 0);
-        var downs = quotes.Values.Count(q => q.Change < 0);
+        var ups = quotes.Values.Count(q => q.ChangePct > 0);
+        var downs = quotes.Values.Count(q => q.ChangePct < 0);
         StatusText.Text = $"{ups} up · {downs} down · futures + ETFs/miners as proxies where no free futures price exists · updated {DateTime.Now:HH:mm}";
     }
 

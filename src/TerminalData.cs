@@ -1,0 +1,123 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Xml.Linq;
+using TalnoVio.Strategies;
+
+namespace TalnoVio.Desktop;
+
+/// <summary>The Terminal's boards: what they list, and their quotes, screens and mood gauges
+/// (Yahoo Finance chart and screener APIs, the alternative.me crypto Fear &amp; Greed index).</summary>
+public static partial class TerminalData
+{
+    public static readonly (string Title, (string Symbol, string Name)[] Items)[] Groups =
+    [
+        ("US indexes", [("^GSPC", "S&P 500"), ("^DJI", "Dow Jones"), ("^IXIC", "Nasdaq"), ("^RUT", "Russell 2000")]),
+        ("World", [("^FTSE", "FTSE 100"), ("^GDAXI", "DAX"), ("^N225", "Nikkei 225"), ("^HSI", "Hang Seng")]),
+        ("Rates & dollar", [("^TNX", "10Y yield"), ("^IRX", "3M T-bill"), ("DX=F", "Dollar index"), ("^VIX", "VIX")]),
+        ("Crypto", [("BTC-USD", "Bitcoin"), ("ETH-USD", "Ether"), ("SOL-USD", "Solana")]),
+        ("Commodities", [("GC=F", "Gold"), ("SI=F", "Silver"), ("CL=F", "Oil (WTI)"), ("HG=F", "Copper")]),
+        ("Currencies", [("EURUSD=X", "EUR/USD"), ("GBPUSD=X", "GBP/USD"), ("USDJPY=X", "USD/JPY")]),
+    ];
+
+    /// <summary>The SPDR sector funds.</summary>
+    public static readonly (string Symbol, string Name)[] Sectors =
+    [
+        ("XLK", "Technology"), ("XLC", "Communication"), ("XLY", "Consumer disc."), ("XLP", "Consumer staples"),
+        ("XLF", "Financials"), ("XLV", "Health care"), ("XLI", "Industrials"), ("XLE", "Energy"),
+        ("XLB", "Materials"), ("XLU", "Utilities"), ("XLRE", "Real estate"),
+    ];
+
+    /// <summary>Raw materials: futures, and funds as proxies where no free futures price exists.</summary>
+    public static readonly (string Name, (string Symbol, string Label)[] Items)[] MineralGroups =
+    [
+        ("Precious metals", [("GC=F", "Gold"), ("SI=F", "Silver"), ("PL=F", "Platinum"), ("PA=F", "Palladium")]),
+        ("Industrial metals", [("HG=F", "Copper"), ("ALI=F", "Aluminium"), ("LIT", "Lithium (fund)"), ("REMX", "Rare earths (fund)")]),
+        ("Energy", [("CL=F", "Crude oil (WTI)"), ("BZ=F", "Brent"), ("NG=F", "Natural gas"), ("URA", "Uranium (fund)")]),
+    ];
+
+    /// <summary>A board quote: today's price and move, with the day's 5-minute closes for the sparkline.</summary>
+    public sealed record LiteQuote(string Symbol, string Name, double Price, double ChangePct, string Currency)
+    {
+        public double PrevClose { get; init; }
+        public List<ChartPoint> Points { get; init; } = [];
+    }
+
+    /// <summary>One row of a Yahoo predefined screen; YearChangePct is in percent, RelVolume is today's
+    /// volume over the 3-month average.</summary>
+    public sealed record ScreenQuote(string Symbol, string Name, double Price, double ChangePct, double MarketCap,
+        double TrailingPe, double ForwardPe, double YearChangePct, double RelVolume);
+
+    /// <summary>Today's quote for a Yahoo symbol; throws InvalidOperationException for an unknown one.</summary>
+    public static async Task<LiteQuote> LiteQuoteAsync(string yahooSymbol)
+    {
+        var (m, bars) = await History.ChartAsync(History.YahooSymbol(yahooSymbol), "1d", "5m")
+            ?? throw new InvalidOperationException("No quote for " + yahooSymbol + ".");
+        double D(string k) => m.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
+        double price = D("regularMarketPrice") is > 0 and var p ? p : bars.LastOrDefault()?.Close ?? 0;
+        double prev = D("previousClose") is > 0 and var pc ? pc : D("chartPreviousClose");
+        string name = Util.Str(m, "shortName") is { Length: > 0 } n ? n : yahooSymbol;
+        return new LiteQuote(yahooSymbol, name, price, prev > 0 ? (price / prev - 1) * 100 : 0, Util.Str(m, "currency"))
+        {
+            PrevClose = prev,
+            Points = bars.Select(b => new ChartPoint(b.Time, b.Close)).ToList(),
+        };
+    }
+
+    /// <summary>Like <see cref="LiteQuoteAsync"/>, but null when the symbol is unknown or the feed can't be reached.</summary>
+    public static async Task<LiteQuote?> QuoteAsync(string yahooSymbol)
+    {
+        try { return await LiteQuoteAsync(yahooSymbol); }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or KeyNotFoundException) { return null; }
+    }
+
+    /// <summary>Yahoo's predefined screen <paramref name="scrId"/> ("day_gainers", "most_actives", "undervalued_large_caps"…),
+    /// in Yahoo's order; KeyNotFoundException for a screen Yahoo doesn't have.</summary>
+    public static async Task<List<ScreenQuote>> MoversAsync(string scrId, int count)
+    {
+        using var doc = await History.GetJsonAsync($"https://query1.finance.yahoo.com/v1/finance/screener/predefined/saved?scrIds={Uri.EscapeDataString(scrId)}&count={count}&formatted=false")
+            ?? throw new KeyNotFoundException("No Yahoo screen " + scrId + ".");
+        var quotes = doc.RootElement.GetProperty("finance").GetProperty("result")[0].GetProperty("quotes");
+        return quotes.EnumerateArray().Select(q =>
+        {
+            double D(string k) => q.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
+            string sym = Util.Str(q, "symbol");
+            string name = new[] { "shortName", "longName" }.Select(k => Util.Str(q, k)).FirstOrDefault(x => x.Length > 0) ?? sym;
+            double avg = D("averageDailyVolume3Month");
+            return new ScreenQuote(sym, name, D("regularMarketPrice"), D("regularMarketChangePercent"), D("marketCap"),
+                D("trailingPE"), D("forwardPE"), D("fiftyTwoWeekChangePercent"), avg > 0 ? D("regularMarketVolume") / avg : 0);
+        }).Take(count).ToList();
+    }
+
+    /// <summary>"4.21%" for Treasury yields, "5,432.10" for indexes, "1.0842" / "151.320" for currencies, "$187.44" otherwise.</summary>
+    public static string FormatPrice(string symbol, double price) => symbol switch
+    {
+        "^IRX" or "^FVX" or "^TNX" or "^TYX" => price.ToString("0.00", CultureInfo.InvariantCulture) + "%",
+        _ when symbol.StartsWith('^') => price.ToString("N2", CultureInfo.InvariantCulture),
+        _ when symbol.EndsWith("=X") => price.ToString(price >= 20 ? "0.000" : "0.0000", CultureInfo.InvariantCulture),
+        _ => LineChart.FormatValue(price),
+    };
+
+    /// <summary>Today's crypto Fear &amp; Greed index (0 = extreme fear, 100 = extreme greed); null when unavailable.</summary>
+    public static async Task<(int Score, string Label)?> CryptoFearGreedAsync()
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(await History.Http.GetStringAsync("https://api.alternative.me/fng/?limit=1"));
+            var d = doc.RootElement.GetProperty("data")[0];
+            return int.TryParse(Util.Str(d, "value"), out var v) ? (v, Util.Str(d, "value_classification")) : null;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException or InvalidOperationException or IndexOutOfRangeException) { return null; }
+    }
+
+    /// <summary>Yahoo Finance headlines for the tickers, newest first (one per link).</summary>
+    public static async Task<List<NewsRow>> TickerNewsAsync(IEnumerable<string> tickers)
+    {
+        var xml = await History.Http.GetStringAsync("https://feeds.finance.yahoo.com/rss/2.0/headline?s="
+            + Uri.EscapeDataString(string.Join(",", tickers.Select(History.YahooSymbol))) + "&region=US&lang=en-US");
+        return XDocument.Parse(xml).Descendants("item").Select(i =>
+        {
+            var t = DateTime.TryParse((string?)i.Element("pubDate"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var d) ? d.ToLocalTime() : DateTime.MinValue;
+            return new NewsRow(t, "", "Yahoo Finance", ((string?)i.Element("title") ?? "").Trim(), (string?)i.Element("link") ?? "");
+        }).Where(n => n.Title.Length > 0).DistinctBy(n => n.Url).OrderByDescending(n => n.Time).ToList();
+    }
+}
