@@ -36,14 +36,43 @@ public class MarketDataTests
     }
 
     [Fact]
-    public void ProDataDcf_ValuesCashFlowsAndTerminal()
+    public async Task ProDataDcf_SeededFromTheCompanysCashFlowAndBalanceSheet()
     {
-        var r = ProData.Dcf(new ProData.DcfInputs(100, 10, 50, 20, 0.10, 0.09, 0.03));
+        // As the DCF panel seeds it: free cash flow, shares, cash and debt from the peer-comparison figures.
+        var c = await ResearchData.CompAsync("msft");
+        Assert.Equal(("MSFT", 7.4e10, 33.7), (c.Symbol, c.FreeCashFlow, c.DebtToEquity));
+        var r = ProData.Dcf(new ProData.DcfInputs(c.FreeCashFlow!.Value, c.Shares!.Value, c.Cash!.Value, c.Debt!.Value, 0.10, 0.09, 0.03));
         Assert.Equal(10, r.Years.Count);
-        Assert.Equal(110, r.Years[0].Fcf, 6);
-        Assert.Equal(r.EnterpriseValue + 30, r.EquityValue, 6);
-        Assert.Equal(r.EquityValue / 10, r.PerShare, 6);
-        Assert.InRange(r.TerminalShare, 0.5, 0.9);
+        Assert.Equal(7.4e10 * 1.1, r.Years[0].Fcf, 0);
+        Assert.Equal(r.EnterpriseValue + 7.8e10 - 9.7e10, r.EquityValue, 0);
+        Assert.Equal(r.EquityValue / c.Shares.Value, r.PerShare, 6);
+        Assert.InRange(r.PerShare / c.Price!.Value, 0.2, 5);
+    }
+
+    [Fact]
+    public async Task PeerComps_SameSectorPeersAndTheirMedians()
+    {
+        var peers = await ResearchData.PeersAsync("AAPL");
+        Assert.Equal(5, peers.Count);
+        Assert.DoesNotContain("AAPL", peers);
+        var comps = await Task.WhenAll(peers.Select(ResearchData.CompAsync));
+        Assert.All(comps, c => Assert.True(c.MarketCap > 0 && c.Beta > 0 && c.Change52w is > -1 and < 10));
+        Assert.Equal(2, Ro.Median([3, null, 1, double.NaN, 2]));
+        Assert.Equal(2.5, Ro.Median([4, 1, 3, 2]));
+        Assert.Null(Ro.Median([null]));
+    }
+
+    [Fact]
+    public async Task Seasonality_AveragesEachCalendarMonthOverTenYears()
+    {
+        var s = await ResearchData.SeasonalityAsync("SPY");
+        Assert.Equal(Enumerable.Range(1, 12), s.Select(m => m.Month));
+        Assert.All(s, m => Assert.InRange(m.Years, 9, 10));
+        var closes = await ResearchData.ClosesAsync("SPY", "10y", "1mo");
+        int next = DateTime.Today.Month % 12 + 1;
+        var moves = closes.Zip(closes.Skip(1)).Where(x => x.Second.Item1.Month == next).Select(x => (x.Second.Item2 / x.First.Item2 - 1) * 100).ToList();
+        Assert.Equal(moves.Average(), s[next - 1].AvgPct, 9);
+        Assert.Equal(moves.Count(x => x > 0), s[next - 1].Up);
     }
 
     [Fact]
