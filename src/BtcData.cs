@@ -105,13 +105,13 @@ public static class BtcData
 
     /// <summary>Scan recent blocks (newest first) and return the biggest native
     ///  transfers, largest first.</summary>
-    public static async Task<List<BtcTransfer>> ScanBigTransfersAsync(int blocks, decimal minBtc,
+    public static async Task<List<BtcTransfer>> ScanBigTransfersAsync(int blocksBack, decimal minBtc,
         IProgress<string>? progress = null, CancellationToken ct = default)
     {
         string tipsJson = await Http.GetStringAsync("https://mempool.space/api/v1/blocks", ct);
         using var tips = JsonDocument.Parse(tipsJson);
-        // Blocks come newest first, so taking `blocks` items keeps the most recent ones.
-        var hashes = tips.RootElement.EnumerateArray().Take(blocks)
+        // Blocks come newest first, so taking `blocksBack` items keeps the most recent ones.
+        var hashes = tips.RootElement.EnumerateArray().Take(blocksBack)
                          .Select(b => (Hash: Util.Str(b, "id"), Height: b.GetProperty("height").GetInt32(),
                                        Time: DateTimeOffset.FromUnixTimeSeconds(b.GetProperty("timestamp").GetInt64()).LocalDateTime))
                          .ToList();

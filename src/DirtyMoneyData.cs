@@ -7,14 +7,14 @@ using System.Text.RegularExpressions;
 
 namespace TalnoVio.Desktop;
 
-public sealed record OutsideSpend(DateTime When, string Committee, string Candidate, bool Oppose, double Amount,
-    string Description, string Race, string Url);
+public sealed record OutsideSpend(DateTime Date, string Spender, string Candidate, bool Support, double Amount,
+    string Purpose, string Office, string Url);
 
-public sealed record LobbyFiling(DateTime Posted, string Client, string Registrant, double Amount,
+public sealed record LobbyFiling(DateTime Posted, string Client, string Firm, double Amount,
     string Issues, string Period, string Url);
 
 /// <summary>One sanctioned crypto wallet, straight from Treasury's SDN list.</summary>
-public sealed record SanctionedWallet(string ProgramNote, string ProgramAsset, string Currency, string Address);
+public sealed record SanctionedWallet(string Entity, string Program, string Currency, string Address);
 
 /// <summary>Wave 8: checking dark money against itself — outside spending vs. federal contracts, and sanctioned wallets against live chains.</summary>
 public static class DirtyMoneyData

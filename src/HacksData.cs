@@ -9,7 +9,7 @@ namespace TalnoVio.Desktop;
 public static class HacksData
 {
     /// <summary>SEC EDGAR full-text search for 8-K Item 1.05 ("Material Cybersecurity Incidents") filed over the last year.</summary>
-    public static async Task<List<CyberFiling>> SecCyberFilingsAsync(string secUserAgent)
+    public static async Task<List<CyberFiling>> SecCyberFilingsAsync(string? secUserAgent)
     {
         var from = DateTime.Today.AddDays(-365).ToString("yyyy-MM-dd");
         string url = $"https://efts.sec.gov/LATEST/search-index?q=%22Item%201.05%22&forms=8-K&dateRange=custom&startdt={from}&enddt={DateTime.Today:yyyy-MM-dd}";
@@ -52,7 +52,7 @@ public static class HacksData
             // response order is kept. Comparing against every kept filing makes this quadratic in
             // the number of hits.
             if (!list.Any(x => x.Company == company && Math.Abs((x.Filed - filed).TotalDays) < 3))   // dedupe the same incident
-                list.Add(new CyberFiling(filed, company, ticker, link));
+                list.Add(new CyberFiling(filed, company, ticker, link, null));
         }
         // the stock's move since the incident was disclosed, from daily history. A filing without a ticker, or whose history can't be loaded, leaves it blank.
         return (await Task.WhenAll(list.Select(async f =>

@@ -116,7 +116,7 @@ public static class PharmaData
 
     /// <summary>Re-crawls the Senate LDA filings of the current year for every company; a crawl already running is shared.
     /// A company's spending is the sum over its filings, keeping the cached figure when the crawl for it fails.</summary>
-    public static System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, (double, int)>> RefreshLobbyingAsync()
+    public static System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, (double USD, int Filings)>> RefreshLobbyingAsync()
     {
         // Only one crawl runs at a time: a second caller gets the same task until the running
         // crawl clears _refresh in its finally block.

@@ -17,5 +17,5 @@ public sealed record TreasuryRow(
     IBrush GainFg,
     string Initials,
     IBrush AvatarBrush,
-    string ChartSymbol,
+    string? ChartSymbol,
     string RawSymbol);
