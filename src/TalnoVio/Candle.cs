@@ -5,4 +5,4 @@ namespace TalnoVio;
 /// <summary>
 /// Prices and volume use double, unlike the decimal account figures, for charting.
 /// </summary>
-public sealed record Candle(DateTime Time, double Open, double High, double Low, double Close, double Volume);
+public sealed record Candle(DateTime Time, double Open, double High, double Low, double Close, double Volume, string Provider = "");
