@@ -120,22 +120,24 @@ public sealed class SimAccount
         var r = o.Req;
         var qty = r.Notional is { } usd ? Math.Round(usd / px, 9) : r.Qty ?? 0;
         if (qty <= 0) throw new InvalidOperationException("qty or notional is required");
+        // A dollar order costs (or brings) exactly its dollars.
+        var value = r.Notional ?? qty * px;
         var key = (r.Side == Side.Sell ? Held(r.Symbol) : null) ?? r.Symbol;
         Positions.TryGetValue(key, out var h);
         if (r.Side == Side.Buy)
         {
-            if (qty * px > Cash + 0.005m)
-                throw new InvalidOperationException($"insufficient buying power (cash ${Cash:N2}, order ${qty * px:N2})");
+            if (value > Cash)
+                throw new InvalidOperationException($"insufficient buying power (cash ${Cash:N2}, order ${value:N2})");
             var held = h?.Qty ?? 0;
-            Positions[key] = new Holding(held + qty, (held * (h?.AvgPrice ?? 0) + qty * px) / (held + qty), r.Crypto);
-            Cash -= qty * px;
+            Positions[key] = new Holding(held + qty, (held * (h?.AvgPrice ?? 0) + value) / (held + qty), r.Crypto);
+            Cash -= value;
         }
         else
         {
             if (h is null || qty > h.Qty * 1.000001m)
                 throw new InvalidOperationException($"insufficient qty available for order (requested: {qty:0.#########}, available: {h?.Qty ?? 0:0.#########})");
-            qty = Math.Min(qty, h.Qty);
-            Cash += qty * px;
+            if (qty > h.Qty) (qty, value) = (h.Qty, h.Qty * px);
+            Cash += value;
             if (h.Qty - qty <= 0.000000001m) Positions.Remove(key);
             else Positions[key] = h with { Qty = h.Qty - qty };
         }
