@@ -223,7 +223,7 @@ public static class Alpaca
             : !buy && qty > held.Qty ? $"insufficient qty available for order (requested: {Num(qty)}, available: {Num(held.Qty)})" : null;
         if (refusal is not null)
         {
-            if (o["status"]?.ToString() is "new") o["status"] = "canceled";
+            o["status"] = "canceled";
             return Response.Json(new { code = 40310000, message = refusal }, 403);
         }
         a.Cash += buy ? -value : value;
