@@ -646,7 +646,7 @@ public static partial class Autopilot
             if (sim.Positions.Count > 0 && ForexData.WeekOpen(DateTime.UtcNow))
                 foreach (var c in ForexData.SimCheckStops(sim, quotes, mids))
                     Log.Trade($"💱 FX {c.Pair} closed by {c.Why} ({c.PnlUsd:+$#,0.00;-$#,0.00})");
-            List<(string Id, string Pair, double Entry, double Units, double Pnl)>? oanda = s.FxHoldings.Values.Any(h => h.Venue == "oanda")
+            List<(string Id, string Pair, double Units, double Entry, double Pnl)>? oanda = s.FxHoldings.Values.Any(h => h.Venue == "oanda")
                     && FxVenue() is ("oanda", _, null)
                 ? await new ForexData.Oanda(ForexData.LoadOanda()).TradesAsync() : null;
             double unreal = 0;
