@@ -14,7 +14,7 @@ public static class PlaylistsData
         {
             var (congress, insider) = SmartMoneyIndex.Recent(cacheDir, 90, 30);
             // What Congress is buying: the most-bought stocks in the last ~90 days.
-            var hot = congress.Where(c => c.Side == TalnoVio.Core.OrderSide.Buy && Util.IsTicker(c.Ticker))
+            var hot = congress.Where(c => c.Side == TalnoVio.Sources.CongressSide.Buy && Util.IsTicker(c.Ticker))
                 .GroupBy(c => c.Ticker).OrderByDescending(g => g.Count()).ThenByDescending(g => g.Sum(x => x.AmountHigh)).Take(8).Select(g => g.Key).ToList();
             // A live playlist is only offered with at least three names; below that it is skipped
             // silently.

@@ -40,7 +40,7 @@ public sealed class PoliticianRow : Observable
     public string District => Chamber != "Senate" && StateDst.Length >= 4 ? StateDst[..2] + "-" + StateDst[2..].TrimStart('0').PadLeft(1, '0') : StateDst;
     public string Title => Chamber == "Senate" ? "Sen." : "Rep.";
     public int Buys => Trades.Count(t => t.TxType == "Buy");
-    public int Sells => Trades.Count(t => t.Side == Side.Sell);
+    public int Sells => Trades.Count(t => t.Side == CongressSide.Sell);
     /// <summary>What a member is known by in the UI: trades when any are loaded, else filings.</summary>
     public string TradeCount => Trades.Count > 0 ? $"{Trades.Count} trades"
         : $"{Filings.Count} filing{(Filings.Count == 1 ? "" : "s")}";
