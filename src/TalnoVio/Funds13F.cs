@@ -121,10 +121,10 @@ public sealed partial class Funds13F
         return map;
     }
 
-    [GeneratedRegex(@"\b(INC|CORP|CORPORATION|CO|COMPANY|LTD|PLC|HLDGS|HOLDINGS|GROUP|THE|NEW|DEL|COM|CL [A-C]|CLASS [A-C])\b")]
+    [GeneratedRegex(@"\b(INC|CORP|CORPORATION|CO|COMPANY|LTD|PLC|HLDGS?|HOLDINGS?|GROUP|THE|NEW|DEL|COM|CL [A-C]|CLASS [A-C])\b")]
     private static partial Regex Suffixes();
 
-    /// <summary>"Apple Inc." and "APPLE INC" both give "APPLE".</summary>
+    /// <summary>"Apple Inc." and "APPLE INC" both give "APPLE"; "Domino's" and "DOMINOS" "DOMINOS".</summary>
     private static string NameKey(string name) =>
-        Regex.Replace(Suffixes().Replace(Regex.Replace(name.ToUpperInvariant(), @"[^A-Z0-9 ]", " "), " "), @"\s+", " ").Trim();
+        Regex.Replace(Suffixes().Replace(Regex.Replace(name.ToUpperInvariant().Replace("'", ""), @"[^A-Z0-9 ]", " "), " "), @"\s+", " ").Trim();
 }

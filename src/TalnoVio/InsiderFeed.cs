@@ -57,7 +57,8 @@ public static class InsiderFeed
         int at = html.IndexOf("class=\"tinytable\"", StringComparison.Ordinal);
         if (at < 0) return [];
         var table = html[at..(html.IndexOf("</table>", at, StringComparison.Ordinal) is var end and > 0 ? end : html.Length)];
-        static string Text(string s) => WebUtility.HtmlDecode(Regex.Replace(s, "<[^>]+>", "")).Replace('\u00a0', ' ').Trim();
+        // Tags are skipped whole, quoted attributes included (the ticker links carry an <img> inside a tooltip attribute).
+        static string Text(string s) => WebUtility.HtmlDecode(Regex.Replace(s, "<(?:[^>\"']|\"[^\"]*\"|'[^']*')*>", "")).Replace('\u00a0', ' ').Trim();
         var head = Regex.Matches(table, "<th[^>]*>(.*?)</th>", RegexOptions.Singleline).Select(m => Text(m.Groups[1].Value)).ToList();
         var rows = new List<Func<string, string>>();
         foreach (Match tr in Regex.Matches(table[(table.IndexOf("<tbody", StringComparison.Ordinal) is var b and >= 0 ? b : 0)..], "<tr[^>]*>(.*?)</tr>", RegexOptions.Singleline))

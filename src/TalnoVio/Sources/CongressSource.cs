@@ -51,14 +51,12 @@ public sealed class CongressSource(CongressConfig cfg) : ISignalSource
         };
     }
 
-    /// <summary>Everyone when the list is empty; else a name on it, titles ("Rep.", "Sen.", "Hon.") and "(D-XX)" aside,
-    /// or the same last name and first initial (filings spell "Thomas", the list may say "Tommy").</summary>
+    /// <summary>Everyone when the list is empty; else a name on it, compared without case, titles ("Rep.", "Sen.",
+    /// "Hon."), "(D-XX)" suffixes and middle initials.</summary>
     internal static bool Follows(CongressConfig cfg, string member)
     {
-        static string[] Words(string n) => Regex.Replace(n, @"\([DRI]-[A-Z]{2}\d*\)|\b(?:Rep|Sen|Hon)\b\.?", " ").Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var m = Words(member);
-        return cfg.FollowPoliticians.Count == 0 || cfg.FollowPoliticians.Select(Words).Any(f => f.Length > 0 && m.Length > 0 &&
-            (string.Join(' ', f).Equals(string.Join(' ', m), StringComparison.OrdinalIgnoreCase)
-             || f[^1].Equals(m[^1], StringComparison.OrdinalIgnoreCase) && char.ToUpperInvariant(f[0][0]) == char.ToUpperInvariant(m[0][0])));
+        static string Key(string n) => string.Join(' ', Regex.Replace(n, @"\([DRI]-[A-Z]{2}\d*\)|\b(?:Rep|Sen|Hon)\b\.?|[.,]", " ", RegexOptions.IgnoreCase)
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(w => w.Length > 1)).ToUpperInvariant();
+        return cfg.FollowPoliticians.Count == 0 || cfg.FollowPoliticians.Any(f => Key(f) == Key(member));
     }
 }

@@ -25,5 +25,5 @@ public sealed record CongressTrade(string Member, string StateDst, string Owner,
 
     /// <summary>Dates as the filings print them: 01/31/2025.</summary>
     internal static DateTime Date(string s) =>
-        DateTime.TryParse(s.Trim(), CultureInfo.GetCultureInfo("en-US"), DateTimeStyles.None, out var d) ? d.Date : DateTime.MinValue;
+        DateTime.TryParse(s.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.Date : DateTime.MinValue;
 }
