@@ -30,7 +30,8 @@ public static class SmartMoneyIndex
                 : [];
             var desk = Path.Combine(cacheDir, "insider-buys-v2.json");
             if (File.Exists(desk)) insiders.AddRange(JsonSerializer.Deserialize<List<InsiderFiling>>(File.ReadAllText(desk)) ?? []);
-            insiders = insiders.DistinctBy(i => i.Accession).ToList();
+            // The desk keeps OpenInsider's rows under their SEC link, which holds the same 18-digit accession.
+            insiders = insiders.DistinctBy(i => System.Text.RegularExpressions.Regex.Match(i.Accession, @"\d{18}") is { Success: true } m ? m.Value : i.Accession).ToList();
             return Cache[cacheDir] = new Snapshot(DateTime.Now, congress, insiders);
         }
     }

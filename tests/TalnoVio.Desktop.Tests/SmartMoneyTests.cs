@@ -111,6 +111,8 @@ public class SmartMoneyTests
         foreach (var f in (await house.GetFilingsAsync(90)).Where(f => f.IsElectronic)) await house.GetTradesAsync(f);
         var sec = new Form4Reader(Agent, cache);
         foreach (var folder in await sec.LatestFoldersAsync(1)) await sec.ReadAsync(folder);
+        // The insider desk's store: OpenInsider's rows, some of them the same filings as above.
+        File.WriteAllText(Path.Combine(cache, "insider-buys-v2.json"), System.Text.Json.JsonSerializer.Serialize(await InsiderFeed.PurchasesAsync()));
         SmartMoneyIndex.Invalidate();
 
         var (rows, summary) = SmartMoneyIndex.ForTicker("msft", cache);
@@ -119,6 +121,7 @@ public class SmartMoneyTests
         Assert.Equal(("$498,120", "Mar 5, 2025"), (rows[0].Amount, rows[1].Date));
         Assert.Equal("2 Congress trades (2 buys) · 1 insider filing (1 buys, $498,120 bought, $0 sold)", summary);
         Assert.Equal(["SELL"], SmartMoneyIndex.ForTicker("NVDA", cache).rows.Select(r => r.What).Distinct().ToArray());
+        Assert.Equal(3, SmartMoneyIndex.ForTicker("PFE", cache).rows.Count);
         Assert.Empty(SmartMoneyIndex.ForTicker("ZZZZ", cache).rows);
 
         var (congress, insiders) = SmartMoneyIndex.Recent(cache, 7, 2);

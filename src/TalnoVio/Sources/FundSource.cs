@@ -15,9 +15,9 @@ public sealed class FundSource : ISignalSource
         _state = state;
         _funds = funds;
         // Follow holds SEC CIKs (the Smart money tab writes those) or a fund or manager name from FundDirectory.
-        _follow = cfg.Follow.Select(f => f.Trim()).Select(f => FundDirectory.All.FirstOrDefault(p => p.Cik == f.TrimStart('0')
+        _follow = cfg.Follow.Select(f => f.Trim()).Where(f => f.Length > 0).Select(f => FundDirectory.All.FirstOrDefault(p => p.Cik == f.TrimStart('0')
                 || p.Name.Contains(f, StringComparison.OrdinalIgnoreCase) || p.Manager.Contains(f, StringComparison.OrdinalIgnoreCase))
-            ?? (f.Length > 0 && f.All(char.IsAsciiDigit) ? new FundProfile(f.TrimStart('0'), "CIK " + f, "") : null)).OfType<FundProfile>().ToList();
+            ?? (f.All(char.IsAsciiDigit) ? new FundProfile(f.TrimStart('0'), "CIK " + f, "") : null)).OfType<FundProfile>().ToList();
     }
 
     public string Name => "Funds";
