@@ -163,6 +163,7 @@ public class SmartMoneyTests
         cfg.Funds.Follow.Add("1067983");
         cfg.Crypto.WhaleWallets.First(w => w.Label.StartsWith("vitalik")).Copy = true;
         (cfg.Crypto.LookbackHours, cfg.Crypto.MinUsd) = (12, 1000);
+        (cfg.Alpaca.KeyId, cfg.Alpaca.SecretKey) = ("test", "test");   // prices from Alpaca's data API
         var state = BotState.Load(Path.Combine(dir, "state.json"));
         var alpaca = new AlpacaClient(cfg.Alpaca, false, true);
         // Built as BotHost.Create builds them.
