@@ -70,6 +70,15 @@ public static partial class TerminalData
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or KeyNotFoundException) { return null; }
     }
 
+    /// <summary>The market clock for the AI agents' brief: the US session, and where the S&amp;P 500, the VIX and bitcoin stand today.</summary>
+    public static async Task<string> MarketClockAsync()
+    {
+        var quotes = await Task.WhenAll(new[] { ("^GSPC", "S&P 500"), ("^VIX", "VIX"), ("BTC-USD", "Bitcoin") }
+            .Select(async x => (Name: x.Item2, Q: await QuoteAsync(x.Item1))));
+        return MarketClock.Status(DateTime.UtcNow).Label + "; crypto trades around the clock. "
+            + string.Join(", ", quotes.Where(x => x.Q is not null).Select(x => $"{x.Name} {FormatPrice(x.Q!.Symbol, x.Q.Price)} ({x.Q.ChangePct:+0.0;-0.0}% today)"));
+    }
+
     /// <summary>Yahoo's predefined screen <paramref name="scrId"/> ("day_gainers", "most_actives", "undervalued_large_caps"…),
     /// in Yahoo's order; KeyNotFoundException for a screen Yahoo doesn't have.</summary>
     public static async Task<List<ScreenQuote>> MoversAsync(string scrId, int count)

@@ -42,7 +42,6 @@ public sealed class SimAccount
     string _path = "";
     readonly object _gate = new();
     static readonly JsonSerializerOptions Opts = new() { WriteIndented = true };
-    static readonly TimeZoneInfo NewYork = TimeZoneInfo.FindSystemTimeZoneById("America/New_York");
 
     public static SimAccount Load(string path)
     {
@@ -57,12 +56,7 @@ public sealed class SimAccount
     void Save() => File.WriteAllText(_path, JsonSerializer.Serialize(this, Opts));
 
     /// <summary>Regular US stock-market hours: 9:30am-4pm New York time on weekdays (holidays aside).</summary>
-    public static bool MarketOpen(DateTime utc)
-    {
-        var ny = TimeZoneInfo.ConvertTimeFromUtc(utc, NewYork);
-        return ny.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)
-            && ny.TimeOfDay >= new TimeSpan(9, 30, 0) && ny.TimeOfDay < new TimeSpan(16, 0, 0);
-    }
+    public static bool MarketOpen(DateTime utc) => MarketClock.Status(utc).Open;
 
     /// <summary>The live price from the market-data layer.</summary>
     public static async Task<decimal> PriceAsync(string symbol)
