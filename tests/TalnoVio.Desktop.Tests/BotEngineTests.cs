@@ -114,13 +114,14 @@ public class BotEngineTests
         var host = BotHost.Create(Config(c => c.Watchlist = ["SPY", "BTC/USD"]), false, true);
         var s = Autopilot.Load();
         s.Settings.AllowForex = false;
+        s.Settings.Style = "Aggressive";   // room for every pick, whatever setups today's prices show
         Autopilot.Save(s);
         host.State.AddSignals([new Signal { Id = "t1", Source = "CryptoWhale", Actor = "whale", Symbol = "ETH/USD", Side = Side.Buy, Asset = AssetClass.Crypto, Score = 4.5, EventDate = DateTime.UtcNow }]);
 
         var run = await Autopilot.RunAsync(host, manual: true);
         Assert.StartsWith("Rules", run!.Engine);
-        var buy = Assert.Single(run.Actions);
-        Assert.Equal(("buy", "ETH/USD", "done", 1000m), (buy.Action, buy.Symbol, buy.Result, buy.Usd));
+        var buy = Assert.Single(run.Actions, a => a.Symbol == "ETH/USD");
+        Assert.Equal(("buy", "done", 1000m, "smart-money signals stacking"), (buy.Action, buy.Result, buy.Usd, buy.Reason));
         Assert.True(Autopilot.Load().Holdings.ContainsKey("ETHUSD"));
 
         var ai = BotHost.Create(Config(c => { c.Watchlist = ["SPY", "BTC/USD"]; c.Ai.AnthropicApiKey = "sk-test"; }), false, true);

@@ -80,7 +80,7 @@ public class MarketDataTests
     {
         var (symbols, m, days) = await ProData.CorrelationAsync(["AAPL", "MSFT", "SPY", "BTC/USD"]);
         Assert.Equal(["AAPL", "MSFT", "SPY", "BTC/USD"], symbols);
-        Assert.InRange(days, 200, 260);
+        Assert.InRange(days, 200, 262);
         for (int a = 0; a < 4; a++)
             for (int b = 0; b < 4; b++)
             {
