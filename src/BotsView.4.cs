@@ -134,7 +134,7 @@ public partial class BotsView : UserControl
             ScanMarketButton.IsEnabled = false;
             // Heatmap symbols use '-' for share classes; they are rewritten with '.' so "BRK-B"
             // becomes "BRK.B" before merging.
-            var universe = Heatmap.Universe.SelectMany(u => u.Symbols)
+            var universe = Heatmap.Universe.SelectMany(u => u.Tickers)
                 .Select(s => s.Replace('-', '.'));
             // Distinct is case-insensitive, so a watchlist entry "spy" and the fixed "SPY" count
             // as one asset; a missing host contributes no watchlist.

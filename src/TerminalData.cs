@@ -1,12 +1,14 @@
 using System.Globalization;
 using System.Text.Json;
+using Avalonia.Media;
 using System.Xml.Linq;
 using TalnoVio.Strategies;
 
 namespace TalnoVio.Desktop;
 
 /// <summary>The Terminal's boards: what they list, and their quotes, screens and mood gauges
-/// (Yahoo Finance chart and screener APIs, the alternative.me crypto Fear &amp; Greed index).</summary>
+/// (Yahoo Finance chart and screener APIs, the alternative.me crypto Fear &amp; Greed index), the news desks'
+/// RSS wire, the Forex Factory economic calendar and Nasdaq's earnings calendar.</summary>
 public static partial class TerminalData
 {
     public static readonly (string Title, (string Symbol, string Name)[] Items)[] Groups =
@@ -128,5 +130,81 @@ public static partial class TerminalData
             var t = DateTime.TryParse((string?)i.Element("pubDate"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var d) ? d.ToLocalTime() : DateTime.MinValue;
             return new NewsRow(t, "", "Yahoo Finance", ((string?)i.Element("title") ?? "").Trim(), (string?)i.Element("link") ?? "");
         }).Where(n => n.Title.Length > 0).DistinctBy(n => n.Url).OrderByDescending(n => n.Time).ToList();
+    }
+
+    /// <summary>The news desks and the RSS feeds each reads (the Watchlist desk is the watched tickers' Yahoo headlines).</summary>
+    static readonly (string Desk, string Source, string Url)[] DeskFeeds =
+    [
+        ("Markets", "Bloomberg", "https://feeds.bloomberg.com/markets/news.rss"),
+        ("Markets", "CNBC", "https://www.cnbc.com/id/100003114/device/rss/rss.html"),
+        ("Markets", "MarketWatch", "https://feeds.content.dowjones.io/public/rss/mw_topstories"),
+        ("Markets", "Yahoo Finance", "https://finance.yahoo.com/news/rssindex"),
+        ("Economy", "BBC", "https://feeds.bbci.co.uk/news/business/rss.xml"),
+        ("Economy", "CNBC", "https://www.cnbc.com/id/20910258/device/rss/rss.html"),
+        ("Crypto", "CoinDesk", "https://www.coindesk.com/arc/outboundfeeds/rss/"),
+        ("Policy", "Federal Reserve", "https://www.federalreserve.gov/feeds/press_all.xml"),
+        ("Policy", "SEC", "https://www.sec.gov/news/pressreleases.rss"),
+    ];
+
+    public static readonly string[] Desks = DeskFeeds.Select(f => f.Desk).Distinct().ToArray();
+
+    /// <summary>True when the last <see cref="NewsAsync"/> could reach no feed and showed the saved headlines.</summary>
+    public static bool NewsFromCache { get; private set; }
+
+    /// <summary>The desks' headlines plus the tickers' own, newest first, one per link. What loads is saved to
+    /// <paramref name="cachePath"/>; when nothing can be reached, the saved headlines are read back instead.</summary>
+    public static async Task<List<NewsRow>> NewsAsync(List<string>? tickers, string cachePath, CancellationToken ct)
+    {
+        var feeds = DeskFeeds.Select(async f => (await Watchdog.RssAsync(f.Source, f.Url, null, f.Desk))
+            .Select(i => new NewsRow(i.Time, Watchdog.Ago(i.Time), i.Source, i.Title, i.Url, i.Tag)).ToList()).ToList();
+        if (tickers is { Count: > 0 })
+            feeds.Add(Task.Run(async () =>
+            {
+                try { return (await TickerNewsAsync(tickers)).Select(n => n with { When = Watchdog.Ago(n.Time), Desk = "Watchlist" }).ToList(); }
+                catch (Exception ex) when (HttpGuard.Recoverable(ex)) { return new List<NewsRow>(); }
+            }, ct));
+        var news = (await Task.WhenAll(feeds)).SelectMany(x => x).Where(n => n.Url.Length > 0)
+            .OrderByDescending(n => n.Time).DistinctBy(n => n.Url).ToList();
+        NewsFromCache = news.Count == 0;
+        if (NewsFromCache)
+        {
+            try { return File.Exists(cachePath) ? JsonSerializer.Deserialize<List<NewsRow>>(await File.ReadAllTextAsync(cachePath, ct)) ?? [] : []; }
+            catch (Exception ex) when (ex is IOException or JsonException) { return []; }
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(cachePath)!);
+        await File.WriteAllTextAsync(cachePath, JsonSerializer.Serialize(news), ct);
+        return news;
+    }
+
+    /// <summary>This week's and next week's economic releases from the Forex Factory calendar feed, in time order,
+    /// in local time. A week the feed can't give (next week is published late) is left out.</summary>
+    public static async Task<List<EconRow>> EconAsync()
+    {
+        var weeks = await Task.WhenAll(new[] { "thisweek", "nextweek" }.Select(async w =>
+        {
+            try { return JsonDocument.Parse(await History.Http.GetStringAsync($"https://nfs.faireconomy.media/ff_calendar_{w}.json")).RootElement.EnumerateArray().ToList(); }
+            catch (Exception ex) when (HttpGuard.Recoverable(ex) || ex is InvalidOperationException) { return []; }
+        }));
+        return weeks.SelectMany(w => w).Select(e =>
+        {
+            var t = DateTimeOffset.Parse(Util.Str(e, "date"), CultureInfo.InvariantCulture).LocalDateTime;
+            string impact = Util.Str(e, "impact").ToUpperInvariant();
+            IBrush bg = impact switch { "HIGH" => Palette.RedBg, "MEDIUM" => Palette.AmberBg, _ => Palette.MutedBg };
+            return new EconRow(t, t.ToString("ddd MMM d", CultureInfo.InvariantCulture), t.TimeOfDay == TimeSpan.Zero ? "All day" : t.ToString("HH:mm"),
+                Util.Str(e, "country"), impact, bg, Util.Str(e, "title"), Util.Str(e, "actual"), Util.Str(e, "forecast"), Util.Str(e, "previous"));
+        }).OrderBy(e => e.Time).ToList();
+    }
+
+    /// <summary>The companies Nasdaq lists as reporting on <paramref name="day"/>, biggest first.</summary>
+    public static async Task<List<EarningsRow>> EarningsAsync(DateTime day)
+    {
+        using var doc = JsonDocument.Parse(await History.Http.GetStringAsync($"https://api.nasdaq.com/api/calendar/earnings?date={day:yyyy-MM-dd}"));
+        if (!doc.RootElement.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object
+            || !data.TryGetProperty("rows", out var rows) || rows.ValueKind != JsonValueKind.Array) return [];
+        return rows.EnumerateArray().Select(r => (Cap: (double)Util.Dec(Util.Str(r, "marketCap")), Row: new EarningsRow(Util.Str(r, "symbol"), Util.Str(r, "name"),
+                Util.Str(r, "time") switch { "time-pre-market" => "Before open", "time-after-hours" => "After close", _ => "Not given" },
+                Util.Str(r, "epsForecast") is { Length: > 0 } f ? f : "—", Util.Str(r, "lastYearEPS") is { Length: > 0 } l ? l : "—",
+                ResearchData.Big((double)Util.Dec(Util.Str(r, "marketCap"))), Util.Str(r, "noOfEsts") is { Length: > 0 } n ? n : "—")))
+            .OrderByDescending(x => x.Cap).Select(x => x.Row).ToList();
     }
 }

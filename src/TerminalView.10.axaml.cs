@@ -8,8 +8,6 @@ using Avalonia.Media;
 namespace TalnoVio.Desktop;
 
 public partial class TerminalView : UserControl {
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Builds one rate cell from string-path bindings resolved against the DataContext at runtime;
     /// a misspelled path shows nothing instead of failing to compile.

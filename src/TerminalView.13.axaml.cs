@@ -8,7 +8,6 @@ using System;
 using System.ComponentModel;
 using System.Net.Http;
 using System.Text.Json;
-using static TalnoVio.Desktop.Lib;
 
 namespace TalnoVio.Desktop;
 

@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -781,6 +782,111 @@ public partial class TerminalView : UserControl
             list.SelectionChanged += selected;
         return list;
     }
+
+    // The lists' item templates and panels: the row builders of the other parts of the view, and the podcast
+    // and headline rows (the shapes of the view's older XAML page).
+    private static readonly IServiceProvider NoServices = new System.ComponentModel.Design.ServiceContainer();
+    private static IDataTemplate Template(Func<Control> build) => new FuncDataTemplate<object>((_, _) => build());
+    private static ITemplate<Panel?> PanelOf(Func<Panel> build) => new FuncTemplate<Panel?>(build);
+
+    private IDataTemplate BriefInsiderTemplate() => Template(BuildSemiBoldAmountRow);
+    private IDataTemplate BriefCongressTemplate() => Template(BuildSemiBoldAmountRow);
+    private IDataTemplate BriefCatalystTemplate() => Template(BuildMutedAmountRow);
+    private IDataTemplate BriefMoverTemplate() => Template(BuildBoldAmountRow);
+    private ITemplate<Panel?> GroupsPanel() => PanelOf(BuildThreeColumnPanel);
+    private IDataTemplate GroupTemplate() => Template(BuildQuoteCard);
+    private ITemplate<Panel?> SectorGridPanel() => PanelOf(BuildThreeColumnPanel);
+    private IDataTemplate SectorTemplate() => Template(() =>
+    {
+        var tile = (Button)XamlClosure_21.Build_9(NoServices);
+        tile.Click += Sector_Click;
+        return tile;
+    });
+    private IDataTemplate NextEventTemplate() => Template(BuildMacroEventRow);
+    private IDataTemplate GainerTemplate() => Template(BuildMoverRow);
+    private IDataTemplate LoserTemplate() => Template(BuildMoverRow);
+    private IDataTemplate ActiveTemplate() => Template(BuildMoverRow);
+    private ITemplate<Panel?> MineralGroupsPanel() => PanelOf(BuildThreeColumnPanel);
+    private IDataTemplate MineralGroupTemplate() => Template(BuildQuoteCard);
+    private IDataTemplate ScreenRowTemplate() => Template(BuildScreenRow);
+    private ITemplate<Panel?> TenorPanel() => PanelOf(BuildSingleRowPanel);
+    private IDataTemplate TenorTemplate() => Template(BuildTenorCell);
+    private IDataTemplate TvTemplate() => Template(BuildSourceHeader);
+    private IDataTemplate EconTemplate() => Template(() => (Control)XamlClosure_21.Build_24(NoServices));
+    private ITemplate<Panel?> EarnDaysPanel() => PanelOf(() => (Panel)XamlClosure_21.Build_25(NoServices));
+    private IDataTemplate EarnTemplate() => Template(BuildEarningsRow);
+
+    /// <summary>A podcast: artwork tile, name, blurb and its episodes, each a button that plays the episode.</summary>
+    private IDataTemplate PodTemplate() => Template(() =>
+    {
+        var art = new Image { Stretch = Stretch.UniformToFill, [!Image.SourceProperty] = new Binding("Art") };
+        var episodes = new ItemsControl
+        {
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Episodes"),
+            ItemTemplate = Template(() =>
+            {
+                var play = new Button
+                {
+                    Classes = { "link" }, Padding = new Thickness(0, 2, 0, 2), Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+                    HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left,
+                    [!TagProperty] = new Binding("Url"),
+                    Content = new Grid
+                    {
+                        ColumnDefinitions = new ColumnDefinitions("20,*,Auto"),
+                        Children =
+                        {
+                            new TextBlock { Text = "▶", Foreground = new ImmutableSolidColorBrush(Color.Parse("#22C55E")), FontSize = 11, VerticalAlignment = VerticalAlignment.Center },
+                            new TextBlock { [Grid.ColumnProperty] = 1, [!TextBlock.TextProperty] = new Binding("Title"), FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center },
+                            new TextBlock { [Grid.ColumnProperty] = 2, [!TextBlock.TextProperty] = new Binding("When"), Classes = { "muted" }, FontSize = 11, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center },
+                        }
+                    }
+                };
+                play.Click += Episode_Click;
+                return play;
+            })
+        };
+        return new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("64,*"),
+            Margin = new Thickness(0, 0, 0, 16),
+            Children =
+            {
+                new Border { Width = 56, Height = 56, CornerRadius = new CornerRadius(8), ClipToBounds = true, VerticalAlignment = VerticalAlignment.Top, Background = new ImmutableSolidColorBrush(Color.Parse("#1C2430")), Child = art },
+                new StackPanel
+                {
+                    [Grid.ColumnProperty] = 1,
+                    Children =
+                    {
+                        new TextBlock { [!TextBlock.TextProperty] = new Binding("Name"), FontWeight = FontWeight.Bold, FontSize = 14, TextTrimming = TextTrimming.CharacterEllipsis },
+                        new TextBlock { [!TextBlock.TextProperty] = new Binding("Blurb"), Classes = { "muted" }, FontSize = 11, Margin = new Thickness(0, 0, 0, 4) },
+                        episodes
+                    }
+                }
+            }
+        };
+    });
+
+    /// <summary>A headline: when, source and desk, then the title.</summary>
+    private IDataTemplate NewsTemplate() => Template(() => new Grid
+    {
+        ColumnDefinitions = new ColumnDefinitions("78,150,*"),
+        Margin = new Thickness(0, 7, 0, 7),
+        Children =
+        {
+            new TextBlock { [!TextBlock.TextProperty] = new Binding("When"), Classes = { "muted" }, FontSize = 12, VerticalAlignment = VerticalAlignment.Center },
+            new StackPanel
+            {
+                [Grid.ColumnProperty] = 1,
+                VerticalAlignment = VerticalAlignment.Center,
+                Children =
+                {
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding("Source"), Foreground = Application.Current?.FindResource("Blue") as IBrush, FontSize = 12, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis },
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding("Desk"), Classes = { "muted" }, FontSize = 10.5 },
+                }
+            },
+            new TextBlock { [Grid.ColumnProperty] = 2, [!TextBlock.TextProperty] = new Binding("Title"), FontSize = 14, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center },
+        }
+    });
 
     private static Border Card(Thickness padding, Control child) =>
         new Border { Classes = { "card" }, Padding = padding, Child = child };

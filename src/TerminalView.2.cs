@@ -111,7 +111,16 @@ public partial class TerminalView : UserControl
         int errors = 0;
         async Task Run(ListBox box, string scrId)
         {
-            try { box.ItemsSource = await TerminalData.MoversAsync(scrId, 25); }
+            try
+            {
+                box.ItemsSource = (await TerminalData.MoversAsync(scrId, 25)).Select(m =>
+                {
+                    var smart = SmartMoneyIndex.ForTicker(m.Symbol, cache).rows;
+                    return new MoverRow(m.Symbol, m.Name, LineChart.FormatValue(m.Price), $"{m.ChangePct:+0.00;-0.00}%", m.ChangePct >= 0 ? Palette.Green : Palette.Red,
+                        "", m.RelVolume > 0 ? $"{m.RelVolume:0.0}x" : "—", m.RelVolume >= 3 ? Palette.Amber : Palette.Muted,
+                        smart.Count > 0, smart.Count == 0 ? "" : $"{smart.Count} trades by insiders or Congress");
+                }).ToList();
+            }
             catch { errors++; }
         }
         // The three lists load in parallel and each failure is counted on its own, so only when
@@ -217,7 +226,7 @@ public partial class TerminalView : UserControl
     private static DateTime NextWeekday(DateTime d) { while (d.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday) d = d.AddDays(1); return d; }
     private async void BriefRow_Selected(object? sender, SelectionChangedEventArgs e)
     {
-        if (sender is ListBox lb && lb.SelectedItem is BriefRow row && row.Symbol is string sym) { lb.SelectedItem = null; if (OpenSymbol != null) await OpenSymbol(sym); }
+        if (sender is ListBox lb && lb.SelectedItem is BriefRow row && row.Symbol is { Length: > 0 } sym) { lb.SelectedItem = null; if (OpenSymbol != null) await OpenSymbol(sym); }
     }
 
     // Desk filter for the story wire: "All", the curated desks and the user's watchlist.

@@ -16,7 +16,7 @@ public partial class TerminalView : UserControl
     private static readonly IBrush GridBrush = new SolidColorBrush(Color.Parse("#1C2430"));
 
     // (screener query, name, plain-English blurb)
-    private static readonly (string Q, string Name, string Blurb)[] Screens =
+    private static readonly (string Key, string Label, string Blurb)[] Screens =
     {
         ("undervalued_growth_stocks", "Undervalued growth", "Earnings growing 25%+ a year with a low P/E and PEG under 1 - growth at a cheap price."),
         ("growth_technology_stocks", "Fast-growing tech", "Tech companies with revenue and earnings growth of 25%+."),

@@ -13,8 +13,6 @@ namespace TalnoVio.Desktop;
 
 public partial class TerminalView : UserControl
 {
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// The amount TextBlock must be new for each call, because a control can have only one parent
     /// grid. Column widths are 64 for the ticker, then the rest for the line, then what the amount

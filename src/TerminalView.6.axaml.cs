@@ -10,11 +10,6 @@ namespace TalnoVio.Desktop;
 
 public partial class TerminalView : UserControl
 {
-    public TerminalView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one macro-event row whose runs bind by path to Country, Title, Day, When and Forecast
     /// on the row's DataContext; any item lacking one of these properties leaves that run empty.

@@ -16,7 +16,7 @@ public partial class TerminalView : UserControl
     /// keeps the change and volume columns aligned from row to row while the price column takes the
     /// leftover width. The badge and name sit on the second row and span all four columns.
     /// </summary>
-    private static Control BuildQuoteRow()
+    private static Control BuildMoverRow()
     {
         return new Grid
                 {

@@ -12,7 +12,7 @@ namespace TalnoVio.Desktop
     {
         /// <summary>One quote row: symbol with the smart-money badge and the name below it,
         /// then price, change, year, cap, P/E and relative volume columns.</summary>
-        private static Control BuildQuoteRow()
+        private static Control BuildScreenRow()
         {
             // The symbol column is 2.4 times the width of each of the six equal value columns, so
             // the badge and name fit beside them.

@@ -18,10 +18,10 @@ public partial class TerminalView : UserControl
 
     private List<NewsRow> _news = [];
     private List<EconRow> _econ = [];
-    private string _screen = Screens[0].Id;
+    private string _screen = Screens[0].Key;
     private string _desk = "All";
     private DateTime _earnDay = DateTime.Today;
-    private List<(string Group, List<ResearchData.BatchQuote> Q)> _heat = [];
+    private List<(string Group, List<ResearchData.BatchQuote> Stocks)> _heat = [];
     private DateTime _heatAt;
     private bool _mediaLoaded;
 
@@ -75,8 +75,8 @@ public partial class TerminalView : UserControl
         MineralGroupsList.ItemsSource = TerminalData.MineralGroups
             .Select(g => new BoardGroup(g.Name, g.Items.Select(i =>
             {
-                lock (quotes) if (quotes.TryGetValue(i.Symbol, out var q)) return q with { Name = i.Label, Symbol = i.Symbol };
-                return new TerminalData.LiteQuote("—", i.Label, 0, 0, "") with { Symbol = i.Symbol };
+                lock (quotes) if (quotes.TryGetValue(i.Symbol, out var q)) { var move = ChangeColors(q.ChangePct); return new BoardQuoteRow(i.Symbol, i.Label, TerminalData.FormatPrice(i.Symbol, q.Price), $"{q.ChangePct:+0.00;-0.00;0.00}%", move.fg, move.bg, q.Points, q.PrevClose); }
+                return new BoardQuoteRow(i.Symbol, i.Label, "—", "—", Palette.Muted, Palette.MutedBg);
             }).ToList())).ToList();
         // Only quotes that loaded are counted, and a change of exactly zero falls in neither
         // count.
@@ -130,13 +130,13 @@ public partial class TerminalView : UserControl
         TenorTable.ItemsSource = RatesData.Tenors.Select((t, i) => new TenorCell(
             t.Label,
             c.Today.Yields[i] is { } v ? $"{v:0.00}%" : "—",
-            FormatDelta(c.Today.Yields[i], c.Month?.Yields[i]), DeltaTone(c.Today.Yields[i], c.Month?.Yields[i]),
-            FormatDelta(c.Today.Yields[i], c.Year?.Yields[i]), DeltaTone(c.Today.Yields[i], c.Year?.Yields[i]))).ToList();
+            MoveLabel(c.Today.Yields[i], c.Month?.Yields[i]), MoveBrush(c.Today.Yields[i], c.Month?.Yields[i]),
+            MoveLabel(c.Today.Yields[i], c.Year?.Yields[i]), MoveBrush(c.Today.Yields[i], c.Year?.Yields[i]))).ToList();
         // The spread stays null unless both tenors have a yield. For example, 4.20 − 4.60 gives
         // −0.40, which is an inverted curve.
         var spread2 = c.Today["10Y"] is { } ten && c.Today["2Y"] is { } two ? ten - two : (double?)null;
         var spread3m = c.Today["10Y"] is { } ten2 && c.Today["3M"] is { } three ? ten2 - three : (double?)null;
-        SpreadText.Text = $"10Y − 2Y: {FormatSpread(spread2)}     10Y − 3M: {FormatSpread(spread3m)}";
+        SpreadText.Text = $"10Y − 2Y: {SpreadLabel(spread2)}     10Y − 3M: {SpreadLabel(spread3m)}";
         // A lifted comparison with null is false, so a missing spread never marks the curve as
         // inverted.
         SpreadText.Foreground = spread2 < 0 || spread3m < 0 ? DownBrush : Brushes.White;

@@ -135,13 +135,13 @@ public partial class TerminalView : UserControl
         StatusText.Text = "Loading heatmap…";
         try
         {
-            string[] syms = Heatmap.Universe.SelectMany(u => u.Syms).ToArray();
+            string[] syms = Heatmap.Universe.SelectMany(u => u.Tickers).ToArray();
             List<ResearchData.BatchQuote> exact = await ResearchData.QuotesAsync(syms);
             var quotes = exact.ToDictionary(q => q.Symbol, StringComparer.OrdinalIgnoreCase);
             // Symbols with no quote or no positive market cap are dropped, because they would have
             // no tile size.
-            _heat = Heatmap.Universe.Select(u => (u.Index,
-                (from s in u.Syms let q = quotes.GetValueOrDefault(s) where q != null && q.MarketCap > 0 select q).ToList())).ToList();
+            _heat = Heatmap.Universe.Select(u => (u.Group,
+                (from s in u.Tickers let q = quotes.GetValueOrDefault(s) where q != null && q.MarketCap > 0 select q).ToList())).ToList();
             _heatAt = DateTime.Now;
             DrawHeat();
             List<ResearchData.BatchQuote> all = _heat.SelectMany(h => h.Stocks).ToList();
@@ -161,7 +161,7 @@ public partial class TerminalView : UserControl
     {
         _mediaLoaded = true;
         StatusText.Text = "Checking who's live…";
-        string dir = _host?.CacheDir ?? Path.Combine(BotHost.UserDataDir, "cache");
+        string dir = _host?.CacheDir ?? System.IO.Path.Combine(BotHost.UserDataDir, "cache");
         // Both requests start before either is awaited, so TV and podcasts load at the same time.
         Task<List<LiveChannel>> tvLoad = MediaData.LiveTvAsync();
         Task<List<PodcastShow>> podsLoad = MediaData.PodcastsAsync(dir);

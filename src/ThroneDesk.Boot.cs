@@ -9,7 +9,7 @@ namespace TalnoVio.Desktop;
 public sealed record BoardQuoteRow(
     string Symbol, string Name, string Price, string Change,
     IBrush ChangeFg, IBrush ChangeBg,
-    IReadOnlyList<ChartPoint> Points, double Baseline);
+    IReadOnlyList<ChartPoint>? Points = null, double Baseline = 0);
 
 public sealed record BoardGroup(string Title, List<BoardQuoteRow> Rows);
 

@@ -9,7 +9,7 @@ public class BotEngineTests
     const string Vitalik = "0xd8dA6BF26964aF9D7eEd9e03E53415D37aA96045";
 
     /// <summary>A user folder with an appsettings.json: the defaults, every source off, then <paramref name="edit"/>.</summary>
-    static string Config(Action<BotConfig> edit)
+    internal static string Config(Action<BotConfig> edit)
     {
         var cfg = new BotConfig { SecUserAgent = "THRONE tests qa@throne.test" };
         cfg.Insiders.Enabled = cfg.Congress.Enabled = cfg.Funds.Enabled = cfg.Crypto.Enabled = cfg.CopyTraders.Enabled = false;

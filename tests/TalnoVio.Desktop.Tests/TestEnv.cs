@@ -13,6 +13,24 @@ static class TestEnv
     {
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+        Environment.SetEnvironmentVariable("STUB_LOG", StubLog);
+    }
+
+    /// <summary>Where the desktop stand-ins (stubs/bin: xdg-open, notify-send, playerctl) record their calls.</summary>
+    public static readonly string StubLog = Path.Combine(Home, "stubs.log");
+
+    /// <summary>Waits (letting the UI thread run) until <paramref name="done"/> holds; fails after <paramref name="seconds"/>.</summary>
+    public static async Task Until(Func<bool> done, int seconds = 30, Func<string>? seen = null)
+    {
+        for (var end = DateTime.Now.AddSeconds(seconds); !done(); await Task.Delay(25))
+            Assert.True(DateTime.Now < end, "timed out waiting; seen: " + seen?.Invoke());
+    }
+
+    /// <summary>The stand-in program's log lines that mention <paramref name="text"/> (its calls to the desktop).</summary>
+    public static async Task<string> Launched(string text)
+    {
+        await Until(() => File.Exists(StubLog) && File.ReadAllText(StubLog).Contains(text), 10);
+        return File.ReadAllLines(StubLog).Last(l => l.Contains(text));
     }
 
     /// <summary>A fresh folder under the temporary home.</summary>
