@@ -113,8 +113,6 @@ public partial class MarketsView : UserControl
         }
     }
 
-    private sealed record TermStat(string Label, string Value, IBrush Color);
-
     /// Bloomberg-style stats column for the dark terminal mode.
     private void UpdateTerminal(Quote? range, Quote day)
     {
@@ -130,15 +128,15 @@ public partial class MarketsView : UserControl
         // White labels, amber values, red/green deltas.
         var stats = new List<TermStat>
         {
-            new("Last", hbs(day.Price), TermWhite),
+            new("Last", TermNum(day.Price), TermWhite),
             new("Net chg", $"{change:+0.00;-0.00}", up ? Green : Red),
             new("% chg", $"{day.ChangePct:+0.00;-0.00}%", up ? Green : Red),
-            new("Prev close", hbs(day.PrevClose), TermAmber),
-            new("Day high", hbs(day.DayHigh), TermAmber),
-            new("Day low", hbs(day.DayLow), TermAmber),
+            new("Prev close", TermNum(day.PrevClose), TermAmber),
+            new("Day high", TermNum(day.DayHigh), TermAmber),
+            new("Day low", TermNum(day.DayLow), TermAmber),
             new("Volume", day.Volume > 0 ? Compact(day.Volume) : "—", TermAmber),
-            new("52w high", hbs(day.High52), TermAmber),
-            new("52w low", hbs(day.Low52), TermAmber),
+            new("52w high", TermNum(day.High52), TermAmber),
+            new("52w low", TermNum(day.Low52), TermAmber),
             new("vs 52w high", day.High52 > 0 ? $"{(day.Price / day.High52 - 1) * 100:+0.0;-0.0}%" : "—",
                 day.Price >= day.High52 * 0.95 ? Green : Red),
         };
@@ -153,8 +151,8 @@ public partial class MarketsView : UserControl
             stats.Add(new TermStat("Range (" + _range + ")", $"{pct:+0.0;-0.0}%", pct >= 0 ? Green : Red));
             // Points without a high or low fall back to their value, so line-only data still gives
             // a range.
-            stats.Add(new TermStat("Range high", hbs(series.Points.Max(p => p.High > 0 ? p.High : p.Value)), TermAmber));
-            stats.Add(new TermStat("Range low", hbs(series.Points.Min(p => p.Low > 0 ? p.Low : p.Value)), TermAmber));
+            stats.Add(new TermStat("Range high", TermNum(series.Points.Max(p => p.High > 0 ? p.High : p.Value)), TermAmber));
+            stats.Add(new TermStat("Range low", TermNum(series.Points.Min(p => p.Low > 0 ? p.Low : p.Value)), TermAmber));
         }
         stats.Add(new TermStat("Exchange", day.Exchange.Length > 0 ? day.Exchange : "—", TermWhite));
         TermStats.ItemsSource = stats;
@@ -407,9 +405,9 @@ public partial class MarketsView : UserControl
     private void ChartType_Changed(object? sender, RoutedEventArgs e)
     {
         if (sender is not RadioButton { IsChecked: true } || BigChart == null) return;
-        var mode = LineMode.IsChecked == true ? "line"
-            : MountainMode.IsChecked == true ? "mountain"
-            : BarsMode.IsChecked == true ? "bars"
+        var mode = sender == LineMode ? "line"
+            : sender == MountainMode ? "mountain"
+            : sender == BarsMode ? "bars"
             : "candles";
         BigChart.Candles = mode is "candles" or "bars";
         BigChart.ChartStyle = mode;

@@ -3,26 +3,10 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using TalnoVio.Core;
-using TalnoVio.Desktop.ViewModels;
 namespace TalnoVio.Desktop;
 public partial class MarketsView : UserControl
 {
     private static readonly FontFamily MonoFont = new FontFamily("Consolas,Menlo,monospace");
-
-    /// <summary>
-    /// Click handler shared by every resting-order row; the row's order id travels in the button's
-    /// Tag, so one handler serves all rows.
-    /// </summary>
-    private void CancelResting_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        // Does nothing until the view is attached to a MainViewModel, so a click during a
-        // DataContext swap is ignored.
-        if (DataContext is not MainViewModel vm) return;
-        // A Tag that is null or not a string (row bound before Id resolved) is skipped rather than
-        // sending an empty cancel.
-        if (sender is Button b && b.Tag is string id) vm.CancelRestingOrder(id);
-    }
 
     /// <summary>
     /// Builds a row template for label/value pairs; bindings resolve against each item's
@@ -184,6 +168,61 @@ public partial class MarketsView : UserControl
         details.Children.Add(status);
 
         grid.Children.Add(details);
+
+        return grid;
+    }
+
+    /// <summary>One Congress or insider trade in the ticker (WhoRow): who and the detail on the
+    /// left, the side and amount over the date on the right.</summary>
+    private Control BuildWhoRow()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            Margin = new Thickness(0, 4, 0, 4)
+        };
+
+        var left = new StackPanel();
+        var who = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            FontSize = 12,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        who.Bind(TextBlock.TextProperty, new Binding("Who"));
+        left.Children.Add(who);
+
+        var detail = new TextBlock
+        {
+            FontSize = 11,
+            TextWrapping = TextWrapping.Wrap
+        };
+        detail.Classes.Add("muted");
+        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        left.Children.Add(detail);
+        grid.Children.Add(left);
+
+        var right = new StackPanel { Margin = new Thickness(8, 0, 0, 0) };
+        Grid.SetColumn(right, 1);
+
+        var trade = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
+        var what = new TextBlock { FontSize = 11, FontWeight = FontWeight.Bold };
+        what.Bind(TextBlock.TextProperty, new Binding("What"));
+        trade.Children.Add(what);
+        var amount = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold };
+        amount.Bind(TextBlock.TextProperty, new Binding("Amount"));
+        trade.Children.Add(amount);
+        right.Children.Add(trade);
+
+        var date = new TextBlock
+        {
+            FontSize = 10.5,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        date.Classes.Add("muted");
+        date.Bind(TextBlock.TextProperty, new Binding("Date"));
+        right.Children.Add(date);
+        grid.Children.Add(right);
 
         return grid;
     }

@@ -58,11 +58,6 @@ public partial class MarketsView : UserControl
         MaToggle.IsChecked = !MaToggle.IsChecked.GetValueOrDefault();
     }
 
-    private void OpenResearch()
-    {
-        Research_Click(null, new RoutedEventArgs());
-    }
-
     // ── Full-screen terminal mode ──────────────────────────────────────────
 
     private void TermClock_Tick(object sender, EventArgs e)
@@ -76,13 +71,55 @@ public partial class MarketsView : UserControl
     // Plain dollar text for the terminal box; em dash for absent values.
     internal static string TermNum(double v) => v > 0 ? LineChart.FormatValue(v).TrimStart('$') : "—";
 
+#nullable disable
+    internal TextBlock WatchUpdated, TermTicker, TermLast, TermChg, TermClock, SymText, NameText, PriceText, ChangeText, ZoomText, StatPrev, StatDay, Stat52, StatVol, CandleLegend, TradeModeText, TradeSymText, HoldingText, EstimateText, StopLabel, ConfirmText, TradeNote, OrdersEmpty, AlertHint, TrendText, WhoSummary;
+    internal RadioButton R1D, R1W, R1M, R3M, R1Y, R5Y, LineMode, MountainMode, BarsMode, CandleMode, BuySide, SellSide, UnitDollars, UnitShares, WhoTab, MoversTab, AlertsTab, OrdersTab;
+    internal Border ChartCard, TermBar, TermLeft, TermNews, ChangeBadge, TradeModeBadge, ConfirmPanel, TrendBox;
+    internal ListBox WatchList, TermNewsList, OrderList, AlertList, WhoList, MoversList;
+    internal NumericUpDown AmountBox, LimitBox, StopBox, TakeProfitBox, StopLossBox, AlertPrice;
+    internal Button StarButton, ResearchButton, ReviewButton, SellAllButton, ConfirmButton;
+    internal ToggleButton VolumeToggle, MaToggle, FibToggle, ChanToggle, TermToggle;
+    internal DockPanel OrdersPanel, AlertsPanel, WhoPanel;
+    internal TextBox SearchBox, CompareBox;
+    internal StackPanel LimitPanel, StopPanel;
+    internal Grid PricePanel, BracketPanel;
+    internal CheckBox BracketBox, GtcBox;
+    internal ComboBox OrderTypeBox;
+    internal Slider ZoomSlider;
+    internal ItemsControl TermStats;
+    internal WrapPanel TermKeys;
+    internal UniformGrid StatsGrid;
+    internal LineChart BigChart;
+#nullable restore
+
+    // What the code-built layout's templates ask the service provider for: the view, as the root object.
+    private sealed class LayoutServices(MarketsView view) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => view;
+        public object IntermediateRootObject => view;
+        public object? GetService(Type type) => type == typeof(IRootObjectProvider) ? this : null;
+    }
+
+    // The layout's item templates: the row builders of MarketsView.3.axaml.cs and MarketsView.4.cs.
+    private static class XamlClosure_12
+    {
+        private static MarketsView View(IServiceProvider sp) => (MarketsView)((IRootObjectProvider)sp.GetService(typeof(IRootObjectProvider))!).RootObject;
+        public static object Build_1(IServiceProvider sp) => BuildWatchRow();
+        public static object Build_2(IServiceProvider sp) => View(sp).BuildStatRow();
+        public static object Build_3(IServiceProvider sp) => View(sp).BuildActivityRow();
+        public static object Build_4(IServiceProvider sp) => View(sp).BuildRestingOrderRow();
+        public static object Build_5(IServiceProvider sp) => View(sp).BuildRuleRow();
+        public static object Build_6(IServiceProvider sp) => View(sp).BuildWhoRow();
+        public static object Build_7(IServiceProvider sp) => BuildWatchRow();
+    }
+
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     public void InitializeComponent(bool loadXaml = true)
     {
         if (loadXaml)
         {
-            AvaloniaXamlLoader.Load(this);
+            BuildLayout(new LayoutServices(this), this);
         }
         var nameScope = this.FindNameScope();
         WatchUpdated = nameScope?.Find<TextBlock>("WatchUpdated");

@@ -14,9 +14,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using TalnoVio.Alpaca;
-using TalnoVio.Data;
-using TalnoVio.Logic;
 
 namespace TalnoVio.Desktop;
 
@@ -30,7 +27,7 @@ public partial class MarketsView : UserControl
     private bool _suppress;
     private bool _executing;
     private int _ticks;
-    private (Side, decimal?, decimal?, bool)? _pending;
+    private (Side Side, decimal? Notional, decimal? Qty, bool SellAll)? _pending;
     private bool _loadingOverlays;
     private bool _syncingZoom;
     private OrderRequest _advanced;
