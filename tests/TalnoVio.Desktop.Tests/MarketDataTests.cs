@@ -114,7 +114,7 @@ public class MarketDataTests
         Assert.True(File.Exists(Path.Combine(BotHost.UserDataDir, "cache", "bls-macro.json")));
     }
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]   // on the UI thread: the news tones are Avalonia brushes
     public async Task IndustryPulse_BlendsBasketReturnsAndNewsBuzz()
     {
         var p = await IndustriesData.PulseAsync(IndustriesData.All.Single(i => i.Name == "Artificial intelligence"));
@@ -209,7 +209,7 @@ public class MarketDataTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => ResearchData.OptionChainAsync("^GSPC"));
     }
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]   // on the UI thread: LineChart's number formats sit beside its Avalonia brushes
     public async Task TerminalBoards_QuoteEveryListedSymbolAndRankTheScreens()
     {
         var syms = TerminalData.Groups.SelectMany(g => g.Items.Select(i => i.Symbol)).Concat(TerminalData.Sectors.Select(s => s.Symbol))

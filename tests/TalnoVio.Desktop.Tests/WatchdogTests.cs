@@ -8,7 +8,7 @@ public class WatchdogTests
 {
     const string Binance = "34xp4vRoCGJym3xR7yCVPFHoCNxv4Twseo", HotWallet = "bc1qh0tw4llet7m2x9c4k8n3q6v5r0ds2ly7hgfzw";
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]   // on the UI thread: LineChart's number formats sit beside its Avalonia brushes
     public async Task CryptoTreasury_BitcoinHoldersWithTotals_AndOneCompanysTrades()
     {
         var (rows, coins, usd) = await CryptoTreasury.GetAsync("bitcoin");
