@@ -23,13 +23,16 @@ public static class RatesData
 
     public static readonly string[] Currencies = ["USD", "EUR", "JPY", "GBP", "CHF", "CAD", "AUD", "CNH"];
 
-    /// <summary>The latest curve, and the last ones on or before a month and a year earlier (this year's and last
-    /// year's daily files). InvalidOperationException when Treasury lists no day.</summary>
+    /// <summary>The latest curve, and the last ones on or before a month and a year earlier (from Treasury's
+    /// daily files by year). InvalidOperationException when Treasury lists no day.</summary>
     public static async Task<(Curve Today, Curve? Month, Curve? Year)> CurvesAsync()
     {
         int year = DateTime.Today.Year;
-        var days = (await Task.WhenAll(new[] { year, year - 1 }.Select(YearAsync))).SelectMany(d => d).OrderBy(c => c.Date).ToList();
-        var today = days.Count > 0 ? days[^1] : throw new InvalidOperationException("Treasury listed no yield curve.");
+        var days = (await Task.WhenAll(new[] { year, year - 1 }.Select(YearAsync))).SelectMany(d => d).ToList();
+        var today = days.MaxBy(c => c.Date) ?? throw new InvalidOperationException("Treasury listed no yield curve.");
+        // Before this year's first listed day, the year-ago curve is two files back.
+        if (today.Date.Year < year) days.AddRange(await YearAsync(year - 2));
+        days = days.OrderBy(c => c.Date).ToList();
         Curve? Before(DateTime d) => days.LastOrDefault(c => c.Date <= d);
         return (today, Before(today.Date.AddMonths(-1)), Before(today.Date.AddYears(-1)));
     }
