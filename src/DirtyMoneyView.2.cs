@@ -187,9 +187,9 @@ public partial class DirtyMoneyView : UserControl
             // count is not shown yet. Example: ticker "ABC" with 12 filings gives "ABC · 12
             // lobbying filings".
             string secondary = ((c.Ticker.Length > 0) ? (c.Ticker + " · ") : "") + ((c.Lobbying < 0.0) ? "counting lobbying filings…" : $"{c.Filings} lobbying filings");
-            string ret1M = TalnoVio.Desktop.DirtyMoneyView.fem(c.Ret1M);
+            string ret1M = TalnoVio.Desktop.DirtyMoneyView.Pct(c.Ret1M);
             IBrush ret1MBrush = Tone(c.Ret1M);
-            string ret1Y = TalnoVio.Desktop.DirtyMoneyView.fem(c.Ret1Y);
+            string ret1Y = TalnoVio.Desktop.DirtyMoneyView.Pct(c.Ret1Y);
             IBrush ret1YBrush = Tone(c.Ret1Y);
             // Below zero means still loading, zero shows a dash, and only a positive amount is
             // formatted as money.

@@ -11,8 +11,6 @@ namespace TalnoVio.Desktop;
 
 public partial class DirtyMoneyView : UserControl
 {
-    public DirtyMoneyView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Builds one money row in code; every binding resolves against the row's data context, so
     /// property names must match the item type exactly.

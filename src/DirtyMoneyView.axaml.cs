@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace TalnoVio.Desktop;
@@ -12,7 +14,53 @@ public partial class DirtyMoneyView : UserControl
     public DirtyMoneyView()
     {
         InitializeComponent();
+        Populate(new LayoutServices(this), this);
+        var n = NameScope.GetNameScope(this)!;
+        PacTab = n.Get<RadioButton>(nameof(PacTab)); LobbyTab = n.Get<RadioButton>(nameof(LobbyTab)); WalletsTab = n.Get<RadioButton>(nameof(WalletsTab));
+        PharmaTab = n.Get<RadioButton>(nameof(PharmaTab)); EconTab = n.Get<RadioButton>(nameof(EconTab)); EnforceTab = n.Get<RadioButton>(nameof(EnforceTab));
+        StatusText = n.Get<TextBlock>(nameof(StatusText)); FecKeyStatus = n.Get<TextBlock>(nameof(FecKeyStatus)); FecKeyHelp = n.Get<TextBlock>(nameof(FecKeyHelp));
+        GetFecKeyButton = n.Get<Button>(nameof(GetFecKeyButton)); FecKeyBox = n.Get<TextBox>(nameof(FecKeyBox)); WalletFilter = n.Get<TextBox>(nameof(WalletFilter));
+        PacSection = n.Get<Grid>(nameof(PacSection)); PharmaSection = n.Get<Grid>(nameof(PharmaSection)); EconSection = n.Get<Grid>(nameof(EconSection));
+        LobbySection = n.Get<Border>(nameof(LobbySection)); WalletsSection = n.Get<Border>(nameof(WalletsSection)); EnforceSection = n.Get<Border>(nameof(EnforceSection));
+        PacList = n.Get<ListBox>(nameof(PacList)); LobbyList = n.Get<ListBox>(nameof(LobbyList)); WalletList = n.Get<ListBox>(nameof(WalletList));
+        PharmaList = n.Get<ListBox>(nameof(PharmaList)); RecallList = n.Get<ListBox>(nameof(RecallList)); PharmaNews = n.Get<ListBox>(nameof(PharmaNews));
+        DarkMarketList = n.Get<ListBox>(nameof(DarkMarketList)); DarkStatsList = n.Get<ListBox>(nameof(DarkStatsList)); EnforceList = n.Get<ListBox>(nameof(EnforceList));
+        SpenderList = n.Get<ItemsControl>(nameof(SpenderList));
     }
+
+    // The 28 controls the layout (DirtyMoneyView.Layout.cs) registers by name.
+#nullable disable
+    internal RadioButton PacTab, LobbyTab, WalletsTab, PharmaTab, EconTab, EnforceTab;
+    internal TextBlock StatusText, FecKeyStatus, FecKeyHelp;
+    internal Button GetFecKeyButton;
+    internal TextBox FecKeyBox, WalletFilter;
+    internal Grid PacSection, PharmaSection, EconSection;
+    internal Border LobbySection, WalletsSection, EnforceSection;
+    internal ListBox PacList, LobbyList, WalletList, PharmaList, RecallList, PharmaNews, DarkMarketList, DarkStatsList, EnforceList;
+    internal ItemsControl SpenderList;
+#nullable restore
+
+    // What the layout's row templates ask the service provider for: the view, as the root object.
+    private sealed class LayoutServices(DirtyMoneyView view) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => view;
+        public object IntermediateRootObject => view;
+        public object? GetService(Type type) => type == typeof(IRootObjectProvider) ? this : null;
+    }
+
+    // The layout's item templates, on the row builders of DirtyMoneyView.2.cs, .3.axaml.cs, .5.axaml.cs and DirtyMoneyView.axaml.
+    private static DirtyMoneyView View(IServiceProvider sp) => (DirtyMoneyView)((IRootObjectProvider)sp.GetService(typeof(IRootObjectProvider))!).RootObject;
+    private static object Resource(IServiceProvider sp, string key) => ((IDataTemplate)View(sp).Resources[key]!).Build(null)!;
+    private static object BuildPacRow(IServiceProvider sp) => RowTemplates.BuildSpendRow(sp);
+    private static object BuildSpenderRow(IServiceProvider sp) => RowTemplates.BuildTotalRow(sp);
+    private static object BuildLobbyRow(IServiceProvider sp) => Resource(sp, "LeadTemplate");
+    private static object BuildWalletRow(IServiceProvider sp) => Resource(sp, "EvidenceTemplate");
+    private static object BuildPharmaRow(IServiceProvider sp) => BuildMoneyRow();
+    private static object BuildRecallRow(IServiceProvider sp) => BuildFlagItem();
+    private static object BuildPharmaNewsRow(IServiceProvider sp) => View(sp).BuildHeadlineItem();
+    private static object BuildDarkMarketRow(IServiceProvider sp) => Resource(sp, "VenueTemplate");
+    private static object BuildDarkStatRow(IServiceProvider sp) => View(sp).BuildFigureItem();
+    private static object BuildEnforceRow(IServiceProvider sp) => View(sp).BuildHeadlineItem();
 
     public async Task ActivateAsync() => await LoadVisibleAsync();
 
@@ -81,7 +129,7 @@ public partial class DirtyMoneyView : UserControl
                     StatusText.Text = $"{items.Count} recent outside-spending reports · total {Watchdog.Money(items.Sum(s => s.Amount))} · source: FEC"
                         + (result.RateLimited
                             ? $" · ⚠ FEC is rate-limiting the {(DirtyMoneyData.UsingDemoKey ? "shared demo key" : "key")}, showing the copy saved {Watchdog.Ago(result.CachedAt!.Value)}"
-                            : result.CachedAt is { } c ? $" · saved {Watchdog.Ago(c)} (refreshes every 3h)" : "");
+                            : result.CachedAt is { } c ? $" · saved {Watchdog.Ago(c)} (refreshes every 15 min)" : "");
                     break;
                 }
                 case "lobby":
@@ -110,19 +158,8 @@ public partial class DirtyMoneyView : UserControl
                     DarkStatsList.ItemsSource = DarkStats;
                     // All dark-market quotes are requested at once, and the list is filled only
                     // after every one has returned.
-                    var quotes = await Task.WhenAll(DarkMarkets.Select(async m => (m, q: await TerminalData.QuoteAsync(m.sym))));
-                    DarkMarketList.ItemsSource = quotes.Select(x =>
-                    {
-                        var q = x.q;
-                        // Prices of 1000 and above drop the cents, so 1234.5 shows as "$1,235" and
-                        // 12.345 shows as "$12.35". A missing price shows "—".
-                        return new DarkMarketRow(x.m.name, x.m.sym, q is { Price: { } p }
-                            ? (p >= 1000 ? $"${p:N0}" : $"${p:N2}")
-                            : "—",
-                            q is { Price: { } pp, PrevClose: { } prev } && prev > 0
-                                ? $"{(pp - prev >= 0 ? "▲ +" : "▼ ")}{(pp - prev) / prev * 100:N2}%"
-                                : "");
-                    }).ToList();
+                    var quotes = await Task.WhenAll(DarkMarkets.Select(async m => (m, q: await TerminalData.QuoteAsync(m.Ticker))));
+                    DarkMarketList.ItemsSource = quotes.Select(x => MarketRowMapper.ToDarkMarketRow(x)).ToList();
                     StatusText.Text = $"Live prices {DateTime.Now:HH:mm} · estimates from official reports";
                     break;
                 default:
@@ -151,9 +188,9 @@ public partial class DirtyMoneyView : UserControl
 
     private void RenderPharma()
     {
-        var muted = new SolidColorBrush(Color.Parse("#7D8590"));
+        var formatter = new PharmaRowFormatter { muted = new SolidColorBrush(Color.Parse("#7D8590")) };
         PharmaList.ItemsSource = _pharmaRows.OrderByDescending(c => c.Lobbying)
-            .Select(c => new PharmaViewRow(c, muted)).ToList();
+            .Select(formatter.ToViewRow).ToList();
     }
 
     private void PharmaStatus(string extra = "")
@@ -172,9 +209,11 @@ public partial class DirtyMoneyView : UserControl
         var muted = new SolidColorBrush(Color.Parse("#7D8590"));
         var text = new SolidColorBrush(Color.Parse("#E6EDF3"));
 
-        // Lobbying totals and stock quotes load at the same time. Each of them re-renders the list
-        // when it finishes.
-        await Task.WhenAll(RefreshPharmaLobbyingAsync(), PharmaStocksAsync());
+        // Companies (returns and the saved lobbying totals, re-crawled in the background when stale),
+        // FDA recalls and news load at the same time; then each company's price joins its row.
+        var loader = new PharmaLoader { view = this, amber = amber, muted = muted, text = text };
+        await Task.WhenAll(loader.LoadCompaniesAsync(), loader.LoadRecallsAsync(), loader.LoadNewsAsync());
+        await PharmaStocksAsync();
 
         async Task PharmaStocksAsync()
         {
@@ -187,9 +226,8 @@ public partial class DirtyMoneyView : UserControl
             var list = new List<PharmaRow>(stocks.Length);
             foreach (var (row, quote) in stocks)
             {
-                // Ticker should say whether the price it carries is delayed.
                 var ticker = quote is { Price: { } p }
-                    ? $"{row.Ticker} · {p:N2} USD" + (quote.Live ? "" : " delayed")
+                    ? $"{row.Ticker} · {p:N2} USD"
                     : row.Ticker + " · —";
                 list.Add(row with { Ticker = ticker });
             }
@@ -223,8 +261,9 @@ public partial class DirtyMoneyView : UserControl
         if (PharmaList.SelectedItem is not PharmaViewRow row) return;
         // Clearing the selection lets the same row be clicked again to reopen it.
         PharmaList.SelectedItem = null;
-        if (row.Ticker.Length > 0 && OpenSymbol != null)
-            await OpenSymbol(row.Ticker);
+        // The ticker carries the price after it ("LLY · 812.40 USD"); the chart wants the symbol.
+        if (row.Ticker.Split(' ')[0] is { Length: > 0 } symbol && OpenSymbol != null)
+            await OpenSymbol(symbol);
     }
 
     private async void DarkMarket_Selected(object? sender, SelectionChangedEventArgs e)

@@ -65,11 +65,13 @@ public static class Prices
 
     public static IEnumerable<Inst> All => Table.Value.Values;
 
-    /// <summary>A symbol of the table, or any pair of known currencies ("EURUSD=X"); null when unknown.</summary>
+    /// <summary>A symbol of the table, or any pair of known currencies ("EURUSD=X", or "RUB=X" against the dollar); null when unknown.</summary>
     public static Inst? Find(string symbol)
     {
         symbol = symbol.Trim().ToUpperInvariant();
         if (Table.Value.TryGetValue(symbol, out var i)) return i;
+        // Yahoo's "RUB=X" is the dollar in rubles, as "USDRUB=X".
+        if (symbol.Length == 5 && symbol.EndsWith("=X")) return Find("USD" + symbol) is { } usd ? usd with { Symbol = symbol } : null;
         var c = Currencies.Value;
         if (symbol.Length == 8 && symbol.EndsWith("=X") && symbol[..3] != symbol[3..6]
             && c.TryGetValue(symbol[..3], out var b) && c.TryGetValue(symbol[3..6], out var q))

@@ -4,6 +4,7 @@ using System.Xml.Linq;
 namespace TalnoVio.Desktop.Tests;
 
 /// <summary>The watchdog data (Firms, BTC, Dirty money, Hacks, Pharma) through the web stand-in.</summary>
+[Collection(nameof(DirtyMoneyData))]   // the user folder's FEC key and caches, shared with DirtyMoneyViewTests
 public class WatchdogTests
 {
     const string Binance = "34xp4vRoCGJym3xR7yCVPFHoCNxv4Twseo", HotWallet = "bc1qh0tw4llet7m2x9c4k8n3q6v5r0ds2ly7hgfzw";
