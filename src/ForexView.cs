@@ -189,7 +189,7 @@ public partial class ForexView : UserControl
         }
         // Margin uses the current mids, so it moves with price; a pair missing from the quotes
         // gets whatever MarginUsd does with no mid.
-        double unreal = _sim.Positions.Sum(p => UnrealizedUsd(p)), margin = _sim.Positions.Sum(p => ForexData.MarginUsd(Find(p.Pair), p.Units, _mids));
+        double unreal = _sim.Positions.Sum(p => PositionPnlUsd(p)), margin = _sim.Positions.Sum(p => ForexData.MarginUsd(Find(p.Pair), p.Units, _mids));
         BalText.Text = $"${_sim.Balance:N2}"; EqText.Text = $"${_sim.Balance + unreal:N2}"; EqText.Foreground = unreal >= 0 ? Green : Red;
         // Free margin = balance + unrealized − margin; for example $10,000 balance, −$150
         // unrealized and $2,000 margin gives $7,850.
@@ -198,7 +198,7 @@ public partial class ForexView : UserControl
         {
             PosList.ItemsSource = _sim.Positions.Select(p =>
             {
-                var pair = Find(p.Pair); double pnl = UnrealizedUsd(p);
+                var pair = Find(p.Pair); double pnl = PositionPnlUsd(p);
                 // Pips are the distance from entry in pip units, negated for shorts; for example a
                 // long EUR/USD from 1.0850 at mid 1.0862 with pip 0.0001 is +12.0 pips. With no
                 // quote the figure shows 0.
@@ -241,6 +241,22 @@ public partial class ForexView : UserControl
 
     private async void Range_Changed(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     { if (sender is RadioButton { IsChecked: true } rb && rb.Tag is string tag && Chart is not null) { _range = tag; await LoadChartAsync(); } }
+
+    /// <summary>The selected pair's chart over the chosen range; a load overtaken by a newer pick or range is dropped.</summary>
+    private async Task LoadChartAsync()
+    {
+        var (pair, range) = (_pair, _range);
+        try
+        {
+            var q = await MarketData.GetAsync(pair.Yahoo, range);
+            if (pair != _pair || range != _range) return;
+            Chart.Intraday = range is "1D" or "1W";
+            Chart.Points = q.Points.Count >= 2 ? q.Points : null;
+            Chart.Message = "No chart data for this range.";
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or System.Text.Json.JsonException)
+        { if (pair == _pair && range == _range) { Chart.Points = null; Chart.Message = ex.Message; } }
+    }
 
     private void Style_Changed(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {

@@ -1,6 +1,8 @@
 // Stands in for the CoinGecko public-treasury API, https://api.coingecko.com/api/v3: holders of a
 // coin (/{companies|governments}/public_treasury/{coin}), /entities/list (paged) and an entity's
-// /public_treasury/{id}/transaction_history, computed from stubs/data/coingecko/treasury.json.
+// /public_treasury/{id}/transaction_history, computed from stubs/data/coingecko/treasury.json; and /search/trending:
+// up to fifteen coins of stubs/data/yahoo/symbols.csv picked by the hour and how wild each is, priced like the Yahoo
+// stand-in, their logos on https://coin-images.coingecko.com answered with a generated PNG.
 using System.Text.Json.Nodes;
 
 namespace WebStandIn.Routes;
@@ -14,6 +16,38 @@ public static class CoinGecko
         r.Add(Host, "GET", "/api/v3/(companies|governments)/public_treasury/([a-z-]+)", (_, m) => Holders(m.Groups[1].Value, m.Groups[2].Value));
         r.Add(Host, "GET", "/api/v3/entities/list", (q, _) => Entities(q));
         r.Add(Host, "GET", "/api/v3/public_treasury/([^/]+)/transaction_history", (q, m) => History(q, m.Groups[1].Value));
+        r.Add(Host, "GET", "/api/v3/search/trending", (_, _) => Trending());
+        r.Add("coin-images.coingecko.com", "GET", "/coins/images/\\d+/(thumb|small|large)/([a-z0-9-]+)\\.png", (_, m) =>
+            Coins().Any(c => c.Id == m.Groups[2].Value) ? Response.Bytes(Legislators.Png(m.Groups[2].Value), "image/png") : Response.NotFound());
+    }
+
+    /// <summary>The stand-in's coins with their CoinGecko-style ids ("Shiba Inu USD" is shiba-inu) and market-cap ranks.</summary>
+    static List<(Inst I, string Id, int Rank)> Coins() => Prices.All.Where(i => i.Crypto).OrderByDescending(i => i.MarketCapB)
+        .Select((i, k) => (i, i.Name.Replace(" USD", "").ToLowerInvariant().Replace(' ', '-'), k + 1)).ToList();
+
+    static Response Trending()
+    {
+        string hour = DateTime.UtcNow.ToString("yyyyMMddHH");
+        var picks = Coins().OrderByDescending(c => c.I.Vol * Math.Exp(Prices.Z("cg|" + hour + "|" + c.Id))).Take(15);
+        double btc = Prices.Snapshot(Prices.Find("BTC-USD")!).Price;
+        var coins = picks.Select((c, k) =>
+        {
+            var s = Prices.Snapshot(c.I);
+            string img(string size) => $"https://coin-images.coingecko.com/coins/images/{1 + (int)(Prices.U(c.Id) * 30000)}/{size}/{c.Id}.png";
+            return (JsonNode)new JsonObject { ["item"] = new JsonObject
+            {
+                ["id"] = c.Id, ["coin_id"] = 1 + (int)(Prices.U(c.Id) * 30000), ["name"] = c.I.Name.Replace(" USD", ""), ["symbol"] = c.I.Symbol.Replace("-USD", ""),
+                ["market_cap_rank"] = c.Rank, ["thumb"] = img("thumb"), ["small"] = img("small"), ["large"] = img("large"), ["slug"] = c.Id,
+                ["price_btc"] = s.Price / btc, ["score"] = k,
+                ["data"] = new JsonObject
+                {
+                    ["price"] = s.Price, ["price_btc"] = (s.Price / btc).ToString("0.############"),
+                    ["price_change_percentage_24h"] = new JsonObject { ["usd"] = Math.Round(s.ChangePct, 4) },
+                    ["market_cap"] = $"${c.I.MarketCapB * 1e9:N0}", ["total_volume"] = $"${s.Day.Volume * s.Price:N0}",
+                },
+            } };
+        }).ToArray();
+        return Response.Json(new JsonObject { ["coins"] = new JsonArray(coins), ["nfts"] = new JsonArray(), ["categories"] = new JsonArray() });
     }
 
     static JsonNode Doc => Data.Json("coingecko", "treasury.json");

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+#nullable disable
 
 namespace TalnoVio.Desktop {
     using System;
@@ -121,7 +122,7 @@ namespace TalnoVio.Desktop {
             SessionList = Register(names, new ItemsControl {
                 [DockPanel.DockProperty] = Dock.Top,
                 Margin = new Thickness(0, 0, 0, 10),
-                ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildSessionItem()),
+                ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildPairRow()),
             }, "SessionList");
             
             GAll = Register(names, GroupRadio("All"), "GAll");
@@ -136,7 +137,7 @@ namespace TalnoVio.Desktop {
             
             PairList = Register(names, new ListBox {
                 Classes = { "rows" },
-                ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildPairItem()),
+                ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildQuoteRow()),
             }, "PairList");
             PairList.SelectionChanged += Pair_Selected;
             
@@ -296,7 +297,7 @@ namespace TalnoVio.Desktop {
             
             PosList = Register(names, new ListBox {
                 Classes = { "rows" },
-                ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildPositionItem()),
+                ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildLaneRow()),
             }, "PosList");
             
             var positionsCard = new Border {
