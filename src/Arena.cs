@@ -214,10 +214,12 @@ public static class Arena
                         // Without an API key the AI agents skip trading but still get the equity
                         // mark below.
                         case "ai": if (key2 != null) await AiAgentAsync(r, a, key2, brief: host.EnrichedBrief(clock)); break;
+                        // The benchmark puts everything in SPY once and never trades again.
+                        case "benchmark": if (a.Trades.Count == 0) await r.BuyAsync(a, "SPY", a.Cash, "buy & hold"); break;
                     }
-                    // Benchmark and sleeping agents just get an equity mark below.
+                    // Sleeping agents just get an equity mark below.
                 }
-                catch (Exception ex) { Log.Info($"🏟 {a.Name}: {ex.Message.Split('\n')[0]}"); }
+                catch (Exception ex) { Log.Info($"🏟 ARENA: {a.Name}: {ex.Message.Split('\n')[0]}"); }
                 // The mark is written even when the brain threw, so the equity curve gets one
                 // point per agent per round. It reuses the round's price cache, so each symbol is
                 // fetched at most once.
@@ -506,7 +508,7 @@ public static class Arena
                     if (s.Copied.ContainsKey(id)) continue; // one trade copied per symbol
                     await host.Alpaca.SubmitOrderAsync(symbol, Side.Buy, pair, usd: agent.CopyUsd);
                     s.Copied[id] = agent.CopyUsd;
-                    Log.Trade($"🏟 Copied {agent.Name}: BUY ${agent.CopyUsd:N0} of {symbol} - {reason}");
+                    Log.Trade($"🏟 ARENA: Copied {agent.Name}: BUY ${agent.CopyUsd:N0} of {symbol} - {reason}");
                 }
                 else if (s.Copied.Remove(id))
                 {
@@ -523,12 +525,12 @@ public static class Arena
                     else await host.Alpaca.SubmitOrderAsync(symbol, Side.Sell, pair,
                         qty: Math.Round(pos.Qty * (1 - copiedOther / (copiedOther + agent.CopyUsd)),
                             pair ? 8 : 6));
-                    Log.Trade($"🏟 Copied {agent.Name}: SELL {symbol} - {reason}");
+                    Log.Trade($"🏟 ARENA: Copied {agent.Name}: SELL {symbol} - {reason}");
                 }
                 changed = true;
             }
             catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or SkipTradeException)
-            { Log.Warn($"🏟 Couldn't copy {agent.Name}'s {key} of {symbol}: {ex.Message.Split('\n')[0]}"); }
+            { Log.Warn($"🏟 ARENA: Couldn't copy {agent.Name}'s {key} of {symbol}: {ex.Message.Split('\n')[0]}"); }
         }
         if (!changed) return;
         // Reloads before saving because a debate can save posts while the orders are in flight,

@@ -128,19 +128,4 @@ public partial class ArenaView : UserControl
             return cell;
         }
     }
-
-    private void Copy_Changed(object? s, RoutedEventArgs e)
-    {
-        // The trader's Id travels in Tag, so rows that are not yet bound (Tag not a Guid) leave
-        // the map untouched. An indeterminate (null) check state is stored as false.
-        if (s is CheckBox c && c.Tag is Guid id) Core.Arena.Copy[id] = c.IsChecked == true;
-        Rerender(Vm);
-    }
-
-    private void CopyUsd_Changed(object? s, NumericUpDownValueChangedEventArgs e)
-    {
-        // A cleared field gives a null Value, which is stored as 25 dollars. Unlike the checkbox
-        // handler, this does not rerender.
-        if (s is NumericUpDown n && n.Tag is Guid id) Core.Arena.CopyUsd[id] = n.Value ?? 25m;
-    }
 }

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -28,6 +29,9 @@ public partial class ArenaView : UserControl
     public ArenaView()
     {
         InitializeComponent();
+        BoardList.ItemTemplate = new FuncDataTemplate<ArenaBoardRow>((_, _) => BuildTraderRow());
+        FeedList.ItemTemplate = new FuncDataTemplate<ArenaFeedRow>((_, _) => BuildFeedItem());
+        DebateList.ItemTemplate = new FuncDataTemplate<ArenaDebateRow>((_, _) => BuildArgumentCard());
         // Race chart redraws when the canvas changes size.
         RaceCanvas.SizeChanged += (_, _) => DrawRace(Arena.Load());
 
@@ -94,59 +98,6 @@ public partial class ArenaView : UserControl
             var s = Arena.Load();
             ArenaOnBox.IsChecked = s.Enabled;
             ArenaTimeBox.Text = s.RunAt;
-        }
-    }
-
-    async Task RefreshAsync()
-    {
-        var s = Arena.Load();
-
-        var rows = new List<ArenaBoardRow>();
-        foreach (var a in s.Agents)
-        {
-            // An agent with no equity history is valued at the starting capital, so a fresh agent
-            // shows 0.0% total instead of failing on an empty series.
-            double eq = a.Equity.Count > 0 ? a.Equity.Values.Last() : s.Capital;
-            // The day change compares the last two equity points, in key order. For example,
-            // 101,000 after 100,000 gives +1.0%. With fewer than two points it stays 0.
-            double day = a.Equity.Count > 1 ? (eq / a.Equity.Values.ElementAt(a.Equity.Count - 2) - 1) * 100 : 0;
-            double total = (eq / s.Capital - 1) * 100;
-            rows.Add(new ArenaBoardRow(
-                a.Id,
-                $"{a.Emoji}  {a.Name}",
-                a.Custom ? "your agent" : a.Brain == "benchmark" ? "benchmark" : a.Brain,
-                a.Positions.Count,
-                a.BroughtUsd,
-                eq,
-                $"{(day >= 0 ? "+" : "")}{day:0.0}%  ·  {(total >= 0 ? "+" : "")}{total:0.0}%",
-                day >= 0 ? Green : Red,
-                $"you = {a.Emoji}",
-                a.Copy ? $"copying ▸ ${a.CopyUsd:N0}" : "",
-                a.Copy ? Green : Muted));
-        }
-        // Ranking is by current equity, highest first, so the leaderboard order matches the race
-        // chart.
-        BoardList.ItemsSource = rows.OrderByDescending(r => r.EquityUsd).ToList();
-        StatusText.Text = s.Agents.Count > 0
-            ? $"📅 {s.Day}  ·  last played {(s.LastRun == "" ? "never" : s.LastRun)}"
-            : "Playing loads your accounts' trade history in, then runs round by round up to today. Charts fill in a few seconds. Add agents in Build.";
-
-        DrawRace(s);
-        ShowFeed(s);
-        if (_selected != null) ShowAgent(s);
-
-        // Daily scheduler: only while this tab is alive and enabled.
-        if (s.Enabled && s.RunAt.Length == 5 && _loopCts == null && TopLevel.GetTopLevel(this) != null)
-        {
-            if (DateTime.Now.ToString("yyyy-MM-dd") != s.LastRun && DateTime.Now.ToString("HH:mm") != s.LastRun[5..])
-            {
-                _ = TryPlayAsync();
-            }
-        }
-        else if (!s.Enabled)
-        {
-            // Turning the schedule off stops any running loop.
-            StopLoop();
         }
     }
 
@@ -279,53 +230,6 @@ public partial class ArenaView : UserControl
     // Play round
     // ---------------------------------------------------------------------
 
-    async void Play_Click(object? sender, RoutedEventArgs e)
-    {
-        if (_busy) return;
-        // Playing needs a local Ollama instance. This check runs before SetBusy so the button is
-        // never left locked.
-        if (OllamaProvider.Discover() == null)
-        {
-            StatusText.Text = "Ollama isn't running. Start it (ollama serve) and pull a model, then play again.";
-            return;
-        }
-
-        try
-        {
-            SetBusy(true);
-            var s = Arena.Load();
-            // Past trading days are backfilled and saved before any rounds are played. Their count
-            // only feeds the status message.
-            int loaded = await Backfiller.BackfillAllAsync(s);
-            Arena.Save(s);
-
-            // The day is recorded before playing, so the trades made in this run can be picked out
-            // afterwards by Day > before.
-            int before = s.Day;
-            // Rounds run off the UI thread. Progress text is posted back to the dispatcher because
-            // controls may only be touched on the UI thread.
-            var outcome = await Task.Run(async () => await Arena.PlayRoundsToTodayAsync(s, m => Dispatcher.UIThread.Post(() => StatusText.Text = m)));
-            UsageLog.Record();
-            Arena.Save(s);
-
-            var newTrades = s.Agents.SelectMany(a => a.Trades.Where(t => t.Day > before)).ToList();
-            Log.Info($"🏟 Arena round {s.Day}: {newTrades.Count} paper trades" +
-                     (loaded > 0 ? $", loaded {loaded} past trading days" : "") +
-                     (outcome == Arena.BuildOutcome.Failed ? " (build failed)" : ""));
-
-            await RefreshAsync();
-            StatusText.Text = loaded > 0
-                ? $"📅 Up to date with {loaded} fresh trading days. Play again tomorrow for the next round."
-                : "Round done. Agents freshly reviewed.";
-        }
-        catch (Exception ex)
-        {
-            StatusText.Text = "⚠️ " + ex.Message;
-            Log.Error(ex.Message);
-        }
-        finally { SetBusy(false); }
-    }
-
     void Copy_Changed(object? sender, RoutedEventArgs e)
     {
         // _loading suppresses these handlers while rows are being bound, so filling the list does
@@ -338,8 +242,8 @@ public partial class ArenaView : UserControl
         a.Copy = ((CheckBox)sender).IsChecked == true;
         Arena.Save(s);
         Log.Info(!a.Copy
-            ? $"🏟 Stopped copying {a.Name}."
-            : $"🏟 Now copying {a.Name}: its future trades go into your account at ${a.CopyUsd:N0} each ({_host?.ModeLabel ?? "current"} mode).");
+            ? $"🏟 ARENA: Stopped copying {a.Name}."
+            : $"🏟 ARENA: Now copying {a.Name}: its future trades go into your account at ${a.CopyUsd:N0} each ({_host?.ModeLabel ?? "current"} mode).");
     }
 
     void CopyUsd_Changed(object? sender, NumericUpDownValueChangedEventArgs e)
@@ -387,7 +291,8 @@ public partial class ArenaView : UserControl
     // Feed
     // ---------------------------------------------------------------------
 
-    void Feed_Filter(object? sender, RoutedEventArgs e) { if (sender is RadioButton { IsChecked: true } && FeedList != null) ShowFeed(Arena.Load()); }
+    // Also on the unchecked side: a radio button tells of its check before its group unchecks the others.
+    void Feed_Filter(object? sender, RoutedEventArgs e) { if (sender is RadioButton && FeedList != null) ShowFeed(Arena.Load()); }
 
     void ShowFeed(ArenaState s)
     {
@@ -400,10 +305,10 @@ public partial class ArenaView : UserControl
             // A post whose agent no longer exists falls back to a generic robot label.
             byId.TryGetValue(p.AgentId, out var a);
             return new ArenaFeedRow(
-                a?.Emoji ?? "🤖", a?.Tag ?? "Agent", p.Kind.ToUpper(),
+                a?.Emoji ?? "🤖", a?.Name ?? "Agent", p.Kind.ToUpper(),
                 p.Kind == "Operation" ? B("#1C3A2E") : p.Kind == "Strategy" ? B("#2C2740") : B("#1C2430"),
                 p.Kind == "Operation" ? Green : p.Kind == "Strategy" ? B("#A371F7") : Muted,
-                p.Symbol, p.Text);
+                p.Time.ToString("MMM d, h:mm tt"), p.Text);
         }).ToList();
         // The placeholder appears only when there are no posts at all. If posts exist but none
         // match the filter, the list is simply empty.
@@ -417,41 +322,5 @@ public partial class ArenaView : UserControl
     void DebateBox_KeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
     {
         if (e.Key == Avalonia.Input.Key.Return) Debate_Click(sender, e);
-    }
-
-    async void Debate_Click(object? sender, RoutedEventArgs e)
-    {
-        if (_busy) return;
-        string symbol = DebateBox.Text?.Trim().ToUpperInvariant() ?? "";
-        if (symbol.Length == 0) { DebateMsg.Text = "Type a symbol first."; return; }
-        if (OllamaProvider.Discover() == null) { DebateMsg.Text = "Ollama isn't running."; return; }
-
-        try
-        {
-            SetBusy(true);
-            DebateButton.Content = "Debating…";
-            // The opening side alternates with the day of the month: even days open with A, odd
-            // days with B.
-            char initial = DateTime.Now.Day % 2 == 0 ? 'A' : 'B';
-            var s = Arena.Load();
-            var d = await Task.Run(async () => await Arena.RunDebateAsync(s, symbol, initial, m => Dispatcher.UIThread.Post(() => DebateMsg.Text = m)));
-            UsageLog.Record();
-            Arena.Save(s);
-
-            DebateList.ItemsSource = new[] { $"Motion: {(initial == 'A' ? "cheap and seventh on the LSE watchlist — look like a buy" : "eighth on the list and overpriced — stay out")}" }
-                .Concat(d.Messages.Select(m =>
-                {
-                    // First throws if a debating agent was deleted between the debate and this
-                    // display.
-                    var b = s.Agents.First(x => x.Id == (m.Side == 'A' ? d.A : d.B));
-                    return $"{b.Emoji} {b.Name}: {m.Text}";
-                })).Concat(new[] { $"✅ Both ratified: {symbol} is now on every agent's radar." }).ToList();
-
-            DebateMsg.Text = $"Done in {d.Lines} lines at ${d.Usd}.";
-            Log.Info($"🏟 Debate on {symbol}: {d.Lines} lines");
-            await RefreshAsync();
-        }
-        catch (Exception ex) { DebateMsg.Text = "⚠️ " + ex.Message; }
-        finally { DebateButton.Content = "Debate (~$1)"; SetBusy(false); }
     }
 }

@@ -57,7 +57,7 @@ public partial class ArenaView : UserControl
     /// async void because it is an event handler; exceptions outside the filtered types escape to
     /// the dispatcher.
     /// </summary>
-    async void PlayRound(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    async void Play_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (_host is null) { StatusText.Text = "The bot couldn't load - check Settings."; return; }
         PlayButton.IsEnabled = false;
@@ -76,7 +76,7 @@ public partial class ArenaView : UserControl
         await RefreshAsync();
     }
 
-    async void Debate(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    async void Debate_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         var topic = DebateBox.Text?.Trim() ?? "";
         // An empty or whitespace-only topic does nothing and leaves the previous debate on screen.
@@ -89,9 +89,9 @@ public partial class ArenaView : UserControl
             // The Debate button re-enables in finally, so a failed debate can be retried.
             var rows = await Arena.DebateAsync(_host, topic);
             DebateList.ItemsSource = rows.Select(x => new ArenaDebateRow(
-                x.Agent.Emoji, x.Agent.Name, x.Kind,
-                x.Kind == "BUY" ? Green : x.Kind == "SELL" ? Red : x.Kind == "VERDICT" ? Amber : Muted,
-                x.Text)).ToList();
+                x.Agent.Emoji, x.Agent.Name, x.Stance,
+                x.Stance == "BUY" ? Green : x.Stance == "SELL" ? Red : x.Stance == "VERDICT" ? Amber : Muted,
+                x.Argument)).ToList();
             DebateMsg.Text = "Not financial advice - it's a debate.";
         }
         catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or TaskCanceledException or JsonException)

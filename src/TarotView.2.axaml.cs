@@ -16,13 +16,13 @@ public partial class TarotView : UserControl
                                    TextFg   = B("#E6EDF3");
 
     /// <summary>Warm palettes layered over whichever theme is active:
-    /// Gold (Amber), Midnight (Blue), Ember (Pink), Poison (Green).</summary>
+    /// Throne gold (Amber), Midnight (Blue), Rose (Pink), Jade (Green).</summary>
     private static readonly (string Border, string Panel, string Accent)[] Themes =
     {
-        ("#2E2108", "#0D0903", "#F5B83D"),   // Gold
+        ("#2E2108", "#0D0903", "#F5B83D"),   // Throne gold
         ("#13204A", "#05070F", "#8AB4F8"),   // Midnight
-        ("#3F1226", "#12050A", "#FF7AB6"),   // Ember
-        ("#0D3326", "#03100B", "#3FD49A"),   // Poison
+        ("#3F1226", "#12050A", "#FF7AB6"),   // Rose
+        ("#0D3326", "#03100B", "#3FD49A"),   // Jade
     };
 
     /// <summary>

@@ -56,7 +56,7 @@ public partial class TarotView : UserControl
         var idx = _picked.Count - 1;
         // Picked must already hold one placeholder slot per position, since this replaces by index
         // rather than adding.
-        Picked.Children[idx] = Slot(Back(96), _spread.Positions[idx], concealed: false);
+        Picked.Children[idx] = Slot(Back(96), _spread.Positions[idx], zen: false);
         var left = _spread.Positions.Length - _picked.Count;
         if (left > 0) { StageTitle.Text = $"Pick {left} more"; }
         else
@@ -106,7 +106,7 @@ public partial class TarotView : UserControl
             var d = _reading.Cards[i];
             var card = Tarot.Deck[d.CardId];
             if (animate) await Task.Delay(420);
-            // Zen mode passes concealed so slot labels stay hidden; in that mode the meaning rows
+            // Zen mode passes zen so slot labels are set smaller; in that mode the meaning rows
             // below are skipped as well.
             Picked.Children[i] = Slot(Face(card, d.Reversed, 96), _spread.Positions[i] + (d.Reversed ? "\n↺ reversed" : ""), zen);
         }

@@ -174,7 +174,7 @@ public partial class TarotView : UserControl
             IsVisible = false,
             Margin = new Thickness(8, 0, 0, 0),
         }, 2), "AiButton");
-        AiButton.Click += Ai_Click;
+        AiButton.Click += (_, _) => RunAi();
 
         var stageBar = Docked(new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), Margin = new Thickness(0, 0, 0, 10) }, Dock.Top);
         stageBar.Children.Add(titles);
@@ -396,7 +396,7 @@ public partial class TarotView : UserControl
         HistoryList = Named(new ListBox
         {
             Classes = { "rows" },
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildHistoryRow()),
+            ItemTemplate = HistoryRowTemplate,
         }, "HistoryList");
         HistorySection = Named(new Border { Classes = { "card" }, Padding = new Thickness(14), IsVisible = false, Child = HistoryList }, "HistorySection");
 

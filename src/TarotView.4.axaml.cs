@@ -113,7 +113,7 @@ namespace TalnoVio.Desktop
         {
             AskButton.IsEnabled = false;
             var numbers = NumbersLine();
-            var cards = string.Join("\n", _askDraw.Select(x => { var c = Tarot.Deck[x.D.CardId]; return $"- {x.Pos}: {c.Name}{(x.D.Reversed ? " (reversed)" : "")} - {c.Keywords}. {(x.D.Reversed ? c.Reversed : c.Upright)}"; }));
+            var cards = string.Join("\n", _askDraw.Select(x => { var c = Tarot.Deck[x.Card.CardId]; return $"- {x.Position}: {c.Name}{(x.Card.Reversed ? " (reversed)" : "")} - {c.Keywords}. {(x.Card.Reversed ? c.Reversed : c.Upright)}"; }));
             string reply;
             var apiKey = AiResearch.ApiKey(_host?.Config);
             if (apiKey is null)
@@ -123,7 +123,7 @@ namespace TalnoVio.Desktop
             else
             {
                 // Only the last 10 chat messages are sent as context.
-                var history = string.Join("\n", _chat.TakeLast(10).Select(m => (m.fromUser ? "Querent: " : "Oracle: ") + m.text));
+                var history = string.Join("\n", _chat.TakeLast(10).Select(m => (m.User ? "Querent: " : "Oracle: ") + m.Text));
                 try
                 {
                     reply = await AiResearch.GenerateAsync(apiKey,
@@ -144,7 +144,7 @@ namespace TalnoVio.Desktop
             // The reading is reloaded and saved after the reply is shown, so history gains an
             // entry whether the reply came from the AI or from the local reading.
             var s = Tarot.Load();
-            s.Readings.Add(new TarotReading { Time = DateTime.Now, Spread = "Ask the Oracle", Question = q, Cards = _askDraw.Select(x => x.D).ToList(), Ai = reply });
+            s.Readings.Add(new TarotReading { Time = DateTime.Now, Spread = "Ask the Oracle", Question = q, Cards = _askDraw.Select(x => x.Card).ToList(), Ai = reply });
             Tarot.Save(s);
         }
     }

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using TalnoVio.Agent;
 
 namespace TalnoVio.Desktop;
 
@@ -26,11 +25,11 @@ public partial class TarotView : UserControl
     /// <summary>
     /// Clamps the index so an unselected theme box (-1) falls back to the first theme.
     /// </summary>
-    private (string, string, string) DeckTheme => Themes[System.Math.Clamp(ThemeBox.SelectedIndex, 0, Themes.Length - 1)];
+    private (string back1, string back2, string accent) DeckTheme => Themes[System.Math.Clamp(ThemeBox.SelectedIndex, 0, Themes.Length - 1)];
 
     public TarotView()
     {
-        InitializeComponent(loadXaml: true);
+        InitializeComponent();
 
         foreach (var s in Tarot.Spreads)
         {
@@ -123,14 +122,14 @@ public partial class TarotView : UserControl
         // Expression is shown only for names with at least two letters; 0 means none and is left
         // out of the line.
         int expr = name.Count(char.IsLetter) >= 2 ? Tarot.Expression(name) : 0;
-        return $"Life Path {life} ({kwv(life)}) · Personal Year {year} · Today is a {today} day" + (expr > 0 ? $" · Expression {expr} ({kwv(expr)})" : "");
+        return $"Life Path {life} ({NumberName(life)}) · Personal Year {year} · Today is a {today} day" + (expr > 0 ? $" · Expression {expr} ({NumberName(expr)})" : "");
     }
 
     private void ShowNumbers() => AskNumbers.Text = NumbersLine() is { Length: > 0 } n ? "🔢 " + n : "";
 
     // ==================================================================== ask
     readonly List<(bool User, string Text)> _chat = new();
-    List<(TarotDraw Draw, string Position)> _askDraw = new();
+    List<(TarotDraw Card, string Position)> _askDraw = new();
     string? _askPending;
 
     private void AskReset_Click(object? sender, RoutedEventArgs e)

@@ -219,7 +219,7 @@ public partial class TarotView : UserControl
     /// <summary>
     /// Slot width is at least 120 so labels wrap the same way under narrow cards.
     /// </summary>
-    private static Control Slot(Control card, string label, bool zen) =>
+    private static Control Slot(Control card, string label, bool zen = false) =>
         new StackPanel
         {
             Margin = new Thickness(8),

@@ -1,7 +1,8 @@
 // Stands in for Kalshi's trade API v2 on the live host (api.elections.kalshi.com) and the demo host
-// (external-api.demo.kalshi.co): a market's quote (/markets/{ticker}), and the signed portfolio calls
-// (balance, positions, limit orders and their cancelling). Markets come from
-// stubs/data/kalshi/markets.csv: each side's book has `depth` contracts at every cent from its ask up,
+// (external-api.demo.kalshi.co): the open events with their nested markets (/events, in cursor pages), a
+// market's quote (/markets/{ticker}), and the signed portfolio calls (balance, positions, limit orders and
+// their cancelling). Events come from stubs/data/kalshi/events.csv (closing close_days after today), markets
+// from stubs/data/kalshi/markets.csv (24h volume varies by day around its `volume`): each side's book has `depth` contracts at every cent from its ask up,
 // and what orders take from it stays taken for the run. Each API key has a $1,000 account in memory.
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -27,6 +28,7 @@ public static class Kalshi
         foreach (var (host, name) in new[] { ("api.elections.kalshi.com", "prod"), ("external-api.demo.kalshi.co", "demo") })
         {
             const string api = "/trade-api/v2";
+            r.Add(host, "GET", api + "/events", (q, _) => Locked(() => Events(host, name, q)));
             r.Add(host, "GET", api + "/markets/([^/]+)", (q, m) => Locked(() => Market(name, m.Groups[1].Value) is { } mk
                 ? Response.Json(new JsonObject { ["market"] = MarketDoc(host, mk) }) : Error(404, "not_found", "market not found")));
             r.Add(host, "GET", api + "/portfolio/balance", (q, _) => Signed(q, a => new JsonObject { ["balance"] = a.BalanceCents }));
@@ -76,6 +78,36 @@ public static class Kalshi
             ["ticker"] = m["ticker"], ["event_ticker"] = m["event_ticker"], ["title"] = m["title"], ["status"] = "active",
             ["yes_ask_dollars"] = S(yesAsk), ["no_ask_dollars"] = S(noAsk), ["yes_bid_dollars"] = S(1 - noAsk), ["no_bid_dollars"] = S(1 - yesAsk),
         };
+    }
+
+    /// <summary>One page of the open events (limit up to 200); the cursor is the next event's index.</summary>
+    static Response Events(string host, string hostName, Request q)
+    {
+        var all = q.Q("status", "open") == "open" ? Data.Csv("kalshi", "events.csv").Where(e => e["host"] == hostName).ToList() : [];
+        int from = int.TryParse(q.Q("cursor"), out var c) ? Math.Max(0, c) : 0, limit = Math.Clamp(q.QInt("limit", 200), 1, 200);
+        var markets = Data.Csv("kalshi", "markets.csv").Where(m => m["host"] == hostName).ToList();
+        var today = DateTime.UtcNow.Date;
+        var page = all.Skip(from).Take(limit).Select(e =>
+        {
+            var ev = new JsonObject
+            {
+                ["event_ticker"] = e["event_ticker"], ["series_ticker"] = e["series_ticker"], ["title"] = e["title"],
+                ["category"] = e["category"], ["sub_title"] = "", ["mutually_exclusive"] = false,
+            };
+            if (q.Q("with_nested_markets") == "true")
+                ev["markets"] = new JsonArray(markets.Where(m => m["event_ticker"] == e["event_ticker"]).Select(m =>
+                {
+                    var doc = MarketDoc(host, m);
+                    var volume = P(m, "volume") * (decimal)(0.7 + 0.6 * Prices.U(m["ticker"] + today.ToString("yyyyMMdd", Inv)));
+                    doc["yes_sub_title"] = m["sub_title"];
+                    doc["last_price_dollars"] = volume > 0 ? Math.Round((Ask(host, m, "yes") + 1 - Ask(host, m, "no")) / 2, 2).ToString("0.0000", Inv) : "0.0000";
+                    doc["volume_24h_fp"] = Math.Round(volume).ToString("0.00", Inv);
+                    doc["close_time"] = today.AddDays(int.Parse(e["close_days"], Inv)).AddHours(15).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", Inv);
+                    return (JsonNode?)doc;
+                }).ToArray());
+            return (JsonNode?)ev;
+        }).ToArray();
+        return Response.Json(new JsonObject { ["events"] = new JsonArray(page), ["cursor"] = from + limit < all.Count ? (from + limit).ToString(Inv) : "" });
     }
 
     static Response Signed(Request q, Func<Account, object> handle)

@@ -5,10 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using TalnoVio.Desktop.ViewModels;
-using TalnoVio.Models;
-using TalnoVio.Services;
-using TalnoVio.Services.Ai;
 
 namespace TalnoVio.Desktop;
 
