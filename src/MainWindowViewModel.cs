@@ -5,8 +5,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using TalnoVio.App.Models;
-using TalnoVio.App.Services;
 
 namespace TalnoVio.Desktop;
 

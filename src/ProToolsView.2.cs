@@ -5,8 +5,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using TalnoVio.Desktop.Views;
-using TalnoVio.Services;
 
 namespace TalnoVio.Desktop;
 

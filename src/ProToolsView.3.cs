@@ -93,7 +93,7 @@ public partial class ProToolsView : UserControl
             // Clearing the loaded set makes every panel fetch again for the new ticker, not only
             // the one being shown.
             _loaded.Clear();
-            _ = LoadVisibleAsync();   // reload whichever panel is showing for the new ticker
+            _ = LoadVisibleAsync(false);   // reload whichever panel is showing for the new ticker
         });
         var t = comps.FirstOrDefault(c => c.Symbol == _symbol);
         // The count assumes the selected symbol is among the results; when it isn't, nothing is
@@ -196,7 +196,7 @@ public partial class ProToolsView : UserControl
             })).ToArray()).ToList();
         Table(DcfGrid, new[] { "Disc. \\ growth" }.Concat(growths.Select(g => $"{g:0}%")).ToList(), sens, 110, 92);
 
-        var years = r.Years.Select(y => new[] { ($"Year {y.Year}", Text, (IBrush?)null), (ResearchData.Big(y.FreeCashFlow), Text, (IBrush?)null), (ResearchData.Big(y.PresentValue), Muted, (IBrush?)null) }).ToList();
+        var years = r.Years.Select(y => new[] { ($"Year {y.Year}", Text, (IBrush?)null), (ResearchData.Big(y.Fcf), Text, (IBrush?)null), (ResearchData.Big(y.PV), Muted, (IBrush?)null) }).ToList();
         Table(DcfYears, new[] { "", "Free cash flow", "Worth today" }, years, 90, 120);
         StatusText.Text = "DCF · assumptions are yours to change; nothing here is advice";
     }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -92,7 +93,7 @@ public partial class ProToolsView : UserControl
             StressList.Children.Add(row);
         }
         Table(ContribGrid, new[] { "Holding", "Weight", "Volatility", "Beta", "Share of risk" },
-            r.Contributions.Select(c => new (string, IBrush, IBrush)[] { (c.Symbol, Text, null), ($"{c.Weight:P0}", Text, null), ($"{c.Vol:P0}", c.Vol > 0.5 ? Red : Text, null), ($"{c.Beta:0.00}", Text, null), ($"{c.Risk:P0}", c.Risk > c.Weight * 1.3 ? Red : Text, null) }).ToList(), 110, 110);
+            r.Contributions.Select(c => new (string, IBrush, IBrush)[] { (c.Symbol, Text, null), ($"{c.Weight:P0}", Text, null), ($"{c.Vol:P0}", c.Vol > 0.5 ? Red : Text, null), ($"{c.Beta:0.00}", Text, null), ($"{c.RiskShare:P0}", c.RiskShare > c.Weight * 1.3 ? Red : Text, null) }).ToList(), 110, 110);
         StatusText.Text = $"Based on {r.Days} trading days of history · not a prediction";
     }
 
@@ -137,8 +138,8 @@ public partial class ProToolsView : UserControl
             return new (string, IBrush, IBrush)[]
             {
                 (r.Event, bas ? Muted : Text, bg), (r.Count.ToString(), Text, bg),
-                (F(r.Avg1), M(r.Avg1, baseline.Avg1), bg), (F(r.Avg5), M(r.Avg5, baseline.Avg5), bg),
-                (F(r.Avg20), M(r.Avg20, baseline.Avg20), bg), (F(r.Avg60), M(r.Avg60, baseline.Avg60), bg),
+                (FormatPercent(r.Avg1), BrushForDelta(r.Avg1, baseline.Avg1), bg), (FormatPercent(r.Avg5), BrushForDelta(r.Avg5, baseline.Avg5), bg),
+                (FormatPercent(r.Avg20), BrushForDelta(r.Avg20, baseline.Avg20), bg), (FormatPercent(r.Avg60), BrushForDelta(r.Avg60, baseline.Avg60), bg),
                 (double.IsNaN(r.Win20) ? "—" : $"{r.Win20:0}%", r.Win20 >= baseline.Win20 ? Green : Red, bg),
                 (bas ? "" : r.Last?.ToString("MMM d, yyyy") ?? "", Muted, bg),
             };

@@ -31,7 +31,7 @@ public partial class ProToolsView : UserControl
 
         // Each row starts with the ticker on the header background, then one cell per column. NaN
         // shows as a dash.
-        var rows = names.Select((s, i) => new[] { (s, Text, HeadBg) }.Concat(names.Select((_, j) => (double.IsNaN(m[i, j]) ? "—" : m[i, j].ToString("0.00"), Text, HeatBrush(m[i, j])))).ToArray()).ToList();
+        var rows = names.Select((s, i) => new[] { (s, Text, HeadBg) }.Concat(names.Select((_, j) => (double.IsNaN(m[i, j]) ? "—" : m[i, j].ToString("0.00"), Text, Heat(m[i, j])))).ToArray()).ToList();
         Table(CorrGrid, new[] { "" }.Concat(names).ToList(), rows, 90, 74);
 
         List<(string Pair, double R)> pairs = [];

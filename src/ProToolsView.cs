@@ -21,9 +21,6 @@ namespace TalnoVio.Desktop;
 public partial class ProToolsView : UserControl
 {
     static IBrush B(string hex) => new SolidColorBrush(Color.Parse(hex));
-    static readonly IBrush Green = B("#3DDC97"), Red = B("#F06A73"), Muted = B("#8A96B6"), Text = B("#E8ECF6");
-    static readonly IBrush Amber = B("#E9B451"), HeadBg = B("#101936"), RowBg = B("#0B1228"),
-        GoodBg = B("#10301E"), BadBg = B("#30181B");
 
     BotHost _host;
     public Action<string> Navigate { get; set; }
@@ -35,6 +32,7 @@ public partial class ProToolsView : UserControl
     public ProToolsView()
     {
         InitializeComponent();
+        AiNews.ItemTemplate = TextLineTemplate;
         UpdateDcfLabels();
     }
 
@@ -139,7 +137,7 @@ public partial class ProToolsView : UserControl
                 case "sig": await LoadSignalsAsync(); break;
                 case "rv": await LoadRvAsync(); break;
                 case "dcf": await LoadDcfAsync(); break;
-                case "corr": await LoadCorrAsync(); break;
+                case "corr": await LoadCorrelation(); break;
                 case "port": await LoadPortAsync(); break;
                 case "ecst": await LoadEcstAsync(); break;
                 case "evts": await LoadEvtsAsync(); break;

@@ -71,6 +71,78 @@ public partial class ResearchView : UserControl
         await LoadOptionsAsync(date);
     }
 
+    /// <summary>One expiry's chain (the nearest without a date): calls, puts, put/call OI, max pain, expected move.</summary>
+    private async Task LoadOptionsAsync(DateTime? expiry = null)
+    {
+        var mine = _symbol;
+        if (mine.Length == 0) return;
+        PcText.Text = "Loading options…"; MaxPainText.Text = MoveText.Text = "";
+        try
+        {
+            var ch = await ResearchData.OptionChainAsync(mine, expiry);
+            if (mine != _symbol) return;                 // superseded
+            _chain = ch;
+            _settingExpiry = true;
+            ExpiryBox.ItemsSource = ch.Expirations.Select(d => d.ToString("ddd, MMM d yyyy")).ToList();
+            ExpiryBox.SelectedIndex = ch.Expirations.FindIndex(d => d.Date == ch.Expiry.Date);
+            _settingExpiry = false;
+            double s = ch.Underlying ?? 0;
+            string N(long? v) => v is long n ? n.ToString("N0") : "—";
+            // In-the-money strikes are shaded; volume above open interest (fresh positions) is highlighted.
+            OptRow Row(ResearchData.OptionRow o, bool itm) => new(o.Strike.ToString("0.##"), o.Last is double l ? $"{l:0.00}" : "—",
+                $"{o.Bid:0.00} / {o.Ask:0.00}", N(o.Volume), o.Volume > o.OpenInterest ? Amber : Text,
+                o.Volume > o.OpenInterest ? FontWeight.Bold : FontWeight.Normal, N(o.OpenInterest), o.Iv is double iv ? $"{iv:P0}" : "—", itm ? ItmBg : Transparent);
+            CallsList.ItemsSource = ch.Calls.Select(o => Row(o, o.Strike < s)).ToList();
+            PutsList.ItemsSource = ch.Puts.Select(o => Row(o, o.Strike > s)).ToList();
+            PcText.Text = ch.PutCallOi is double pc ? $"Put/call OI {pc:0.00}" : "Put/call OI —";
+            MaxPainText.Text = ch.MaxPain is double mp ? $"Max pain {mp:0.##}" : "";
+            MoveText.Text = ch.ExpectedMove is double em && s > 0 ? $"Expected move ±{em:0.00} (±{em / s:P1})" : "";
+            StratBox.ItemsSource ??= OptionsMath.Strategies;
+            if (StratBox.SelectedIndex < 0) StratBox.SelectedIndex = 0;
+            RunStrategy();
+        }
+        catch (InvalidOperationException ex) { PcText.Text = ex.Message; CallsList.ItemsSource = PutsList.ItemsSource = null; }
+        catch (Exception ex) when (HttpGuard.Recoverable(ex)) { PcText.Text = NetDebug.Line("Couldn't reach Yahoo", ex); }
+    }
+
+    private void OptMode_Changed(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        // Fired while the XAML is still loading, before the panels exist.
+        if (AnalyzerPanel is null || ChainPanel is null) return;
+        AnalyzerPanel.IsVisible = AnalyzeMode.IsChecked == true;
+        ChainPanel.IsVisible = !AnalyzerPanel.IsVisible;
+        if (AnalyzerPanel.IsVisible) RunStrategy();
+    }
+
+    private void Strat_Changed(object? sender, SelectionChangedEventArgs e) => RunStrategy();
+    private void StratParam_Changed(object? sender, NumericUpDownValueChangedEventArgs e) => RunStrategy();
+
+    /// <summary>The chosen strategy's legs at mid prices, its stats at expiry and the payoff chart.</summary>
+    private void RunStrategy()
+    {
+        if (_chain is not { Underlying: double s } ch || StratBox?.SelectedItem is not string name || LegList is null) return;
+        var legs = OptionsMath.Build(name, ch, (double)(WidthBox.Value ?? 5), (int)(ContractsBox.Value ?? 1));
+        LegList.ItemsSource = legs;
+        StratStats.Children.Clear();
+        _stats = null;
+        if (legs.Count == 0) { StratNote.Text = "No priced strikes for this strategy at this expiry."; DrawPayoff(); return; }
+        // The at-the-money implied volatility prices the odds.
+        double iv = ch.Calls.Concat(ch.Puts).Where(o => o.Iv > 0).MinBy(o => Math.Abs(o.Strike - s))?.Iv ?? 0.3;
+        var st = _stats = OptionsMath.Analyze(legs, s, iv, (ch.Expiry - DateTime.Today).TotalDays / 365);
+        foreach (var (label, value, brush) in new[]
+        {
+            ("NET COST", st.NetCost >= 0 ? $"${st.NetCost:N0} debit" : $"${-st.NetCost:N0} credit", Text),
+            ("MAX PROFIT", st.UnlimitedProfit ? "Unlimited" : $"+${st.MaxProfit:N0}", Green),
+            ("MAX LOSS", st.UnlimitedLoss ? "Unlimited" : $"-${Math.Abs(st.MaxLoss):N0}", Red),
+            ("CHANCE OF PROFIT", $"{st.ProbProfit:P0}", Blue),
+            ("BREAKEVEN", st.Breakevens.Count == 0 ? "—" : string.Join(" / ", st.Breakevens.Select(b => b.ToString("0.##"))), Amber),
+        })
+            StratStats.Children.Add(new StackPanel { Margin = new Thickness(0, 0, 16, 8), Children =
+                { new TextBlock { Text = label, Classes = { "label" } }, new TextBlock { Text = value, FontSize = 15, FontWeight = FontWeight.Bold, Foreground = brush } } });
+        StratNote.Text = $"Expiry {ch.Expiry:MMM d, yyyy} · implied volatility {iv:P0} · chance of profit from a lognormal price model, not a forecast.";
+        DrawPayoff();
+    }
+
     private async void Section_Changed(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // The check against a null OverviewSection guards against events fired while XAML is still
@@ -193,21 +265,26 @@ public partial class ResearchView : UserControl
         var mine = _symbol; var range = _perfRange;
         // Window length in calendar days for the chosen range. "ytd" counts days since 1 January
         // UTC plus one, so on 1 January it is 1; any unknown tag falls back to 5500 days.
-        int days = range switch { "1mo" => 31, "3mo" => 92, "ytd" => (int)(DateTime.UtcNow - new DateTime(DateTime.UtcNow.Year, 1, 1)).TotalDays + 1, "1y" => 365, "2y" => 730, "5y" => 1826, _ => 5500 };
+        int days = range switch { "1mo" => 31, "3mo" => 92, "ytd" => (int)(DateTime.UtcNow - new DateTime(DateTime.UtcNow.Year, 1, 1)).TotalDays + 1, "1y" => 365, "2y" => 730, "3y" => 1096, "5y" => 1826, _ => 5500 };
         try
         {
-            (string, IBrush, List<(DateTime, double)>) Leg(string ticker, IBrush b) =>
-                (ticker, b, _http.DailyCloses(ticker, DateTime.UtcNow.AddDays(-days)));
+            // Yahoo has no 3y range: it comes from the 5y closes, cut to the window.
+            async Task<(string, IBrush, List<(DateTime, double)>)> Leg(string ticker, IBrush b) =>
+                (ticker, b, (await ResearchData.ClosesAsync(ticker, range == "3y" ? "5y" : range, "1d")).Where(p => p.Item1 >= DateTime.UtcNow.AddDays(-days)).ToList());
             var legs = new List<(string, IBrush, List<(DateTime, double)>)>();
             if (!string.Equals(mine, "SPY", StringComparison.OrdinalIgnoreCase))
-                legs.Add(Leg("SPY", Muted));
-            legs.Add(Leg(mine, Amber));
+                legs.Add(await Leg("SPY", Muted));
+            legs.Add(await Leg(mine, Amber));
+            var season = _perfFor == mine ? _season : await ResearchData.SeasonalityAsync(mine);
             // The user may have switched ticker or range while the fetches ran. If so, drop these
             // results so a stale series never overwrites the newer request's chart.
             if (_symbol != mine || _perfRange != range) return; // superseded
+            _season = season;
+            DrawSeason();
             foreach (var (label, b, raw) in legs)
                 if (raw.Count >= 2) _perf.Add((label, b, raw));
             if (_perf.Count == 0) { PerfMsg.Text = "No price history for " + mine + "."; return; }
+            _perfFor = mine;
             DrawPerf();
             PerfMsg.Text = _perf.Count > 1 ? $"{mine} vs SPY · each rebased to 0% over the range" : $"{mine} return over the range";
         }

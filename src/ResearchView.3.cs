@@ -10,6 +10,28 @@ public partial class ResearchView : UserControl
     /// <summary>One factor behind a rating: its name, the bar's fill and width, and why.</summary>
     public sealed record FactorRow(string Name, IBrush Fill, double Width, string Why);
 
+    public sealed class AiSource
+    {
+        public string Label { get; set; } = "";
+        /// <summary>
+        /// Bound to the link button's Tag and tooltip in ResearchQA, so Source_Click reads the
+        /// address from Tag.
+        /// </summary>
+        public string Url { get; set; } = "";
+    }
+
+    public sealed class Row
+    {
+        public string Name { get; set; } = "";
+        public string PctHeld { get; set; } = "";
+        public string Value { get; set; } = "";
+        public string Change { get; set; } = "";
+        /// <summary>
+        /// Shown only as the Name cell's hover tooltip, not as a column.
+        /// </summary>
+        public string Date { get; set; } = "";
+    }
+
     /// <summary>One question to the assistant and its answer, with the sources it cites.</summary>
     public sealed class AiTurn : INotifyPropertyChanged
     {

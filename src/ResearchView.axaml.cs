@@ -87,6 +87,7 @@ public partial class ResearchView : UserControl
         {
             var owners = await Ownership.GetAsync(_symbol);
             InstList.ItemsSource = owners.Institutional; FundList.ItemsSource = owners.Fund; InsiderTxList.ItemsSource = owners.InsiderTransactions;
+            _holdersFor = _symbol;
         }
         catch { InstList.ItemsSource = null; FundList.ItemsSource = null; InsiderTxList.ItemsSource = null; }
         try
@@ -94,7 +95,7 @@ public partial class ResearchView : UserControl
             var pulse = await NewsFeed.CompanyPulseAsync(_symbol, _company);
             // An empty result shows one placeholder row, so the list never looks as if it failed
             // to load.
-            CoNewsList.ItemsSource = pulse.Count == 0 ? new[] { new NewsRow { Time = DateTime.Now, Source = "", Title = "(no recent news found)" } } : pulse;
+            CoNewsList.ItemsSource = pulse.Count == 0 ? new[] { new NewsRow(DateTime.Now, "", "", "(no recent news found)", "") } : pulse;
         }
         catch { CoNewsList.ItemsSource = null; }
     }
@@ -144,7 +145,7 @@ public partial class ResearchView : UserControl
     /// <summary>
     /// Scores of 65 and up are green, 45 and up are amber, and anything lower is red.
     /// </summary>
-    internal static IBrush ScoreColor(double s) => s >= 65 ? Green : s >= 45 ? Amber : Red;
+    internal static IBrush Sev(double s) => s >= 65 ? Green : s >= 45 ? Amber : Red;
 
     /// <summary>
     /// This maps v from [min, max] onto the band width, leaving 8 pixels of padding at each end.
@@ -183,6 +184,14 @@ public partial class ResearchView : UserControl
         Canvas.SetTop(tb, n >= 0 ? g.baseY - h - 15 : g.baseY + h + 2);
         FinCanvas.Children.Add(tb);
     }
+    /// <summary>The price-target band: its price range and its width in pixels.</summary>
+    private struct Band { public double min, max, w; }
+    /// <summary>The financials chart: pixels per dollar, bar width and the zero line's y.</summary>
+    private struct FinGeometry { public double scale, bar, baseY; }
+    /// <summary>Chart margins (left for the value labels, bottom for the date labels).</summary>
+    private const double ML = 60, MR = 12, MT = 14, MB = 24;
+    string _company = "";                           // the looked-up company's name, for its news
+
     internal static string MonthName(int m) => new DateTime(2000, m, 1).ToString("MMMM");
     /// <summary>
     /// Today's items show the time of day, and older items show the month and day.

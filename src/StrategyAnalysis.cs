@@ -6,7 +6,7 @@ using static TalnoVio.Desktop.ResearchData;
 namespace TalnoVio.Desktop;
 
 public sealed record StrategyStats(double NetCost, double MaxProfit, double MaxLoss, bool UnlimitedProfit,
-    bool UnlimitedLoss, List<double> Breakevens, double ProbProfit, List<(double S, double Pnl)> Curve);
+    bool UnlimitedLoss, List<double> Breakevens, double ProbProfit, List<(double Spot, double Pnl)> Curve);
 
 /// <summary>Pure options math for the Strategy Analyzer: payoff at expiry, breakevens, max
 /// profit/loss, and the probability of profit under the §1 lognormal price model.</summary>

@@ -20,9 +20,9 @@ public sealed class Verdict
     public List<VerdictFactor> Factors = new();
     public List<string> NewsSummary = new();
     /// <summary>
-    /// Impact holds a per-headline score shown next to the headline.
+    /// Dir holds a per-headline tone: above 0 good news, below 0 bad, shown next to the headline.
     /// </summary>
-    public List<(DateTime When, string Headline, string Source, string Url, int Impact)> Headlines = new();
+    public List<(DateTime At, string Title, string Source, string Url, int Dir)> Headlines = new();
     /// <summary>
     /// Price levels in the same units as Price.
     /// </summary>

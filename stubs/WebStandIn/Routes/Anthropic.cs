@@ -3,7 +3,8 @@
 // THRONE's prompts asks for, built only from the request itself. The Autopilot gets a JSON plan buying
 // the strongest picks its market brief lists; an Arena agent a JSON view and trade on a symbol from its
 // brief; a debate one argument per agent on the roster; a video script the headline and facts it was
-// given; anything else a plain answer quoting the facts in the prompt. With the web_search tool it adds
+// given; a Pro tools verdict the call of the rules score and the levels and headlines it was given;
+// anything else a plain answer quoting the facts in the prompt. With the web_search tool it adds
 // search results and citations pointing at news pages for the symbols it names.
 using System.Text;
 using System.Text.Json.Nodes;
@@ -107,6 +108,26 @@ public static class Anthropic
             if (pick.Symbol is not null) actions.Add(new JsonObject { ["action"] = "buy", ["symbol"] = pick.Symbol, ["usd"] = 5000, ["reason"] = pick.Why });
             var view = pick.Symbol is null ? "Nothing in today's brief stands out; I'm holding what I have." : $"{pick.Symbol} leads my brief today ({pick.Why}), so I'm adding a small position.";
             return (new JsonObject { ["view"] = view, ["actions"] = actions }.ToJsonString(Json), picks.Select(p => p.Symbol).ToList());
+        }
+        if (system.Contains("\"bull_case\""))
+        {
+            // The Pro tools' AI verdict: the call of the rules score it was given, its factors split into bull and bear, its levels and headlines.
+            var ticker = Regex.Match(user, @"Ticker: ([A-Z][A-Z./-]*)").Groups[1].Value;
+            double score = double.Parse(Regex.Match(user, @"Rules score: ([+-]?\d+\.\d)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            var levels = Regex.Match(user, @"support ([\d.]+), resistance ([\d.]+)");
+            double support = double.Parse(levels.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), resistance = double.Parse(levels.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+            var factors = Regex.Matches(user, @"^- (\w[\w ]*): ([+-]\d+\.\d) (.+)$", RegexOptions.Multiline).Select(m => (Score: m.Groups[2].Value, Why: m.Groups[3].Value.Trim())).ToList();
+            var news = Regex.Matches(user, @"^- \d{4}-\d{2}-\d{2} [^:]+: (.+)$", RegexOptions.Multiline).Select(m => (JsonNode?)m.Groups[1].Value.Trim()).Take(3).ToArray();
+            string Case(char sign) => string.Join("; ", factors.Where(f => f.Score[0] == sign && f.Score.Trim('+', '-', '0', '.').Length > 0).Select(f => f.Why));
+            return (new JsonObject
+            {
+                ["call"] = score >= 6 ? "Strong Buy" : score >= 2 ? "Buy" : score <= -6 ? "Strong Sell" : score <= -2 ? "Sell" : "Hold",
+                ["stance"] = score >= 2 ? "Bullish, with the trend" : score <= -2 ? "Bearish until the trend turns" : "Wait for a clearer signal",
+                ["confidence"] = (int)Math.Min(85, 45 + Math.Abs(score) * 5), ["horizon"] = "Swing (2–8 weeks)",
+                ["bull_case"] = Case('+'), ["bear_case"] = Case('-'), ["support"] = support, ["resistance"] = resistance,
+                ["stop"] = Math.Round(score >= 0 ? support * 0.98 : resistance * 1.02, 2),
+                ["watch"] = $"Whether {ticker} holds {support} or breaks {resistance}.", ["news_summary"] = new JsonArray(news),
+            }.ToJsonString(Json), [ticker]);
         }
         if (system.Contains("\"script\""))
         {

@@ -1,5 +1,5 @@
 // Stands in for Yahoo Finance: query1/query2.finance.yahoo.com (v8 chart, v7 quote, v1 predefined
-// screeners, v10 quoteSummary, v6 peer recommendations, v7 options, and the session cookie from
+// screeners, v10 quoteSummary (with holders and insider transactions), v6 peer recommendations, v7 options, v1 search (news), and the session cookie from
 // fc.yahoo.com with its crumb from v1/test/getcrumb, which quote, quoteSummary and options require),
 // plus the per-ticker headline RSS of feeds.finance.yahoo.com. Prices are generated (Prices.cs);
 // company facts for a few tickers come from stubs/data/yahoo/companies.json.
@@ -27,6 +27,7 @@ public static class Yahoo
             r.Add(host, "GET", "/v10/finance/quoteSummary/([^/]+)", (q, m) => Guard(q) ?? Summary(q, m.Groups[1].Value));
             r.Add(host, "GET", "/v6/finance/recommendationsbysymbol/([^/]+)", (_, m) => Peers(m.Groups[1].Value));
             r.Add(host, "GET", "/v7/finance/options/([^/]+)", (q, m) => Guard(q) ?? Options(q, m.Groups[1].Value));
+            r.Add(host, "GET", "/v1/finance/search", (q, _) => Search(q));
         }
         r.Add("feeds.finance.yahoo.com", "GET", "/rss/2.0/headline", (q, _) => Headlines(q));
     }
@@ -221,10 +222,63 @@ public static class Yahoo
                 ["endDate"] = Raw(Epoch(new DateTime(today.Year - 4 + n, 12, 31)), "0"), ["totalRevenue"] = Raw((double)y![0]! * 1e9, "N0"), ["netIncome"] = Raw((double)y[1]! * 1e9, "N0"),
             }).Reverse().ToArray()) };
         }
+        if (i.Type == "EQUITY") Owners(modules, i, s, co, today);
         var result = new JsonObject();
         foreach (var m in q.Q("modules").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             if (modules.TryGetValue(m, out var make)) result[m] = make();
         return Response.Json(new JsonObject { ["quoteSummary"] = new JsonObject { ["result"] = new JsonArray(result), ["error"] = null } });
+    }
+
+    /// <summary>institutionOwnership and fundOwnership from data/yahoo/holders.csv (each holder's share varied per
+    /// symbol, as of the last quarter's end), insiderTransactions of the officers in companies.json over 90 days.</summary>
+    static void Owners(Dictionary<string, Func<JsonNode>> modules, Inst i, Snap s, JsonNode? co, DateTime today)
+    {
+        var reported = new DateTime(today.Year, (today.Month - 1) / 3 * 3 + 1, 1).AddDays(-1);
+        double shares = i.MarketCapB * 1e9 / i.Price;
+        JsonNode List(string kind) => new JsonObject { ["ownershipList"] = new JsonArray(Data.Csv("yahoo", "holders.csv").Where(h => h["kind"] == kind)
+            .Select(h => (Name: h["name"], Pct: double.Parse(h["pct"], CultureInfo.InvariantCulture) * (0.8 + 0.4 * Prices.U(i.Symbol + h["name"]))))
+            .OrderByDescending(h => h.Pct).Select(h => (JsonNode)new JsonObject
+            {
+                ["maxAge"] = 1, ["reportDate"] = Raw(Epoch(reported), "0"), ["organization"] = h.Name, ["pctHeld"] = Raw(h.Pct, "0.00%"),
+                ["position"] = Raw(Math.Round(h.Pct * shares), "N0"), ["value"] = Raw(Math.Round(h.Pct * shares * s.Price), "N0"),
+                ["pctChange"] = Raw((Prices.U(i.Symbol + h.Name + "chg") - 0.5) * 0.1, "0.00%"),
+            }).ToArray()) };
+        modules["institutionOwnership"] = () => List("inst");
+        modules["fundOwnership"] = () => List("fund");
+        modules["insiderTransactions"] = () => new JsonObject { ["transactions"] = new JsonArray((co?["officers"]?.AsArray() ?? []).SelectMany((o, n) => Enumerable.Range(0, 2).Select(k =>
+        {
+            string key = i.Symbol + n + k, name = System.Text.RegularExpressions.Regex.Replace((string)o![0]!, @"^(Mr|Ms|Mrs|Dr)\.\s+", "");
+            var parts = name.Replace(".", "").Split(' ');
+            double qty = Math.Round(5000 + 95000 * Prices.U(key)), px = s.Price * (0.95 + 0.1 * Prices.U(key + "p"));
+            bool gift = Prices.U(key + "g") < 0.2;
+            return (Day: today.AddDays(-Math.Floor(90 * Prices.U(key + "d"))), Row: new JsonObject
+            {
+                ["maxAge"] = 1, ["shares"] = Raw(qty, "N0"), ["value"] = gift ? Raw(0, "N0") : Raw(Math.Round(qty * px), "N0"), ["filerUrl"] = "",
+                ["transactionText"] = gift ? "" : $"Sale at price {px:0.00} per share.", ["filerName"] = string.Join(' ', parts[^1..].Concat(parts[..^1])).ToUpperInvariant(),
+                ["filerRelation"] = (string?)o[1], ["moneyText"] = "", ["ownership"] = "D",
+            });
+        })).OrderByDescending(x => x.Day).Select(x => { x.Row["startDate"] = Raw(Epoch(x.Day), "0"); return (JsonNode)x.Row; }).ToArray()) };
+    }
+
+    // ---- v1 search: the symbol's (or a name match's) quote and its news stories
+    static Response Search(Request q)
+    {
+        string text = q.Q("q").Trim();
+        var hits = (Prices.Find(text) is { } f ? [f] : Prices.All.Where(p => text.Length > 1 && p.Name.Contains(text, StringComparison.OrdinalIgnoreCase)))
+            .Take(Math.Max(0, q.QInt("quotesCount", 6))).ToList();
+        var about = Prices.Find(text) ?? hits.FirstOrDefault();
+        var news = about == null ? [] : GoogleNews.Items([about.Name.Replace(" Inc.", "").Replace(" Corporation", ""), about.Symbol], about.Symbol + "|search", q.QInt("newsCount", 8), 10)
+            .OrderByDescending(x => x.Utc).Select(x => (JsonNode)new JsonObject
+            {
+                ["uuid"] = x.Id, ["title"] = x.Title, ["publisher"] = x.Source, ["link"] = $"https://finance.yahoo.com/news/{x.Id}.html",
+                ["providerPublishTime"] = Epoch(x.Utc), ["type"] = "STORY", ["relatedTickers"] = new JsonArray(about.Symbol),
+            }).ToArray();
+        return Response.Json(new JsonObject
+        {
+            ["explains"] = new JsonArray(), ["count"] = hits.Count + news.Length,
+            ["quotes"] = new JsonArray(hits.Select(h => (JsonNode)new JsonObject { ["exchange"] = h.Exchange, ["shortname"] = h.Name, ["longname"] = h.Name, ["quoteType"] = h.Type, ["symbol"] = h.Symbol, ["isYahooFinance"] = true }).ToArray()),
+            ["news"] = new JsonArray(news), ["nav"] = new JsonArray(), ["lists"] = new JsonArray(), ["researchReports"] = new JsonArray(),
+        });
     }
 
     // ---- v6 peers: the same sector (or kind of fund), nearest in size first
