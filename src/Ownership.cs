@@ -27,7 +27,7 @@ public static class Ownership
         List<ResearchView.Row> Owners(string module) => Arr(r, module, "ownershipList").Select(o => new ResearchView.Row
         {
             Name = Util.Str(o, "organization"), PctHeld = N(o, "pctHeld") is double p ? $"{p:P2}" : "—", Value = ResearchData.Big(N(o, "value")),
-            Change = N(o, "pctChange") is double c ? $"{c * 100:+0.0;-0.0}%" : "—", Date = Date(o, "reportDate"),
+            Change = N(o, "pctChange") is double c ? $"{c * 100:+0.0;-0.0;0.0}%" : "—", Date = Date(o, "reportDate"),
         }).ToList();
         var insiders = Arr(r, "insiderTransactions", "transactions").Select(t =>
         {

@@ -137,7 +137,7 @@ public partial class ResearchView : UserControl
         SymText.Text = co.Symbol; NameText.Text = co.Name;
         SectorText.Text = string.Join(" · ", new[] { co.Sector, co.Industry }.Where(x => x.Length > 0));
         PriceText.Text = LineChart.FormatValue(co.Price);
-        TargetText.Text = co.TargetMean is double t ? $"{LineChart.FormatValue(t)} ({co.UpsidePct:+0.0;-0.0}%)" : "—";
+        TargetText.Text = co.TargetMean is double t ? $"{LineChart.FormatValue(t)} ({co.UpsidePct:+0.0;-0.0;0.0}%)" : "—";
         VerdictText.Text = co.Recommendation.Length > 0 ? co.Recommendation : "—";
         // Yahoo's mean runs from 1 (strong buy) to 5 (strong sell).
         VerdictBadge.Background = co.RecommendationMean is not double m ? Transparent : m <= 2.2 ? GreenBg : m <= 3.2 ? AmberBg : RedBg;
@@ -158,7 +158,7 @@ public partial class ResearchView : UserControl
 
         NextEarnText.Text = co.NextEarnings is DateTime ne ? $"Next earnings: {ne:ddd, MMM d, yyyy} (in {(ne - DateTime.Today).TotalDays:0} days)" : "Next earnings date not announced";
         EarnList.ItemsSource = co.Earnings.AsEnumerable().Reverse().Select(e => new EarnRow(e.Quarter, e.Est is double x ? $"{x:0.00}" : "—",
-            e.Actual is double a ? $"{a:0.00}" : "—", $"{e.SurprisePct:+0.0;-0.0}%", e.SurprisePct >= 0 ? Green : Red)).ToList();
+            e.Actual is double a ? $"{a:0.00}" : "—", $"{e.SurprisePct:+0.0;-0.0;0.0}%", e.SurprisePct >= 0 ? Green : Red)).ToList();
         DrawFinancials();
     }
 

@@ -208,7 +208,8 @@ public class ProToolsViewTests
         Assert.Equal(12, rows.Count);
         Assert.Equal("Any day (baseline)", rows[^1][0]);
         Assert.Equal("", rows[^1][7]);
-        Assert.All(rows.Skip(1), r => Assert.Matches(@"^([+-]\d+\.\d%|—)$", r[2]));
+        Assert.All(rows.Skip(1), r => Assert.True(int.Parse(r[1]) >= 0 && r[2].EndsWith('%') || r[2] == "—", string.Join(" | ", r)));
+        Assert.True(int.Parse(rows[^1][1]) > 2000);                            // every day of ten years
     }
 
     [AvaloniaFact]

@@ -135,9 +135,11 @@ public class ResearchViewTests
         Assert.True(legs[0].Long && !legs[1].Long && legs[1].Strike > legs[0].Strike);
         double cost = (legs[0].Premium - legs[1].Premium) * 100;
         var stats = Texts(Get<Control>(view, "StratStats"));
-        Assert.Contains($"${cost:N0} debit", stats);
-        Assert.Contains($"+${(legs[1].Strike - legs[0].Strike) * 100 - cost:N0}", stats);
-        Assert.Contains($"-${cost:N0}", stats);
+        // Dollars shown under each label (mid prices can end in half a cent, so within a dollar).
+        double Shown(string label, string pattern) => double.Parse(System.Text.RegularExpressions.Regex.Match(stats[stats.IndexOf(label) + 1], pattern).Groups[1].Value.Replace(",", ""));
+        Assert.InRange(Shown("NET COST", @"^\$([\d,]+) debit$") - cost, -1, 1);
+        Assert.InRange(Shown("MAX PROFIT", @"^\+\$([\d,]+)$") - ((legs[1].Strike - legs[0].Strike) * 100 - cost), -1, 1);
+        Assert.InRange(Shown("MAX LOSS", @"^-\$([\d,]+)$") - cost, -1, 1);
         var payoff = Get<Canvas>(view, "PayoffCanvas");
         await TestEnv.Until(() => payoff.Children.OfType<Line>().Count() > 10);
         Assert.Contains(payoff.Children.OfType<TextBlock>(), t => t.Text!.StartsWith("breakeven "));
