@@ -7,7 +7,7 @@ namespace TalnoVio.Desktop;
 public sealed record TradeRow(
     string Date, string Ticker, string Action,
     IBrush ActionFg, IBrush ActionBg,
-    string Amount, string Owner, string Asset, string Filed, string Symbol);
+    string Amount, string Owner, string Asset, string Filed, string? Symbol);
 
 // A labelled source link.
 public sealed record LinkRow(string Label, string Url);

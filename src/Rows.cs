@@ -8,9 +8,9 @@ namespace TalnoVio.Desktop;
 // One inbound mint claim / Credit Check result.
 public sealed record TransferRow(
     string Time, string Dir, IBrush DirFg, IBrush DirBg,
-    string Amount, string Token, bool Tradeable, string Symbol);
+    string Amount, string Token, bool Tradeable, string? Symbol);
 
 // One leader buy or sell (Whales tab feed).
 public sealed record WhaleFeedRow(
     string Time, string Wallet, string Dir, IBrush DirFg, IBrush DirBg,
-    string Amount, string Token, string Symbol);
+    string Amount, string Token, string? Symbol);

@@ -11,7 +11,7 @@ public partial class SmartMoneyView : UserControl
 {
     /// <summary>One trader row: an avatar with initials under the photo, then name and role,
     /// then a coloured status badge.</summary>
-    private Control BuildTraderRow()
+    private Control BuildLeaderRow()
     {
         // Columns are avatar, details and status; the star column takes the leftover width, so a
         // long role is trimmed rather than pushing the badge off the row.

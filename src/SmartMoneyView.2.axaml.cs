@@ -6,9 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using TalnoVio.Connectors;
 using Avalonia;
-using TalnoVio.Core;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,9 +24,6 @@ public partial class SmartMoneyView : UserControl
     private int _btcRequest;
 
     // ---- Insider buying -----------------------------------------------------
-
-    /// <summary>Kept on disk across restarts — the network read is slow, so the desk shows this first.</summary>
-    private static readonly string InsiderStorePath = Path.Combine(AppPaths.Data, "insider-buys.json");
 
     /// <summary>
     /// Recent open-market insider purchases: OpenInsider's screener first, then the bot's own
@@ -295,7 +290,6 @@ public partial class SmartMoneyView : UserControl
 
     /// <summary>Recent blocks, filtered to single transfers this large.</summary>
     private const int BigBtc = 50;
-    private bool _btcScanning;
 
     private async Task ScanBtcAsync()
     {
@@ -305,8 +299,8 @@ public partial class SmartMoneyView : UserControl
         try
         {
             // The scan runs on the thread pool; progress text is posted back to the UI thread.
-            var transfers = await Task.Run(() => BtcData.ScanBigTransfersAsync(blocksBack: 6, minBtc: BigBtc,
-                progress: new Progress<string>(s => Dispatcher.UIThread.Post(() => BtcFeedStatus.Text = s))));
+            var progress = new Progress<string>(s => BtcFeedStatus.Text = s);
+            var transfers = await Task.Run(() => BtcData.ScanBigTransfersAsync(blocksBack: 6, minBtc: BigBtc, progress: progress));
             var known = CurrentConfig.Crypto.BtcWallets.Select(w => w.Address).ToHashSet();
             BtcFeed.ItemsSource = transfers.Take(100).Select(t => new BtcTransferRow(
                 t.Time.ToString("MMM d, HH:mm"),

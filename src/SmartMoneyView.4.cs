@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using TalnoVio.Core;
 
 namespace TalnoVio.Desktop;
 

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using TalnoVio.Analysis;
 
 namespace TalnoVio.Desktop;
 
@@ -16,12 +15,6 @@ namespace TalnoVio.Desktop;
 /// </summary>
 public partial class SmartMoneyView : UserControl
 {
-    public SmartMoneyView()
-    {
-        AvaloniaXamlLoader.Load(this);
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row as a six-column grid: date, ticker, company, insider, bought, shares. All
     /// bindings are relative paths, so the row shows nothing until a DataContext with these

@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Transformation;
-using Avalonia.Shapes;
 using Avalonia.Threading;
 using TalnoVio.Sources;
 
@@ -218,7 +217,7 @@ public partial class SmartMoneyView
                 t.TxType.ToUpperInvariant(), tx, txBg, t.AmountText,
                 t.Owner, t.Asset,
                 t.Filed.ToString("MMM d"),
-                symbol: t.IsStock ? t.Ticker : null));
+                Symbol: t.IsStock ? t.Ticker : null));
         }
     }
 

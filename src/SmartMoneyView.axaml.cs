@@ -5,6 +5,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -26,12 +27,11 @@ public partial class SmartMoneyView : UserControl
     /// Copy flags are refreshed as soon as the host is set, so rows built before the host existed
     /// still show which sources are marked for copying.
     /// </summary>
-    public void SetHost(BotHost host) { _host = host; RefreshCopyFlags(); }
+    public void SetHost(BotHost? host) { _host = host; RefreshCopyFlags(); }
     public Func<string, Task>? OpenSymbol { get; set; }
 
     public Func<Task>? ConfigChanged { get; set; }
 
-    private string CacheDir { get; }
     private readonly ObservableCollection<PoliticianRow> _polVisible = new();
     private readonly ObservableCollection<TradeRow> _trades = new();
     private readonly ObservableCollection<FundRow> _funds = new();
@@ -60,6 +60,7 @@ public partial class SmartMoneyView : UserControl
     /// </summary>
     private decimal _insiderMin = 100_000m;
     private bool _insidersLoaded, _insidersLoading;
+    /// <summary>Kept on disk across restarts — the network read is slow, so the desk shows this first.</summary>
     private string InsiderStorePath => Path.Combine(CacheDir, "insider-buys-v2.json");
 
     // ---- board trades ------------------------------------------------------------
@@ -69,7 +70,6 @@ public partial class SmartMoneyView : UserControl
     private readonly ObservableCollection<WhaleRow> _btc = new();
     private bool _btcLoaded, _btcScanning;
     private decimal _btcPrice;
-    private int _btcRequest;
     private string _coin = "bitcoin";
 
     // ---- the White House -----------------------------------------------------------
@@ -90,6 +90,19 @@ public partial class SmartMoneyView : UserControl
         FundHoldings.ItemsSource = _holdings;
         WhaleList.ItemsSource = _whales;
         WhaleTransfers.ItemsSource = _transfers;
+        // Lists whose rows are built in code take their builder as the template.
+        PolList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTraderRow());
+        PolTrades.ItemTemplate = TradeRowTemplate;
+        TopPicks.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTradeRow());
+        InsiderList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEventRow());
+        ClusterList.ItemTemplate = CompactRowTemplate;
+        FundList.ItemTemplate = ManagerRowTemplate;
+        FirmList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_19.Build_12(null!));
+        FirmTrades.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildInsiderTradeRow());
+        BtcList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildWalletRow());
+        LeaderList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLeaderRow());
+        LeaderLinks.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLinkLabel());
+        ReportedList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildActivityRow());
     }
 
     /// <summary>Called by the shell when the tab is opened.</summary>
@@ -107,7 +120,7 @@ public partial class SmartMoneyView : UserControl
         // A firm list with no items source counts as not loaded.
         if (FirmSection.IsVisible && FirmList.ItemsSource == null) await LoadFirmsAsync();
         if (BtcSection.IsVisible && !_btcLoaded) await LoadBtcAsync();
-        if (BoardSection.IsVisible && !_boardLoaded) await LoadBoardAsync();
+        if (BoardSection.IsVisible && !_boardLoaded) await RefreshLeaderboardAsync();
         if (InsiderSection.IsVisible && !_insidersLoaded) await LoadInsidersAsync();
     }
 }

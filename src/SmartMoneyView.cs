@@ -37,7 +37,7 @@ public partial class SmartMoneyView : UserControl
         {
             await gate.WaitAsync();
             try { await PriceHistory.GetAsync(tk); }
-            finally { gate.Release(); done++; Dispatcher.UIThread.Post(() => Status.Text = $"Loading prices… {done}/{tickers.Count}"); }
+            finally { gate.Release(); done++; BoardStatus.Text = $"Loading prices… {done}/{tickers.Count}"; }
         }));
 
         var spy = await PriceHistory.GetAsync("SPY");
@@ -50,7 +50,7 @@ public partial class SmartMoneyView : UserControl
             if (fh == null) continue;
             // The second entry is the day after filing, the first day the trade was public. A buy
             // is kept only if both entries resolve, so both averages cover the same trades.
-            double? copy = Entry(fh, spy, t.TradeDate), fund = Entry(fh, spy, t.Filed.AddDays(1));
+            double? copy = ExcessReturn(fh, spy, t.TradeDate), fund = ExcessReturn(fh, spy, t.Filed.AddDays(1));
             if (copy is double c && fund is double f) scored.Add((p, t, c, f));
         }
 
@@ -61,15 +61,15 @@ public partial class SmartMoneyView : UserControl
             winRate: g.Count(x => x.fund > 0) * 100.0 / g.Count(),
             best: g.OrderByDescending(x => x.fund).First()))
             .OrderByDescending(x => x.fund)
-            .Select((x, i) => new LeaderboardRow(i + 1, x.p, x.buys, Signed(x.avg), SignColor(x.avg),
-                Signed(x.fund), SignColor(x.fund),
-                $"{x.winRate:0}%", $"{x.best.t.Ticker} {Signed(x.best.fund)}"))
+            .Select((x, i) => new LeaderboardRow(i + 1, x.p, x.buys, Pct(x.avg), ExcessBrush(x.avg),
+                Pct(x.fund), ExcessBrush(x.fund),
+                $"{x.winRate:0}%", $"{x.best.t.Ticker} {Pct(x.best.fund)}"))
             .ToList();
         BoardList.ItemsSource = board;
         TopPicks.ItemsSource = scored.OrderByDescending(s => s.fund).Take(40).Select(s =>
             new TopPickRow(s.p.Name, s.t.Ticker, $"bought {s.t.TradeDate:MMM d} · filed {s.t.Filed:MMM d}",
-                Signed(s.copy), SignColor(s.copy),
-                Signed(s.fund), SignColor(s.fund))).ToList();
+                Pct(s.copy), ExcessBrush(s.copy),
+                Pct(s.fund), ExcessBrush(s.fund))).ToList();
 
         // Only members with three or more buys and a positive shown return are offered for
         // copying, five at most.

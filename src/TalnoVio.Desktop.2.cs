@@ -64,7 +64,7 @@ public sealed class FundRow : Observable
 // What one holding row displays. The Status colours ride along on the row too.
 public sealed record HoldingRow(
     string Label, string Issuer, string Value, string Change, string Status,
-    IBrush StatusFg, IBrush StatusBg, string Symbol);
+    IBrush StatusFg, IBrush StatusBg, string? Symbol);
 
 public sealed class WhaleRow : Observable
 {
