@@ -9,6 +9,7 @@ using TalnoVio.Sources;
 namespace TalnoVio.Desktop.Tests;
 
 /// <summary>The Markets screen (J16-J22) as the main window joins it: SetHost with a simulated account, shown, then ActivateAsync.</summary>
+[Collection(nameof(BotHost.EnsureUserConfig))]   // these write the one user appsettings.json
 public class MarketsViewTests
 {
     /// <summary>A fresh config folder (watchlist SPY, MSFT, BTC/USD; <paramref name="prepare"/> may fill it), the view on its host, shown and activated.</summary>

@@ -8,6 +8,7 @@ namespace TalnoVio.Desktop.Tests;
 
 /// <summary>The Predictions screen (J30-J34) as the main window joins it: SetHost, shown, ActivateAsync; Kalshi and
 /// Polymarket through the web stand-in, a Kalshi DEMO account when the config holds a key.</summary>
+[Collection(nameof(BotHost.EnsureUserConfig))]   // these write the one user appsettings.json
 public class PredictionsViewTests
 {
     static async Task<PredictionsView> Open(bool kalshi = false)

@@ -7,6 +7,7 @@ namespace TalnoVio.Desktop.Tests;
 
 /// <summary>The Smart money hub (J50-J58), a PRO screen created directly behind the gate as the main window joins it:
 /// SetHost, shown, ActivateAsync; OpenSymbol to the Markets chart; ConfigChanged reloads the host from the saved config.</summary>
+[Collection(nameof(BotHost.EnsureUserConfig))]   // these write the one user appsettings.json
 public class SmartMoneyViewTests
 {
     sealed record Opened(SmartMoneyView View, List<string> Charts, string CacheDir);
