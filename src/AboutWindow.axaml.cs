@@ -16,6 +16,22 @@ public partial class AboutWindow : Window
 
     public AboutWindow() : this("") { }
 
+    public AboutWindow(string mode)
+    {
+        InitializeComponent();
+        VersionText.Text = "v" + AppInfo.Version;
+        var li = Licensing.Current;
+        LicenseText.Text = li.Effective == LicenseTier.Free ? (li.Expired ? "FREE (key expired)" : "FREE")
+            : li.Badge + " · " + li.Owner + (li.Expires is { } x ? $" · until {x:MMM d, yyyy}" : "");
+        ModeText.Text = mode.Length > 0 ? mode : "—";
+        // The install is Windows-only; elsewhere THRONE runs from where it was unpacked.
+        InstallText.Text = Installer.IsInstalled ? "Yes · " + Installer.Dir
+            : (OperatingSystem.IsWindows() ? "No · running from " : "Runs from ") + AppContext.BaseDirectory;
+        DataText.Text = BotHost.UserDataDir;
+        InstallButton.IsVisible = OperatingSystem.IsWindows() && !Installer.IsInstalled;
+        UninstallButton.IsVisible = Installer.IsInstalled;
+    }
+
     private void DragWindow(object sender, PointerPressedEventArgs e)
     {
         if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) BeginMoveDrag(e);

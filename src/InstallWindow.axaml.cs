@@ -9,6 +9,13 @@ namespace TalnoVio.Desktop;
 // First-run dialog offering to install the app. Windows-only actions.
 public partial class InstallWindow : Window
 {
+    public InstallWindow()
+    {
+        InitializeComponent();
+        Sub.Text = "Just for you, no admin rights · takes a few seconds";
+        ToolTip.SetTip(Sub, Installer.Dir);
+    }
+
     private void Install_Click(object? sender, RoutedEventArgs e)
     {
         if (!OperatingSystem.IsWindows()) return;
