@@ -23,7 +23,7 @@ public partial class BotsView : UserControl
     private static readonly IBrush Blue = B("#58A6FF");
     private static readonly IBrush Text = B("#E6EDF3");
 
-    private static readonly (Series, string, double)[] SeriesChoices =
+    private static readonly (Series Kind, string Label, double Period)[] SeriesChoices =
     {
         (Series.Price, "Price", 0),
         (Series.Sma, "SMA (simple avg)", 50),

@@ -23,21 +23,21 @@ public partial class BotsView : UserControl
         StatsPanel.Children.Clear();
         bool dca = s.Kind == StrategyKind.Dca;
         //# what it made vs what buy-and-hold would: the whole point of a bot
-        Stat(dca ? "PROFIT ON MONEY IN" : "BOT RETURN",
+        AddStat(dca ? "PROFIT ON MONEY IN" : "BOT RETURN",
             $"{r.ReturnPct:+0.0;-0.0}%", r.ReturnPct >= 0 ? Green : Red);
         //# S&P 500 for a basket, and what this ticker did for a single-name bot
-        Stat(s.Kind == StrategyKind.Basket ? "S&P 500 (SPY)" : "BUY & HOLD",
+        AddStat(s.Kind == StrategyKind.Basket ? "S&P 500 (SPY)" : "BUY & HOLD",
             $"{r.BuyHoldPct:+0.0;-0.0}%", r.BuyHoldPct >= 0 ? Green : Red);
         // EDGE is hidden for DCA because its return is profit on money put in, which does not
         // compare directly with lump-sum buy-and-hold.
-        if (!dca) Stat("EDGE", $"{r.EdgePct:+0.0;-0.0} pts", r.EdgePct >= 0 ? Green : Red);
-        Stat(dca ? "BUYS" : "TRADES", r.Trades.ToString(), Text);
+        if (!dca) AddStat("EDGE", $"{r.EdgePct:+0.0;-0.0} pts", r.EdgePct >= 0 ? Green : Red);
+        AddStat(dca ? "BUYS" : "TRADES", r.Trades.ToString(), Text);
         if (!double.IsNaN(r.WinRatePct))
-            Stat("WIN RATE", $"{r.WinRatePct:0}%", r.WinRatePct >= 50 ? Green : Amber);
+            AddStat("WIN RATE", $"{r.WinRatePct:0}%", r.WinRatePct >= 50 ? Green : Amber);
         if (!double.IsNaN(r.AvgTradePct))
-            Stat("AVG TRADE", $"{r.AvgTradePct:+0.00;-0.00}%", r.AvgTradePct >= 0 ? Green : Red);
-        Stat("MAX DRAWDOWN", $"{r.MaxDrawdownPct:0.0}%", Red);
-        if (!dca && s.Kind == StrategyKind.Rules) Stat("TIME IN MARKET", $"{r.ExposurePct:0}%", Text);
+            AddStat("AVG TRADE", $"{r.AvgTradePct:+0.00;-0.00}%", r.AvgTradePct >= 0 ? Green : Red);
+        AddStat("MAX DRAWDOWN", $"{r.MaxDrawdownPct:0.0}%", Red);
+        if (!dca && s.Kind == StrategyKind.Rules) AddStat("TIME IN MARKET", $"{r.ExposurePct:0}%", Text);
 
         //# the fair sentence: when a bot underperforms a hold, say so
         BtNote.Text = $"{r.Symbol} · {r.From:MMM d, yyyy} – {r.To:MMM d, yyyy} · "
@@ -47,10 +47,7 @@ public partial class BotsView : UserControl
 
         // Newest trades first, capped at 200 rows to keep the list light.
         TradeList.ItemsSource = r.TradeList.AsEnumerable().Reverse().Take(200)
-            .Select(t => new BtTradeRow(
-                t.Date.ToString("MMM d, yyyy"), t.Side, $"${t.Price:0.00}", $"${t.Shares * t.Price:0.00}",
-                t.PnlPct is { } p ? $"{p:+0.00;-0.00}%" : "",
-                t.PnlPct is > 0 ? Green : t.Side == "BUY" ? Blue : Text))
+            .Select(t => RowOf(t, dca))
             .ToList();
         DrawEquity();
     }
@@ -64,8 +61,8 @@ public partial class BotsView : UserControl
         // Also returns on a canvas too small for the fixed margins to leave a usable plot area.
         if (w < 100 || h < 60) return;                              //# not laid out yet
 
-        var bot = r.Equity.Select(p => (p.Time, V: (p.Value - 1) * 100)).ToList();      //# % vs start
-        var bnh = r.BuyHold.Select(p => (p.Time, V: (p.Value - 1) * 100)).ToList();
+        var bot = r.Equity.Select(p => (Time: p.Date, V: (p.Value - 1) * 100)).ToList();      //# % vs start
+        var bnh = r.BuyHold.Select(p => (Time: p.Date, V: (p.Value - 1) * 100)).ToList();
 
         // Both lines share one scale, and 0 is always inside it so the 0% gridline is on the chart
         // even when every value is above or below zero.
@@ -166,7 +163,7 @@ public partial class BotsView : UserControl
             {
                 var (s, i) = x;
                 var b = results?.GetValueOrDefault(i);
-                string perf, tint;
+                string perf; IBrush tint;
                 if (b is null)
                 {
                     perf = "Press ▶ Compare all to backtest.";

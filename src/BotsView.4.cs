@@ -46,7 +46,7 @@ public partial class BotsView : UserControl
 
     private void OnToggleCopy(string addr, bool on)
     {
-        UpdateFollowed(l =>
+        SaveTraders(l =>
         {
             // Every followed entry with the address is updated, so duplicates stay consistent.
             foreach (var f in l.Where(t => t.Address == addr))
@@ -56,7 +56,7 @@ public partial class BotsView : UserControl
 
     private void OnToggleAlerts(string addr, bool on)
     {
-        UpdateFollowed(l =>
+        SaveTraders(l =>
         {
             foreach (var f in l.Where(t => t.Address == addr))
                 f.Alerts = on;
@@ -106,7 +106,7 @@ public partial class BotsView : UserControl
         PilotApproveButton.IsEnabled = false;
         await Autopilot.ApproveAsync(_host, _pilotRunIndex);
         PilotApproveButton.IsEnabled = true;
-        await ShowPilotAsync();
+        await LoadPilotAsync();
     }
 
     private async void OnPilotRun(object? sender, RoutedEventArgs e)
@@ -126,7 +126,7 @@ public partial class BotsView : UserControl
         // Any earlier run selection is dropped, since the run list has changed; approve then does
         // nothing until a run is chosen again.
         _pilotRunIndex = -1;
-        await ShowPilotAsync();
+        await LoadPilotAsync();
     }
 
         private async void OnScan(object? sender, RoutedEventArgs e)

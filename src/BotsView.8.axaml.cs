@@ -11,11 +11,6 @@ namespace TalnoVio.Desktop;
 
 public partial class BotsView : UserControl
 {
-    public BotsView()
-    {
-        InitializeComponent();
-    }
-
     // Row of the scan results list.
     private Control BuildScanRow()
     {

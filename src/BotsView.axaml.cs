@@ -3,7 +3,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using TalnoVio.Api;
 using TalnoVio.Strategies;
 
 namespace TalnoVio.Desktop;
@@ -31,7 +30,7 @@ public partial class BotsView : UserControl
     /// Redraw the equity curve whenever the canvas is resized, since the drawing depends on its
     /// size.
     /// </summary>
-    public BotsView() { InitializeComponent(); EquityCanvas.SizeChanged += (_, _) => DrawEquity(); }
+    public BotsView() { InitializeComponent(); JoinTemplates(); EquityCanvas.SizeChanged += (_, _) => DrawEquity(); }
 
     public void SetHost(BotHost? host)
     {
@@ -70,7 +69,7 @@ public partial class BotsView : UserControl
         ScanSection.IsVisible = rb == ScanTab;
         TraderSection.IsVisible = rb == TraderTab;
         PilotSection.IsVisible = rb == PilotTab;
-        if (PilotSection.IsVisible) _ = ShowPilotAsync();
+        if (PilotSection.IsVisible) _ = LoadPilotAsync();
         if (TraderSection.IsVisible) _ = LoadTradersAsync();
         // The library list is built once, on first show, while ItemsSource is still null.
         if (LibrarySection.IsVisible && LibList.ItemsSource is null) ShowLibrary(null);

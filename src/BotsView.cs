@@ -129,7 +129,7 @@ namespace TalnoVio.Desktop
             {
                 Log.Info($"🧠 Autopilot turned ON ({(p.AutoExecute ? "trades automatically" : "suggest only")}, ${p.Budget:N0} budget, {_host?.ModeLabel ?? "current"} mode).");
             }
-            ShowPilotAsync();
+            LoadPilotAsync();
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace TalnoVio.Desktop
             s.RealizedPnl = 0;
             Autopilot.Save(s);
             Log.Info("🧠 Autopilot resumed (loss counter reset).");
-            ShowPilotAsync();
+            LoadPilotAsync();
         }
         private void PilotHistory_Selected(object? sender, SelectionChangedEventArgs e)
         {
@@ -297,11 +297,11 @@ namespace TalnoVio.Desktop
             // The columns are: left series, left period, operator, right series, right period,
             // remove button.
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("190,80,130,190,90,Auto"), ColumnSpacing = 6 };
-            var leftSeries = SeriesPicker(false, c.Left);
-            var leftPeriod = PeriodBox(c.Left);
+            var leftSeries = BuildSeriesBox(false, c.Left);
+            var leftPeriod = BuildPeriodBox(c.Left);
             var op = new ComboBox { ItemsSource = OpNames, SelectedIndex = (int)c.Op, HorizontalAlignment = HorizontalAlignment.Stretch };
-            var rightSeries = SeriesPicker(true, c.Right);
-            var rightPeriod = PeriodBox(c.Right);
+            var rightSeries = BuildSeriesBox(true, c.Right);
+            var rightPeriod = BuildPeriodBox(c.Right);
             var remove = new Button { Content = "✕", Padding = new Thickness(8, 2), Foreground = Red, Background = Brushes.Transparent };
             WireOperand(leftSeries, leftPeriod, c.Left);
             WireOperand(rightSeries, rightPeriod, c.Right);
@@ -338,7 +338,7 @@ namespace TalnoVio.Desktop
         }
 
         private static bool NeedsPeriod(Series k) =>
-            k is not (Series.Price or Series.High or Series.Low or Series.Volume);
+            k is not (Series.Price or Series.Volume);
 
         private void AddEntry_Click(object? sender, RoutedEventArgs e)
         {

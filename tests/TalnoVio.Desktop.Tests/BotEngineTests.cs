@@ -4,6 +4,7 @@ using TalnoVio.Strategies;
 namespace TalnoVio.Desktop.Tests;
 
 /// <summary>The bot as the program joins it: BotHost.Create with no keys (the simulated account), its sources and engine.</summary>
+[Collection(nameof(Autopilot))]   // autopilot.json and its one-run-at-a-time lock, shared with BotsViewTests
 public class BotEngineTests
 {
     const string Vitalik = "0xd8dA6BF26964aF9D7eEd9e03E53415D37aA96045";
