@@ -118,10 +118,10 @@ public partial class FastCashView : UserControl
 
     // ── plan ──
     CashNeeds Have() =>
-        (HasLeave.IsChecked == true ? CashNeeds.Leave : 0) | (HasCar.IsChecked == true ? CashNeeds.Car : 0) |
-        (HasComputer.IsChecked == true ? CashNeeds.Computer : 0) | (HasStuff.IsChecked == true ? CashNeeds.Stuff : 0) |
+        (HasLeave.IsChecked == true ? CashNeeds.LeaveHome : 0) | (HasCar.IsChecked == true ? CashNeeds.Car : 0) |
+        (HasComputer.IsChecked == true ? CashNeeds.Computer : 0) | (HasStuff.IsChecked == true ? CashNeeds.StuffToSell : 0) |
         (HasSkill.IsChecked == true ? CashNeeds.Skill : 0) | (HasPets.IsChecked == true ? CashNeeds.Pets : 0) |
-        (HasHealth.IsChecked == true ? CashNeeds.Health : 0) | (HasMoney.IsChecked == true ? CashNeeds.Money : 0);
+        (HasHealth.IsChecked == true ? CashNeeds.Healthy18 : 0) | (HasMoney.IsChecked == true ? CashNeeds.Money : 0);
 
     void Inputs_Changed(object? sender, RoutedEventArgs e) => ShowPlan();
 

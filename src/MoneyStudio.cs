@@ -164,6 +164,12 @@ public static class MoneyStudio
             return (aiff, script.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length / 2.6);
         }
         var wav = Path.Combine(dir, "voice.wav");
+        if (OperatingSystem.IsLinux())
+        {
+            // espeak-ng (Debian package espeak-ng) reads the script file and writes the WAV itself.
+            await RunAsync("espeak-ng", $"-w \"{wav}\" -f \"{txt}\"");
+            return (wav, WavSeconds(wav));
+        }
         // Every value embedded in a single-quoted PowerShell string has its ' doubled. The script
         // text is read from a file rather than inlined, so its quotes and newlines never reach the
         // command line.
@@ -176,8 +182,8 @@ public static class MoneyStudio
 
     public static string[] Voices()
     {
-        // Outside Windows the voice name is not used, because macOS 'say' runs with its default
-        // voice.
+        // Outside Windows the voice name is not used, because macOS 'say' and Linux espeak-ng run
+        // with their default voice.
         if (!OperatingSystem.IsWindows()) return ["Default"];
         return ["Microsoft David Desktop", "Microsoft Zira Desktop"];
     }

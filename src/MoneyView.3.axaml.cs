@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
-using TalnoVio.Models;
-using TalnoVio.Services;
 using TalnoVio.Strategies;
 using System;
 using System.Collections.Generic;
@@ -17,44 +15,6 @@ namespace TalnoVio.Desktop;
 
 public partial class MoneyView : UserControl
 {
-    public async Task Init(BotHost host)
-    {
-        _host = host;
-
-        // AI is optional: the button stays greyed with instructions until a key exists.
-        AiWriteButton.IsEnabled = AiKey != null;
-        ToolTip.SetTip(AiWriteButton, AiKey != null ? "Claude writes a punchy script from the facts" : "Add an Anthropic key in Settings → AI research");
-        // The ffmpeg help panel is shown only while no ffmpeg executable can be found.
-        FfmpegPanel.IsVisible = MoneyStudio.FindFfmpeg() == null;
-        if (_stories.Count == 0) await LoadStoriesAsync();
-    }
-
-    // --- 2. The script ----------------------------------------------------
-
-    private async void AiWrite_Click(object? sender, RoutedEventArgs e)
-    {
-        // The button is only enabled when a key exists, but a missing story still lands here, so
-        // both cases get the same prompt.
-        if (_story == null || AiKey is not string key)
-        {
-            StatusText.Text = "Pick a story first.";
-            return;
-        }
-        StatusText.Text = "Claude is writing the script…";
-        AiWriteButton.IsEnabled = false;
-        try
-        {
-            var script = await MoneyStudio.AiScriptAsync(key, AiModel, _story);
-            Fill(script);
-            StatusText.Text = "Script written - edit anything, then Make video.";
-        }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or TaskCanceledException)
-        {
-            StatusText.Text = ex.Message;
-        }
-        finally { AiWriteButton.IsEnabled = true; }
-    }
-
     // --- 3. The video -----------------------------------------------------
 
     private async void MakeVideo_Click(object? sender, RoutedEventArgs e)

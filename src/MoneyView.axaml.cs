@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -27,9 +28,43 @@ public partial class MoneyView : UserControl
     public MoneyView()
     {
         InitializeComponent();
+        var n = NameScope.GetNameScope(this)!;
+        StatusText = n.Get<TextBlock>(nameof(StatusText)); MakeMsg = n.Get<TextBlock>(nameof(MakeMsg)); AffMsg = n.Get<TextBlock>(nameof(AffMsg)); OutMsg = n.Get<TextBlock>(nameof(OutMsg));
+        ViralTab = n.Get<RadioButton>(nameof(ViralTab)); ShortsTab = n.Get<RadioButton>(nameof(ShortsTab)); PostsTab = n.Get<RadioButton>(nameof(PostsTab));
+        AffTab = n.Get<RadioButton>(nameof(AffTab)); OutreachTab = n.Get<RadioButton>(nameof(OutreachTab));
+        ViralSection = n.Get<DockPanel>(nameof(ViralSection)); ShortsSection = n.Get<Grid>(nameof(ShortsSection)); PostsSection = n.Get<Border>(nameof(PostsSection));
+        AffSection = n.Get<Grid>(nameof(AffSection)); OutreachSection = n.Get<Grid>(nameof(OutreachSection)); FfmpegPanel = n.Get<Border>(nameof(FfmpegPanel));
+        GoogleTrendList = n.Get<ListBox>(nameof(GoogleTrendList)); RedditList = n.Get<ListBox>(nameof(RedditList)); TwitsList = n.Get<ListBox>(nameof(TwitsList));
+        WikiList = n.Get<ListBox>(nameof(WikiList)); StoryList = n.Get<ListBox>(nameof(StoryList)); PostList = n.Get<ListBox>(nameof(PostList));
+        CustomTopic = n.Get<TextBox>(nameof(CustomTopic)); TitleBox = n.Get<TextBox>(nameof(TitleBox)); ScriptBox = n.Get<TextBox>(nameof(ScriptBox));
+        DescBox = n.Get<TextBox>(nameof(DescBox)); TagsBox = n.Get<TextBox>(nameof(TagsBox)); AffTag = n.Get<TextBox>(nameof(AffTag));
+        AffProduct = n.Get<TextBox>(nameof(AffProduct)); AffUrl = n.Get<TextBox>(nameof(AffUrl)); AffText = n.Get<TextBox>(nameof(AffText));
+        OutType = n.Get<TextBox>(nameof(OutType)); OutCity = n.Get<TextBox>(nameof(OutCity)); OutBiz = n.Get<TextBox>(nameof(OutBiz)); OutEmail = n.Get<TextBox>(nameof(OutEmail));
+        OutOffer = n.Get<TextBox>(nameof(OutOffer)); OutSender = n.Get<TextBox>(nameof(OutSender)); OutSubject = n.Get<TextBox>(nameof(OutSubject)); OutBody = n.Get<TextBox>(nameof(OutBody));
+        AiWriteButton = n.Get<Button>(nameof(AiWriteButton)); MakeButton = n.Get<Button>(nameof(MakeButton));
+        VoiceBox = n.Get<ComboBox>(nameof(VoiceBox)); Preview = n.Get<Image>(nameof(Preview));
+        // The row builders of MoneyView.4.axaml.cs as the lists' templates.
+        Resources["TrendTemplate"] = new FuncDataTemplate<TrendRow>((_, _) => BuildMoverRow());
+        StoryList.ItemTemplate = new FuncDataTemplate<Story>((_, _) => BuildStoryHeader());
+        PostList.ItemTemplate = new FuncDataTemplate<PostRow>((_, _) => BuildCardRow());
         VoiceBox.ItemsSource = MoneyStudio.Voices();
         VoiceBox.SelectedIndex = 0;
     }
+
+    // The 43 controls the code-built layout (MoneyView.cs) registers by name.
+#nullable disable
+    internal TextBlock StatusText, MakeMsg, AffMsg, OutMsg;
+    internal RadioButton ViralTab, ShortsTab, PostsTab, AffTab, OutreachTab;
+    internal DockPanel ViralSection;
+    internal Grid ShortsSection, AffSection, OutreachSection;
+    internal Border PostsSection, FfmpegPanel;
+    internal ListBox GoogleTrendList, RedditList, TwitsList, WikiList, StoryList, PostList;
+    internal TextBox CustomTopic, TitleBox, ScriptBox, DescBox, TagsBox, AffTag, AffProduct, AffUrl, AffText;
+    internal TextBox OutType, OutCity, OutBiz, OutEmail, OutOffer, OutSender, OutSubject, OutBody;
+    internal Button AiWriteButton, MakeButton;
+    internal ComboBox VoiceBox;
+    internal Image Preview;
+#nullable restore
 
     /// <summary>
     /// Before ActivateAsync sets the host, the cache falls back to a folder under the user data
@@ -45,7 +80,12 @@ public partial class MoneyView : UserControl
     public async Task ActivateAsync(BotHost host)
     {
         _host = host;
-        await LoadStoriesAsync();
+        // AI is optional: the button stays greyed with instructions until a key exists.
+        AiWriteButton.IsEnabled = AiKey != null;
+        ToolTip.SetTip(AiWriteButton, AiKey != null ? "Claude writes a punchy script from the facts" : "Add an Anthropic key in Settings → AI research");
+        // The ffmpeg help panel is shown only while no ffmpeg executable can be found.
+        FfmpegPanel.IsVisible = MoneyStudio.FindFfmpeg() == null;
+        if (_stories.Count == 0) await LoadStoriesAsync();
     }
 
     private async Task LoadStoriesAsync()
@@ -114,11 +154,11 @@ public partial class MoneyView : UserControl
             l.ItemTemplate = stockTemplate;
         // All five feeds start here before the first await, so they download at the same time and
         // the total wait is about the slowest feed, not the sum of all five.
-        var g = SafeLoad(TrendsData.GoogleTrendsAsync);
-        var rS = SafeLoad(() => TrendsData.RedditTickersAsync());
-        var rv = SafeLoad(() => TrendsData.RedditTickersAsync(wallStreetBets: true));
-        var st = SafeLoad(TrendsData.StockTwitsAsync);
-        var w = SafeLoad(TrendsData.WikipediaAsync);
+        var g = SafeFetchAsync(TrendsData.GoogleTrendsAsync);
+        var rS = SafeFetchAsync(() => TrendsData.RedditTickersAsync(false));
+        var rv = SafeFetchAsync(() => TrendsData.RedditTickersAsync(true));
+        var st = SafeFetchAsync(TrendsData.StockTwitsAsync);
+        var w = SafeFetchAsync(TrendsData.WikipediaAsync);
         GoogleTrendList.ItemsSource = await g;
         RedditList.ItemsSource = await rS;
         // The StockTwits list gets at most 10 wallstreetbets tickers appended after it, so
@@ -193,7 +233,7 @@ public partial class MoneyView : UserControl
         StatusText.Text = "🤖 AI is writing + researching your script (10-30s)…";
         try
         {
-            var script = await MoneyStudio.LlmScriptAsync(key, AiModel, story, CancellationToken.None);
+            var script = await MoneyStudio.AiScriptAsync(key, AiModel, story);
             Fill(script);
             StatusText.Text = "🤖 Script written - press Make video.";
         }
@@ -205,41 +245,6 @@ public partial class MoneyView : UserControl
     }
 
     // ================= shorts: make the video =================
-
-    private async void Make_Click(object? sender, RoutedEventArgs e)
-    {
-        var script = new ShortScript(TitleBox.Text ?? "", ScriptBox.Text ?? "", DescBox.Text ?? "", TagsBox.Text ?? "");
-        // Fewer than 10 characters counts as empty, so a stray word or whitespace doesn't start a
-        // render.
-        if (script.Script.Length < 10) { StatusText.Text = "The script is empty - write or pick one first."; return; }
-        var ffmpeg = MoneyStudio.FindFfmpeg();
-        if (ffmpeg == null)
-        {
-            MakeMsg.Text = "Video needs ffmpeg (free). The script box above still gives you an AI video to paste into CapCut.";
-            FfmpegPanel.IsVisible = true;
-            return;
-        }
-        MakeButton.IsEnabled = false;
-        MakeMsg.Text = "🎞 Rendering… (20-60s)";
-        MakeMsg.Foreground = Muted;
-        try
-        {
-            // If no voice is selected, the first voice is used. The ticker is null when no story
-            // is set.
-            var (mp4, image) = await MoneyStudio.MakeShortAsync(script, (VoiceBox.SelectedItem as VoiceOption) ?? MoneyStudio.Voices()[0], _story?.Ticker);
-            _lastVideo = mp4;
-            // The preview only updates when the image file exists. Otherwise the old preview
-            // stays.
-            if (File.Exists(image)) Preview.Source = new Bitmap(image);
-            MakeMsg.Text = $"✅ Video ready -> {mp4}";
-        }
-        catch (Exception ex)
-        {
-            MakeMsg.Text = $"Render failed: {ex.Message}";
-            MakeMsg.Foreground = Red;
-        }
-        finally { MakeButton.IsEnabled = true; }
-    }
 
     private void OpenFolder_Click(object? sender, RoutedEventArgs e)
     {

@@ -169,7 +169,7 @@ public partial class MoneyView : UserControl
                         Label("3 · MAKE THE VIDEO"),
                         new TextBlock { Text = "Voice", FontSize = 12 },
                         Named(new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch }, "VoiceBox"),
-                        Named(Wide(Btn("go", "🎬 Make video (1080×1920)", Make_Click)), "MakeButton"),
+                        Named(Wide(Btn("go", "🎬 Make video (1080×1920)", MakeVideo_Click)), "MakeButton"),
                         Named(new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap }, "MakeMsg"),
                         Named(new Border
                         {

@@ -5,9 +5,10 @@ using Avalonia.Headless;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The headless test application: the program's own App (App.axaml's brushes and styles).</summary>
+/// <summary>The headless test application: the program's own App (App.axaml's brushes and styles), drawn with Skia so that
+/// bitmaps the program renders itself (the Money studio's video slides) are real pictures.</summary>
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
