@@ -11,7 +11,7 @@ namespace TalnoVio.Desktop.Tests;
 /// The Bots screen (J61-J68) as the main window joins it, behind the licence gate: SetHost with a
 /// simulated account, shown, ActivateAsync, and ConfigChanged reloading the host from the saved config.
 /// </summary>
-[Collection(nameof(Autopilot))]
+[Collection(nameof(BotHost.EnsureUserConfig))]   // the user appsettings.json and autopilot.json, shared with other view tests
 public class BotsViewTests : IDisposable
 {
     /// <summary>Each test leaves autopilot.json as it found it: absent.</summary>
