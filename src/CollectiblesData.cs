@@ -52,7 +52,7 @@ public static partial class CollectiblesData
 
     private static long LongAt(JsonArray a, int i) => a[i] is JsonValue v && v.TryGetValue<long>(out var n) ? n : -1;
 
-    private static async Task<List<CardRow>> TcgdexAsync(string query, IBrush up, IBrush down, IBrush flat)
+    public static async Task<List<CardRow>> PokemonAsync(string query, IBrush up, IBrush down, IBrush flat)
     {
         string q = query.Trim();
         // name:"..." search syntax carries over; otherwise the whole query is the name.
@@ -462,26 +462,29 @@ public static partial class CollectiblesData
         double? cap = D(n["market_cap"]?["usd"]);
         // The NFT row's Id is the CoinGecko collection id, which PriceOfAsync passes back for
         // re-pricing.
-        CardRow result = new() { Id = id };
-        result.Name = n["name"]?.ToString() ?? id;
-        result.Game = "NFT";
-        result.Set = $"{n["asset_platform_id"]} · {(D(n["total_supply"]) ?? 0):N0} items · {(D(n["number_of_unique_addresses"]) ?? 0):N0} owners";
-        result.Rarity = floorNative is not null ? $"Floor {floorNative:0.###} {sym}" : "";
-        result.Price = floor is not null ? $"${floor:N0}" : "—";
-        result.PriceValue = floor ?? 0;
-        result.Trend = change24 is not null ? $"{change24:+0.0;-0.0}% 24h" : "";
-        result.TrendPct = change24;
-        result.Url = n["links"]?["homepage"]?.ToString() is { Length: > 0 } h ? h : $"https://www.coingecko.com/en/nft/{id}";
-        result.ImageUrl = n["image"]?["small"]?.ToString() ?? "";
-        result.LargeImageUrl = n["image"]?["small_2x"]?.ToString() ?? n["image"]?["small"]?.ToString() ?? "";
-        result.PriceLines = new[]
+        CardRow result = new()
         {
-            floor is not null ? $"Floor (cheapest listing): ${floor:N2}{(floorNative is not null ? $" = {floorNative:0.####} {sym}" : "")}" : "",
-            change24 is not null ? $"Floor change: {change24:+0.0;-0.0}% in 24h" : "",
-            vol24 is not null ? $"Traded in 24h: ${vol24:N0}" : "",
-            cap is not null ? $"Collection value (floor × supply): ${cap:N0}" : "",
-            "NFT floors swing wildly and can go to zero; most collections are hard to sell quickly.",
-        }.Where(s => s.Length > 0).ToList();
+            Id = id,
+            Name = n["name"]?.ToString() ?? id,
+            Game = "NFT",
+            Set = $"{n["asset_platform_id"]} · {(D(n["total_supply"]) ?? 0):N0} items · {(D(n["number_of_unique_addresses"]) ?? 0):N0} owners",
+            Rarity = floorNative is not null ? $"Floor {floorNative:0.###} {sym}" : "",
+            Price = floor is not null ? $"${floor:N0}" : "—",
+            PriceValue = floor ?? 0,
+            Trend = change24 is not null ? $"{change24:+0.0;-0.0}% 24h" : "",
+            TrendPct = change24,
+            Url = n["links"]?["homepage"]?.ToString() is { Length: > 0 } h ? h : $"https://www.coingecko.com/en/nft/{id}",
+            ImageUrl = n["image"]?["small"]?.ToString() ?? "",
+            LargeImageUrl = n["image"]?["small_2x"]?.ToString() ?? n["image"]?["small"]?.ToString() ?? "",
+            PriceLines = new[]
+            {
+                floor is not null ? $"Floor (cheapest listing): ${floor:N2}{(floorNative is not null ? $" = {floorNative:0.####} {sym}" : "")}" : "",
+                change24 is not null ? $"Floor change: {change24:+0.0;-0.0}% in 24h" : "",
+                vol24 is not null ? $"Traded in 24h: ${vol24:N0}" : "",
+                cap is not null ? $"Collection value (floor × supply): ${cap:N0}" : "",
+                "NFT floors swing wildly and can go to zero; most collections are hard to sell quickly.",
+            }.Where(s => s.Length > 0).ToList(),
+        };
         lock (NftCache) NftCache[id] = (DateTime.Now, result);
         return result;
     }

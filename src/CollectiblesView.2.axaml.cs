@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using TalnoVio.Desktop.Services;
 
 namespace TalnoVio.Desktop
 {

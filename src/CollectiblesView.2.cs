@@ -87,23 +87,6 @@ public partial class CollectiblesView : UserControl
     }
 
     // -------- card price alerts: a threshold you set, checked once per cycle while THRONE is open --------
-    private sealed record CardAlert
-    {
-        public string Game { get; set; } = "";
-        public string CardId { get; set; } = "";
-        public string Name { get; set; } = "";
-        public double Target { get; set; }
-        public bool Above { get; set; }
-        public DateTime? LastChecked { get; set; }
-        /// <summary>
-        /// Both directions are encoded, so one card can hold a high and a low alert with distinct
-        /// ids. Adding the same direction twice gives two entries with the same id, and removing by
-        /// id drops both.
-        /// </summary>
-        public string Id => Game + ":" + CardId + ":" + (Above ? "hi" : "lo");
-    }
-    private sealed record CardAlertRow(string Id, string Text);
-
     private static string CardAlertPath => Path.Combine(BotHost.UserDataDir, "card-alerts.json");
     private static List<CardAlert> LoadCardAlerts()
     {

@@ -11,8 +11,6 @@ namespace TalnoVio.Desktop;
 
 public partial class CollectiblesView : UserControl
 {
-    public CollectiblesView() { AvaloniaXamlLoader.Load(this); }
-
     private Control BuildTechRow()
     {
         var root = new StackPanel

@@ -166,7 +166,7 @@ public partial class CollectiblesView
     {
         ShowTech();
         // The rare-console rows are static, so they are built only on the first load.
-        if (TechList.ItemsSource == null)
+        if (RareConsoleList.ItemsSource == null)
         {
             // Rare console rows (links only, no scraping)
             RareConsoleList.ItemTemplate = (Avalonia.Controls.Templates.IDataTemplate)Resources["RareRow"];
@@ -315,10 +315,13 @@ public partial class CollectiblesView
         StatusText.Text = $"Added {name} to My collection - set what you paid and what it's worth there.";
     }
 
+    /// <summary>Client for the sneaker news feeds.</summary>
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20), DefaultRequestHeaders = { { "User-Agent", "TalnoVio/1.0 (personal desktop app)" } } };
+
     private async Task LoadSneakersAsync()
     {
         if (SneakerSites.ItemsSource == null)
-            SneakerSites.ItemsSource = SneakerSitesList.Select(s => new DropRow(s.Name, s.Note, s.Url)).ToList();
+            SneakerSites.ItemsSource = SneakerSitesList.Select(s => new DropRow(s.Title, s.Group, s.Url)).ToList();
         ShowSneakers(_sneakers);   // grid is up immediately, news loads behind it
 
         if (SneakerNews.ItemsSource != null) return;
@@ -346,7 +349,7 @@ public partial class CollectiblesView
                     // An unparseable pubDate leaves the time at DateTime.MinValue, so those
                     // stories sort to the bottom of the newest-first list.
                     DateTime.TryParse(date, out var when);
-                    return new SneakerNewsRow(f.Name, Child("title"), date, Child("link"), when);
+                    return new SneakerNewsRow(Child("title"), f.Name, date, Child("link"), when);
                 }).Where(s => s.Title.Length > 0));
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Xml.XmlException) { }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -35,7 +36,12 @@ public partial class CollectiblesView : UserControl
     public CollectiblesView()
     {
         InitializeComponent();
-        DropList.ItemsSource = RestockMonitor.DropSites.Select(d => new DropRow(d.Name, d.Url, d.Note)).ToList();
+        Resources["RareRow"] = BuildRareRowTemplate();
+        WatchList.ItemTemplate = new FuncDataTemplate<RestockRow>((_, _) => BuildWatchRow());
+        TechList.ItemTemplate = new FuncDataTemplate<TechRow>((_, _) => BuildTechRow());
+        CardGrid.ItemTemplate = new FuncDataTemplate<CardRow>((_, _) => BuildCardTile());
+        CollList.ItemTemplate = new FuncDataTemplate<CollRow>((_, _) => BuildCollectionRow());
+        DropList.ItemsSource = RestockMonitor.DropSites.Select(d => new DropRow(d.Name, d.Note, d.Url)).ToList();
         try
         {
             // A corrupt collection file is treated as empty instead of stopping the view from
@@ -176,8 +182,8 @@ public partial class CollectiblesView : UserControl
         }
         finally { _checking = false; }
         // An item in active drop mode is due every minute regardless of its own interval; once
-        // DropModeUntil passes it falls back to x.Interval without any reset.
-        static TimeSpan DueInterval(WatchItem x) => x.DropModeUntil is { } d && d > DateTime.Now ? TimeSpan.FromMinutes(1) : x.Interval;
+        // DropModeUntil passes it falls back to its own poll interval without any reset.
+        static TimeSpan DueInterval(WatchItem x) => x.DropModeUntil is { } d && d > DateTime.Now ? TimeSpan.FromMinutes(1) : PollInterval(x);
     }
 
     private async Task CheckOneAsync(WatchItem w, bool notify)

@@ -68,9 +68,9 @@ public sealed class MusicPanel : Border
         // Each button sends a system media key, so it acts on whatever player is active, not only
         // the chosen service.
         foreach (var (g, key, tip) in new[] {
-            ("⏮", MediaKeys.K.Previous, "Previous"), ("⏯", MediaKeys.K.PlayPause, "Play / pause"),
-            ("⏭", MediaKeys.K.Next, "Next"), ("🔉", MediaKeys.K.VolumeDown, "Volume down"),
-            ("🔊", MediaKeys.K.VolumeUp, "Volume up"), ("🔇", MediaKeys.K.Mute, "Mute") })
+            ("⏮", MediaKeys.K.Prev, "Previous"), ("⏯", MediaKeys.K.PlayPause, "Play / pause"),
+            ("⏭", MediaKeys.K.Next, "Next"), ("🔉", MediaKeys.K.VolDown, "Volume down"),
+            ("🔊", MediaKeys.K.VolUp, "Volume up"), ("🔇", MediaKeys.K.Mute, "Mute") })
         {
             var b = new Button { Content = g, FontSize = g == "⏯" ? 20 : 16, Padding = new Thickness(g == "⏯" ? 16 : 11, 6) };
             b.Classes.Add(g == "⏯" ? "go" : "btn");

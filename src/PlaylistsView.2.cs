@@ -37,6 +37,32 @@ public partial class PlaylistsView : UserControl
         PlStats.Children.Add(panel);
     }
 
+    /// <summary>A headline figure of the selected playlist: the value large in its colour, its label below.</summary>
+    private static Control StatChip(string value, string label, IBrush fg) => new StackPanel
+    {
+        Margin = new Thickness(0, 4, 26, 4),
+        Children =
+        {
+            new TextBlock { Text = value, FontSize = 20, FontWeight = FontWeight.Bold, Foreground = fg },
+            new TextBlock { Text = label, FontSize = 10.5, Foreground = Muted },
+        }
+    };
+
+    /// <summary>The playlist's last month, year and three years and the S&amp;P 500's year, then its growth chart.</summary>
+    private async Task LoadStatsAsync(Playlist p)
+    {
+        _stats = null;
+        var s = await PlaylistsData.StatsAsync(p);
+        // Another playlist may have been picked while this one loaded.
+        if (_sel != p) return;
+        _stats = s;
+        AddStat("1 MONTH", s.Ret1M);
+        AddStat("1 YEAR", s.Ret1Y);
+        AddStat("3 YEARS", s.Ret3Y);
+        AddStat("S&P 500 · 1 YEAR", s.SpyRet1Y);
+        DrawPlaylist();
+    }
+
     private void Delete_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         var p = _sel;
@@ -99,6 +125,12 @@ public partial class PlaylistsView : UserControl
 
     // ---- WHAT-IF MACHINE -------------------------------------------
 
+    /// <summary>The playlists TmWhat lists, in its order.</summary>
+    private List<Playlist> Playlists => AllPlaylists().ToList();
+
+    /// <summary>Days back to the date TmWhen names (its Tag is the years).</summary>
+    private int _tmDays => (int)(DateTime.Today - DateTime.Today.AddYears(-int.Parse((string)((ComboBoxItem)TmWhen.SelectedItem!).Tag!))).TotalDays;
+
     private async void TimeMachine_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         TmResult.Text = "Looking that far back…";
@@ -108,18 +140,17 @@ public partial class PlaylistsView : UserControl
 
         decimal? pnl;
         List<HistoryBar> hb;
-        if (TmWhat.SelectedIndex > 0)
+        var tk = (TmTicker.Text ?? "").Trim();
+        if (tk.Length > 0)
         {
-            var tk = (TmTicker.Text ?? "").Trim();
-            if (tk.Length == 0) { TmResult.Text = "Type a ticker first."; return; }
             pnl = await MarketData.GetPnlAsync(tk, (DateTimeOffset?)null, (TmWhen.SelectedItem as ComboBoxItem)?.Content as string);
             hb = await MarketData.GetHistoryAsync(tk, _tmDays);
             TmNote.Text = $"If you'd put {(TmAmount.Value ?? 1000):N0} into {tk.ToUpperInvariant()}:";
         }
         else
         {
-            // The starter mix is always the first entry of Playlists.
-            var mix = Playlists[0];
+            // TmWhat lists the playlists in the order of Playlists.
+            var mix = Playlists[Math.Max(0, TmWhat.SelectedIndex)];
             hb = await MarketData.GetPlaylistHistoryAsync(mix.Tickers, _tmDays);
             // P&L for the mix is the equity change from the first bar to the last. It must be
             // taken before the SPY fallback below replaces hb, so a short mix history still ends
@@ -128,17 +159,17 @@ public partial class PlaylistsView : UserControl
             // With fewer than two bars, SPY history is loaded so the curve has data. pnl stays
             // null in that case, so the result is still reported as missing.
             if (hb.Count < 2) hb = await MarketData.GetHistoryAsync("SPY", _tmDays);
-            TmNote.Text = $"If you'd put {(TmAmount.Value ?? 1000):N0} into the starter mix:";
+            TmNote.Text = $"If you'd put {(TmAmount.Value ?? 1000):N0} into {mix.Emoji} {mix.Name}:";
         }
 
-        _tmCurve = hb.Select(b => b.Equity).ToList();
+        _tmCurve = hb.Select(b => (b.Time.DateTime, (double)b.Equity)).ToList();
         // The SPY series is always loaded and drawn alongside as a comparison, whichever option
         // was picked.
-        _tmSpy = (await MarketData.GetHistoryAsync("SPY", _tmDays)).Select(b => b.Equity).ToList();
+        _tmSpy = (await MarketData.GetHistoryAsync("SPY", _tmDays)).Select(b => (b.Time.DateTime, (double)b.Equity)).ToList();
         _tmLabel = hb.Count > 0 ? $"{hb[0].Time.LocalDateTime:MMM d yyyy}  →  {hb[^1].Time.LocalDateTime:MMM d yyyy}" : "";
         // The amount falls back to 1000 when the box is empty, matching the figure shown in the
         // note.
-        _tmAmount = TmAmount.Value ?? 1000;
+        _tmAmount = (double)(TmAmount.Value ?? 1000);
 
         if (pnl is null || _tmCurve.Count < 2)
         {
@@ -147,8 +178,8 @@ public partial class PlaylistsView : UserControl
             return;
         }
         // The sign is removed before formatting, so the amount prints without a minus and
-        // "Up"/"Down" carries the direction.
-        TmResult.Text = $"{(pnl >= 0 ? $"Up ${(double)pnl.Value:N0}" : $"Down ${(double)-pnl.Value:N0}")} (closed prices)";
+        // "Up"/"Down" carries the direction. pnl is per dollar put in, so it is scaled by the amount.
+        TmResult.Text = $"{(pnl >= 0 ? $"Up ${(double)pnl.Value * _tmAmount:N0}" : $"Down ${(double)-pnl.Value * _tmAmount:N0}")} (closed prices)";
         TmResult.Foreground = pnl >= 0 ? Green : Red;
         DrawMachine();
     }

@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using TraderBot.Core;
 
 namespace TalnoVio.Desktop;
 
@@ -69,12 +68,6 @@ public partial class PlaylistsView : UserControl
 
     private ScrollViewer LearnSection = null!;
     private ItemsControl LessonList = null!;
-
-    public PlaylistsView()
-    {
-        // Must run first, because every event handler reads the fields it assigns.
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Builds the whole tree in code rather than loading markup. Each named control is registered

@@ -6,7 +6,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using TalnoVio;
 using TalnoVio.Strategies;
-using Throne;
 
 namespace TalnoVio.Desktop;
 
@@ -18,10 +17,9 @@ public partial class PlaylistsView : UserControl
     private List<Playlist> _live = new();
     private List<Playlist> _mine = PlaylistsData.LoadMine();
     private PlaylistStats? _stats;
-    private List<(Playlist pl, int k)> _mix = new();
+    private List<(Playlist P, int Pct)> _mix = new();
     private List<(string pl, decimal amt)>? _pendingOrders;
     private double _tmAmount;
-    private readonly Dictionary<string, (RadioButton[] answers, int[] scores)> _quiz = new();
     private readonly List<CheckBox> _interests = new();
 
     public PlaylistsView()
@@ -29,7 +27,7 @@ public partial class PlaylistsView : UserControl
         InitializeComponent();
         PlCanvas.SizeChanged += (_, _) => DrawPlaylist();
         TmCanvas.SizeChanged += (_, _) => DrawMachine();
-        LessonList.ItemsSource = PlaylistsData.Lessons.Select(l => new { l.Item1, l.Item2, l.Item3 }).ToList();
+        LessonList.ItemsSource = PlaylistsData.Lessons.Select(l => new { l.Emoji, l.Title, l.Body }).ToList();
         BuildQuiz();
     }
 
@@ -43,7 +41,7 @@ public partial class PlaylistsView : UserControl
         {
             ShowList();
             StatusText.Text = "Building live playlists from Congress, insider and Reddit data…";
-            _live = await PlaylistsData.LiveAsync(_host?.CacheDir ?? Path.Combine(BotHost.UserDataDir, "cache"));
+            _live = await PlaylistsData.LiveAsync(_host?.CacheDir ?? System.IO.Path.Combine(BotHost.UserDataDir, "cache"));
             StatusText.Text = $"{PlaylistsData.Curated.Length + _live.Count + _mine.Count} playlists · tap one to see how it's done";
         }
         ShowList();
@@ -83,12 +81,12 @@ public partial class PlaylistsView : UserControl
         if (PlaylistList.SelectedItem is not PlaylistRow row) return;
         _sel = row.Pl;
         InvestMsg.Text = ""; ((Visual)ConfirmPanel).IsVisible = false; _pendingOrders = null; _sel = row.Pl;
-        CoverEmoji.Text = row.Pl.Emoji; ((Panel)CoverBox.Parent!).Background = row.Cover;
+        CoverEmoji.Text = row.Pl.Emoji; CoverBox.Background = row.Cover;
         PlTitle.Text = $"{row.Pl.Emoji}  {row.Pl.Name}"; PlDesc.Text = row.Pl.Description;
         TickerChips.Children.Clear();
         foreach (var t in row.Pl.Tickers)
         {
-            var b = (Border)Application.Current?.FindResource("Chip")!;
+            var b = new Border { Classes = { "chip" }, Margin = new Thickness(0, 0, 6, 6) };
             b.Child = new TextBlock { Text = t, FontWeight = FontWeight.SemiBold };
             TickerChips.Children.Add(b);
         }
@@ -102,6 +100,8 @@ public partial class PlaylistsView : UserControl
         }
         else PlStats.Children.Add(StatChip($"{row.Pl.Tickers.Count}", "picks", Gold));
         PlCanvas.Children.Clear();
+        InvestButton.IsEnabled = AutoButton.IsEnabled = ShareButton.IsEnabled = true;
+        DeleteButton.IsVisible = row.Pl.Kind == "Mine";
         // Stats are loaded only when the playlist carries no CAGR text of its own.
         if (string.IsNullOrEmpty(row.Pl.Cagr)) _ = LoadStatsAsync(row.Pl);
     }

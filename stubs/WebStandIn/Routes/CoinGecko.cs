@@ -2,7 +2,7 @@
 // coin (/{companies|governments}/public_treasury/{coin}), /entities/list (paged) and an entity's
 // /public_treasury/{id}/transaction_history, computed from stubs/data/coingecko/treasury.json; and /search/trending:
 // up to fifteen coins of stubs/data/yahoo/symbols.csv picked by the hour and how wild each is, priced like the Yahoo
-// stand-in, their logos on https://coin-images.coingecko.com answered with a generated PNG.
+// stand-in, their logos on https://coin-images.coingecko.com answered with a generated PNG (its NFTs: Routes/CoinGeckoNfts.cs).
 using System.Text.Json.Nodes;
 
 namespace WebStandIn.Routes;
@@ -47,7 +47,7 @@ public static class CoinGecko
                 },
             } };
         }).ToArray();
-        return Response.Json(new JsonObject { ["coins"] = new JsonArray(coins), ["nfts"] = new JsonArray(), ["categories"] = new JsonArray() });
+        return Response.Json(new JsonObject { ["coins"] = new JsonArray(coins), ["nfts"] = CoinGeckoNfts.Trending(), ["categories"] = new JsonArray() });
     }
 
     static JsonNode Doc => Data.Json("coingecko", "treasury.json");

@@ -1,7 +1,8 @@
 // Stands in for the news sites' RSS feeds that the watchdog screens read (justice.gov press releases,
 // OFAC recent actions, BleepingComputer, The Record, Krebs on Security, DataBreaches.net,
 // SecurityWeek, The Hacker News on FeedBurner, rekt.news) and the Terminal's news desks (Bloomberg,
-// CNBC, MarketWatch, Yahoo Finance, BBC, CoinDesk, the Federal Reserve, SEC press releases): one feed
+// CNBC, MarketWatch, Yahoo Finance, BBC, CoinDesk, the Federal Reserve, SEC press releases) and the
+// Collectibles screen's sneaker news (Sneaker News, Hypebeast, Nice Kicks, Highsnobiety): one feed
 // per host, from stubs/data/feeds/{host}.json ("path" it answers on; "items" as [hours ago, title,
 // link, type]; a "type" query, or a (?<type>...) group of the path, keeps that type, so one host can
 // serve several feeds, titled by "titles"[type]; "zone" is how its dates are written). A host whose

@@ -1,0 +1,63 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+
+namespace TalnoVio.Desktop.Tests;
+
+/// <summary>The Discord and X flyouts (J127-J128): SocialPanel created as the main window's flyout buttons hold it (with
+/// Discord=True for Discord, CurrentSymbol for X), shown; social.json starts empty.</summary>
+public class SocialPanelTests
+{
+    static SocialPanel Open(Func<SocialPanel> make)
+    {
+        Directory.CreateDirectory(BotHost.UserDataDir);
+        File.Delete(Path.Combine(BotHost.UserDataDir, "social.json"));
+        var panel = make();
+        new Window { Width = 500, Height = 600, Content = panel }.Show();
+        return panel;
+    }
+
+    static List<T> All<T>(Control root) where T : Control
+    {
+        root.UpdateLayout();
+        return root.GetVisualDescendants().OfType<T>().ToList();
+    }
+    static void Click(Control root, string content) =>
+        All<Button>(root).First(b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task J127_Discord_ABadInviteIsRefused_AGoodOneIsSavedAndJoined()
+    {
+        var panel = Open(() => new SocialPanel { Discord = true });
+        Assert.DoesNotContain(All<Button>(panel), b => b.Content as string == "👑 Join our Discord");
+        Click(panel, "Open Discord");
+        await TestEnv.Launched("https://discord.com/app");
+
+        All<TextBox>(panel).Single().Text = "https://example.com/throne";
+        Click(panel, "Save");
+        Assert.Contains("That doesn't look like a Discord invite (discord.gg/… or discord.com/invite/…).", All<TextBlock>(panel).Select(t => t.Text));
+        Assert.Equal("", SocialLinks.Load().DiscordInvite);
+
+        All<TextBox>(panel).Single().Text = "discord.gg/throne";
+        Click(panel, "Save");
+        Assert.Equal("https://discord.gg/throne", SocialLinks.Load().DiscordInvite);
+        Assert.Equal("https://discord.gg/throne", All<TextBox>(panel).Single().Text);
+        Click(panel, "👑 Join our Discord");
+        Assert.EndsWith(" https://discord.gg/throne", await TestEnv.Launched("https://discord.gg/throne"));
+    }
+
+    [AvaloniaFact]
+    public async Task J128_X_SaveAHandle_OpenIt_AndPostTheCurrentStock()
+    {
+        var panel = Open(() => new SocialPanel { CurrentSymbol = () => "BTC/USD" });
+        All<TextBox>(panel).Single().Text = "https://x.com/ThroneDesk/";
+        Click(panel, "Save");
+        Assert.Equal("ThroneDesk", SocialLinks.Load().XHandle);
+        Click(panel, "Open @ThroneDesk");
+        Assert.EndsWith(" https://x.com/ThroneDesk", await TestEnv.Launched("https://x.com/ThroneDesk"));
+        Click(panel, "✍ Post this stock on X");
+        var post = await TestEnv.Launched("https://x.com/intent/post?text=");
+        Assert.EndsWith(" https://x.com/intent/post?text=" + Uri.EscapeDataString("Watching $BTC on THRONE 👑📈"), post);
+    }
+}
