@@ -198,7 +198,7 @@ public partial class MainWindow
             double max = Math.Max(1, groups.Max(g => g.value));
             var palette = new[] { "#58A6FF", "#A371F7", "#22C55E", "#F5B83D", "#F85149", "#39C5CF", "#DB61A2", "#E3B341" };
             // Colours cycle, so a ninth group repeats the first colour.
-            ExposureList.ItemsSource = groups.Select((g, i) => new ExposureRow(g.name, g.amount.Length > 0 ? $"{g.amount} · {g.value:0.#}%" : $"{g.value:0.#}%", max > 0 ? g.value / max * 100 : 0, new ImmutableSolidColorBrush(Color.Parse(palette[i % palette.Length])))).ToList();
+            ExposureList.ItemsSource = groups.Select((g, i) => new ExposureRow(g.name, g.amount, new ImmutableSolidColorBrush(Color.Parse(palette[i % palette.Length])), max > 0 ? g.value / max * 100 : 0, $"{g.value:0.#}%")).ToList();
 
             // Findings.
             var findings = new List<string>();
@@ -219,6 +219,10 @@ public partial class MainWindow
             RiskNote.Text = "Couldn't analyze the portfolio: " + ex.Message;
         }
     }
+
+    /// <summary>The exposure bar a holding counts under: its sector, crypto, or "Funds & other" when the profile names none.</summary>
+    private static string GroupOf(Position p, string sector) =>
+        sector.Length > 0 ? sector : p.IsCrypto ? "Crypto" : "Funds & other";
 
     private void ShowJournal()
     {

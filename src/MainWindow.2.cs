@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using TalnoVio.Config;
 
 namespace TalnoVio.Desktop;
 
@@ -22,6 +21,11 @@ public partial class MainWindow : Window
         PositionsList.ItemsSource = _positions;
         SignalsList.ItemsSource = _signals;
         SourceChips.ItemsSource = _chips;
+        LogList.ItemTemplate = LogRowTemplate;
+        SourceChips.ItemsPanel = ChipPanelTemplate;
+        SourceChips.ItemTemplate = ChipTemplate;
+        JournalList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildTradeRow());
+        ScoreList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildSourceStatsRow());
 
         // Log.Written can fire from background threads, so each entry is posted to the UI thread
         // before it touches the bound log list.
@@ -224,6 +228,8 @@ public partial class MainWindow : Window
             // Auto-start only fires once the host loaded and reports it can run. RefreshAsync and
             // the chart load are awaited first, so the dashboard is filled before trading begins.
             if (_host?.Config is { AutoStart: true } && _host.CanRun) Start_Click(null!, new RoutedEventArgs());
+            // From here on, strong new signals also raise an alert (the start-up backlog does not).
+            ArmAlerts();
         };
 
         Closing += (_, e) =>
@@ -252,6 +258,7 @@ public partial class MainWindow : Window
             // If create fails, _host stays null. The mode badge, chips and panels then fall
             // through to their "not ready" values instead of keeping the old host.
             _host = BotHost.Create(BotHost.EnsureUserConfig(), false, true);
+            _watchlist = _host.Config.Watchlist.Select(s => new WatchNews(s)).ToList();
             problems.AddRange(FriendlyProblems(_host));
         }
         catch (Exception ex)
@@ -320,6 +327,18 @@ public partial class MainWindow : Window
         SetRunning(false);
         if (_host != null) Log.Info($"Loaded in {_host.ModeLabel} mode. Sources: {(active.Count > 0 ? string.Join(", ", active.Keys) : "none")}.");
     }
+
+    /// <summary>Reloads the host from the saved settings; a bot loop that was running starts again.</summary>
+    private async Task ReloadKeepRunningAsync()
+    {
+        bool running = _loop != null;
+        LoadHost();
+        await RefreshAsync();
+        if (running && _host?.CanRun == true) Start_Click(null, new RoutedEventArgs());
+    }
+
+    private void ToggleMaximise() =>
+        WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
 
     /// <summary>
     /// Minutes are rounded, not truncated. 90 seconds reads "2m", while 45 seconds reads "45s".

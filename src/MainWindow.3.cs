@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         _sectionButtons.Clear();
         foreach (var (name, key, tabs) in Sections)
         {
-            var color = Services.NavIcons.SectionColor.GetValueOrDefault(name, "#9DA7B3");
+            var color = NavIcons.SectionColor.GetValueOrDefault(name, "#9DA7B3");
             // BuildSections runs again on every OrderTabsByUse. On a rebuild Content is already an
             // icon control, so the label comes back from _tabLabels rather than from Content.
             foreach (var r in TabBar.Children.OfType<RadioButton>().Where(r => tabs.Contains(r.Name)))
@@ -41,11 +41,11 @@ public partial class MainWindow : Window
                 // Captured before the icon is prepended.
                 var label = r.Content as string ?? _tabLabels.GetValueOrDefault(r.Name ?? "", "");
                 _tabLabels[r.Name ?? ""] = label;
-                r.Content = Services.NavIcons.Label(r.Name ?? "", label, color, 13);
+                r.Content = NavIcons.Label(r.Name ?? "", label, color, 13);
             }
             var b = new RadioButton
             {
-                Content = Services.NavIcons.Label(name, name, color, 15),
+                Content = NavIcons.Label(name, name, color, 15),
                 GroupName = "sections",
                 Classes = { "range" },
                 FontSize = 13.5, FontWeight = FontWeight.SemiBold,
@@ -198,10 +198,10 @@ public partial class MainWindow : Window
 
     private void ShowLicenseBadge()
     {
-        var info = Services.Licensing.Current;
+        var info = Licensing.Current;
         LicenseBadge.Content = info.Badge;
-        LicenseBadge.Foreground = info.Effective == Services.LicenseTier.God
-            ? Amber : info.Effective == Services.LicenseTier.Pro ? Green : Muted;
+        LicenseBadge.Foreground = info.Effective == LicenseTier.God
+            ? Amber : info.Effective == LicenseTier.Pro ? Green : Muted;
     }
 
     private void LicenseBadge_Click(object? sender, RoutedEventArgs e)
@@ -342,49 +342,6 @@ public partial class MainWindow : Window
     }
 
     // --- Chart ---------------------------------------------------------------
-
-    private async Task LoadChartAsync()
-    {
-        if (_host is null) return;
-        var range = _range;
-        // Range, host, cache and symbol are copied before any await. The comparison after the
-        // fetch then shows whether the request went stale meanwhile.
-        var (host, cached, selected) = (_host, _history, _chartSymbol);
-
-        // A cached series is drawn at once so hovering does not blank the chart
-        // while the account's own history is fetched again.
-        if (cached?.Range == range && cached.Symbol == selected?.Symbol)
-            ShowChart(cached.Points, cached.Message);
-
-        (List<ChartPoint> Points, string Message) loaded;
-        try
-        {
-            loaded = await Task.Run(async () =>
-            {
-                if (selected is not null)
-                {
-                    var bars = await host.Alpaca.GetBarsAsync(new[] { selected.Value.Symbol }, range,
-                                                              selected.Value.IsCrypto);
-                    return (bars.Select(x => new ChartPoint(x.Time, (double)x.Close)).ToList(),
-                            $"No data for {selected.Value.Symbol}");
-                }
-                var history = await host.Alpaca.GetPortfolioHistoryAsync(range)
-                              ?? new Dictionary<DateTime, decimal>();
-                return (history.Select(kv => new ChartPoint(kv.Key, (double)kv.Value)).ToList(),
-                        "No account history yet — equity is recorded each day the bot is running");
-            });
-        }
-        catch (Exception ex) { Log.Warn($"Could not load chart: {ex.Message}"); return; }
-
-        // The result is cached even when stale, so switching back to that range and symbol draws
-        // immediately.
-        _history = new HistorySnapshot(range, selected?.Symbol, loaded.Points, loaded.Message);
-
-        // A different range or product was asked for meanwhile: the newcomer's
-        // own task has drawn (or will draw) it, so this one must not overwrite it.
-        if (range != _range || selected != _chartSymbol) return;
-        ShowChart(loaded.Points, loaded.Message);
-    }
 
     private void ShowChart(List<ChartPoint> data, string emptyMessage)
     {

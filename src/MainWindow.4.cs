@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         "DirtyTab", "HacksTab", "PlanTab", "TarotTab"
     };
 
-    private static readonly (string Title, string Blurb, string[] Tabs)[] Sections =
+    private static readonly (string Name, string Blurb, string[] Tabs)[] Sections =
     {
         ("Portfolio", "Your account, positions and plans", new[] { "DashboardTab", "PlanTab" }),
         ("Markets", "Monitor, charts, FX, sectors and prediction markets",

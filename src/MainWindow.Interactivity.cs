@@ -310,8 +310,8 @@ public partial class MainWindow
             var s = Sections[i];
             // The shortcut shown is Ctrl plus the position in Sections, one-based: the first
             // section reads "Ctrl+1".
-            yield return new("🗂", s.Section + " section", s.Tabs, $"Ctrl+{i + 1}",
-                () => Done(() => ShowSection(s.Section, true)), "section menu");
+            yield return new("🗂", s.Name + " section", s.Blurb, $"Ctrl+{i + 1}",
+                () => Done(() => ShowSection(s.Name, true)), "section menu");
         }
 
         // The label and icon are fixed when the list is built. If the bot starts or stops while

@@ -4,11 +4,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using TalnoVio.Broker;
-using TalnoVio.Core;
-using TalnoVio.Data;
-using TalnoVio.News;
-using TalnoVio.Strategy;
 using System.Collections.Generic;
 using System;
 using System.IO;
@@ -109,7 +104,7 @@ public partial class MainWindow : Window
     void ArmAlerts() => _alertsArmed = true;
 
     // "16:15:00" -> the field shows "16:15"; anything unparsable gets the fallback.
-    internal static string ShortTime(string t, string fallback)
+    internal static string ValidTime(string? t, string fallback)
     {
       // TryParse returns false on null or empty input, so those also get the fallback.
       if (!TimeSpan.TryParse(t, out var ts)) return fallback;
@@ -117,7 +112,7 @@ public partial class MainWindow : Window
       return $"{ts.Hours:00}:{ts.Minutes:00}";
     }
 
-    void AddRiskStat(string label, string value, IBrush fg, string tip)
+    void Stat(string label, string value, IBrush fg, string tip)
     {
       var panel = new StackPanel { Margin = new Avalonia.Thickness(0, 0, 22, 6) };
       panel.Children.Add(new TextBlock { Text = label, FontSize = 10.5, Foreground = Muted });
