@@ -7,7 +7,7 @@ namespace TalnoVio.Desktop.Tests;
 [Collection(nameof(BotHost.EnsureUserConfig))]   // autopilot.json and its one-run-at-a-time lock, shared with BotsViewTests; the user appsettings.json
 public class BotEngineTests
 {
-    const string Vitalik = "0xd8dA6BF26964aF9D7eEd9e03E53415D37aA96045";
+    internal const string Vitalik = "0xd8dA6BF26964aF9D7eEd9e03E53415D37aA96045";
 
     /// <summary>A user folder with an appsettings.json: the defaults, every source off, then <paramref name="edit"/>.</summary>
     internal static string Config(Action<BotConfig> edit)
