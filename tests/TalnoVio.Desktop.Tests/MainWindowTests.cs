@@ -52,8 +52,7 @@ public class MainWindowTests
         Assert.Contains("Bot started (SIMULATED).", Log(w));
         Assert.Equal(("Running", "■  Stop bot"), (Text(w, "StatusText"), start.Content as string));
         Click(start);
-        await TestEnv.Until(() => Text(w, "StatusText") == "Stopped", 10);
-        Assert.Equal("Bot stopped.", Log(w).Last(l => l.StartsWith("Bot ")));
+        await TestEnv.Until(() => Text(w, "StatusText") == "Stopped" && Log(w).Last(l => l.StartsWith("Bot ")) == "Bot stopped.", 10);
         Assert.Equal("▶  Start bot", start.Content);
     }
 

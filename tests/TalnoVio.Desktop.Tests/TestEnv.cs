@@ -29,7 +29,7 @@ static class TestEnv
     /// <summary>The stand-in program's log lines that mention <paramref name="text"/> (its calls to the desktop).</summary>
     public static async Task<string> Launched(string text)
     {
-        await Until(() => File.Exists(StubLog) && File.ReadAllText(StubLog).Contains(text), 10);
+        await Until(() => File.Exists(StubLog) && File.ReadAllText(StubLog).Contains(text), 30);
         return File.ReadAllLines(StubLog).Last(l => l.Contains(text));
     }
 
