@@ -64,7 +64,8 @@ public class ForexViewTests
     {
         var (view, verdicts) = await Open();
         var chart = Get<LineChart>(view, "Chart");
-        Assert.True(chart.Points!.Count >= 2 && chart.Intraday);
+        await TestEnv.Until(() => chart.Points?.Count >= 2, seen: () => chart.Message);
+        Assert.True(chart.Intraday);
         RadioButton Range(string tag) => view.GetLogicalDescendants().OfType<RadioButton>().First(r => r.Tag as string == tag);
 
         Range("1M").IsChecked = true;

@@ -73,15 +73,18 @@ public class MainWindowTests
     {
         var w = await Open(Whales);
         Click(N<Button>(w, "ScanButton"));
-        await TestEnv.Until(() => N<ListBox>(w, "SignalsList").ItemCount > 0, 30);
+        // The lists repaint on the next refresh (the live timer's, or F5's).
+        await TestEnv.Until(() => { Keys(w, Key.F5, KeyModifiers.None); return N<ListBox>(w, "SignalsList").ItemCount > 0; }, 60);
         var signal = N<ListBox>(w, "SignalsList").Items.Cast<SignalRow>().Single();
         Assert.Equal(("BUILDING", true), (signal.Status, signal.IsCrypto));
         Assert.StartsWith("CryptoWhale", signal.Who);
         Assert.False(N<TextBlock>(w, "NoSignalsText").IsVisible);
 
+        // A week of bars, whatever the hour (just after midnight "1D" has only a few).
+        N<Grid>(w, "BotView").GetLogicalDescendants().OfType<RadioButton>().Single(r => r.Tag as string == "1W").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         N<ListBox>(w, "SignalsList").SelectedItem = signal;
         await TestEnv.Until(() => Text(w, "ChartTitle") == signal.Symbol && N<Button>(w, "BackButton").IsVisible, 20);
-        await TestEnv.Until(() => N<LineChart>(w, "Chart").Points?.Count > 2, 20);
+        await TestEnv.Until(() => N<LineChart>(w, "Chart").Points?.Count > 2, 30, () => N<LineChart>(w, "Chart").Message);
         Click(N<Button>(w, "BackButton"));
         await TestEnv.Until(() => Text(w, "ChartTitle") == "Portfolio", 20);
         Assert.Null(N<ListBox>(w, "SignalsList").SelectedItem);

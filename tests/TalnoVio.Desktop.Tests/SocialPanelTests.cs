@@ -57,7 +57,7 @@ public class SocialPanelTests
         Click(panel, "Open @ThroneDesk");
         Assert.EndsWith(" https://x.com/ThroneDesk", await TestEnv.Launched("https://x.com/ThroneDesk"));
         Click(panel, "✍ Post this stock on X");
-        var post = await TestEnv.Launched("https://x.com/intent/post?text=");
-        Assert.EndsWith(" https://x.com/intent/post?text=" + Uri.EscapeDataString("Watching $BTC on THRONE 👑📈"), post);
+        var url = "https://x.com/intent/post?text=" + Uri.EscapeDataString("Watching $BTC on THRONE 👑📈");
+        Assert.EndsWith(" " + url, await TestEnv.Launched(url));   // other tests post to X at the same time
     }
 }
