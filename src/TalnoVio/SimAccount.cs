@@ -8,7 +8,8 @@ namespace TalnoVio;
 /// from the market-data layer, and cash, positions (with their average price), orders and the equity
 /// history persist in sim-account.json. Market orders fill at once; limit, stop and trailing-stop orders
 /// rest until the price reaches them, which is checked whenever the account is read. Stock orders fill
-/// only in regular US market hours.
+/// only in regular US market hours: placed while the market is closed, they wait for the open. Like a
+/// broker's one account, every SimAccount of the same file reads it before and writes it after each change.
 /// </summary>
 public sealed class SimAccount
 {
@@ -40,7 +41,8 @@ public sealed class SimAccount
     public SortedDictionary<DateTime, decimal> Equity { get; set; } = new();
 
     string _path = "";
-    readonly object _gate = new();
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> Gates = new();
+    object _gate => Gates.GetOrAdd(Path.GetFullPath(_path), _ => new object());
     static readonly JsonSerializerOptions Opts = new() { WriteIndented = true };
 
     public static SimAccount Load(string path)
@@ -51,6 +53,13 @@ public sealed class SimAccount
         a ??= new SimAccount();
         a._path = path;
         return a;
+    }
+
+    /// <summary>Takes up what another SimAccount of the same file has written since.</summary>
+    void Reload()
+    {
+        var a = Load(_path);
+        (Cash, Positions, Orders, Equity) = (a.Cash, a.Positions, a.Orders, a.Equity);
     }
 
     void Save() => File.WriteAllText(_path, JsonSerializer.Serialize(this, Opts));
@@ -77,11 +86,10 @@ public sealed class SimAccount
     public async Task<string> PlaceAsync(OrderRequest req)
     {
         var o = new Order { Req = req with { Symbol = req.Crypto ? Util.ToPair(req.Symbol) : req.Symbol.Trim().ToUpperInvariant() } };
-        if (req.Type == OrderType.Market && !req.Crypto && !MarketOpen(DateTime.UtcNow))
-            throw new InvalidOperationException("The stock market is closed: the simulated account fills stock orders 9:30am-4pm ET on weekdays.");
         var price = await PriceAsync(o.Req.Symbol);
         lock (_gate)
         {
+            Reload();
             Work(o, price);
             Orders.Add(o);
             var drop = Orders.Count - 500;
@@ -150,12 +158,13 @@ public sealed class SimAccount
     async Task WorkAsync()
     {
         List<Order> open;
-        lock (_gate) open = Orders.Where(o => o.Status == "new").ToList();
+        lock (_gate) { Reload(); open = Orders.Where(o => o.Status == "new").ToList(); }
         if (open.Count == 0) return;
         var prices = await PricesAsync(open.Select(o => o.Req.Symbol));
         lock (_gate)
         {
-            foreach (var o in open.Where(o => o.Status == "new"))
+            Reload();
+            foreach (var o in Orders.Where(o => o.Status == "new" && prices.ContainsKey(o.Req.Symbol)).ToList())
                 try { Work(o, prices[o.Req.Symbol]); }
                 catch (InvalidOperationException e) { o.Status = "rejected"; o.Note = e.Message; }
             Save();
@@ -178,6 +187,7 @@ public sealed class SimAccount
         var positions = await PositionsAsync();
         lock (_gate)
         {
+            Reload();
             var now = DateTime.UtcNow;
             var equity = Cash + positions.Sum(p => p.MarketValue);
             var last = Equity.Where(p => p.Key.Date < now.Date).Select(p => p.Value).DefaultIfEmpty(StartingCash).Last();
@@ -205,7 +215,7 @@ public sealed class SimAccount
     {
         string? key;
         Holding? h = null;
-        lock (_gate) if ((key = Held(symbol)) is not null) h = Positions[key];
+        lock (_gate) { Reload(); if ((key = Held(symbol)) is not null) h = Positions[key]; }
         if (key is null || h is null) throw new InvalidOperationException($"position does not exist: {symbol}");
         await PlaceAsync(new OrderRequest(key, Side.Sell, h.Crypto, OrderType.Market, h.Qty));
     }
@@ -223,6 +233,7 @@ public sealed class SimAccount
     {
         lock (_gate)
         {
+            Reload();
             var o = Orders.FirstOrDefault(x => x.Id == id && x.Status == "new") ?? throw new InvalidOperationException("order not found or no longer open");
             o.Status = "canceled";
             Save();

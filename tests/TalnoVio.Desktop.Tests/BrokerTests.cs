@@ -1,11 +1,34 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace TalnoVio.Desktop.Tests;
 
 /// <summary>Alpaca, Kalshi, Hyperliquid and Anthropic through the web stand-in.</summary>
+[Collection(nameof(BrokerTests))]   // shifts the market clock's New York for a moment: alone, after the parallel tests
 public class BrokerTests
 {
+    [CollectionDefinition(nameof(BrokerTests), DisableParallelization = true)]
+    public class Alone;
+
+    /// <summary>Runs <paramref name="job"/> while the stock market is closed at any hour: MarketClock's New York
+    /// is moved for it (its offset set so that it is 8pm there now), then put back.</summary>
+    static async Task WhileMarketClosed(Func<Task> job)
+    {
+        var ny = (TimeZoneInfo)typeof(MarketClock).GetField("NewYork", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var fields = new[] { "_baseUtcOffset", "_adjustmentRules" }.Select(n => typeof(TimeZoneInfo).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance)!).ToArray();
+        var kept = fields.Select(f => f.GetValue(ny)).ToArray();
+        var offset = TimeSpan.FromHours(20) - DateTime.UtcNow.TimeOfDay;
+        try
+        {
+            fields[0].SetValue(ny, offset > TimeSpan.FromHours(14) ? offset - TimeSpan.FromDays(1) : offset);
+            fields[1].SetValue(ny, null);
+            Assert.False(SimAccount.MarketOpen(DateTime.UtcNow));
+            await job();
+        }
+        finally { for (var i = 0; i < fields.Length; i++) fields[i].SetValue(ny, kept[i]); }
+    }
+
     static AlpacaClient Paper(bool dryRun = false) =>
         new(new AlpacaConfig { KeyId = "PK" + Guid.NewGuid().ToString("N")[..10], SecretKey = "secret" }, live: false, dryRun);
 
@@ -73,8 +96,23 @@ public class BrokerTests
         Assert.Equal(("BTC/USD", fill.FilledQty), (pos.Symbol, pos.Qty));
         await Assert.ThrowsAsync<InvalidOperationException>(() => again.SubmitOrderAsync("BTC/USD", Side.Sell, true, qty: pos.Qty * 2));
         await Assert.ThrowsAsync<InvalidOperationException>(() => again.SubmitOrderAsync("ETH/USD", Side.Buy, true, usd: 200_000m));
+        // Both clients are one account: each sees and keeps the other's fills.
+        await sim.SubmitOrderAsync("ETH/USD", Side.Buy, true, usd: 300m);
+        Assert.Equal(2, (await again.GetPositionsAsync()).Count);
         await again.ClosePositionAsync("BTCUSD");
-        Assert.Empty(await again.GetPositionsAsync());
+        Assert.Equal("ETH/USD", Assert.Single(await sim.GetPositionsAsync()).Symbol);
+        Assert.Equal("ETH/USD", Assert.Single(await new AlpacaClient(new AlpacaConfig(), false, false, file).GetPositionsAsync()).Symbol);
+
+        // A stock market order placed while the market is closed is kept open, to fill at the open, and can be cancelled.
+        await WhileMarketClosed(async () =>
+        {
+            var id = await sim.SubmitOrderAsync("AAPL", Side.Buy, false, usd: 500m);
+            var open = Assert.Single(await again.GetOpenOrdersAsync());
+            Assert.Equal((id, "AAPL", "buy", "market", 500m), (open.Id, open.Symbol, open.Side, open.Type, open.Notional));
+            Assert.Equal("ETH/USD", Assert.Single(await sim.GetPositionsAsync()).Symbol);
+            await again.CancelOrderAsync(id);
+            Assert.Empty(await sim.GetOpenOrdersAsync());
+        });
     }
 
     static KalshiConfig Demo()
