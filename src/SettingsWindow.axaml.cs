@@ -7,7 +7,7 @@ namespace TalnoVio.Desktop;
 
 /// <summary>
 /// Edits appsettings.json at the given path: Alpaca keys and mode, risk limits, signal sources, the SEC
-/// contact, the AI key, notifications and AutoStart. Save writes the file and closes with true; Cancel
+/// contact, Kalshi's keys, mode and caps, the AI key, notifications and AutoStart. Save writes the file and closes with true; Cancel
 /// closes with false and leaves the file as it was. Every other setting in the file is kept.
 /// </summary>
 public partial class SettingsWindow : Window
@@ -39,6 +39,11 @@ public partial class SettingsWindow : Window
         CryptoBox.IsChecked = c.Crypto.Enabled;
         TradersBox.IsChecked = c.CopyTraders.Enabled;
         SecBox.Text = c.SecUserAgent;
+        KalshiKeyIdBox.Text = c.Kalshi.KeyId;
+        KalshiKeyPathBox.Text = c.Kalshi.PrivateKeyPath;
+        KalshiLiveBox.IsChecked = c.Kalshi.Live;
+        KalshiMaxBetBox.Text = c.Kalshi.MaxBetUsd.ToString(CultureInfo.InvariantCulture);
+        KalshiMaxDailyBox.Text = c.Kalshi.MaxDailyUsd.ToString(CultureInfo.InvariantCulture);
         AiKeyBox.Text = c.Ai.AnthropicApiKey;
         NotifyBox.IsChecked = c.DesktopNotifications;
         AutoStartBox.IsChecked = c.AutoStart;
@@ -60,6 +65,8 @@ public partial class SettingsWindow : Window
             r.StopLossPct = Num<decimal>(StopLossBox, "Stop loss");
             r.TakeProfitPct = Num<decimal>(TakeProfitBox, "Take profit");
             r.DailyLossLimitPct = Num<decimal>(DailyLossBox, "Daily loss limit");
+            c.Kalshi.MaxBetUsd = Num<decimal>(KalshiMaxBetBox, "Largest bet");
+            c.Kalshi.MaxDailyUsd = Num<decimal>(KalshiMaxDailyBox, "Bets a day");
         }
         catch (FormatException ex) { Msg.Text = ex.Message; return; }
         c.Alpaca.KeyId = T(KeyIdBox);
@@ -72,6 +79,9 @@ public partial class SettingsWindow : Window
         c.Crypto.Enabled = CryptoBox.IsChecked == true;
         c.CopyTraders.Enabled = TradersBox.IsChecked == true;
         c.SecUserAgent = T(SecBox);
+        c.Kalshi.KeyId = T(KalshiKeyIdBox);
+        c.Kalshi.PrivateKeyPath = T(KalshiKeyPathBox);
+        c.Kalshi.Live = KalshiLiveBox.IsChecked == true;
         c.Ai.AnthropicApiKey = T(AiKeyBox);
         c.DesktopNotifications = NotifyBox.IsChecked == true;
         c.AutoStart = AutoStartBox.IsChecked == true;

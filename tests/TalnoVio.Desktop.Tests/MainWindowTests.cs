@@ -268,10 +268,18 @@ public class MainWindowTests
         var settings = w.OwnedWindows.OfType<SettingsWindow>().Single();
         N<ComboBox>(settings, "ModeBox").SelectedIndex = 1;   // dry run
         N<TextBox>(settings, "MaxTradeBox").Text = "250";
+        var pem = Path.Combine(TestEnv.Dir("kalshi"), "key.pem");
+        File.WriteAllText(pem, System.Security.Cryptography.RSA.Create(2048).ExportRSAPrivateKeyPem());
+        N<TextBox>(settings, "KalshiKeyIdBox").Text = "kalshi-key";
+        N<TextBox>(settings, "KalshiKeyPathBox").Text = pem;
+        N<CheckBox>(settings, "KalshiLiveBox").IsChecked = true;
+        N<TextBox>(settings, "KalshiMaxBetBox").Text = "10";
+        N<TextBox>(settings, "KalshiMaxDailyBox").Text = "40";
         Click(N<Button>(settings, "SaveButton"));
         await TestEnv.Until(() => Text(w, "ModeText") == "DRY RUN", 20);
         var saved = BotConfig.Load(BotHost.EnsureUserConfig());
         Assert.Equal(("DryRun", 250m), (saved.Mode, saved.Risk.MaxTradeUsd));
+        Assert.Equal(("kalshi-key", pem, true, 10m, 40m), (saved.Kalshi.KeyId, saved.Kalshi.PrivateKeyPath, saved.Kalshi.Live, saved.Kalshi.MaxBetUsd, saved.Kalshi.MaxDailyUsd));
         await TestEnv.Until(() => Log(w).Contains("Loaded in DRY RUN mode. Sources: none."), 5, () => string.Join(" | ", Log(w)));
     }
 
