@@ -15,8 +15,8 @@ public class SmartMoneyTests
         var house = new HouseDisclosures(cache);
         var filings = await house.GetFilingsAsync(90);
         // Newest first; the 120-day-old report and the annual (non-PTR) filing are not listed.
-        Assert.Equal(["20026101", "8221307", "20026102"], filings.Select(f => f.DocId));
-        Assert.Equal([true, false, true], filings.Select(f => f.IsElectronic));
+        Assert.Equal(["20026101", "8221307", "20026105", "20026102", "20026104", "20026103"], filings.Select(f => f.DocId));
+        Assert.Equal([true, false, true, true, true, true], filings.Select(f => f.IsElectronic));
         Assert.Equal(DateTime.Today.AddDays(-2), filings[0].FilingDate);
         var vega = await house.GetTradesAsync(filings[0]);
         Assert.Equal(5, vega.Count);
@@ -28,12 +28,12 @@ public class SmartMoneyTests
         Assert.Contains(vega, t => t is { Ticker: "MSFT", Owner: "Self", AmountText: "$15,001 - $50,000" });
         Assert.Contains(vega, t => t is { Ticker: "AAPL", IsStock: false });          // options
         Assert.Contains(vega, t => t is { Ticker: "", Owner: "Joint", IsStock: false }); // a Treasury bill
-        Assert.Contains(await house.GetTradesAsync(filings[2]), t => t is { Ticker: "INTC", Owner: "Child", TxType: "Sell" });
+        Assert.Contains(await house.GetTradesAsync(filings[3]), t => t is { Ticker: "INTC", Owner: "Child", TxType: "Sell" });
 
         var senate = new SenateDisclosures(cache);
         var reports = await senate.GetFilingsAsync(90);
-        Assert.Equal(["Holloway", "Crane", "Ainsley"], reports.Select(f => f.Last));
-        Assert.Equal([true, false, true], reports.Select(f => f.IsElectronic));
+        Assert.Equal(["Holloway", "Crane", "Ainsley", "Holloway", "Ainsley", "Holloway"], reports.Select(f => f.Last));
+        Assert.Equal([true, false, true, true, true, true], reports.Select(f => f.IsElectronic));
         var holloway = await senate.GetTradesAsync(reports[0]);
         Assert.Equal(3, holloway.Count);
         var nvda = holloway.Single(t => t.Ticker == "NVDA");

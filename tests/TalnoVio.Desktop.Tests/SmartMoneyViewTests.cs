@@ -56,21 +56,21 @@ public class SmartMoneyViewTests
     public async Task J50_Congress_FilersOfBothChambers_Filters_AMembersTrades_AndTheirFiling()
     {
         var (view, charts, _) = await Open();
-        // Most trades read first; the paper filers have only their filing.
-        Assert.Equal(["Marisol Vega", "Peggy Holloway", "Thomas Reed", "Bob Ainsley", "Walter Crane", "Carla Benton"], Names(view));
-        Assert.StartsWith("3 House + 3 Senate members · 11 trades in the last 90 days · 2 scanned paper filings", Text(view, "StatusText"));
+        // Most trades read first; Crane's paper filing has no trades.
+        Assert.Equal(["Marisol Vega", "James Holloway", "Thomas Reed", "Peggy Holloway", "Carla Benton", "Bob Ainsley", "Luis Ortega", "Walter Crane"], Names(view));
+        Assert.StartsWith("4 House + 4 Senate members · 25 trades in the last 90 days · 2 scanned paper filings", Text(view, "StatusText"));
         Assert.True(new[] { "Peggy Holloway", "Democrat · ME · Senate", "3 trades", "2 buys · 1 sells", "1 filing", "reading…" }.All(Shown(view, "PolList").Contains));
 
         Radio(view, "R").IsChecked = true;
         Assert.Equal(["Thomas Reed", "Bob Ainsley", "Walter Crane"], Names(view));
         Radio(view, "S").IsChecked = true;
-        Assert.Equal(["Peggy Holloway", "Bob Ainsley", "Walter Crane"], Names(view));
+        Assert.Equal(["James Holloway", "Peggy Holloway", "Bob Ainsley", "Walter Crane"], Names(view));
         Radio(view, "").IsChecked = true;
         Get<TextBox>(view, "PolSearch").Text = "tx";
         await TestEnv.Until(() => Names(view).Length == 1);
         Assert.Equal("Thomas Reed", Names(view)[0]);
         Get<TextBox>(view, "PolSearch").Text = "";
-        await TestEnv.Until(() => Names(view).Length == 6);
+        await TestEnv.Until(() => Names(view).Length == 8);
 
         Pick(view, "PolList", Rows<PoliticianRow>(view, "PolList")[0]);
         Assert.True(Get<DockPanel>(view, "PolDetail").IsVisible);
@@ -119,9 +119,12 @@ public class SmartMoneyViewTests
             .Select(g => (Name: g.Key, Avg: g.Average(s => s.Copy))).OrderByDescending(b => b.Avg).ToList();
         Assert.Equal(board.Select((b, i) => (i + 1, b.Name, Pct(b.Avg))), Rows<LeaderboardRow>(view, "BoardList").Select(r => (r.Rank, r.P.Name, r.Copy)));
         Assert.StartsWith($"{scored.Count} stock buys scored · {board.Count} members ranked", Text(view, "BoardStatus"));
-        Assert.False(Get<Button>(view, "CopyTopButton").IsEnabled);   // nobody has the three buys it asks for
+        // Five members have three buys filed weeks ago; "Copy the top N" offers those whose copied return is positive.
+        Assert.Equal(5, board.Count(b => scored.Count(s => s.Member == b.Name) >= 3));
+        int top = board.Count(b => scored.Count(s => s.Member == b.Name) >= 3 && Pct(b.Avg).StartsWith('+'));
+        Assert.Equal((top > 0, top > 0 ? $"Copy the top {top}" : "Copy the top 5"), (Get<Button>(view, "CopyTopButton").IsEnabled, Get<Button>(view, "CopyTopButton").Content));
 
-        Pick(view, "TopPicks", Rows<TopPickRow>(view, "TopPicks").First(r => r.Member == "Thomas Reed"));
+        Pick(view, "TopPicks", Rows<TopPickRow>(view, "TopPicks").First(r => r is { Member: "Thomas Reed", Ticker: "MSFT" }));
         Assert.Equal(["MSFT"], charts);
         if (board.Count > 0)
         {
