@@ -174,7 +174,7 @@ public class DirtyMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J85_BustsAndSanctionsNews_SurvivesTheBrokenOfacFeed()
+    public async Task J85_BustsAndSanctionsNews_FromDojOfacAndTheNews()
     {
         var (view, _) = await Open();
         await Tab(view, "EnforceTab", () => Regex.IsMatch(Status(view), @"^\d+ stories"));
@@ -182,7 +182,8 @@ public class DirtyMoneyViewTests
         Assert.Equal($"{news.Count} stories", Status(view)[..Status(view).IndexOf(" · ")]);
         Assert.Equal(["Founder of Crypto Mixing Service Sentenced for Money Laundering Conspiracy", "Two Executives Charged in $300 Million Ponzi Scheme",
             "Pharmaceutical Distributor Agrees to Pay $45 Million to Resolve Kickback Allegations"], news.Where(n => n.Source == "DOJ").Select(n => n.Title));
-        Assert.Equal(["Dark money", "Laundering", "Prosecution"], news.Select(n => n.Tag).Distinct().Order());   // nothing from the OFAC feed
+        Assert.Equal(["Dark money", "Laundering", "Prosecution", "Sanctions"], news.Select(n => n.Tag).Distinct().Order());
+        Assert.Contains(news, n => n is { Source: "Treasury OFAC", Title: "Counter Narcotics Designations; Issuance of Amended Frequently Asked Questions" });
         Assert.Equal("3h ago", news.First(n => n.Source == "DOJ").When);
     }
 }

@@ -1,6 +1,3 @@
-using System.Xml;
-using System.Xml.Linq;
-
 namespace TalnoVio.Desktop.Tests;
 
 /// <summary>The watchdog data (Firms, BTC, Dirty money, Hacks, Pharma) through the web stand-in.</summary>
@@ -179,14 +176,8 @@ public class WatchdogTests
     }
 
     [Fact]
-    public async Task EnforcementNews_KeepsTheGoodFeedsWhenOneFeedIsBroken()
+    public async Task EnforcementNews_DojPressReleases_AndOfacSanctions()
     {
-        // OFAC's feed answers, but with a body cut off mid-item.
-        const string ofac = "https://ofac.treasury.gov/rss.xml";
-        string body = await Watchdog.Http.GetStringAsync(ofac);
-        Assert.Throws<XmlException>(() => XDocument.Parse(body));
-        Assert.Empty(await Watchdog.RssAsync("Treasury OFAC", ofac, null, "Sanctions"));
-
         var news = await DirtyMoneyData.EnforcementNewsAsync();
         var doj = news.Where(x => x.Source == "DOJ").ToList();
         // Only press releases about enforcement, from the last 60 days, newest first.
@@ -194,6 +185,7 @@ public class WatchdogTests
             "Pharmaceutical Distributor Agrees to Pay $45 Million to Resolve Kickback Allegations"], doj.Select(x => x.Title));
         Assert.All(doj, x => Assert.Equal("Prosecution", x.Tag));
         Assert.Equal("https://www.justice.gov/opa/pr/two-executives-charged-ponzi-scheme", doj[1].Url);
-        Assert.DoesNotContain(news, x => x.Source == "Treasury OFAC");
+        // OFAC's actions of the last 60 days, all tagged as sanctions.
+        Assert.Equal(6, news.Count(x => x is { Source: "Treasury OFAC", Tag: "Sanctions" }));
     }
 }

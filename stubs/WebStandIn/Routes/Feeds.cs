@@ -6,8 +6,8 @@
 // per host, from stubs/data/feeds/{host}.json ("path" it answers on; "items" as [hours ago, title,
 // link, type]; a "type" query, or a (?<type>...) group of the path, keeps that type, so one host can
 // serve several feeds, titled by "titles"[type]; "zone" is how its dates are written). A host whose
-// json names a "raw" file is served that stored body as it is, with {ago:N} made the date N days ago:
-// OFAC's is a copy cut off mid-item, as a feed is when its download or generation breaks off.
+// json names a "raw" file is served that stored body as it is, with {ago:N} made the date N days ago
+// (OFAC's, in its own layout).
 using System.Globalization;
 using System.Security;
 using System.Text;
