@@ -1,7 +1,8 @@
 // Stands in for OANDA's v3 REST API on the practice host (api-fxpractice.oanda.com) and the live host
 // (api-fxtrade.oanda.com): accounts, account summary, open trades, market orders (FOK, with
 // stop-loss / take-profit on fill) and closing a trade. Each bearer token has one USD account with
-// $100k in memory for the run. Mid prices move along a wave around stubs/data/oanda/prices.csv.
+// $100k in memory for the run. Mid prices are the Yahoo stand-in's quote of the pair (Prices.cs, XXXYYY=X
+// and gold as GC=F), bid and ask half the spread of stubs/data/oanda/prices.csv either side.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -60,7 +61,8 @@ public static class Oanda
     static Dictionary<string, string>? Pair(string instrument) =>
         Data.Csv("oanda", "prices.csv").FirstOrDefault(p => p["instrument"] == instrument);
 
-    static decimal Mid(string instrument) => Math.Round((decimal)Alpaca.Wave(instrument, double.Parse(Pair(instrument)!["mid"], Inv), DateTime.UtcNow), 5);
+    static decimal Mid(string instrument) =>
+        Math.Round((decimal)Prices.Snapshot(Prices.Find(instrument == "XAU_USD" ? "GC=F" : instrument.Replace("_", "") + "=X")!).Price, 5);
     static decimal Half(string instrument) => decimal.Parse(Pair(instrument)!["spread"], Inv) / 2;
 
     /// <summary>One unit of a currency (or gold) in dollars, through its USD pair.</summary>
