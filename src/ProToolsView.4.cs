@@ -43,9 +43,9 @@ public partial class ProToolsView : UserControl
         }
         else
         {
-            // Commas and semicolons both separate holdings, which is why thousands commas inside
-            // an amount only survive when written without spaces.
-            foreach (var part in (PortBox.Text ?? "").Split(new[] { ',', ';' }))
+            // Commas and semicolons both separate holdings; a comma between digits stays part of
+            // the amount.
+            foreach (var part in System.Text.RegularExpressions.Regex.Split(PortBox.Text ?? "", @";|(?<!\d),|,(?!\d)"))
             {
                 var bits = part.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 // Only "SYMBOL AMOUNT" pairs with a positive amount count, and any other entry is

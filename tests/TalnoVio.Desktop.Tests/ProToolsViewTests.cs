@@ -167,7 +167,7 @@ public class ProToolsViewTests
         var (view, _) = await Open();
         await Tab(view, "PortTab", () => Status(view).StartsWith("No open positions yet"));
         Assert.Equal(1, Get<ComboBox>(view, "PortSource").SelectedIndex);
-        Get<TextBox>(view, "PortBox").Text = "nvda 5000; SPY $10000, junk";
+        Get<TextBox>(view, "PortBox").Text = "nvda 5000; SPY $10,000, junk";
         Click(ButtonOf(view, "Analyze"));
         await TestEnv.Until(() => Status(view).StartsWith("Based on"), 60, () => Status(view));
         var cards = Get<WrapPanel>(view, "PortCards").Children.OfType<Border>().Select(b => ((StackPanel)b.Child!).Children.OfType<TextBlock>().Select(t => t.Text).ToList()).ToList();
