@@ -166,6 +166,7 @@ public partial class BotsView : UserControl
         // Short 8-hex-digit id taken from a new GUID.
         bot.Id = Guid.NewGuid().ToString("N")[..8];
         bot.Name = hit.Strategy.Name + " · " + hit.Symbol;
+        bot.Symbol = hit.Symbol;
         // The copied bot starts disabled so it can't trade until the user enables and saves it.
         bot.Enabled = false;
         _bots.Add(bot);

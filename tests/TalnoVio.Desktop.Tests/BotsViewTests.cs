@@ -178,12 +178,13 @@ public class BotsViewTests : IDisposable
         Assert.True(rows.Zip(rows.Skip(1)).All(p => double.Parse(p.First.Score) >= double.Parse(p.Second.Score)));
         Assert.All(rows, r => Assert.Contains(r.Setup, Presets.All().Select(p => p.Name)));
 
-        var top = rows[0];
+        var top = rows.First(r => r.Symbol != "SPY");   // not the presets' own symbol
         Click(ButtonIn(view, "ScanList", top, "Chart"));
         await TestEnv.Until(() => opened == top.Symbol);
         Click(ButtonIn(view, "ScanList", top, "Make bot"));
         Assert.True(N<Control>(view, "MineSection").IsVisible);
         Assert.Equal($"{top.Setup} · {top.Symbol}", N<TextBox>(view, "NameBox").Text);
+        Assert.Equal(top.Symbol, N<TextBox>(view, "SymbolBox").Text);
         Assert.Equal(($"{top.Setup} · {top.Symbol}", "OFF"), Rows<BotRow>(view, "BotList").Select(r => (r.Name, r.Badge)).Last());
         Assert.Contains(top.Win, Texts(N<WrapPanel>(view, "StatsPanel")));
 
