@@ -79,7 +79,7 @@ public partial class IndustriesView : UserControl
                     int n = Interlocked.Increment(ref done);
                     // Pulses finish on pool threads. Status text and list rebuilds must be
                     // marshalled to the UI thread.
-                    Dispatcher.UIThread.Post(() =>
+                    await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         StatusText.Text = $"Scoring industries… {n}/{IndustriesData.All.Length}";
                         Show();

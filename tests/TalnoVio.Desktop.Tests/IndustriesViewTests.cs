@@ -39,6 +39,7 @@ public class IndustriesViewTests
             else if (rows[i].Verdict == "OUT OF FAVOR ❄") Assert.True(i >= 18 && rows[i].Pulse.Score < 0);
             else Assert.Equal("NEUTRAL", rows[i].Verdict);
         }
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();   // whatever the load posted has run
         Assert.Matches($@"^Hottest: {Regex.Escape(rows[0].Name)} · Coldest: {Regex.Escape(rows[^1].Name)} · updated \d\d:\d\d$", Get<TextBlock>(view, "StatusText").Text);
 
         Get<WrapPanel>(view, "GroupBar").Children.OfType<RadioButton>().First(b => b.Content as string == "Hype themes").IsChecked = true;
