@@ -265,7 +265,7 @@ public partial class ForexView : UserControl
     }
 
     private void PosTab_Changed(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-    { if (sender is RadioButton { IsChecked: true } && PosList is not null) _ = ShowAccountAsync(); }
+    { if (sender == OpenTab && PosList is not null) _ = ShowAccountAsync(); }
 
     private async void Verdict_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     { if (OpenVerdict is not null) await OpenVerdict(_pair.Yahoo); }

@@ -144,9 +144,9 @@ public class ForexViewTests
         view.UpdateLayout();
         Click(Get<ListBox>(view, "PosList").GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "Close"));
         await TestEnv.Until(() => Rows<FxPosRow>(view, "PosList").Count == 0, seen: () => Text(view, "PosSummary"));
-        Get<RadioButton>(view, "HistTab").IsChecked = true;
-        await TestEnv.Until(() => Rows<FxPosRow>(view, "PosList").Count == 2, seen: () => Text(view, "PosSummary"));
+        Get<RadioButton>(view, "HistTab").IsChecked = true;   // shown at once, not at the next refresh
         var history = Rows<FxPosRow>(view, "PosList");
+        Assert.Equal(2, history.Count);
         Assert.Contains("· closed by you ·", history[0].Line);
         Assert.Contains("· take-profit ·", history[1].Line);
         Assert.StartsWith("2 closed · 2 wins", Text(view, "PosSummary"));
