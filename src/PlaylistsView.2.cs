@@ -126,7 +126,7 @@ public partial class PlaylistsView : UserControl
     // ---- WHAT-IF MACHINE -------------------------------------------
 
     /// <summary>The playlists TmWhat lists, in its order.</summary>
-    private List<Playlist> Playlists => AllPlaylists().ToList();
+    private List<Playlist> Playlists { get; set; } = new();
 
     /// <summary>Days back to the date TmWhen names (its Tag is the years).</summary>
     private int _tmDays => (int)(DateTime.Today - DateTime.Today.AddYears(-int.Parse((string)((ComboBoxItem)TmWhen.SelectedItem!).Tag!))).TotalDays;

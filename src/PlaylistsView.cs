@@ -45,7 +45,7 @@ public partial class PlaylistsView : UserControl
             StatusText.Text = $"{PlaylistsData.Curated.Length + _live.Count + _mine.Count} playlists · tap one to see how it's done";
         }
         ShowList();
-        TmWhat.ItemsSource = AllPlaylists().Select(p => $"{p.Emoji} {p.Name}").ToList();
+        TmWhat.ItemsSource = (Playlists = AllPlaylists().ToList()).Select(p => $"{p.Emoji} {p.Name}").ToList();
         if (TmWhat.SelectedIndex < 0) TmWhat.SelectedIndex = 0;
     }
 

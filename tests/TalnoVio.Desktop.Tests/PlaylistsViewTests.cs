@@ -152,6 +152,9 @@ public class PlaylistsViewTests
         var what = Get<ComboBox>(view, "TmWhat");
         Assert.Equal(Rows<PlaylistRow>(view, "PlaylistList").Select(r => $"{r.Emoji} {r.Name}"), what.ItemsSource!.Cast<string>());
         what.SelectedIndex = what.ItemsSource!.Cast<string>().ToList().IndexOf("🤖 AI Kings");
+        Get<TextBox>(view, "NewName").Text = "Chip stack";
+        Get<TextBox>(view, "NewTickers").Text = "nvda";
+        Click(Btn(view, "+ Create playlist"));
         Get<ComboBox>(view, "TmWhen").SelectedIndex = 0;
         Click(Btn(view, "Go back in time"));
         await TestEnv.Until(() => Text(view, "TmResult").EndsWith("(closed prices)"), seen: () => Text(view, "TmResult"));
