@@ -86,7 +86,7 @@ public sealed class SocialPanel : Border
                 }
                 // Build runs again so the join button and text box reflect the saved value; the
                 // rebuild also replaces this message block, which drops any earlier error.
-                links.DiscordInvite = v; links.Save(); Build();
+                links = SocialLinks.Load(); links.DiscordInvite = v; links.Save(); Build();
             };
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,6,Auto") };
             row.Children.Add(box); Grid.SetColumn(save, 2); row.Children.Add(save);
@@ -124,7 +124,7 @@ public sealed class SocialPanel : Border
         _root.Children.Add(new TextBlock { Text = "YOUR X HANDLE", Classes = { "label" }, Margin = new Thickness(0, 4, 0, 0) });
         var hbox = new TextBox { Text = links.XHandle, Watermark = "@yourhandle" };
         var hsave = new Button { Content = "Save", Classes = { "btn" } };
-        hsave.Click += (_, _) => { links.XHandle = (hbox.Text ?? "").Trim().TrimStart('@').Replace("https://x.com/", "").Replace("https://twitter.com/", "").Trim('/'); links.Save(); Build(); };
+        hsave.Click += (_, _) => { links = SocialLinks.Load(); links.XHandle = (hbox.Text ?? "").Trim().TrimStart('@').Replace("https://x.com/", "").Replace("https://twitter.com/", "").Trim('/'); links.Save(); Build(); };
         var hrow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,6,Auto") };
         hrow.Children.Add(hbox); Grid.SetColumn(hsave, 2); hrow.Children.Add(hsave);
         _root.Children.Add(hrow);

@@ -50,12 +50,18 @@ public class SocialPanelTests
     [AvaloniaFact]
     public async Task J128_X_SaveAHandle_OpenIt_AndPostTheCurrentStock()
     {
+        var discord = Open(() => new SocialPanel { Discord = true });
         var panel = Open(() => new SocialPanel { CurrentSymbol = () => "BTC/USD" });
         All<TextBox>(panel).Single().Text = "https://x.com/ThroneDesk/";
         Click(panel, "Save");
         Assert.Equal("ThroneDesk", SocialLinks.Load().XHandle);
         Click(panel, "Open @ThroneDesk");
         Assert.EndsWith(" https://x.com/ThroneDesk", await TestEnv.Launched("https://x.com/ThroneDesk"));
+        All<TextBox>(discord).Single().Text = "discord.gg/throne";   // each flyout saves only its own field
+        Click(discord, "Save");
+        Assert.Equal("ThroneDesk", SocialLinks.Load().XHandle);
+        Click(panel, "Save");
+        Assert.Equal("https://discord.gg/throne", SocialLinks.Load().DiscordInvite);
         Click(panel, "✍ Post this stock on X");
         var url = "https://x.com/intent/post?text=" + Uri.EscapeDataString("Watching $BTC on THRONE 👑📈");
         Assert.EndsWith(" " + url, await TestEnv.Launched(url));   // other tests post to X at the same time
