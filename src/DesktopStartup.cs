@@ -18,6 +18,8 @@ public static class DesktopStartup
     {
         var splash = new SplashWindow();
         splash.Show();
+        // The splash draws a frame before the main window is built, which holds the UI thread for a while.
+        await Avalonia.Rendering.Composition.ElementComposition.GetElementVisual(splash)!.Compositor.RequestCompositionBatchCommitAsync().Rendered;
         if (OperatingSystem.IsWindows() && !Installer.IsInstalled && !Installer.Declined
             && await new InstallWindow().ShowDialog<bool>(splash))
         {

@@ -1,6 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -119,9 +121,18 @@ public class MainWindowTests
         try
         {
             var life = new ClassicDesktopStyleApplicationLifetime();
+            SplashWindow? splash = null;
+            bool? drawn = null;   // whether the splash had drawn a frame when the main window was built
+            using var built = Window.TitleProperty.Changed.AddClassHandler<Window>((w, _) =>
+            {
+                if (w is SplashWindow s) splash = s;
+                if (w is MainWindow) drawn ??= splash?.GetLastRenderedFrame() != null;
+            });
             DesktopStartup.StartupLink = "throne://tab/terminal";
             DesktopStartup.Run(life);
-            var w = Assert.IsType<MainWindow>(life.MainWindow);
+            await TestEnv.Until(() => life.MainWindow is MainWindow, 30);
+            Assert.True(drawn);
+            var w = (MainWindow)life.MainWindow!;
             await TestEnv.Until(() => w.IsVisible && Checked(w, "TerminalTab") && N<TerminalView>(w, "Terminal").IsVisible, 30);
             await Task.Run(() => SingleInstance.Send("throne://tab/industries"));   // what a second launch does
             await TestEnv.Until(() => Checked(w, "IndustriesTab") && N<IndustriesView>(w, "Industries").IsVisible, 10);
