@@ -209,7 +209,8 @@ public class MainWindowTests
     {
         var w = await Open();
         TalnoVio.Log.Trade("BUY 0.5 ZETA/USD bell test @ $12.00");
-        await TestEnv.Until(() => N<Border>(w, "BellBadge").IsVisible, 10);
+        bool raised() { lock (Alerts.Items) return Alerts.Items.Any(i => i.Body.Contains("ZETA/USD bell test")); }
+        await TestEnv.Until(() => raised() && N<Border>(w, "BellBadge").IsVisible, 10);
         var bell = N<Button>(w, "BellButton");
         bell.Flyout!.ShowAt(bell);
         var list = N<ListBox>(w, "BellList");
