@@ -38,7 +38,7 @@ public sealed class SocialPanel : Border
     {
         var b = new Button
         {
-            Content = text,
+            Content = new TextBlock { Text = text },   // a TextBlock, so "_" in a handle is shown, not taken as an access key
             Background = B(bg), Foreground = B(fg),
             FontWeight = FontWeight.SemiBold,
             Padding = new Thickness(12, 8),

@@ -187,6 +187,7 @@ public class BotsViewTests : IDisposable
         Assert.Equal(top.Symbol, N<TextBox>(view, "SymbolBox").Text);
         Assert.Equal(($"{top.Setup} · {top.Symbol}", "OFF"), Rows<BotRow>(view, "BotList").Select(r => (r.Name, r.Badge)).Last());
         Assert.Contains(top.Win, Texts(N<WrapPanel>(view, "StatsPanel")));
+        Assert.StartsWith($"{top.Symbol} · ", N<TextBlock>(view, "BtNote").Text);   // the scan's backtest names the row's symbol
 
         N<RadioButton>(view, "ScanTab").IsChecked = true;
         N<CheckBox>(view, "AutoScanBox").IsChecked = true;

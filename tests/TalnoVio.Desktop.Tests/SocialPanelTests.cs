@@ -23,14 +23,18 @@ public class SocialPanelTests
         root.UpdateLayout();
         return root.GetVisualDescendants().OfType<T>().ToList();
     }
+    static string? Label(Button b) => b.Content as string ?? (b.Content as TextBlock)?.Text;
     static void Click(Control root, string content) =>
-        All<Button>(root).First(b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        All<Button>(root).First(b => Label(b) == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    /// <summary>The text the button draws: an access-key "_" is left out of it.</summary>
+    static string Shown(Button b) =>
+        string.Concat(All<TextBlock>(b).Single().TextLayout.TextLines.SelectMany(l => l.TextRuns).Select(r => r.Text.ToString()));
 
     [AvaloniaFact]
     public async Task J127_Discord_ABadInviteIsRefused_AGoodOneIsSavedAndJoined()
     {
         var panel = Open(() => new SocialPanel { Discord = true });
-        Assert.DoesNotContain(All<Button>(panel), b => b.Content as string == "👑 Join our Discord");
+        Assert.DoesNotContain(All<Button>(panel), b => Label(b) == "👑 Join our Discord");
         Click(panel, "Open Discord");
         await TestEnv.Launched("https://discord.com/app");
 
@@ -52,14 +56,15 @@ public class SocialPanelTests
     {
         var discord = Open(() => new SocialPanel { Discord = true });
         var panel = Open(() => new SocialPanel { CurrentSymbol = () => "BTC/USD" });
-        All<TextBox>(panel).Single().Text = "https://x.com/ThroneDesk/";
+        All<TextBox>(panel).Single().Text = "https://x.com/throne_fan/";
         Click(panel, "Save");
-        Assert.Equal("ThroneDesk", SocialLinks.Load().XHandle);
-        Click(panel, "Open @ThroneDesk");
-        Assert.EndsWith(" https://x.com/ThroneDesk", await TestEnv.Launched("https://x.com/ThroneDesk"));
+        Assert.Equal("throne_fan", SocialLinks.Load().XHandle);
+        Assert.Equal("Open @throne_fan", Shown(All<Button>(panel).First(b => Label(b) == "Open @throne_fan")));
+        Click(panel, "Open @throne_fan");
+        Assert.EndsWith(" https://x.com/throne_fan", await TestEnv.Launched("https://x.com/throne_fan"));
         All<TextBox>(discord).Single().Text = "discord.gg/throne";   // each flyout saves only its own field
         Click(discord, "Save");
-        Assert.Equal("ThroneDesk", SocialLinks.Load().XHandle);
+        Assert.Equal("throne_fan", SocialLinks.Load().XHandle);
         Click(panel, "Save");
         Assert.Equal("https://discord.gg/throne", SocialLinks.Load().DiscordInvite);
         Click(panel, "✍ Post this stock on X");

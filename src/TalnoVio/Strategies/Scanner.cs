@@ -142,7 +142,7 @@ public static class Scanner
                         // Hits are added from parallel workers, so the shared list must be locked.
                         lock (hits) hits.Add(match with
                         {
-                            History = match.History with { PriceContext = priceInfo }
+                            History = match.History with { Symbol = sym, PriceContext = priceInfo }
                         });
                     }
                 }
