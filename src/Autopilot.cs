@@ -200,9 +200,9 @@ public static partial class Autopilot
             {
                 double Num(string k) => a.TryGetProperty(k, out var p) && p.ValueKind == JsonValueKind.Number ? p.GetDouble() : 0;
                 var usd = a.TryGetProperty("usd", out var u) && u.ValueKind == JsonValueKind.Number ? u.GetDecimal() : 0;
-                // Missing or non-numeric confidence defaults to 5; GetInt32 throws on a fractional
-                // number, which surfaces as an aborted run.
-                var conf = a.TryGetProperty("confidence", out var c) && c.ValueKind == JsonValueKind.Number ? c.GetInt32() : 5;
+                // Missing or non-numeric confidence defaults to 5; a fractional number is rounded
+                // to the nearest whole value.
+                var conf = a.TryGetProperty("confidence", out var c) && c.ValueKind == JsonValueKind.Number ? (int)Math.Round(c.GetDouble()) : 5;
                 run.Actions.Add(new AiAction
                 {
                     Action = Util.Str(a, "action").ToLowerInvariant(),
@@ -356,7 +356,7 @@ public static partial class Autopilot
                 }
                 a.Result = "done";
             }
-            catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or SkipTradeException or KeyNotFoundException)
+            catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or SkipTradeException or KeyNotFoundException or TaskCanceledException or JsonException)
             {
                 // Any broker error mentioning "closed" is reported as the stock market being
                 // closed; otherwise only the first line of the message is kept.
