@@ -114,6 +114,7 @@ public partial class BotsView : UserControl
         {
             // Only network, timeout, parsing and lookup failures are shown in the title; any other
             // exception propagates.
+            if (_selectedTrader != addr) return;
             TraderTitle.Text = name + " · couldn't load (" + ex.Message + ")";
         }
     }
