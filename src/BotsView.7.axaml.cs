@@ -58,18 +58,18 @@ public partial class BotsView : UserControl
             _lastPushedComboSide = snap.Tuner.ComboSideRatio.ToString();
         }
         // Same rationale as ComboSideBox above.
-        if (_lastPushedArbA != snap.Tuner.ArbMaxSum.ToString() &&
+        if (_lastPushedArbA != snap.Tuner.ArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture) &&
             !ArbMaxSumBox.IsFocused)
         {
-            ArbMaxSumBox.Text = snap.Tuner.ArbMaxSum.ToString();
-            _lastPushedArbA = snap.Tuner.ArbMaxSum.ToString();
+            ArbMaxSumBox.Text = snap.Tuner.ArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            _lastPushedArbA = snap.Tuner.ArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
         // Same rationale as ComboSideBox above.
-        if (_lastPushedArbB != snap.Tuner.CrossArbMaxSum.ToString() &&
+        if (_lastPushedArbB != snap.Tuner.CrossArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture) &&
             !CrossArbMaxSumBox.IsFocused)
         {
-            CrossArbMaxSumBox.Text = snap.Tuner.CrossArbMaxSum.ToString();
-            _lastPushedArbB = snap.Tuner.CrossArbMaxSum.ToString();
+            CrossArbMaxSumBox.Text = snap.Tuner.CrossArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            _lastPushedArbB = snap.Tuner.CrossArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 
