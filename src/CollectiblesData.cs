@@ -223,8 +223,8 @@ public static partial class CollectiblesData
             list.Add(new CardRow
             {
                 Id = card["id"]?.ToString() ?? "", Name = name, Game = "Yu-Gi-Oh!",
-                Set = cheapest.Name.Length > 0 ? $"{cheapest.Name} · {printings.Count} prints" : card["type"]?.ToString() ?? "",
-                Rarity = cheapest.Rarity.Length > 0 ? $"Top print: {cheapest.Rarity}" : card["type"]?.ToString() ?? "",
+                Set = !string.IsNullOrEmpty(cheapest.Name) ? $"{cheapest.Name} · {printings.Count} prints" : card["type"]?.ToString() ?? "",
+                Rarity = !string.IsNullOrEmpty(cheapest.Rarity) ? $"Top print: {cheapest.Rarity}" : card["type"]?.ToString() ?? "",
                 Price = cheapest.Price > tcg.GetValueOrDefault() ? $"${cheapest.Price:N2}" : tcg is not null ? $"${tcg:N2}" : "—",
                 PriceValue = Math.Max(tcg.GetValueOrDefault(), cheapest.Price),
                 Trend = cheapest.Price > tcg && tcg is not null ? $"cheapest print ${tcg:N2}" : "",
