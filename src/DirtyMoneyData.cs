@@ -217,8 +217,8 @@ public static class DirtyMoneyData
         foreach (var line in await File.ReadAllLinesAsync(path))
         {
             // This is a cheap ordinal pre-filter, and it is case-sensitive. Lines that only say
-            // "DIGITAL CURRENCY ADDRESS" in capitals are skipped here. The address regex below is
-            // case-sensitive too.
+            // "DIGITAL CURRENCY ADDRESS" in capitals are skipped here. The address regex below
+            // ignores case.
             if (!line.Contains("Digital Currency Address", StringComparison.Ordinal)) continue;
             // CSV fields are quoted and can contain commas; a plain split would eat half the list.
             var f = Regex.Matches(line, "\"([^\"]*)\"|([^,]+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value.Trim()).ToList();
@@ -228,7 +228,7 @@ public static class DirtyMoneyData
             string program = f.Count > 3 ? f[3] : "";
             // One SDN entry can carry several wallets ("… - ETH 0x…; DIGITAL CURRENCY ADDRESS - ARB 0x…"),
             // and a naive match swallows the whole rest of the line into the first address.
-            foreach (Match m in Regex.Matches(line, @"Digital Currency Address - (\w+)\s+([A-Za-z0-9]{20,})"))
+            foreach (Match m in Regex.Matches(line, @"Digital Currency Address - (\w+)\s+([A-Za-z0-9]{20,})", RegexOptions.IgnoreCase))
                 list.Add(new SanctionedWallet(name, program.Replace("-0-", "").Trim(),
                     m.Groups[1].Value, m.Groups[2].Value));
         }
@@ -241,9 +241,9 @@ public static class DirtyMoneyData
     {
         try
         {
-            // Any 0x address is priced on Ethereum, whatever its currency. USDT or USDC wallets
-            // therefore show the ETH coin balance, labelled with w.Currency.
-            if (w.Address.StartsWith("0x"))
+            // Only ETH wallets with a 0x address are priced on Ethereum. Token wallets such as
+            // USDT or USDC fall through to the explorer message.
+            if (w.Address.StartsWith("0x") && w.Currency == "ETH")
             {
                 // TRON and friends need their own API; this one covers Ethereum addresses.
                 string j = await Watchdog.Http.GetStringAsync(
@@ -268,7 +268,7 @@ public static class DirtyMoneyData
             }
         }
         catch (Exception ex) { return $"Couldn't read the chain: {ex.Message}"; }
-        // Reached for any address that isn't 0x and whose currency isn't BTC or XBT.
+        // Reached for any wallet that isn't an ETH 0x address and whose currency isn't BTC or XBT.
         return "No free API for this chain — open it in the explorer and see for yourself.";
     }
 
