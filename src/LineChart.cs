@@ -333,9 +333,9 @@ public sealed partial class LineChart : Control
         int winStart = 0;
         if (!compact && SlotPx > 0)
         {
-            // The window is at least 5 slots wide and never wider than the data. Example: w = 600
-            // and SlotPx = 12 give 50 slots.
-            int slots = Math.Clamp((int)(w / SlotPx), 5, pts.Count);
+            // The window is at least 5 slots wide (or all bars when fewer) and never wider than the
+            // data. Example: w = 600 and SlotPx = 12 give 50 slots.
+            int slots = Math.Clamp((int)(w / SlotPx), Math.Min(5, pts.Count), pts.Count);
             // Pan is clamped again here because Points may have shrunk since it was set. Offset 0
             // keeps the newest bar at the right edge.
             int offset = Math.Clamp(Pan, 0, pts.Count - slots);

@@ -1,8 +1,10 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using TalnoVio.Sources;
 
@@ -98,6 +100,11 @@ public class MarketsViewTests
         Assert.Equal((true, "candles", true, true), (c.Candles, c.ChartStyle, c.ShowMA, N<TextBlock>(view, "CandleLegend").IsVisible));
         Assert.Equal("candles", File.ReadAllText(Path.Combine(BotHost.UserDataDir, "chart-style.txt")));
         Assert.Equal("ma", File.ReadAllText(Path.Combine(BotHost.UserDataDir, "chart-overlays.txt")));
+
+        // Zoomed in, then a series of only three bars: the chart still draws.
+        c.SlotPx = 12;
+        c.Points = c.Points!.Take(3).ToList();
+        new RenderTargetBitmap(new PixelSize(600, 300)).Render(c);
     }
 
     [AvaloniaFact]
