@@ -140,15 +140,17 @@ public partial class MarketsView : UserControl
             new("vs 52w high", day.High52 > 0 ? $"{(day.Price / day.High52 - 1) * 100:+0.0;-0.0}%" : "—",
                 day.Price >= day.High52 * 0.95 ? Green : Red),
         };
-        // Without a range quote, as on entering terminal mode, the range rows use the day series.
+        // Without a range quote, as on entering terminal mode, the range rows use the day series
+        // and are labelled 1D.
         var series = range ?? day;
+        var rangeLabel = range != null ? _range : "1D";
         if (series.Points.Count >= 2)
         {
             var first = series.Points[0].Value;
             var last = series.Points[^1].Value;
             // Change from first to last point, e.g. 50 to 55 gives +10.0%.
             var pct = (last / first - 1) * 100;
-            stats.Add(new TermStat("Range (" + _range + ")", $"{pct:+0.0;-0.0}%", pct >= 0 ? Green : Red));
+            stats.Add(new TermStat("Range (" + rangeLabel + ")", $"{pct:+0.0;-0.0}%", pct >= 0 ? Green : Red));
             // Points without a high or low fall back to their value, so line-only data still gives
             // a range.
             stats.Add(new TermStat("Range high", TermNum(series.Points.Max(p => p.High > 0 ? p.High : p.Value)), TermAmber));
