@@ -184,7 +184,7 @@ public partial class MarketsView : UserControl
     {
         if (sender is not Button btn || btn.Tag is not string id || _host is null) return;
         try { await _host.Alpaca.CancelOrderAsync(id); Log.Info("Order canceled."); }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or TaskCanceledException)
         { Log.Error("Cancel failed: " + AlpacaMessage(ex.Message)); }
         await ShowOrdersAsync();
     }
