@@ -44,7 +44,7 @@ public static class MediaKeys
                 foreach (string app in new[] { "Spotify", "Music" })
                     Run("osascript", "-e", $"if application \"{app}\" is running then tell application \"{app}\" to {cmd}");
             }
-            else Run("playerctl", cmd);   // MPRIS: play-pause, next, previous, volume, status
+            else Run("playerctl", cmd.Split(' '));   // MPRIS: play-pause, next, previous, volume, status
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {
