@@ -89,7 +89,8 @@ public static class OsNotify
     {
         // This escapes for XML and then doubles single quotes, because the XML is embedded in a
         // single-quoted PowerShell string.
-        static string X(string s) => (System.Security.SecurityElement.Escape(s) ?? "").Replace("'", "''");
+        static string X(string s) => (System.Security.SecurityElement.Escape(s) ?? "").Replace("'", "''")
+            .Replace("\u2018", "&#x2018;").Replace("\u2019", "&#x2019;").Replace("\u201A", "&#x201A;").Replace("\u201B", "&#x201B;");
         var haveApp = OperatingSystem.IsWindows() && EnsureRegistered();
         // When registration is unavailable, the toast is sent under PowerShell's own
         // AppUserModelID so Windows still shows it.
