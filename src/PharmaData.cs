@@ -17,7 +17,7 @@ public static class PharmaData
     {
         // Returns null when there are too few bars or the base close is not positive, which avoids
         // dividing by zero. For example, closes of 100 then 110 give 10.
-        if (b.Count <= back || b[^(back + 1)].Close <= 0) return null;
+        if (back < 0 || b.Count <= back || b[^(back + 1)].Close <= 0) return null;
         return (b[^1].Close / b[^(back + 1)].Close - 1) * 100;
     }
 
