@@ -115,6 +115,6 @@ public partial class SmartMoneyView : UserControl
         grid.Children.Add(new TextBlock { Text = r.Value, VerticalAlignment = VerticalAlignment.Center }); Grid.SetColumn(grid.Children[3],3);
         grid.Children.Add(new TextBlock { Text = r.Change, VerticalAlignment = VerticalAlignment.Center }); Grid.SetColumn(grid.Children[4],4);
         grid.Children.Add(new Border { Background = r.StatusBg, CornerRadius = new CornerRadius(5), Padding = new Thickness(7,1,7,1), HorizontalAlignment = HorizontalAlignment.Stretch, Child = new TextBlock { Text = r.Status, Foreground = r.StatusFg, FontSize=11, FontWeight=FontWeight.Bold } }); Grid.SetColumn(grid.Children[5],5);
-        return new Border { Child = grid };
+        return new Border { Child = grid, DataContext = r };
     }
 }
