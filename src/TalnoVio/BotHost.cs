@@ -113,10 +113,11 @@ public sealed class BotHost
             // otherwise a default config is written.
             if (OperatingSystem.IsWindows() && File.Exists(Path.Combine(old, "appsettings.json")))
             {
-                // overwrite: false keeps any file already present in the new folder; an existing
-                // file with the same name makes File.Copy throw.
+                // Any file already present in the new folder is kept; files with the same name are
+                // not copied over it.
                 foreach (string f in Directory.GetFiles(old, "*.json"))
-                    File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), overwrite: false);
+                    if (!File.Exists(Path.Combine(dir, Path.GetFileName(f))))
+                        File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), overwrite: false);
             }
             else new BotConfig().Save(path);                          // fresh users get the defaults
         }
