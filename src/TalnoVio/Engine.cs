@@ -471,14 +471,18 @@ private async Task RunGridAsync(Strategy s, bool crypto)
             {
                 // The lot size is an estimate from the quoted price, not the filled quantity. The
                 // sell below relies on it.
-                lots[level] = s.UsdPerTrade / price;
+                // Stocks that cannot be bought in fractions are bought in whole shares.
+                var whole = !crypto && await alpaca.GetAssetAsync(s.Symbol) is { Fractionable: false };
+                lots[level] = whole ? Math.Floor(s.UsdPerTrade / price) : s.UsdPerTrade / price;
                 BotJournal(s, "BUY", s.UsdPerTrade, price, $"grid level {level + 1} ({low:0.####})");
             }
         }
         else if (lots.TryGetValue(level, out var qty) && price >= high)
         {
             // Reached the next level up: sell the lot, slightly under its size.
-            if (!dryRun) await alpaca.SubmitOrderAsync(s.Symbol, Side.Sell, crypto, null, Math.Round(qty * 0.999m, 8));
+            // Whole-share lots are sold at their full size.
+            var sellQty = !dryRun && !crypto && await alpaca.GetAssetAsync(s.Symbol) is { Fractionable: false } ? qty : Math.Round(qty * 0.999m, 8);
+            if (!dryRun) await alpaca.SubmitOrderAsync(s.Symbol, Side.Sell, crypto, null, sellQty);
             var gain = low > 0 ? price / low - 1 : 0m;
             Log.Trade($"{Tag}SELL {qty:0.########} {s.Symbol} at ~{price:0.####} ({gain * 100m:+0.0}%) - 🤖 {s.Name}: grid level {level + 1} take-profit");
             if (!dryRun)
