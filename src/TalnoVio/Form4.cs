@@ -136,7 +136,9 @@ public sealed class Form4Reader
 
         return new InsiderFiling(accession, folder, ticker, Val(root, "issuer", "issuerName"),
                                  Val(owner, "reportingOwnerId", "rptOwnerName"), role, director, officer,
-                                 TopTitles.Any(k => title.Contains(k, StringComparison.OrdinalIgnoreCase)),
+                                 TopTitles.Any(k => title.Replace("vice president", " ", StringComparison.OrdinalIgnoreCase)
+                                                         .Replace("vice-president", " ", StringComparison.OrdinalIgnoreCase)
+                                                         .Contains(k, StringComparison.OrdinalIgnoreCase)),
                                  bought, sold, buyShares, buyShares > 0 ? bought / buyShares : 0, tradeDate, DateTime.Now);
     }
 
