@@ -107,6 +107,8 @@ public class BotEngineTests
         Assert.True(hits.Zip(hits.Skip(1)).All(p => p.First.Score >= p.Second.Score));
         Assert.All(hits, h => Assert.True(h.History.Trades > 0));
         Assert.All(hits, h => Assert.Contains("Data covers", h.History.PriceContext));
+        // The rule holds on every bar, so each signal is dated on the newest one.
+        foreach (var h in hits) Assert.Equal((await AlpacaMcp.GetBarsFullAsync(h.Symbol))[^1].Time, h.SignalDate);
     }
 
     [Fact]

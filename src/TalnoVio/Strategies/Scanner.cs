@@ -121,10 +121,9 @@ public static class Scanner
                         var hit = RuleEngine.EvalAt(rule, candles, candles.Count - 1);
                         if (!hit) continue;
                         ScanHit? match = null;
-                        // The search starts at Count - lookbackBars and walks back to the first
-                        // bar where the rule held. With the default of 2, that start is the
-                        // second-to-last bar.
-                        for (var i = candles.Count - lookbackBars; i >= 0; i--)
+                        // The search starts at the newest bar and walks back, within the last
+                        // lookbackBars bars, to the first bar where the rule held.
+                        for (var i = candles.Count - 1; i >= Math.Max(0, candles.Count - lookbackBars); i--)
                         {
                             if (!RuleEngine.EvalAt(rule, candles, i)) continue;
                             var e = Backtester.Run(rule, candles);
