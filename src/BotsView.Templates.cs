@@ -9,9 +9,9 @@ using Avalonia.Media;
 namespace TalnoVio.Desktop;
 
 /// <summary>
-/// The row templates of the Bots screen joined to their lists: the builders in BotsView.3/6/8, and
+/// The row templates of the Bots screen joined to their lists: the builders in BotsView.PilotForm, .TraderRows and .ScanRow, and
 /// the trade row, preset card and two-column catalog panel of the preset-catalog variant
-/// (BotsView.4.axaml.cs, which stays out of the build), whose bindings fit BtTradeRow and LibRow.
+/// (BotsView.PresetCatalog.axaml.cs, which stays out of the build), whose bindings fit BtTradeRow and LibRow.
 /// </summary>
 public partial class BotsView
 {

@@ -48,7 +48,7 @@ public partial class DirtyMoneyView : UserControl
         public object? GetService(Type type) => type == typeof(IRootObjectProvider) ? this : null;
     }
 
-    // The layout's item templates, on the row builders of DirtyMoneyView.2.cs, .3.axaml.cs, .5.axaml.cs and DirtyMoneyView.axaml.
+    // The layout's item templates, on the row builders of DirtyMoneyView.Helpers.cs, .PharmaRows.axaml.cs, .LinkRows.axaml.cs and DirtyMoneyView.axaml.
     private static DirtyMoneyView View(IServiceProvider sp) => (DirtyMoneyView)((IRootObjectProvider)sp.GetService(typeof(IRootObjectProvider))!).RootObject;
     private static object Resource(IServiceProvider sp, string key) => ((IDataTemplate)View(sp).Resources[key]!).Build(null)!;
     private static object BuildPacRow(IServiceProvider sp) => RowTemplates.BuildSpendRow(sp);

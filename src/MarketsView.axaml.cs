@@ -100,7 +100,7 @@ public partial class MarketsView : UserControl
         public object? GetService(Type type) => type == typeof(IRootObjectProvider) ? this : null;
     }
 
-    // The layout's item templates: the row builders of MarketsView.3.axaml.cs and MarketsView.4.cs.
+    // The layout's item templates: the row builders of MarketsView.PanelRows.axaml.cs and MarketsView.WatchRow.cs.
     private static class XamlClosure_12
     {
         private static MarketsView View(IServiceProvider sp) => (MarketsView)((IRootObjectProvider)sp.GetService(typeof(IRootObjectProvider))!).RootObject;

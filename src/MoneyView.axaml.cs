@@ -43,7 +43,7 @@ public partial class MoneyView : UserControl
         OutOffer = n.Get<TextBox>(nameof(OutOffer)); OutSender = n.Get<TextBox>(nameof(OutSender)); OutSubject = n.Get<TextBox>(nameof(OutSubject)); OutBody = n.Get<TextBox>(nameof(OutBody));
         AiWriteButton = n.Get<Button>(nameof(AiWriteButton)); MakeButton = n.Get<Button>(nameof(MakeButton));
         VoiceBox = n.Get<ComboBox>(nameof(VoiceBox)); Preview = n.Get<Image>(nameof(Preview));
-        // The row builders of MoneyView.4.axaml.cs as the lists' templates.
+        // The row builders of MoneyView.Rows.axaml.cs as the lists' templates.
         Resources["TrendTemplate"] = new FuncDataTemplate<TrendRow>((_, _) => BuildMoverRow());
         StoryList.ItemTemplate = new FuncDataTemplate<Story>((_, _) => BuildStoryHeader());
         PostList.ItemTemplate = new FuncDataTemplate<PostRow>((_, _) => BuildCardRow());

@@ -176,7 +176,7 @@ public class BrokerTests
     public async Task Hyperliquid_Leaderboard_Top40ByMonthPnlAmongAccountsOver50k()
     {
         var leaders = await Hyperliquid.LeaderboardAsync();
-        // BotsView.2.cs LoadTradersAsync's filter.
+        // BotsView.LibraryFollow.cs LoadTradersAsync's filter.
         var top = leaders.Where(l => l.AccountValue > 50_000).OrderByDescending(l => l.PnlMonth).Take(40).ToList();
         Assert.Equal(40, top.Count);
         Assert.True(leaders.Count(l => l.AccountValue > 50_000) > 40);
