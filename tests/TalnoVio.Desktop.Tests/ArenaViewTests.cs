@@ -6,7 +6,7 @@ using TalnoVio.Strategies;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The AI Arena (J69-J74), a PRO screen, created directly as the main window does behind the licence gate:
+/// <summary>The AI Arena, a PRO screen, created directly as the main window does behind the licence gate:
 /// SetHost with a simulated account, shown, ActivateAsync. arena.json starts fresh (or as a test seeds it) each time.
 /// Rounds play Monday to Friday only: on a weekend the round tests check that nothing was played.</summary>
 public class ArenaViewTests
@@ -77,7 +77,7 @@ public class ArenaViewTests
     }
 
     [AvaloniaFact]
-    public async Task J69_Leaderboard_RanksByReturnAgainstTheBenchmark_AgentBookAndReset()
+    public async Task Leaderboard_RanksByReturnAgainstTheBenchmark_AgentBookAndReset()
     {
         var (view, _) = await Open(seed: Seeded());
         var board = Rows<ArenaBoardRow>(view, "BoardList");
@@ -109,7 +109,7 @@ public class ArenaViewTests
     }
 
     [AvaloniaFact]
-    public async Task J70_CopyAnAgent_ItsTradeIsMirroredIntoTheSimulatedAccount()
+    public async Task CopyAnAgent_ItsTradeIsMirroredIntoTheSimulatedAccount()
     {
         var (view, host) = await Open(Round);
         var logged = new List<string>();
@@ -140,7 +140,7 @@ public class ArenaViewTests
     }
 
     [AvaloniaFact]
-    public async Task J71_AutoRoundSettings_ThenPlayTodaysRound_AgentsTrade()
+    public async Task AutoRoundSettings_ThenPlayTodaysRound_AgentsTrade()
     {
         var (view, host) = await Open(Round);
         Get<RadioButton>(view, "BuildTab").IsChecked = true;
@@ -177,7 +177,7 @@ public class ArenaViewTests
     }
 
     [AvaloniaFact]
-    public async Task J72_SignalFeed_FilteredByKind()
+    public async Task SignalFeed_FilteredByKind()
     {
         var (view, _) = await Open();
         Get<RadioButton>(view, "FeedTab").IsChecked = true;
@@ -197,7 +197,7 @@ public class ArenaViewTests
     }
 
     [AvaloniaFact]
-    public async Task J73_AskTheArena_EveryAgentArguesAndTheModeratorWeighs_PostedToTheFeed()
+    public async Task AskTheArena_EveryAgentArguesAndTheModeratorWeighs_PostedToTheFeed()
     {
         var (view, _) = await Open();
         Get<RadioButton>(view, "DebateTab").IsChecked = true;
@@ -227,7 +227,7 @@ public class ArenaViewTests
     }
 
     [AvaloniaFact]
-    public async Task J74_BuildAnAgent_FromAnIdeaChip_JoinsTheBoard_AndCanBeDeleted()
+    public async Task BuildAnAgent_FromAnIdeaChip_JoinsTheBoard_AndCanBeDeleted()
     {
         var (view, _) = await Open();
         Get<RadioButton>(view, "BuildTab").IsChecked = true;

@@ -8,7 +8,7 @@ using TalnoVio.Strategies;
 namespace TalnoVio.Desktop.Tests;
 
 /// <summary>
-/// The Bots screen (J61-J68) as the main window joins it, behind the licence gate: SetHost with a
+/// The Bots screen as the main window joins it, behind the licence gate: SetHost with a
 /// simulated account, shown, ActivateAsync, and ConfigChanged reloading the host from the saved config.
 /// </summary>
 [Collection(nameof(BotHost.EnsureUserConfig))]   // the user appsettings.json and autopilot.json, shared with other view tests

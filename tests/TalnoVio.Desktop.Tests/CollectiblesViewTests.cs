@@ -10,7 +10,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Collectibles screen (J90-J97), a PRO screen, created directly as the main window does behind the licence gate:
+/// <summary>The Collectibles screen, a PRO screen, created directly as the main window does behind the licence gate:
 /// shown, then ActivateAsync. Its files (watch list, drop calendar, card alerts, collection, PriceCharting token) start empty
 /// or as a test seeds them; product pages, card prices, feeds and PriceCharting come from the web stand-in.</summary>
 public class CollectiblesViewTests
@@ -60,7 +60,7 @@ public class CollectiblesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J90_WatchAUrl_CheckNowRaisesRestockAndPriceDropAlerts_OpenDropModeRemove()
+    public async Task WatchAUrl_CheckNowRaisesRestockAndPriceDropAlerts_OpenDropModeRemove()
     {
         var view = await Open([
             new WatchItem { Name = "iPhone 17 Pro", Url = IPhone, Category = "Electronics", InStock = false, Price = 1199m, LastChecked = DateTime.Now.AddMinutes(-3) },
@@ -115,7 +115,7 @@ public class CollectiblesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J91_AddADrop_AlsoWatched_Countdowns_AndAtDropTimeItOpensThePageInDropMode()
+    public async Task AddADrop_AlsoWatched_Countdowns_AndAtDropTimeItOpensThePageInDropMode()
     {
         var view = await Open();
         Assert.Equal(8, Rows<DropRow>(view, "DropList").Count);
@@ -159,7 +159,7 @@ public class CollectiblesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J92_TechAndConsoles_LiveStockFromTheStorePages_StoreButtons_WatchInDropMode()
+    public async Task TechAndConsoles_LiveStockFromTheStorePages_StoreButtons_WatchInDropMode()
     {
         var view = await Open();
         Get<RadioButton>(view, "TechTab").IsChecked = true;
@@ -190,7 +190,7 @@ public class CollectiblesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J93_RareGames_PlatformFilter_PriceCheckFallsBackToEbay_ThenPriceChartingWithASavedToken_AddToCollection()
+    public async Task RareGames_PlatformFilter_PriceCheckFallsBackToEbay_ThenPriceChartingWithASavedToken_AddToCollection()
     {
         var view = await Open();
         await Tab(view, "GamesTab", "RareGameList");
@@ -221,7 +221,7 @@ public class CollectiblesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J94_Sneakers_NewsFromFourFeedsNewestFirst_ToTheDropCalendar_HeatListAndShoeSearch()
+    public async Task Sneakers_NewsFromFourFeedsNewestFirst_ToTheDropCalendar_HeatListAndShoeSearch()
     {
         var view = await Open();
         Get<RadioButton>(view, "SneakersTab").IsChecked = true;
@@ -252,7 +252,7 @@ public class CollectiblesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J95_CardSearch_PokemonAndMagic_SortAndMinPrice_Tiles_PricesAndAddToCollection()
+    public async Task CardSearch_PokemonAndMagic_SortAndMinPrice_Tiles_PricesAndAddToCollection()
     {
         var view = await Open();
         await Tab(view, "PokemonTab", "CardGrid");
@@ -292,7 +292,7 @@ public class CollectiblesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J96_CardDetail_PriceLinesAndLinks_APriceAlertSaved_AndFiredWhenRepriced()
+    public async Task CardDetail_PriceLinesAndLinks_APriceAlertSaved_AndFiredWhenRepriced()
     {
         var view = await Open();
         await Tab(view, "PokemonTab", "CardGrid");
@@ -337,7 +337,7 @@ public class CollectiblesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J97_MyCollection_AddValueAndProfit_CardItemsRepriced_LinksAndRemove()
+    public async Task MyCollection_AddValueAndProfit_CardItemsRepriced_LinksAndRemove()
     {
         var view = await Open();
         await Tab(view, "PokemonTab", "CardGrid");

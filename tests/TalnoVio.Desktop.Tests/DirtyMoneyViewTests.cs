@@ -7,7 +7,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Dirty money screen (J80-J85), created directly as the main window does behind the PRO gate: OpenSymbol set,
+/// <summary>The Dirty money screen, created directly as the main window does behind the PRO gate: OpenSymbol set,
 /// shown, ActivateAsync. Each job runs through the view's own tabs, lists and buttons, through the web stand-in.
 /// It shares the user folder's FEC key and caches with WatchdogTests, hence one collection.</summary>
 [Collection(nameof(DirtyMoneyData))]
@@ -46,7 +46,7 @@ public class DirtyMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J80_SuperPacs_SpendingAndTopSpenders_ABadFecKeyRefused_AGoodOneSaved()
+    public async Task SuperPacs_SpendingAndTopSpenders_ABadFecKeyRefused_AGoodOneSaved()
     {
         Forget("fec-key.txt");
         Forget("fec-outside-spending.json");
@@ -87,7 +87,7 @@ public class DirtyMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J81_Lobbying_NewestFilings_AClickOpensTheFiling()
+    public async Task Lobbying_NewestFilings_AClickOpensTheFiling()
     {
         var (view, _) = await Open();
         await Tab(view, "LobbyTab", () => Status(view).Contains("Senate LDA"));
@@ -103,7 +103,7 @@ public class DirtyMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J82_SanctionedWallets_Filtered_OneBalanceChecked_AndFollowed()
+    public async Task SanctionedWallets_Filtered_OneBalanceChecked_AndFollowed()
     {
         var (view, _) = await Open();
         await Tab(view, "WalletsTab", () => Status(view).Contains("OFAC"));
@@ -124,7 +124,7 @@ public class DirtyMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J83_BigPharma_ReturnsAndLobbying_ToTheChart_RecallsAndNews()
+    public async Task BigPharma_ReturnsAndLobbying_ToTheChart_RecallsAndNews()
     {
         Forget(Path.Combine("cache", "pharma-lobbying.json"));   // the totals are crawled in the background
         var (view, charts) = await Open();
@@ -153,7 +153,7 @@ public class DirtyMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J84_DarkEconomy_NineLiveQuotesToYahoo_AndFigureCardsToTheirSource()
+    public async Task DarkEconomy_NineLiveQuotesToYahoo_AndFigureCardsToTheirSource()
     {
         var (view, _) = await Open();
         await Tab(view, "EconTab", () => Status(view).StartsWith("Live prices"));
@@ -174,7 +174,7 @@ public class DirtyMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J85_BustsAndSanctionsNews_FromDojOfacAndTheNews()
+    public async Task BustsAndSanctionsNews_FromDojOfacAndTheNews()
     {
         var (view, _) = await Open();
         await Tab(view, "EnforceTab", () => Regex.IsMatch(Status(view), @"^\d+ stories"));

@@ -5,7 +5,7 @@ using Avalonia.LogicalTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Fast cash screen (J98-J101) as the main window joins it: Navigate set, SetHost(host), shown, then
+/// <summary>The Fast cash screen as the main window joins it: Navigate set, SetHost(host), shown, then
 /// ActivateAsync; the AI stand-in writes the plan, ClassAction.org's feed stand-in gives the settlements.</summary>
 public class FastCashViewTests
 {
@@ -28,7 +28,7 @@ public class FastCashViewTests
     static List<string> Ideas(Control view) => Texts(Get<StackPanel>(view, "IdeaList")).Where(t => System.Text.RegularExpressions.Regex.IsMatch(t, @"^\d+\. ")).ToList();
 
     [AvaloniaFact]
-    public async Task J98_APlanRankedForWhatIHaveAndTheDeadline_StartOrOpenInThrone_AndAnAiPlan()
+    public async Task APlanRankedForWhatIHaveAndTheDeadline_StartOrOpenInThrone_AndAnAiPlan()
     {
         var (view, navigated) = await Open();
         // Ticked at start: leave home, a computer, stuff to sell; by this week. Cash-today ideas first, each speed by its top payout.
@@ -65,7 +65,7 @@ public class FastCashViewTests
     }
 
     [AvaloniaFact]
-    public async Task J99_OwedLinks_AndTheSettlementsFeed_ClickOpensTheClaimPage()
+    public async Task OwedLinks_AndTheSettlementsFeed_ClickOpensTheClaimPage()
     {
         var (view, _) = await Open();
         Assert.Null(Get<ListBox>(view, "SettleList").ItemsSource);   // only loaded once its tab is open
@@ -88,7 +88,7 @@ public class FastCashViewTests
     }
 
     [AvaloniaFact]
-    public async Task J100_WhatsMyStuffWorth_SoldSearch_Marketplace_AndASellWhereButton()
+    public async Task WhatsMyStuffWorth_SoldSearch_Marketplace_AndASellWhereButton()
     {
         var (view, _) = await Open();
         Get<RadioButton>(view, "SellTab").IsChecked = true;
@@ -106,7 +106,7 @@ public class FastCashViewTests
     }
 
     [AvaloniaFact]
-    public async Task J101_ScamShield_ShowsTheWarningCards()
+    public async Task ScamShield_ShowsTheWarningCards()
     {
         var (view, _) = await Open();
         Get<RadioButton>(view, "ScamTab").IsChecked = true;

@@ -8,7 +8,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Forex screen (J23-J27) as the main window joins it: OpenVerdict set, shown, then ActivateAsync; quotes
+/// <summary>The Forex screen as the main window joins it: OpenVerdict set, shown, then ActivateAsync; quotes
 /// and charts from the Yahoo stand-in, the practice account from the OANDA stand-in.</summary>
 public class ForexViewTests
 {
@@ -33,7 +33,7 @@ public class ForexViewTests
     static double Usd(string text) => double.Parse(text.Replace("$", "").Replace(" USD", ""), NumberStyles.Number, CultureInfo.InvariantCulture);
 
     [AvaloniaFact]
-    public async Task J23_SessionsBoard_AndTheMajorsWithBidAsk()
+    public async Task SessionsBoard_AndTheMajorsWithBidAsk()
     {
         var (view, _) = await Open();
         var sessions = Rows<FxSessionRow>(view, "SessionList");
@@ -60,7 +60,7 @@ public class ForexViewTests
     }
 
     [AvaloniaFact]
-    public async Task J24_APairsChartFor1MAnd1Y_LineOrCandles_AndTheVerdict()
+    public async Task APairsChartFor1MAnd1Y_LineOrCandles_AndTheVerdict()
     {
         var (view, verdicts) = await Open();
         var chart = Get<LineChart>(view, "Chart");
@@ -85,7 +85,7 @@ public class ForexViewTests
     }
 
     [AvaloniaFact]
-    public async Task J25_SimulatedMode_ThenOandaPracticeConnected_AndLiveWithoutProRefused()
+    public async Task SimulatedMode_ThenOandaPracticeConnected_AndLiveWithoutProRefused()
     {
         var (view, _) = await Open();
         Assert.Equal("SIMULATED", Text(view, "ModeText"));
@@ -121,7 +121,7 @@ public class ForexViewTests
     }
 
     [AvaloniaFact]
-    public async Task J26_AccountFigures_StopsSweptOnRefresh_APositionClosed_AndResetTo10K()
+    public async Task AccountFigures_StopsSweptOnRefresh_APositionClosed_AndResetTo10K()
     {
         var (view, _) = await Open(new FxSimAccount
         {
@@ -159,7 +159,7 @@ public class ForexViewTests
     }
 
     [AvaloniaFact]
-    public async Task J27_ATicketSizedReviewedAndConfirmed_OpensAPosition()
+    public async Task ATicketSizedReviewedAndConfirmed_OpensAPosition()
     {
         var (view, _) = await Open();
         Assert.StartsWith("10,000 units · 1 pip = $1.00 · margin $", Text(view, "TicketMath"));

@@ -8,7 +8,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Hacks & leaks screen (J86-J89), created directly as the main window does behind the PRO gate: OpenSymbol and
+/// <summary>The Hacks & leaks screen, created directly as the main window does behind the PRO gate: OpenSymbol and
 /// SetHost (its SEC User-Agent), shown, ActivateAsync. The panels fill through the web stand-in.</summary>
 public class HacksViewTests
 {
@@ -38,7 +38,7 @@ public class HacksViewTests
     }
 
     [AvaloniaFact]
-    public async Task J86_SecCyber8Ks_WithTheMoveSinceFiling_TickerToChart()
+    public async Task SecCyber8Ks_WithTheMoveSinceFiling_TickerToChart()
     {
         var (view, charts) = await Open();
         var rows = Rows<SecHackRow>(view, "SecList");
@@ -62,7 +62,7 @@ public class HacksViewTests
     }
 
     [AvaloniaFact]
-    public async Task J87_CryptoHacks_WithTheTwelveMonthTotal()
+    public async Task CryptoHacks_WithTheTwelveMonthTotal()
     {
         var (view, _) = await Open();
         // Radiant Vault (400 days ago) is listed but not counted.
@@ -75,7 +75,7 @@ public class HacksViewTests
     }
 
     [AvaloniaFact]
-    public async Task J88_ExploitedVulnerabilities_LastSixtyDays_WithVendorChips()
+    public async Task ExploitedVulnerabilities_LastSixtyDays_WithVendorChips()
     {
         var (view, charts) = await Open();
         var rows = Rows<VulnRow>(view, "VulnList");
@@ -93,7 +93,7 @@ public class HacksViewTests
     }
 
     [AvaloniaFact]
-    public async Task J89_BreachNews_FilteredByText()
+    public async Task BreachNews_FilteredByText()
     {
         var (view, _) = await Open();
         Assert.Equal(8, Rows<NewsItemRow>(view, "NewsList").Count);
@@ -112,7 +112,7 @@ public class HacksViewTests
     }
 
     [AvaloniaFact]
-    public async Task J89_BackgroundCheck_EveryThirtyMinutes_LogsANewIncidentOnce()
+    public async Task BackgroundCheck_EveryThirtyMinutes_LogsANewIncidentOnce()
     {
         var seen = Path.Combine(BotHost.UserDataDir, "hacks-seen.json");
         if (File.Exists(seen)) File.Delete(seen);   // nothing seen yet

@@ -6,7 +6,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Industries screen (J28-J29) as the main window joins it: OpenSymbol and MakeShort set, shown, then
+/// <summary>The Industries screen as the main window joins it: OpenSymbol and MakeShort set, shown, then
 /// ActivateAsync; basket returns from the Yahoo stand-in's monthly bars, buzz and headlines from its Google News.</summary>
 public class IndustriesViewTests
 {
@@ -24,7 +24,7 @@ public class IndustriesViewTests
     static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
-    public async Task J28_IndustriesWithVerdictReturnsAndBuzz_AndTheGroupFilter()
+    public async Task IndustriesWithVerdictReturnsAndBuzz_AndTheGroupFilter()
     {
         var (view, _, _) = await Open();
         var rows = Rows<IndustryRow>(view, "IndustryList");
@@ -49,7 +49,7 @@ public class IndustriesViewTests
     }
 
     [AvaloniaFact]
-    public async Task J29_AnIndustrysHeadlines_ATickerChipToItsChart_AllNews_AndMakeAShort()
+    public async Task AnIndustrysHeadlines_ATickerChipToItsChart_AllNews_AndMakeAShort()
     {
         var (view, charts, shorts) = await Open();
         var row = Rows<IndustryRow>(view, "IndustryList").First(r => r.Name == "Meme stocks");

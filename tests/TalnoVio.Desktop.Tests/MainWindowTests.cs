@@ -45,7 +45,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J1_StartRunsCyclesUntilStop()
+    public async Task StartRunsCyclesUntilStop()
     {
         var w = await Open();
         var start = N<Button>(w, "StartButton");
@@ -59,7 +59,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J2_AccountFiguresComeFromTheSimulatedAccount()
+    public async Task AccountFiguresComeFromTheSimulatedAccount()
     {
         var w = await Open(c => c.Risk.MaxOpenPositions = 7);
         var account = await BotHost.Create(BotHost.EnsureUserConfig(), false, true).Alpaca.GetAccountAsync();
@@ -71,7 +71,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J3_J4_AScanListsTheSignal_AClickChartsIt_AndBackReturnsToThePortfolio()
+    public async Task J4_AScanListsTheSignal_AClickChartsIt_AndBackReturnsToThePortfolio()
     {
         var w = await Open(Whales);
         Click(N<Button>(w, "ScanButton"));
@@ -93,7 +93,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J5_RiskTab_BetaCrashExposureAndHarvest()
+    public async Task RiskTab_BetaCrashExposureAndHarvest()
     {
         var cfg = BotEngineTests.Config(_ => { });
         File.Copy(cfg, BotHost.EnsureUserConfig(), true);
@@ -114,7 +114,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J114_J115_DesktopStartup_ShowsTheWindow_AtItsLink_AndASecondLaunchsLinkNavigates()
+    public async Task J115_DesktopStartup_ShowsTheWindow_AtItsLink_AndASecondLaunchsLinkNavigates()
     {
         File.Copy(BotEngineTests.Config(_ => { }), BotHost.EnsureUserConfig(), true);
         Assert.True(SingleInstance.TryClaim());
@@ -141,7 +141,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J116_DeepLinks_OpenASymbolsChart_AndATab()
+    public async Task DeepLinks_OpenASymbolsChart_AndATab()
     {
         var w = await Open();
         w.NavigateTo("throne://symbol/nvda");
@@ -153,7 +153,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J117_CtrlNumberSwitchesSections_AndReopensTheirLastPage()
+    public async Task CtrlNumberSwitchesSections_AndReopensTheirLastPage()
     {
         var w = await Open();
         var group = N<StackPanel>(w, "GroupBar").Children.OfType<RadioButton>().ToList();
@@ -171,7 +171,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J118_J119_AProTabShowsTheGate_ABadKeyIsRefused_AndRemovingKeepsItLocked()
+    public async Task J119_AProTabShowsTheGate_ABadKeyIsRefused_AndRemovingKeepsItLocked()
     {
         var w = await Open();
         N<RadioButton>(w, "ResearchTab").IsChecked = true;
@@ -191,7 +191,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J120_About_ShowsTheModeOfTheLoadedHost()
+    public async Task About_ShowsTheModeOfTheLoadedHost()
     {
         var w = await Open();
         Keys(w, Key.K);
@@ -205,7 +205,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J122_J123_TheBellListsANewAlert_MarksItRead_AndSavesItsSettings()
+    public async Task J123_TheBellListsANewAlert_MarksItRead_AndSavesItsSettings()
     {
         var w = await Open();
         TalnoVio.Log.Trade("BUY 0.5 ZETA/USD bell test @ $12.00");
@@ -232,7 +232,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J124_ThePaletteFindsATabAndASymbolCommand_AndRunsThem()
+    public async Task ThePaletteFindsATabAndASymbolCommand_AndRunsThem()
     {
         var w = await Open();
         var palette = N<CommandPalette>(w, "Palette");
@@ -253,7 +253,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J125_CtrlHBlursTheBalances_CtrlTTogglesTheTape()
+    public async Task CtrlHBlursTheBalances_CtrlTTogglesTheTape()
     {
         var w = await Open();
         Keys(w, Key.H);
@@ -272,7 +272,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J126_SettingsSaved_ReloadTheHost()
+    public async Task SettingsSaved_ReloadTheHost()
     {
         var w = await Open();
         Keys(w, Key.OemComma);
@@ -296,7 +296,7 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task J130_ATapeSymbolClickOpensItsChart()
+    public async Task ATapeSymbolClickOpensItsChart()
     {
         var w = await Open(c => c.Watchlist = ["AAPL", "ETH/USD"]);
         var tape = N<TickerTape>(w, "Tape");

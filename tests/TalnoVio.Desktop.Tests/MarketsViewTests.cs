@@ -10,7 +10,7 @@ using TalnoVio.Sources;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Markets screen (J16-J22) as the main window joins it: SetHost with a simulated account, shown, then ActivateAsync.</summary>
+/// <summary>The Markets screen as the main window joins it: SetHost with a simulated account, shown, then ActivateAsync.</summary>
 [Collection(nameof(BotHost.EnsureUserConfig))]   // these write the one user appsettings.json
 public class MarketsViewTests
 {

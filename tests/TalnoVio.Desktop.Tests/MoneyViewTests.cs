@@ -9,7 +9,7 @@ using TalnoVio.Sources;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Money studio (J102-J106), a PRO screen created directly as the main window does behind the gate:
+/// <summary>The Money studio, a PRO screen created directly as the main window does behind the gate:
 /// shown, then ActivateAsync(host); trends, movers and charts from the stand-in, the AI stand-in for scripts and pitches,
 /// and the video made for real by espeak-ng and ffmpeg.</summary>
 public class MoneyViewTests
@@ -47,7 +47,7 @@ public class MoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J102_RefreshTrends_FillsTheFourFeeds_AndAClapperboardMakesItTheShortsTopic()
+    public async Task RefreshTrends_FillsTheFourFeeds_AndAClapperboardMakesItTheShortsTopic()
     {
         var view = await Open();
         Get<RadioButton>(view, "ViralTab").IsChecked = true;
@@ -81,7 +81,7 @@ public class MoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J103_AStory_ToAnAiScript_ThenVoiceSlidesAndAnMp4()
+    public async Task AStory_ToAnAiScript_ThenVoiceSlidesAndAnMp4()
     {
         var view = await Open();
         var stories = Rows<Story>(view, "StoryList");
@@ -115,7 +115,7 @@ public class MoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J104_PostsFromTheStories_PostOnXOpensTheIntent()
+    public async Task PostsFromTheStories_PostOnXOpensTheIntent()
     {
         var view = await Open();
         Get<RadioButton>(view, "PostsTab").IsChecked = true;
@@ -131,7 +131,7 @@ public class MoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J105_AffiliateLink_CarriesTheTagAndAsin_InTheTemplateAndAiPitch()
+    public async Task AffiliateLink_CarriesTheTagAndAsin_InTheTemplateAndAiPitch()
     {
         var view = await Open();
         Get<RadioButton>(view, "AffTab").IsChecked = true;
@@ -161,7 +161,7 @@ public class MoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J106_Outreach_MapsSearch_TemplateEmail_AndTheMailtoLink()
+    public async Task Outreach_MapsSearch_TemplateEmail_AndTheMailtoLink()
     {
         var view = await Open();
         Get<RadioButton>(view, "OutreachTab").IsChecked = true;

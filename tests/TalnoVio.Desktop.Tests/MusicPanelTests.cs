@@ -5,7 +5,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Music flyout (J129): MusicPanel created as the main window's MusicButton flyout holds it, with Navigate set,
+/// <summary>The Music flyout: MusicPanel created as the main window's MusicButton flyout holds it, with Navigate set,
 /// shown; music-service.txt starts empty. Media keys go to playerctl (the stand-in records them).</summary>
 public class MusicPanelTests
 {
@@ -18,7 +18,7 @@ public class MusicPanelTests
     static Button Btn(Control root, string content) => Buttons(root).First(b => b.Content as string == content);
 
     [AvaloniaFact]
-    public async Task J129_PickAService_MediaKeys_SearchQuickMixAndLiveTv()
+    public async Task PickAService_MediaKeys_SearchQuickMixAndLiveTv()
     {
         Directory.CreateDirectory(BotHost.UserDataDir);
         File.Delete(Path.Combine(BotHost.UserDataDir, "music-service.txt"));

@@ -5,7 +5,7 @@ using Avalonia.Interactivity;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The goal planner (J6) as the main window joins it: shown, then ActivateAsync(host) with a simulated account.</summary>
+/// <summary>The goal planner as the main window joins it: shown, then ActivateAsync(host) with a simulated account.</summary>
 public class PlannerViewTests
 {
     static T Get<T>(Control view, string name) where T : Control => view.FindControl<T>(name)!;
@@ -18,7 +18,7 @@ public class PlannerViewTests
         * (s.EndsWith('M') ? 1e6 : s.EndsWith('K') ? 1e3 : 1);
 
     [AvaloniaFact]
-    public async Task J6_AGoalPlan_BandsSuccessAndTheMonthlyFor80_AccountValue_AndAnEmptyGoal()
+    public async Task AGoalPlan_BandsSuccessAndTheMonthlyFor80_AccountValue_AndAnEmptyGoal()
     {
         var host = BotHost.Create(BotEngineTests.Config(_ => { }), false, true);
         var view = new PlannerView();

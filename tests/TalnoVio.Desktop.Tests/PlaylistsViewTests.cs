@@ -7,7 +7,7 @@ using TalnoVio.Strategies;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Playlists screen (J75-J79) as the main window joins it: OpenSymbol and ConfigChanged set, shown, then
+/// <summary>The Playlists screen as the main window joins it: OpenSymbol and ConfigChanged set, shown, then
 /// ActivateAsync with a simulated-account host. playlists.json starts empty (or as a test seeds it); prices come from the
 /// Yahoo stand-in, Reddit's favourites from ApeWisdom's, orders go to the simulated account.</summary>
 public class PlaylistsViewTests
@@ -49,7 +49,7 @@ public class PlaylistsViewTests
         Get<WrapPanel>(view, panel).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
 
     [AvaloniaFact]
-    public async Task J75_LiveMineAndCurated_SelectShowsTickersStatsAndGrowthAgainstSpy()
+    public async Task LiveMineAndCurated_SelectShowsTickersStatsAndGrowthAgainstSpy()
     {
         var (view, _, _) = await Open(new Playlist { Kind = "Mine", Emoji = "🧪", Name = "Lab picks", Risk = "Medium", Tickers = ["AAPL", "MSFT"] });
         var rows = Rows<PlaylistRow>(view, "PlaylistList");
@@ -81,7 +81,7 @@ public class PlaylistsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J76_InvestBuysEachPickInTheSimulatedAccount_AutoAddsAMonthlyBasketBot()
+    public async Task InvestBuysEachPickInTheSimulatedAccount_AutoAddsAMonthlyBasketBot()
     {
         var (view, host, changes) = await Open();
         Select(view, "Coin Basket");
@@ -108,7 +108,7 @@ public class PlaylistsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J77_CreateShareImportAndDelete()
+    public async Task CreateShareImportAndDelete()
     {
         var (view, _, _) = await Open();
         Get<TextBox>(view, "NewName").Text = "";
@@ -145,7 +145,7 @@ public class PlaylistsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J78_TimeMachine_APlaylistOrATicker_ResultInDollarsAndAChartAgainstSpy()
+    public async Task TimeMachine_APlaylistOrATicker_ResultInDollarsAndAChartAgainstSpy()
     {
         var (view, _, _) = await Open();
         Get<RadioButton>(view, "MachineTab").IsChecked = true;
@@ -177,7 +177,7 @@ public class PlaylistsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J79_QuizGivesARecommendedMix_InvestThisMixAsksToConfirm_LearnHasTheLessons()
+    public async Task QuizGivesARecommendedMix_InvestThisMixAsksToConfirm_LearnHasTheLessons()
     {
         var (view, _, _) = await Open();
         Get<RadioButton>(view, "QuizTab").IsChecked = true;

@@ -6,7 +6,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Predictions screen (J30-J34) as the main window joins it: SetHost, shown, ActivateAsync; Kalshi and
+/// <summary>The Predictions screen as the main window joins it: SetHost, shown, ActivateAsync; Kalshi and
 /// Polymarket through the web stand-in, a Kalshi DEMO account when the config holds a key.</summary>
 [Collection(nameof(BotHost.EnsureUserConfig))]   // these write the one user appsettings.json
 public class PredictionsViewTests
@@ -49,7 +49,7 @@ public class PredictionsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J30_CardsFromBothSources_TopicChipAndSearch_OpenOnTheSite()
+    public async Task CardsFromBothSources_TopicChipAndSearch_OpenOnTheSite()
     {
         var view = await Open();
         Assert.Matches(@"^\d+ Kalshi \+ \d+ Polymarket markets · updated \d\d:\d\d$", Text(view, "StatusText"));
@@ -78,7 +78,7 @@ public class PredictionsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J31_EdgeFinder_MatchesKalshiAndPolymarketTitles_AndLoadsTheKalshiSide()
+    public async Task EdgeFinder_MatchesKalshiAndPolymarketTitles_AndLoadsTheKalshiSide()
     {
         var view = await Open();
         Radio(view, "EDGE").IsChecked = true;
@@ -99,7 +99,7 @@ public class PredictionsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J32_AccountHeader_DemoWithBalanceCapsAndPositions()
+    public async Task AccountHeader_DemoWithBalanceCapsAndPositions()
     {
         var view = await Open(kalshi: true);
         Assert.Equal("DEMO", Text(view, "KalshiModeText"));
@@ -114,7 +114,7 @@ public class PredictionsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J33_BetConfirmFills_AndAnEmptyStakeIsRefused()
+    public async Task BetConfirmFills_AndAnEmptyStakeIsRefused()
     {
         var view = await Open(kalshi: true);
         await Pick(view, "More than 1 inch of rain in NYC this month?");
@@ -139,7 +139,7 @@ public class PredictionsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J34_AddAndRemoveAnAutoBetRule_InAppsettings()
+    public async Task AddAndRemoveAnAutoBetRule_InAppsettings()
     {
         var view = await Open();
         view.ConfigChanged = () => { view.SetHost(BotHost.Create(BotHost.EnsureUserConfig(), false, true)); return Task.CompletedTask; };

@@ -7,7 +7,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Pro tools screen (J42-J49), a PRO screen created directly as the main window creates it behind the
+/// <summary>The Pro tools screen, a PRO screen created directly as the main window creates it behind the
 /// licence gate: SetHost, shown, ActivateAsync (the AI verdict for NVDA), Navigate for throne:// links.</summary>
 public class ProToolsViewTests
 {
@@ -44,7 +44,7 @@ public class ProToolsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J42_AiVerdict_ClaudesCallCasesLevelsFactorsHeadlinesSources()
+    public async Task AiVerdict_ClaudesCallCasesLevelsFactorsHeadlinesSources()
     {
         var (view, links) = await Open(c => c.Ai.AnthropicApiKey = "sk-ant-test");
         Assert.Equal("Not financial advice · always use a stop", Status(view));
@@ -72,7 +72,7 @@ public class ProToolsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J43_Signals_TwoTickersScoredBadOneDropped_RowOpensItsVerdict()
+    public async Task Signals_TwoTickersScoredBadOneDropped_RowOpensItsVerdict()
     {
         var (view, _) = await Open();
         Assert.Contains("engine: Rules", Txt(view, "AiSub"));               // no Anthropic key: the rules engine
@@ -97,7 +97,7 @@ public class ProToolsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J44_RelativeValue_SeventeenMetricsAgainstThePeerMedian()
+    public async Task RelativeValue_SeventeenMetricsAgainstThePeerMedian()
     {
         var (view, _) = await Open();
         await Tab(view, "RvTab", () => Status(view).Contains("peers"));
@@ -120,7 +120,7 @@ public class ProToolsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J45_Dcf_SeededFromTheCompany_SliderChangesTheFairValue()
+    public async Task Dcf_SeededFromTheCompany_SliderChangesTheFairValue()
     {
         var (view, _) = await Open();
         await Tab(view, "DcfTab", () => Status(view).StartsWith("DCF"));
@@ -142,7 +142,7 @@ public class ProToolsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J46_Correlation_HeatMatrix_MostAlikeAndBestDiversifier()
+    public async Task Correlation_HeatMatrix_MostAlikeAndBestDiversifier()
     {
         var (view, _) = await Open();
         Get<TextBox>(view, "CorrBox").Text = "SPY, qqq, TLT, spy";
@@ -162,7 +162,7 @@ public class ProToolsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J47_PortfolioRisk_NoBotPositionsThenTypedHoldings()
+    public async Task PortfolioRisk_NoBotPositionsThenTypedHoldings()
     {
         var (view, _) = await Open();
         await Tab(view, "PortTab", () => Status(view).StartsWith("No open positions yet"));
@@ -182,7 +182,7 @@ public class ProToolsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J48_Economy_BlsAndMarketCards_WithSparklines()
+    public async Task Economy_BlsAndMarketCards_WithSparklines()
     {
         var (view, _) = await Open();
         await Tab(view, "EcstTab", () => Status(view).Contains("indicators"));
@@ -198,7 +198,7 @@ public class ProToolsViewTests
     }
 
     [AvaloniaFact]
-    public async Task J49_EventStudy_TenEventsAgainstTheBaseline()
+    public async Task EventStudy_TenEventsAgainstTheBaseline()
     {
         var (view, _) = await Open();
         await Tab(view, "EvtsTab", () => Status(view).StartsWith("Green = better"));

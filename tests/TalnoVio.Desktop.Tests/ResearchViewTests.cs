@@ -7,7 +7,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Research screen (J35-J41), a PRO screen created directly as the main window creates it behind the
+/// <summary>The Research screen, a PRO screen created directly as the main window creates it behind the
 /// licence gate: SetHost, shown, ActivateAsync (which loads NVDA), OpenSymbol to the chart. Data through the stand-in.</summary>
 public class ResearchViewTests
 {
@@ -46,7 +46,7 @@ public class ResearchViewTests
     }
 
     [AvaloniaFact]
-    public async Task J35_LookUp_HeaderGradeAndOverview_OpenChart()
+    public async Task LookUp_HeaderGradeAndOverview_OpenChart()
     {
         var (view, charts) = await Open();
         Assert.Equal("NVDA", Txt(view, "SymText"));
@@ -70,7 +70,7 @@ public class ResearchViewTests
     }
 
     [AvaloniaFact]
-    public async Task J36_Analysts_RatingBars_TargetBand_UpgradesAndDowngrades()
+    public async Task Analysts_RatingBars_TargetBand_UpgradesAndDowngrades()
     {
         var (view, _) = await Open();
         await LookUp(view, "AAPL");
@@ -90,7 +90,7 @@ public class ResearchViewTests
     }
 
     [AvaloniaFact]
-    public async Task J37_Earnings_NextDate_BeatMissTable_FinancialBars()
+    public async Task Earnings_NextDate_BeatMissTable_FinancialBars()
     {
         var (view, _) = await Open();
         await LookUp(view, "AAPL");
@@ -109,7 +109,7 @@ public class ResearchViewTests
     }
 
     [AvaloniaFact]
-    public async Task J38_Options_ExpiryChainMaxPain_AndAStrategysPayoff()
+    public async Task Options_ExpiryChainMaxPain_AndAStrategysPayoff()
     {
         var (view, _) = await Open();
         Get<RadioButton>(view, "OptionsTab").IsChecked = true;
@@ -146,7 +146,7 @@ public class ResearchViewTests
     }
 
     [AvaloniaFact]
-    public async Task J39_Performance_AgainstSpy_RangeThreeYears_AndSeasonality()
+    public async Task Performance_AgainstSpy_RangeThreeYears_AndSeasonality()
     {
         var (view, _) = await Open();
         Get<RadioButton>(view, "PerfTab").IsChecked = true;
@@ -169,7 +169,7 @@ public class ResearchViewTests
     }
 
     [AvaloniaFact]
-    public async Task J40_Holders_InstitutionsFundsInsiders_AndCompanyNewsOpens()
+    public async Task Holders_InstitutionsFundsInsiders_AndCompanyNewsOpens()
     {
         var (view, _) = await Open();
         Get<RadioButton>(view, "HoldersTab").IsChecked = true;
@@ -196,7 +196,7 @@ public class ResearchViewTests
     }
 
     [AvaloniaFact]
-    public async Task J41_AskAi_StreamedAnswerWithAppData_NewChat_AndNoKeyHint()
+    public async Task AskAi_StreamedAnswerWithAppData_NewChat_AndNoKeyHint()
     {
         var (plain, _) = await Open();
         Get<RadioButton>(plain, "AiTab").IsChecked = true;

@@ -6,8 +6,8 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The main window's parts: command palette (J124), ticker tape (J130), settings (J126), licence
-/// window (J118, J119), About (J120) and the install offer where there is no install (Linux).</summary>
+/// <summary>The main window's parts: command palette, ticker tape, settings, licence
+/// window, About and the install offer where there is no install (Linux).</summary>
 public class ShellPartsTests
 {
     static T N<T>(Control c, string name) where T : Control => c.FindControl<T>(name)!;
@@ -147,7 +147,7 @@ public class ShellPartsTests
         Assert.Equal("FREE version", N<TextBlock>(view, "TierText").Text);
         Assert.False(File.Exists(Path.Combine(BotHost.UserDataDir, "license.key")));
 
-        Click(N<Button>(view, "DeactivateButton"));            // J119 on a fresh user folder
+        Click(N<Button>(view, "DeactivateButton"));            // deactivating on a fresh user folder
         Assert.Equal("License removed from this PC.", N<TextBlock>(view, "Msg").Text);
         Assert.Equal(LicenseTier.Free, Licensing.Current.Effective);
         Assert.False(N<Button>(view, "DeactivateButton").IsVisible);

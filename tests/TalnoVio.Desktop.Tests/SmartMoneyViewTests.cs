@@ -5,7 +5,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Smart money hub (J50-J58), a PRO screen created directly behind the gate as the main window joins it:
+/// <summary>The Smart money hub, a PRO screen created directly behind the gate as the main window joins it:
 /// SetHost, shown, ActivateAsync; OpenSymbol to the Markets chart; ConfigChanged reloads the host from the saved config.</summary>
 [Collection(nameof(BotHost.EnsureUserConfig))]   // these write the one user appsettings.json
 public class SmartMoneyViewTests
@@ -53,7 +53,7 @@ public class SmartMoneyViewTests
     static string[] Names(Control view) => Rows<PoliticianRow>(view, "PolList").Select(p => p.Name).ToArray();
 
     [AvaloniaFact]
-    public async Task J50_Congress_FilersOfBothChambers_Filters_AMembersTrades_AndTheirFiling()
+    public async Task Congress_FilersOfBothChambers_Filters_AMembersTrades_AndTheirFiling()
     {
         var (view, charts, _) = await Open();
         // Most trades read first; Crane's paper filing has no trades.
@@ -89,7 +89,7 @@ public class SmartMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J51_Leaderboard_RanksMembersByTheirBuysAfterFilingAgainstSpy()
+    public async Task Leaderboard_RanksMembersByTheirBuysAfterFilingAgainstSpy()
     {
         var (view, charts, _) = await Open();
         var members = Rows<PoliticianRow>(view, "PolList");
@@ -135,7 +135,7 @@ public class SmartMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J52_Insiders_OpenMarketBuys_MinimumAmount_AndClusterBuys()
+    public async Task Insiders_OpenMarketBuys_MinimumAmount_AndClusterBuys()
     {
         var (view, charts, cache) = await Open();
         await Tab(view, "InsiderTab", () => File.Exists(Path.Combine(cache, "insider-buys-v2.json"))
@@ -161,7 +161,7 @@ public class SmartMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J53_Funds_AFundsHoldingsByChange_AndItsFiling()
+    public async Task Funds_AFundsHoldingsByChange_AndItsFiling()
     {
         var (view, charts, _) = await Open();
         await Tab(view, "FundTab", () => Text(view, "StatusText") == "Pick a fund to load its holdings.");
@@ -195,7 +195,7 @@ public class SmartMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J54_EthWhales_AddAnEnsName_SeeItsTransfers_ThenRemoveIt()
+    public async Task EthWhales_AddAnEnsName_SeeItsTransfers_ThenRemoveIt()
     {
         var (view, charts, _) = await Open();
         await Tab(view, "WhaleTab", () => Text(view, "WhaleFeedStatus").Contains("latest moves"));
@@ -232,7 +232,7 @@ public class SmartMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J55_CryptoFirms_TreasuriesByCoin_AFirmsTrades_ChartAndSource()
+    public async Task CryptoFirms_TreasuriesByCoin_AFirmsTrades_ChartAndSource()
     {
         var (view, charts, _) = await Open();
         await Tab(view, "FirmTab", () => Text(view, "FirmTradesStatus").StartsWith("Most recent disclosed trades from the top 5 holders"));
@@ -263,7 +263,7 @@ public class SmartMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J56_Bitcoin_TrackedWallets_BigTransfersInTheLastSixBlocks_AddAndRemove()
+    public async Task Bitcoin_TrackedWallets_BigTransfersInTheLastSixBlocks_AddAndRemove()
     {
         var (view, _, _) = await Open();
         await Tab(view, "BtcTab", () => Text(view, "BtcFeedStatus").Contains(" transfers of 50+ BTC")
@@ -302,7 +302,7 @@ public class SmartMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J57_WhiteHouse_WhoDisclosesWhat_TheReportedTrades_AndSuggestingTheWallet()
+    public async Task WhiteHouse_WhoDisclosesWhat_TheReportedTrades_AndSuggestingTheWallet()
     {
         const string trump = "0x94845333028B1204Fbe14E1278Fd4Adde46B22ce";
         var (view, _, _) = await Open(c => { c.Crypto.WhaleWallets.RemoveAll(w => w.Address == trump); c.Crypto.KnownWhalesAdded = true; });
@@ -333,7 +333,7 @@ public class SmartMoneyViewTests
     }
 
     [AvaloniaFact]
-    public async Task J58_CopyAMember_AndFollowAFund_SavedForTheBot()
+    public async Task CopyAMember_AndFollowAFund_SavedForTheBot()
     {
         var (view, _, _) = await Open();
         Assert.StartsWith("Congress copying is OFF.", Text(view, "PolCopyMode"));

@@ -5,7 +5,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Discord and X flyouts (J127-J128): SocialPanel created as the main window's flyout buttons hold it (with
+/// <summary>The Discord and X flyouts: SocialPanel created as the main window's flyout buttons hold it (with
 /// Discord=True for Discord, CurrentSymbol for X), shown; social.json starts empty.</summary>
 public class SocialPanelTests
 {
@@ -31,7 +31,7 @@ public class SocialPanelTests
         string.Concat(All<TextBlock>(b).Single().TextLayout.TextLines.SelectMany(l => l.TextRuns).Select(r => r.Text.ToString()));
 
     [AvaloniaFact]
-    public async Task J127_Discord_ABadInviteIsRefused_AGoodOneIsSavedAndJoined()
+    public async Task Discord_ABadInviteIsRefused_AGoodOneIsSavedAndJoined()
     {
         var panel = Open(() => new SocialPanel { Discord = true });
         Assert.DoesNotContain(All<Button>(panel), b => Label(b) == "👑 Join our Discord");
@@ -52,7 +52,7 @@ public class SocialPanelTests
     }
 
     [AvaloniaFact]
-    public async Task J128_X_SaveAHandle_OpenIt_AndPostTheCurrentStock()
+    public async Task X_SaveAHandle_OpenIt_AndPostTheCurrentStock()
     {
         var discord = Open(() => new SocialPanel { Discord = true });
         var panel = Open(() => new SocialPanel { CurrentSymbol = () => "BTC/USD" });

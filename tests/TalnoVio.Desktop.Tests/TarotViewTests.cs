@@ -5,7 +5,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Tarot screen (J107-J113) as the main window joins it: SetHost, shown, ActivateAsync; each job through the
+/// <summary>The Tarot screen as the main window joins it: SetHost, shown, ActivateAsync; each job through the
 /// view's own tabs, boxes and buttons. The readings, the daily card and the quiz best live in tarot.json.</summary>
 public class TarotViewTests
 {
@@ -41,7 +41,7 @@ public class TarotViewTests
     }
 
     [AvaloniaFact]
-    public async Task J107_YesNoSpread_ShuffledPickedRevealed_SavedWithItsAiInterpretation()
+    public async Task YesNoSpread_ShuffledPickedRevealed_SavedWithItsAiInterpretation()
     {
         var view = await Open(c => c.Ai.AnthropicApiKey = "sk-ant-test");
         Get<TextBox>(view, "QuestionBox").Text = "Should I learn to paint?";
@@ -67,7 +67,7 @@ public class TarotViewTests
     }
 
     [AvaloniaFact]
-    public async Task J108_MarketSpread_NeedsATicker_ThenChecksTheRealChart()
+    public async Task MarketSpread_NeedsATicker_ThenChecksTheRealChart()
     {
         var view = await Open();
         Get<StackPanel>(view, "SpreadList").Children.OfType<RadioButton>().First(r => ((TarotSpread)r.Tag!).Id == "market").IsChecked = true;
@@ -89,7 +89,7 @@ public class TarotViewTests
     }
 
     [AvaloniaFact]
-    public async Task J109_Oracle_PickedCardAnswered_WithTheNumerologyLine_AndSaved()
+    public async Task Oracle_PickedCardAnswered_WithTheNumerologyLine_AndSaved()
     {
         var view = await Open();
         Get<RadioButton>(view, "AskTab").IsChecked = true;
@@ -121,7 +121,7 @@ public class TarotViewTests
     }
 
     [AvaloniaFact]
-    public async Task J110_CardOfTheDay_StaysTheSameAllDay()
+    public async Task CardOfTheDay_StaysTheSameAllDay()
     {
         var view = await Open();
         Get<RadioButton>(view, "DailyTab").IsChecked = true;
@@ -139,7 +139,7 @@ public class TarotViewTests
     }
 
     [AvaloniaFact]
-    public async Task J111_MeaningsSearchAndSuitChips_AndAQuizAnswerSavesTheBest()
+    public async Task MeaningsSearchAndSuitChips_AndAQuizAnswerSavesTheBest()
     {
         var view = await Open();
         Get<RadioButton>(view, "MeaningsTab").IsChecked = true;
@@ -169,7 +169,7 @@ public class TarotViewTests
     }
 
     [AvaloniaFact]
-    public async Task J112_Numerology_NumbersForANameAndDate_AndADateIsNeeded()
+    public async Task Numerology_NumbersForANameAndDate_AndADateIsNeeded()
     {
         var view = await Open();
         Get<RadioButton>(view, "NumTab").IsChecked = true;
@@ -192,7 +192,7 @@ public class TarotViewTests
     }
 
     [AvaloniaFact]
-    public async Task J113_MyReadings_NewestFirst()
+    public async Task MyReadings_NewestFirst()
     {
         var view = await Open();
         Get<RadioButton>(view, "HistoryTab").IsChecked = true;

@@ -35,7 +35,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J7_DailyBrief_InsiderAndCongressFilings_Catalysts_AndWhereMoneyMoves()
+    public async Task DailyBrief_InsiderAndCongressFilings_Catalysts_AndWhereMoneyMoves()
     {
         // What Smart money leaves in the cache once it has been opened: House reports and the insider desk.
         var host = BotHost.Create(BotEngineTests.Config(_ => { }), false, true);
@@ -61,7 +61,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J8_WorldMarkets_BoardsSectorsMood_AndMinerals()
+    public async Task WorldMarkets_BoardsSectorsMood_AndMinerals()
     {
         var (view, _, charts) = await Open();
         await Tab(view, "OverviewTab", () => Status(view).StartsWith("Updated"));
@@ -93,7 +93,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J9_Movers_And_PresetScreens()
+    public async Task Movers_And_PresetScreens()
     {
         var (view, _, _) = await Open();
         await Tab(view, "MoversTab", () => Status(view).Contains("source: Yahoo"));
@@ -115,7 +115,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J10_Heatmap_TilesSizedByCap_ColouredByChange_WithTooltips()
+    public async Task Heatmap_TilesSizedByCap_ColouredByChange_WithTooltips()
     {
         var (view, _, charts) = await Open();
         await Tab(view, "HeatTab", () => Status(view).Contains(" down · updated"));
@@ -130,7 +130,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J11_Rates_CurveTenorsSpreads_AndCurrencyCrosses()
+    public async Task Rates_CurveTenorsSpreads_AndCurrencyCrosses()
     {
         var (view, _, _) = await Open();
         await Tab(view, "RatesTab", () => Status(view).StartsWith("Treasury curve as of"));
@@ -153,7 +153,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J12_News_ByDeskAndText_OpenedInTheBrowser()
+    public async Task News_ByDeskAndText_OpenedInTheBrowser()
     {
         var (view, host, _) = await Open(c => c.Watchlist = ["NVDA", "BTC/USD"]);
         await Tab(view, "NewsTab", () => Status(view).Contains("headlines · updated"));
@@ -178,7 +178,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J13_EconomicCalendar_Filters_AndEarningsByWeekday()
+    public async Task EconomicCalendar_Filters_AndEarningsByWeekday()
     {
         var (view, _, charts) = await Open();
         await Tab(view, "EconTab", () => Get<Border>(view, "EconSection").IsVisible);   // loaded with the brief
@@ -204,7 +204,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J14_WatchAndListen_OpensAChannel_AndPlaysAnEpisode()
+    public async Task WatchAndListen_OpensAChannel_AndPlaysAnEpisode()
     {
         var (view, _, _) = await Open();
         await Tab(view, "MediaTab", () => Status(view).Contains("channels live now"));
@@ -225,7 +225,7 @@ public class TerminalViewTests
     }
 
     [AvaloniaFact]
-    public async Task J15_Refresh_ReloadsTheVisibleTab_AndARowOpensItsChart()
+    public async Task Refresh_ReloadsTheVisibleTab_AndARowOpensItsChart()
     {
         var (view, _, charts) = await Open();
         await Tab(view, "MoversTab", () => Status(view).Contains("source: Yahoo"));

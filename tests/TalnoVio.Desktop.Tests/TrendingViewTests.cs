@@ -5,7 +5,7 @@ using Avalonia.VisualTree;
 
 namespace TalnoVio.Desktop.Tests;
 
-/// <summary>The Trending screen (J59-J60) as the main window joins it: OpenSymbol and MakePost set, shown, then ActivateAsync;
+/// <summary>The Trending screen as the main window joins it: OpenSymbol and MakePost set, shown, then ActivateAsync;
 /// Reddit, Google Trends, Hacker News, ApeWisdom, CoinGecko and Imgflip answered by the stand-in.</summary>
 public class TrendingViewTests
 {
@@ -39,7 +39,7 @@ public class TrendingViewTests
     }
 
     [AvaloniaFact]
-    public async Task J59_EachSectionFilled_MemesBySubredditWithoutNsfw_TickerToChart_AndOpen()
+    public async Task EachSectionFilled_MemesBySubredditWithoutNsfw_TickerToChart_AndOpen()
     {
         var (view, charts, _) = await Open();
         var searches = Rows<ViralRow>(view, "SearchList");
@@ -94,7 +94,7 @@ public class TrendingViewTests
     }
 
     [AvaloniaFact]
-    public async Task J60_PostAboutItHandsTheRowsTopicOn()
+    public async Task PostAboutItHandsTheRowsTopicOn()
     {
         var (view, _, posts) = await Open();
         var top = Rows<ViralRow>(view, "RedditTopList")[0];
