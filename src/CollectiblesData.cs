@@ -205,9 +205,9 @@ public static partial class CollectiblesData
                 Code: s?["set_code"]?.ToString() ?? "",
                 Rarity: s?["set_rarity"]?.ToString() ?? "",
                 Price: double.TryParse(s?["set_price"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0)).ToList();
-            // Despite the name this is the most expensive printing, since the order is descending;
+            // This is the most expensive printing, since the order is descending;
             // with no printings it is the default tuple, whose Name is null.
-            var cheapest = printings.OrderByDescending(s => s.Price).FirstOrDefault();
+            var topPrint = printings.OrderByDescending(s => s.Price).FirstOrDefault();
             var tcg = CardPrice("tcgplayer_price");
             var parts = new List<string>();
             foreach (var (k, label, cur) in new[]
@@ -223,11 +223,11 @@ public static partial class CollectiblesData
             list.Add(new CardRow
             {
                 Id = card["id"]?.ToString() ?? "", Name = name, Game = "Yu-Gi-Oh!",
-                Set = !string.IsNullOrEmpty(cheapest.Name) ? $"{cheapest.Name} · {printings.Count} prints" : card["type"]?.ToString() ?? "",
-                Rarity = !string.IsNullOrEmpty(cheapest.Rarity) ? $"Top print: {cheapest.Rarity}" : card["type"]?.ToString() ?? "",
-                Price = cheapest.Price > tcg.GetValueOrDefault() ? $"${cheapest.Price:N2}" : tcg is not null ? $"${tcg:N2}" : "—",
-                PriceValue = Math.Max(tcg.GetValueOrDefault(), cheapest.Price),
-                Trend = cheapest.Price > tcg && tcg is not null ? $"cheapest print ${tcg:N2}" : "",
+                Set = !string.IsNullOrEmpty(topPrint.Name) ? $"{topPrint.Name} · {printings.Count} prints" : card["type"]?.ToString() ?? "",
+                Rarity = !string.IsNullOrEmpty(topPrint.Rarity) ? $"Top print: {topPrint.Rarity}" : card["type"]?.ToString() ?? "",
+                Price = topPrint.Price > tcg.GetValueOrDefault() ? $"${topPrint.Price:N2}" : tcg is not null ? $"${tcg:N2}" : "—",
+                PriceValue = Math.Max(tcg.GetValueOrDefault(), topPrint.Price),
+                Trend = topPrint.Price > tcg && tcg is not null ? $"cheapest print ${tcg:N2}" : "",
                 Url = $"https://www.tcgplayer.com/search/yugioh/product?q={Uri.EscapeDataString(name)}",
                 ImageUrl = img?["image_url_small"]?.ToString() ?? "",
                 LargeImageUrl = img?["image_url"]?.ToString() ?? "",
@@ -275,7 +275,7 @@ public static partial class CollectiblesData
         {
             if (it is null) continue;
             var hash = it["hash_name"]?.ToString() ?? it["name"]?.ToString() ?? "";
-            var (rarity, name0) = Cs2Wear(hash);
+            var (rarity, itemName) = Cs2Wear(hash);
             // sell_price is in cents, so 12345 becomes $123.45 in the row and about $107.35 after
             // the 15% fee line (123.45 / 1.15).
             var cents = D(it["sell_price"]) ?? 0;
@@ -284,7 +284,7 @@ public static partial class CollectiblesData
             var type = it["asset_description"]?["type"]?.ToString() ?? "";
             list.Add(new CardRow
             {
-                Id = hash, Name = name0, Game = "CS2", Set = type,
+                Id = hash, Name = itemName, Game = "CS2", Set = type,
                 Rarity = rarity.Length > 0 ? rarity : "",
                 Price = cents > 0 ? $"${cents / 100:N2}" : "—", PriceValue = cents / 100,
                 Trend = $"{count:N0} listed",
@@ -331,8 +331,8 @@ public static partial class CollectiblesData
         try
         {
             // Thumbnail batch: one request for all 80 instead of 80 separate lookups.
-            var resp = await Http.GetStringAsync($"https://thumbnails.roblox.com/v1/assets?assetIds={string.Join(",", picked.Select(p => p.id))}&size=420x420&format=Png");
-            foreach (var t in (JsonNode.Parse(resp)?["data"]?.AsArray() ?? new JsonArray()))
+            var thumbsJson = await Http.GetStringAsync($"https://thumbnails.roblox.com/v1/assets?assetIds={string.Join(",", picked.Select(p => p.id))}&size=420x420&format=Png");
+            foreach (var t in (JsonNode.Parse(thumbsJson)?["data"]?.AsArray() ?? new JsonArray()))
             {
                 var url = t?["imageUrl"]?.ToString();
                 if (!string.IsNullOrEmpty(url)) thumbs[t!["targetId"]?.ToString() ?? ""] = url;
