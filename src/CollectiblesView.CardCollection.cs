@@ -246,8 +246,7 @@ public partial class CollectiblesView : UserControl
         }
         Stat("COLLECTION VALUE", $"${val:N2}", TextBrush);
         Stat("PAID", $"${cost:N2}", TextBrush);
-        string plLabel = "PROFIT / LOSS";
-        Stat(plLabel, $"{(val >= cost ? "+" : "-")}${Math.Abs(val - cost):N2}", val >= cost ? Green : Red);
+        Stat("PROFIT / LOSS", $"{(val >= cost ? "+" : "-")}${Math.Abs(val - cost):N2}", val >= cost ? Green : Red);
         Stat("ITEMS", _coll.Sum(c => c.Qty).ToString(), TextBrush);
     }
 }

@@ -138,10 +138,9 @@ public partial class CollectiblesView : UserControl
             // Drop mode counts as active only while its end time is in the future, matching the
             // interval rule used when checking.
             bool drop = w.DropModeUntil is { } du && du > DateTime.Now;
-            string detail2 = detail;
             if (drop)
-                detail2 = $"⚡ DROP MODE until {w.DropModeUntil:HH:mm} (checks every minute, opens page when in stock) · " + detail2;
-            return new RestockRow(w.Id, w.Name, detail2, label, bg, fg,
+                detail = $"⚡ DROP MODE until {w.DropModeUntil:HH:mm} (checks every minute, opens page when in stock) · " + detail;
+            return new RestockRow(w.Id, w.Name, detail, label, bg, fg,
                 w.Price is { } pr ? $"${pr:N2}" : "", w.Url,
                 drop ? "⚡ Stop" : "⚡ Drop mode");
         }).ToList();
