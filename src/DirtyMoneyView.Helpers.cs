@@ -143,20 +143,20 @@ public partial class DirtyMoneyView : UserControl
         {
             // Item1, Item2 and Item3 of the inner tuple are passed in the same order as the first
             // three fields of DarkMarketRow, and Item1 also picks the price format.
-            string item = x.Item1.Item1;
-            string item2 = x.Item1.Item2;
-            string item3 = x.Item1.Item3;
+            string symbol = x.Item1.Item1;
+            string name = x.Item1.Item2;
+            string why = x.Item1.Item3;
             TerminalData.LiteQuote? quote = x.Item2;
             // With no quote the row still shows, with a dash for the price and an empty change, so
             // a failed quote never drops a symbol from the list.
-            string price = ((quote != null) ? TerminalData.FormatPrice(x.Item1.Item1, quote.Price) : "—");
+            string price = ((quote != null) ? TerminalData.FormatPrice(symbol, quote.Price) : "—");
             // The format always carries a sign, so a ChangePct of 1.234 shows as "+1.23%" and -0.5
             // as "-0.50%".
             string change = ((quote != null) ? $"{quote.ChangePct:+0.00;-0.00}%" : "");
             // A change of exactly zero counts as up and is coloured green; a missing quote is
             // coloured red.
             bool up = quote != null && quote.ChangePct >= 0.0;
-            return new DarkMarketRow(item, item2, item3, price, change, up ? Green : Red);
+            return new DarkMarketRow(symbol, name, why, price, change, up ? Green : Red);
         }
     }
 
@@ -181,8 +181,6 @@ public partial class DirtyMoneyView : UserControl
 
         internal PharmaViewRow ToViewRow(PharmaRow c)
         {
-            string name = c.Name;
-            string ticker = c.Ticker;
             // A negative Lobbying value marks totals that are still being counted, so the filing
             // count is not shown yet. Example: ticker "ABC" with 12 filings gives "ABC · 12
             // lobbying filings".
@@ -194,7 +192,7 @@ public partial class DirtyMoneyView : UserControl
             // Below zero means still loading, zero shows a dash, and only a positive amount is
             // formatted as money.
             string lobbying = ((c.Lobbying < 0.0) ? "loading…" : ((c.Lobbying > 0.0) ? Watchdog.Money(c.Lobbying) : "—"));
-            return new PharmaViewRow(name, ticker, secondary, ret1M, ret1MBrush, ret1Y, ret1YBrush, lobbying);
+            return new PharmaViewRow(c.Name, c.Ticker, secondary, ret1M, ret1MBrush, ret1Y, ret1YBrush, lobbying);
         }
     }
 
@@ -212,8 +210,8 @@ public partial class DirtyMoneyView : UserControl
         {
             try
             {
-                List<DrugRecall> rcs = await PharmaData.RecallsAsync();
-                view.RecallList.ItemsSource = ((IEnumerable<RecallRow>)rcs.Select((DrugRecall r) => new RecallRow(r.Class.Length > 0 ? r.Class : "Recall", (r.Class == "Class I") ? Red : ((r.Class == "Class II") ? amber : muted), r.Firm, r.BigPharma ? amber : text, r.Reason, (r.Date == DateTime.MinValue) ? "" : r.Date.ToString("MMM d, yyyy"), r.Product))).ToList();
+                List<DrugRecall> recalls = await PharmaData.RecallsAsync();
+                view.RecallList.ItemsSource = recalls.Select((DrugRecall r) => new RecallRow(r.Class.Length > 0 ? r.Class : "Recall", (r.Class == "Class I") ? Red : ((r.Class == "Class II") ? amber : muted), r.Firm, r.BigPharma ? amber : text, r.Reason, (r.Date == DateTime.MinValue) ? "" : r.Date.ToString("MMM d, yyyy"), r.Product)).ToList();
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException || ex is KeyNotFoundException)
             {
@@ -225,7 +223,7 @@ public partial class DirtyMoneyView : UserControl
             try
             {
                 List<FeedItem> items = await PharmaData.NewsAsync();
-                view.PharmaNews.ItemsSource = ((IEnumerable<NewsItemRow>)items.Select((FeedItem n) => new NewsItemRow(n.Tag, n.Title, n.Source, Watchdog.Ago(n.Time), n.Url))).ToList();
+                view.PharmaNews.ItemsSource = items.Select((FeedItem n) => new NewsItemRow(n.Tag, n.Title, n.Source, Watchdog.Ago(n.Time), n.Url)).ToList();
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is XmlException)
             {
@@ -236,9 +234,8 @@ public partial class DirtyMoneyView : UserControl
         {
             // This call has no catch here, unlike the recall and news loaders, so a failure
             // reaches the caller.
-            List<PharmaRow> rows = await PharmaData.CompaniesAsync();
             // The rows are stored before rendering because RenderPharma reads them from the view.
-            view._pharmaRows = rows;
+            view._pharmaRows = await PharmaData.CompaniesAsync();
             view.RenderPharma();
             bool fresh = PharmaData.LobbyingFresh;
             view.PharmaStatus(fresh ? "" : " · updating lobbying totals in the background…");

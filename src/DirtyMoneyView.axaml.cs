@@ -146,8 +146,7 @@ public partial class DirtyMoneyView : UserControl
                 }
                 case "wallets":
                     StatusText.Text = "Downloading the Treasury sanctions list (first time ~6 MB)…";
-                    var wallets = await DirtyMoneyData.SanctionedWalletsAsync();
-                    _wallets = wallets.Select(w => new WalletRow { W = w }).ToList();
+                    _wallets = (await DirtyMoneyData.SanctionedWalletsAsync()).Select(w => new WalletRow { W = w }).ToList();
                     ApplyWalletFilter();
                     StatusText.Text = $"{_wallets.Count} sanctioned crypto addresses across {_wallets.Select(w => w.Entity).Distinct().Count()} people/groups · source: US Treasury OFAC";
                     break;
@@ -205,13 +204,15 @@ public partial class DirtyMoneyView : UserControl
     /// <summary>Fills in the pharma cards from several sources in parallel.</summary>
     private async Task LoadPharmaAsync()
     {
-        var amber = new SolidColorBrush(Color.Parse("#F5B83D"));
-        var muted = new SolidColorBrush(Color.Parse("#7D8590"));
-        var text = new SolidColorBrush(Color.Parse("#E6EDF3"));
-
         // Companies (returns and the saved lobbying totals, re-crawled in the background when stale),
         // FDA recalls and news load at the same time; then each company's price joins its row.
-        var loader = new PharmaLoader { view = this, amber = amber, muted = muted, text = text };
+        var loader = new PharmaLoader
+        {
+            view = this,
+            amber = new SolidColorBrush(Color.Parse("#F5B83D")),
+            muted = new SolidColorBrush(Color.Parse("#7D8590")),
+            text = new SolidColorBrush(Color.Parse("#E6EDF3")),
+        };
         await Task.WhenAll(loader.LoadCompaniesAsync(), loader.LoadRecallsAsync(), loader.LoadNewsAsync());
         await PharmaStocksAsync();
 
