@@ -16,7 +16,7 @@ public sealed record LobbyFiling(DateTime Posted, string Client, string Firm, do
 /// <summary>One sanctioned crypto wallet, straight from Treasury's SDN list.</summary>
 public sealed record SanctionedWallet(string Entity, string Program, string Currency, string Address);
 
-/// <summary>Wave 8: checking dark money against itself — outside spending vs. federal contracts, and sanctioned wallets against live chains.</summary>
+/// <summary>Checking dark money against itself — outside spending vs. federal contracts, and sanctioned wallets against live chains.</summary>
 public static class DirtyMoneyData
 {
     static string FecKeyPath => Path.Combine(BotHost.UserDataDir, "fec-key.txt");
