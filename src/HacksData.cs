@@ -13,13 +13,13 @@ public static class HacksData
     {
         var from = DateTime.Today.AddDays(-365).ToString("yyyy-MM-dd");
         string url = $"https://efts.sec.gov/LATEST/search-index?q=%22Item%201.05%22&forms=8-K&dateRange=custom&startdt={from}&enddt={DateTime.Today:yyyy-MM-dd}";
-        using var m = new HttpRequestMessage(HttpMethod.Get, url);
+        using var request = new HttpRequestMessage(HttpMethod.Get, url);
         // SEC requests need a User-Agent header, so an empty or null setting falls back to a fixed
         // string.
-        m.Headers.TryAddWithoutValidation("User-Agent", secUserAgent is { Length: > 0 } ? secUserAgent : "TalnoVio desktop app");
-        using var http = await Watchdog.Http.SendAsync(m);
-        http.EnsureSuccessStatusCode();
-        var json = await http.Content.ReadAsStringAsync();
+        request.Headers.TryAddWithoutValidation("User-Agent", secUserAgent is { Length: > 0 } ? secUserAgent : "TalnoVio desktop app");
+        using var response = await Watchdog.Http.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        var json = await response.Content.ReadAsStringAsync();
         using var doc = JsonDocument.Parse(json);
         var list = new List<CyberFiling>();
         foreach (var hit in doc.RootElement.GetProperty("hits").GetProperty("hits").EnumerateArray())
@@ -31,15 +31,15 @@ public static class HacksData
             // dropped.
             if (items.Count > 0 && !items.Contains("1.05")) continue;   // the search matches the phrase anywhere — keep only actual Item 1.05 disclosures
 
-            string dn = src.GetProperty("display_names")[0].GetString() ?? "";      // e.g. "AIQ INC  (AIQ)  (CIK 0001808805)"
+            string displayName = src.GetProperty("display_names")[0].GetString() ?? "";      // e.g. "AIQ INC  (AIQ)  (CIK 0001808805)"
             // Takes the first parenthesised run of 1–6 uppercase letters, dots or dashes ending in
             // "," or ")", so a multi-symbol name yields only its first symbol. The digit-bearing
             // CIK part never matches. No match leaves the ticker empty, which skips the price
             // lookup below.
-            var mt = Regex.Match(dn, @"\(([A-Z.\-]{1,6})(?:,|\))");
-            string ticker = mt.Groups[1].Value;
+            var tickerMatch = Regex.Match(displayName, @"\(([A-Z.\-]{1,6})(?:,|\))");
+            string ticker = tickerMatch.Groups[1].Value;
             // Company is everything before the first "(", with trailing spaces trimmed.
-            string company = Regex.Replace(dn, @"\s*\(.*$", "");
+            string company = Regex.Replace(displayName, @"\s*\(.*$", "");
             // An unparseable date becomes DateTime.MinValue, which sorts last in the descending
             // order.
             DateTime filed = DateTime.TryParse(Util.Str(src, "file_date"), out var fd) ? fd : DateTime.MinValue;
