@@ -81,12 +81,12 @@ public partial class BotsView : UserControl
         _pilotRunIndex = index;
         // A negative index means there are no runs, so every pilot field is cleared and the
         // approve button is hidden.
-        if (index < 0) { PilotRunTitle.Text = "No reviews yet"; PilotView.Text = "Press ▶ Run today's review now to see what the autopilot would do today."; PilotSummary.Text = ""; ((ItemsControl)PilotActions).ItemsSource = null; PilotSources.ItemsSource = null; PilotApproveButton.IsVisible = false; return; }
+        if (index < 0) { PilotRunTitle.Text = "No reviews yet"; PilotView.Text = "Press ▶ Run today's review now to see what the autopilot would do today."; PilotSummary.Text = ""; PilotActions.ItemsSource = null; PilotSources.ItemsSource = null; PilotApproveButton.IsVisible = false; return; }
         var r = s.Runs[index];
         PilotRunTitle.Text = $"{(r.Time.Date == DateTime.Today ? "Today's plan" : "Plan")} · {r.Time:ddd MMM d, h:mm tt} · {r.Engine}";
         PilotView.Text = r.MarketView;
         PilotSummary.Text = r.Summary + (r.Watchlist.Count > 0 ? "\nWatching: " + string.Join(", ", r.Watchlist) : "");
-        ((ItemsControl)PilotActions).ItemsSource = r.Actions.Count == 0
+        PilotActions.ItemsSource = r.Actions.Count == 0
             ? new[] { new PilotActionRow("HOLD", Muted, "-", "", "No trades today - nothing cleared the bar.", "", "", Muted) }
             : r.Actions.Select(a => new PilotActionRow(a.Action.Replace("fx_", "FX ").ToUpperInvariant(), a.Action is "buy" or "fx_long" ? Green : Red,
                 a.Symbol, a.Action.StartsWith("fx_") ? (a.StopPips > 0 ? $"stop {a.StopPips:0} pips" : "close") : a.Usd > 0 ? $"${a.Usd:N0}" : "all",
