@@ -16,7 +16,7 @@ using TalnoVio.Strategies;
 namespace TalnoVio.Desktop
 {
     /// <summary>
-    /// Stage 15: the bot marketplace - a plain-English list of ready-made bots (conditions you can
+    /// The bot marketplace - a plain-English list of ready-made bots (conditions you can
     /// tweak), each togglable (Enabled) and backtestable.
     /// </summary>
     public partial class BotsView : UserControl
