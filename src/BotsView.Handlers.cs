@@ -148,14 +148,13 @@ public partial class BotsView : UserControl
                 var hits = await Scanner.ScanAsync(assets, _presets, progress, 2);
                 // Hits are kept so a row's index i can be mapped back to the full hit.
                 _hits = hits;
-                var green = Green; var red = Red;
                 ScanList.ItemsSource = hits.Select((h, i) => new ScanRow(
                     i, h.Symbol, LineChart.FormatValue(h.Price), h.Strategy.Name,
                     h.SignalDate.Date == DateTime.UtcNow.Date ? "fired today" : $"fired {h.SignalDate:MMM d}",
                     string.Join(" AND ", h.Strategy.Entry.Select(c => c.Text)),
-                    $"{h.Score:0.0}", h.Score >= 5 ? green : (h.Score > 0 ? Amber : red),
+                    $"{h.Score:0.0}", h.Score >= 5 ? Green : (h.Score > 0 ? Amber : Red),
                     $"{h.History.WinRatePct:0}%", $"{h.History.AvgTradePct:+0.0;-0.0}%",
-                    h.History.AvgTradePct >= 0 ? green : red, h.History.Trades.ToString(), $"{h.History.MaxDrawdownPct:0}%")).ToList();
+                    h.History.AvgTradePct >= 0 ? Green : Red, h.History.Trades.ToString(), $"{h.History.MaxDrawdownPct:0}%")).ToList();
                 StatusText.Text = $"{hits.Count} setups across {assets.Count} symbols · {DateTime.Now:HH:mm} · ranked by 5-year track record";
                 var top = hits.FirstOrDefault(h => h.Score >= 5);
                 if (top != null)
