@@ -72,9 +72,9 @@ public partial class BotsView : UserControl
         try
         {
             // Both requests are started before either is awaited so they run at the same time.
-            var account = Hyperliquid.AccountAsync(addr);
+            var accountTask = Hyperliquid.AccountAsync(addr);
             var fillsTask = Hyperliquid.FillsAsync(addr);
-            var acc = await account;
+            var acc = await accountTask;
             var orders = Hyperliquid.Orders(await fillsTask);
             // The user may have picked another trader while both requests were in flight; writing
             // now would show this trader's numbers under the newer selection.
