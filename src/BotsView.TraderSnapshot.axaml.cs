@@ -23,7 +23,7 @@ public partial class BotsView : UserControl
     // values. Lets us skip the ItemsSource reassignment when nothing changed.
     private string? _lastSig;
     private string? _lastPushedComboSide;
-    private string? _lastPushedArbA, _lastPushedArbB;
+    private string? _lastPushedArbMaxSum, _lastPushedCrossArbMaxSum;
 
     public void Apply(TraderSnapshot snap)
     {
@@ -58,18 +58,18 @@ public partial class BotsView : UserControl
             _lastPushedComboSide = snap.Tuner.ComboSideRatio.ToString();
         }
         // Same rationale as ComboSideBox above.
-        if (_lastPushedArbA != snap.Tuner.ArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture) &&
+        if (_lastPushedArbMaxSum != snap.Tuner.ArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture) &&
             !ArbMaxSumBox.IsFocused)
         {
             ArbMaxSumBox.Text = snap.Tuner.ArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            _lastPushedArbA = snap.Tuner.ArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            _lastPushedArbMaxSum = snap.Tuner.ArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
         // Same rationale as ComboSideBox above.
-        if (_lastPushedArbB != snap.Tuner.CrossArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture) &&
+        if (_lastPushedCrossArbMaxSum != snap.Tuner.CrossArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture) &&
             !CrossArbMaxSumBox.IsFocused)
         {
             CrossArbMaxSumBox.Text = snap.Tuner.CrossArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            _lastPushedArbB = snap.Tuner.CrossArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            _lastPushedCrossArbMaxSum = snap.Tuner.CrossArbMaxSum.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 
