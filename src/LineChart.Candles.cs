@@ -9,7 +9,7 @@ public sealed partial class LineChart
     /// the close right), green when a bar closes at or above its open, and the volume pane of height
     /// <paramref name="volH"/> ending at <paramref name="bottom"/> when it is shown.</summary>
     private static void DrawCandles(DrawingContext ctx, IReadOnlyList<ChartPoint> pts, double slot, double w, double bottom, double volH,
-        Func<int, double> X, Func<double, double> Y, Func<int, double> Open, Func<int, double> H, Func<int, double> Low, bool bars)
+        Func<int, double> X, Func<double, double> Y, Func<int, double> Open, Func<int, double> High, Func<int, double> Low, bool bars)
     {
         IBrush up = new SolidColorBrush(Up), down = new SolidColorBrush(Down);
         double body = Math.Clamp(slot * 0.7, 1, 24), stroke = Math.Clamp(slot * 0.12, 1, 2);
@@ -24,7 +24,7 @@ public sealed partial class LineChart
                 double vh = pts[i].Volume / maxVol * volH;
                 ctx.FillRectangle(new SolidColorBrush(c >= o ? Up : Down, 0.45), new Rect(x - body / 2, bottom - vh, body, vh));
             }
-            ctx.DrawLine(pen, new Point(x, Y(H(i))), new Point(x, Y(Low(i))));
+            ctx.DrawLine(pen, new Point(x, Y(High(i))), new Point(x, Y(Low(i))));
             if (bars)
             {
                 ctx.DrawLine(pen, new Point(x - body / 2, Y(o)), new Point(x, Y(o)));

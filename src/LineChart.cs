@@ -358,9 +358,9 @@ public sealed partial class LineChart : Control
         // so the first visible bars still have their history.
         var mas = new List<(double?[] Arr, Color Color, string Label)>();
         if (!compact && ShowMA)
-            foreach (var (hi, col) in new[] { (20, MaColor20), (50, MaColor50), (200, MaColor200) })
-                if (full.Count >= hi + 2)
-                    mas.Add((Sma(full, hi).Skip(winStart).Take(pts.Count).ToArray(), col, $"SMA {hi}"));
+            foreach (var (period, col) in new[] { (20, MaColor20), (50, MaColor50), (200, MaColor200) })
+                if (full.Count >= period + 2)
+                    mas.Add((Sma(full, period).Skip(winStart).Take(pts.Count).ToArray(), col, $"SMA {period}"));
 
         // Comparison overlay, rebased so it starts at the same price as the primary's
         // first visible bar — otherwise two different price levels can't be compared by eye.
@@ -402,14 +402,14 @@ public sealed partial class LineChart : Control
             double above = 0, below = 0;
             // Band widths are the largest distance of any bar's high above the fit line and of any
             // bar's low below it, so every bar's full range lies inside the channel. Both start at
-            // 0, so neither band ever crosses the center line. H and Low are local functions
+            // 0, so neither band ever crosses the center line. High and Low are local functions
             // declared further down; C# lets this block call them before their declaration.
-            for (int i = 0; i < pts.Count; i++) { above = Math.Max(above, H(i) - (a + b * i)); below = Math.Max(below, a + b * i - Low(i)); }
+            for (int i = 0; i < pts.Count; i++) { above = Math.Max(above, High(i) - (a + b * i)); below = Math.Max(below, a + b * i - Low(i)); }
             ch = (a, b, above, below);
         }
 
         double min = candles ? Enumerable.Range(0, pts.Count).Min(Low) : pts.Min(p => p.Value);
-        double max = candles ? Enumerable.Range(0, pts.Count).Max(H) : pts.Max(p => p.Value);
+        double max = candles ? Enumerable.Range(0, pts.Count).Max(High) : pts.Max(p => p.Value);
         // These are captured before the baseline, MAs, comparison or channel widen the scale, so
         // the Fibonacci levels span only the price data itself.
         double closeMax = max, closeMin = min; // close/line data, before MAs/baseline/channel widen the scale
@@ -449,7 +449,7 @@ public sealed partial class LineChart : Control
         double Open(int i) => pts[i].Open > 0 ? pts[i].Open : (i > 0 ? pts[i - 1].Value : pts[i].Value);
         // High is forced to be at least max(open, close) and low at most min(open, close), so a
         // bad stored high or low can never leave the candle body outside its wick.
-        double H(int i) => Math.Max(pts[i].High > 0 ? pts[i].High : pts[i].Value, Math.Max(Open(i), pts[i].Value));
+        double High(int i) => Math.Max(pts[i].High > 0 ? pts[i].High : pts[i].Value, Math.Max(Open(i), pts[i].Value));
         double Low(int i) => Math.Min(pts[i].Low > 0 ? pts[i].Low : pts[i].Value, Math.Min(Open(i), pts[i].Value));
 
         // Candles colour by the last bar's open versus close. Lines colour by the last value
@@ -508,8 +508,8 @@ public sealed partial class LineChart : Control
             {
                 // Shade the channel's interior first, then outline the two bands and the
                 // center line — so the shading reads as "in channel" vs "outside it".
-                var bar = new StreamGeometry();
-                using (var s = bar.Open())
+                var channelFill = new StreamGeometry();
+                using (var s = channelFill.Open())
                 {
                     s.BeginFigure(new Point(X(0), Y(chA + chUp)), true);
                     s.LineTo(new Point(X(pts.Count - 1), Y(chA + chB * (pts.Count - 1) + chUp)));
@@ -517,7 +517,7 @@ public sealed partial class LineChart : Control
                     s.LineTo(new Point(X(0), Y(chA - chDn)));
                     s.EndFigure(true);
                 }
-                ctx.DrawGeometry(new SolidColorBrush(Color.FromArgb(28, 230, 237, 243)), null, bar);
+                ctx.DrawGeometry(new SolidColorBrush(Color.FromArgb(28, 230, 237, 243)), null, channelFill);
                 var big = new Pen(new SolidColorBrush(Color.FromArgb(170, 230, 237, 243)), 1.2);
                 ctx.DrawLine(big, new Point(X(0), Y(chA + chUp)), new Point(X(pts.Count - 1), Y(chA + chB * (pts.Count - 1) + chUp)));
                 ctx.DrawLine(big, new Point(X(0), Y(chA - chDn)), new Point(X(pts.Count - 1), Y(chA + chB * (pts.Count - 1) - chDn)));
@@ -530,7 +530,7 @@ public sealed partial class LineChart : Control
             {
                 // The swing direction comes from which extreme came first. A low before the high
                 // means an uptrend, and levels are measured down from the high.
-                int hiI = Enumerable.Range(0, pts.Count).MaxBy(H), loI = Enumerable.Range(0, pts.Count).MinBy(Low);
+                int hiI = Enumerable.Range(0, pts.Count).MaxBy(High), loI = Enumerable.Range(0, pts.Count).MinBy(Low);
                 bool upTrend = loI < hiI; // low came before the high → levels measured down from the high
                 double? prevY = null;
                 // Levels are walked from the top of the chart down; a label that would land
@@ -559,7 +559,7 @@ public sealed partial class LineChart : Control
                 new DashStyle(new double[] { 2, 3 }, 0)), new Point(0, Y(baseline)), new Point(w, Y(baseline)));
 
         if (candles)
-            DrawCandles(ctx, pts, slot, w, padTop + chartH, volH, X, Y, Open, H, Low, ChartStyle == "bars");
+            DrawCandles(ctx, pts, slot, w, padTop + chartH, volH, X, Y, Open, High, Low, ChartStyle == "bars");
         else
         {
             DrawLineAndArea(ctx, pts, color, lineBrush, compact, padTop + h, X, Y, fillArea: compact || ChartStyle != "line");
@@ -578,7 +578,7 @@ public sealed partial class LineChart : Control
             badges.Add(($"{SymbolLabel} {(pts[^1].Value / pts[0].Value - 1) * 100:+0.0;-0.0}%", new SolidColorBrush(color)));
         if (cmp is { } cm && Enumerable.LastOrDefault(cm, v => v is not null) is { } lastCm)
             badges.Add(($"{CompareLabel} {(lastCm / pts[0].Value - 1) * 100:+0.0;-0.0}%", new SolidColorBrush(CompareColor)));
-        foreach (var (_, hex, ind) in mas) badges.Add((ind, new SolidColorBrush(hex)));
+        foreach (var (_, maColor, maLabel) in mas) badges.Add((maLabel, new SolidColorBrush(maColor)));
         double lx = 6;
         foreach (var (str, brush) in badges)
         {
@@ -619,9 +619,9 @@ public sealed partial class LineChart : Control
         var lines = new List<FormattedText>();
         if (candles)
         {
-            bool bar = p.Value >= Open(hoverIdx);
-            lines.Add(Text((bar ? "▲ Buyers" : "▼ Sellers") + "  " + FormatValue(p.Value), new SolidColorBrush(bar ? Up : Down), 13, FontWeight.Bold));
-            lines.Add(Text($"O {FormatValue(Open(hoverIdx))}   H {FormatValue(H(hoverIdx))}", AxisText));
+            bool rising = p.Value >= Open(hoverIdx);
+            lines.Add(Text((rising ? "▲ Buyers" : "▼ Sellers") + "  " + FormatValue(p.Value), new SolidColorBrush(rising ? Up : Down), 13, FontWeight.Bold));
+            lines.Add(Text($"O {FormatValue(Open(hoverIdx))}   H {FormatValue(High(hoverIdx))}", AxisText));
             lines.Add(Text($"L {FormatValue(Low(hoverIdx))}   C {FormatValue(p.Value)}", AxisText));
             if (p.Volume > 0) lines.Add(Text($"Volume {CompactNumber(p.Volume)}", AxisText));
             lines.Add(Text(when, AxisText));
