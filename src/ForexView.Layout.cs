@@ -122,7 +122,7 @@ namespace TalnoVio.Desktop {
             SessionList = Register(names, new ItemsControl {
                 [DockPanel.DockProperty] = Dock.Top,
                 Margin = new Thickness(0, 0, 0, 10),
-                ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildPairRow()),
+                ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildSessionRow()),
             }, "SessionList");
             
             GAll = Register(names, GroupRadio("All"), "GAll");

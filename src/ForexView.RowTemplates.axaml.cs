@@ -9,17 +9,17 @@ namespace TalnoVio.Desktop;
 
 public partial class ForexView : UserControl
 {
-    /// <summary>Row for a pair: flag, name with note, and a coloured state badge.</summary>
-    private static readonly FuncDataTemplate<object> PairRowTemplate = new((_, _) => BuildPairRow());
+    /// <summary>Row for a market session: flag, name with note, and a coloured state badge.</summary>
+    private static readonly FuncDataTemplate<object> SessionRowTemplate = new((_, _) => BuildSessionRow());
 
     /// <summary>Row for a quote: name with bid/ask on the left, mid and change on the right.</summary>
     private static readonly FuncDataTemplate<object> QuoteRowTemplate = new((_, _) => BuildQuoteRow());
 
     /// <summary>
-    /// Builds one pair row; the template ignores its arguments, so each row gets a fresh tree and
+    /// Builds one session row; the template ignores its arguments, so each row gets a fresh tree and
     /// all values come from bindings against the row's data context.
     /// </summary>
-    private static Control BuildPairRow()
+    private static Control BuildSessionRow()
     {
         // Columns are flag, info and badge; the star column takes the leftover width, so a long
         // name or note shrinks there while flag and badge keep their size.

@@ -64,13 +64,13 @@ public partial class ForexView
 			return;
 		}
 		bool isLong = BuySide.IsChecked == true;
-		double units = Units, cost = ForexData.PipValueUsd(_pair, units, _mids), margin = ForexData.MarginUsd(_pair, units, _mids),
+		double units = Units, pipValue = ForexData.PipValueUsd(_pair, units, _mids), margin = ForexData.MarginUsd(_pair, units, _mids),
 			slPips = (double)(SlBox.Value ?? 0), tpPips = (double)(TpBox.Value ?? 0), price = isLong ? q.Ask : q.Bid;
 		(double? sl, double? tp) = Stops(isLong, price);
-		TicketMath.Text = $"{units:N0} units · 1 pip = ${cost:N2} · margin ${margin:N2} ({_pair.Leverage}:1)\n"
-			+ $"Spread cost ≈ ${cost * _pair.TypicalSpreadPips:N2}\n"
-			+ (sl.HasValue ? $"Stop {_pair.Format(sl.Value)} → risk ≈ ${cost * slPips:N2}\n" : "⚠ No stop-loss: losses are unlimited\n")
-			+ (tp.HasValue ? $"Target {_pair.Format(tp.Value)} → reward ≈ ${cost * tpPips:N2}" + (slPips > 0
+		TicketMath.Text = $"{units:N0} units · 1 pip = ${pipValue:N2} · margin ${margin:N2} ({_pair.Leverage}:1)\n"
+			+ $"Spread cost ≈ ${pipValue * _pair.TypicalSpreadPips:N2}\n"
+			+ (sl.HasValue ? $"Stop {_pair.Format(sl.Value)} → risk ≈ ${pipValue * slPips:N2}\n" : "⚠ No stop-loss: losses are unlimited\n")
+			+ (tp.HasValue ? $"Target {_pair.Format(tp.Value)} → reward ≈ ${pipValue * tpPips:N2}" + (slPips > 0
 				? $" ({tpPips / slPips:0.0}:1 reward/risk)" : "") : "");
 	}
 
