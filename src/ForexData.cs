@@ -124,7 +124,7 @@ public static class ForexData
         return TimeZoneInfo.Utc;
     }
 
-    public sealed record Session(string Name, string City, bool Open, string Note);
+    public sealed record Session(string Name, string Flag, bool Open, string Note);
 
     /// <summary>
     ///     The four FX sessions, flagged by whether each one is *trading* right now (its local hours, and not the weekend).
@@ -138,7 +138,7 @@ public static class ForexData
         // test as WeekOpen and has to be kept in step with it.
         bool weekClosed = ny.DayOfWeek == DayOfWeek.Saturday || ny.DayOfWeek == DayOfWeek.Sunday && ny.Hour < 17 || ny.DayOfWeek == DayOfWeek.Friday && ny.Hour >= 17;
 
-        Session S(string name, string city, string iana, string win, int openH, int closeH)
+        Session S(string name, string flag, string iana, string win, int openH, int closeH)
         {
             DateTime local = TimeZoneInfo.ConvertTimeFromUtc(utc, Tz(iana, win));
             // Each session's own local weekend is also excluded, so Sydney shows closed on its
@@ -147,7 +147,7 @@ public static class ForexData
                 && local.DayOfWeek != DayOfWeek.Saturday
                 && local.DayOfWeek != DayOfWeek.Sunday
                 && local.Hour >= openH && local.Hour < closeH;
-            return new Session(name, city, open, $"{local:HH:mm} local · {openH:00}:00–{closeH:00}:00");
+            return new Session(name, flag, open, $"{local:HH:mm} local · {openH:00}:00–{closeH:00}:00");
         }
 
         return

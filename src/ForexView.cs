@@ -112,7 +112,7 @@ public partial class ForexView : UserControl
         if (_busy) return; _busy = true;
         try
         {
-            SessionList.ItemsSource = ForexData.Sessions(DateTime.UtcNow).Select(s => new FxSessionRow(s.City, s.Name, s.Note,
+            SessionList.ItemsSource = ForexData.Sessions(DateTime.UtcNow).Select(s => new FxSessionRow(s.Flag, s.Name, s.Note,
                 s.Open ? "OPEN" : "CLOSED", s.Open ? Green : Muted, s.Open ? GreenBg : MutedBg)).ToList();
 
             // A failed quote fetch keeps the previous list, so the board, ticker and stop sweep
