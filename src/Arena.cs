@@ -195,7 +195,7 @@ public static class Arena
             // Congress and insider buys - shared by every agent that copies the smart money.
             if (smart.Count > 0) await host.Engine.MarketScanAsync(force: true);
 
-            var key2 = AiResearch.ApiKey(host.Config);
+            var apiKey = AiResearch.ApiKey(host.Config);
 
             foreach (var a in s.Agents)
             {
@@ -213,7 +213,7 @@ public static class Arena
                         case "allweather": await AllWeatherAsync(r, a); break;
                         // Without an API key the AI agents skip trading but still get the equity
                         // mark below.
-                        case "ai": if (key2 != null) await AiAgentAsync(r, a, key2, brief: host.EnrichedBrief(clock)); break;
+                        case "ai": if (apiKey != null) await AiAgentAsync(r, a, apiKey, brief: host.EnrichedBrief(clock)); break;
                         // The benchmark puts everything in SPY once and never trades again.
                         case "benchmark": if (a.Trades.Count == 0) await r.BuyAsync(a, "SPY", a.Cash, "buy & hold"); break;
                     }
@@ -496,8 +496,7 @@ public static class Arena
         // loop are not iterated.
         foreach (var (agent, key, symbol, reason) in ops.Where(o => o.Item1.Copy).ToList())
         {
-            var profile = agent.Id; // the agent this trade was made by
-            var id = profile + "|" + Util.Norm(symbol);
+            var id = agent.Id + "|" + Util.Norm(symbol);
             var pair = symbol.Contains('/');
             try
             {
