@@ -124,7 +124,7 @@ public partial class ArenaView : UserControl
 
         // The 100,000 baseline is included in the range, so the dashed line always falls inside
         // the chart even when every agent is above or below it.
-        var all = s.Agents.SelectMany(a => a.Equity.Values).Append(100000d).ToList();
+        var all = s.Agents.SelectMany(a => a.Equity.Values).Append(Arena.StartCash).ToList();
         double lo = all.Min(), hi = all.Max();
         // X spreads the dates evenly across the width with a 2-pixel inset on each side. It
         // divides by dates.Count - 1, which the check above keeps at 1 or more.
@@ -138,7 +138,7 @@ public partial class ArenaView : UserControl
         // $100k dashed baseline.
         RaceCanvas.Children.Add(new Avalonia.Controls.Shapes.Line
         {
-            StartPoint = new Point(0, Y(100000d)), EndPoint = new Point(RaceCanvas.Bounds.Width, Y(100000d)),
+            StartPoint = new Point(0, Y(Arena.StartCash)), EndPoint = new Point(RaceCanvas.Bounds.Width, Y(Arena.StartCash)),
             Stroke = Muted, StrokeThickness = 1, StrokeDashArray = new Avalonia.Collections.AvaloniaList<double> { 4, 4 },
         });
 

@@ -17,7 +17,7 @@ public partial class ArenaView : UserControl
         var state = Arena.Load();
         // Compares against today's local date in the same yyyy-MM-dd form LastRoundDay is stored
         // in.
-        var today = state.LastRoundDay == DateTime.Today.ToString("yyyy-MM-dd");
+        var roundDoneToday = state.LastRoundDay == DateTime.Today.ToString("yyyy-MM-dd");
         PlayButton.IsEnabled = !Arena.IsRunning;
         // Counts distinct dates across all agents' equity curves, so an agent that joined late
         // does not lower the day total.
@@ -25,7 +25,7 @@ public partial class ArenaView : UserControl
         StatusText.Text = Arena.IsRunning
             ? "A round is being played…"
             : $"{state.Agents.Count} agents · {days} trading day(s) so far · "
-              + $"{(today ? "today's round is done" : state.Enabled ? $"next round today at {state.RunAt}" : "auto-rounds off")}"
+              + $"{(roundDoneToday ? "today's round is done" : state.Enabled ? $"next round today at {state.RunAt}" : "auto-rounds off")}"
               + " · paper money";
         var board = Arena.Leaderboard(state);
         _loading = true;
