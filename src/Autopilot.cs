@@ -191,11 +191,11 @@ public static partial class Autopilot
         // The span from the first "{" to the last "}" is taken, so prose or fences around the JSON
         // are ignored; no braces at all parse as an empty object with no actions.
         var json = Regex.Match(text, @"\{[\s\S]*\}").Value;
-        using var root = JsonDocument.Parse(json.Length > 0 ? json : "{}");
-        var r = root.RootElement;
-        run.MarketView = Util.Str(r, "market_view");
-        run.Summary = Util.Str(r, "summary") is { Length: > 0 } sum ? sum : "Reviewed the market.";
-        if (r.TryGetProperty("actions", out var arr) && arr.ValueKind == JsonValueKind.Array)
+        using var doc = JsonDocument.Parse(json.Length > 0 ? json : "{}");
+        var root = doc.RootElement;
+        run.MarketView = Util.Str(root, "market_view");
+        run.Summary = Util.Str(root, "summary") is { Length: > 0 } sum ? sum : "Reviewed the market.";
+        if (root.TryGetProperty("actions", out var arr) && arr.ValueKind == JsonValueKind.Array)
             foreach (var a in arr.EnumerateArray())
             {
                 double Num(string k) => a.TryGetProperty(k, out var p) && p.ValueKind == JsonValueKind.Number ? p.GetDouble() : 0;
@@ -214,7 +214,7 @@ public static partial class Autopilot
                     TakeProfitPips = Num("take_profit_pips"),
                 });
             }
-        if (r.TryGetProperty("watchlist", out var wl) && wl.ValueKind == JsonValueKind.Array)
+        if (root.TryGetProperty("watchlist", out var wl) && wl.ValueKind == JsonValueKind.Array)
             run.Watchlist = wl.EnumerateArray().Select(x => x.GetString() ?? "").Where(x => x.Length > 0).Take(10).ToList();
     }
 
@@ -646,7 +646,7 @@ public static partial class Autopilot
             if (sim.Positions.Count > 0 && ForexData.WeekOpen(DateTime.UtcNow))
                 foreach (var c in ForexData.SimCheckStops(sim, quotes, mids))
                     Log.Trade($"💱 FX {c.Pair} closed by {c.Why} ({c.PnlUsd:+$#,0.00;-$#,0.00})");
-            List<(string Id, string Pair, double Units, double Entry, double Pnl)>? oanda = s.FxHoldings.Values.Any(h => h.Venue == "oanda")
+            List<(string Id, string Pair, double Units, double Entry, double Pnl)>? oandaTrades = s.FxHoldings.Values.Any(h => h.Venue == "oanda")
                     && FxVenue() is ("oanda", _, null)
                 ? await new ForexData.Oanda(ForexData.LoadOanda()).TradesAsync() : null;
             double unreal = 0;
@@ -669,9 +669,9 @@ public static partial class Autopilot
                     s.FxHoldings.Remove(h.Pair);
                     Log.Trade($"🧠 Autopilot FX {h.Pair} closed by {closed?.Why ?? "you"} ({closed?.PnlUsd ?? 0:+$#,0.00;-$#,0.00})");
                 }
-                else if (oanda is not null)
+                else if (oandaTrades is not null)
                 {
-                    var open = oanda.FirstOrDefault(x => x.Id == h.TradeId);
+                    var open = oandaTrades.FirstOrDefault(x => x.Id == h.TradeId);
                     if (open.Id is not null) { unreal += open.Pnl; continue; }
                     s.FxHoldings.Remove(h.Pair);
                     Log.Trade("🧠 Autopilot FX " + h.Pair + " closed at OANDA (stop, target or by you)");
