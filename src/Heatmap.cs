@@ -138,14 +138,14 @@ public static class Heatmap
         if (w < 100 || h < 100 || data.Count == 0) return;
 
         // Sectors whose caps sum to zero or less are dropped so the division by sectorCap never
-        // sees zero; sectorRects and sectorTotals share indexes.
-        var sectorTotals = data.Where(d => d.Sym.Sum(q => q.MarketCap) > 0).ToList();
-        var sectorRects = Squarify(sectorTotals.Select(s => s.Sym.Sum(q => q.MarketCap)).ToList(), new Avalonia.Rect(0, 0, w, h));
+        // sees zero; sectorRects and sectors share indexes.
+        var sectors = data.Where(d => d.Sym.Sum(q => q.MarketCap) > 0).ToList();
+        var sectorRects = Squarify(sectors.Select(s => s.Sym.Sum(q => q.MarketCap)).ToList(), new Avalonia.Rect(0, 0, w, h));
 
-        for (var s = 0; s < sectorTotals.Count; s++)
+        for (var s = 0; s < sectors.Count; s++)
         {
             var panel = sectorRects[s];
-            var (sector, sym) = sectorTotals[s];
+            var (sector, sym) = sectors[s];
             var sectorCap = sym.Sum(q => q.MarketCap);
             // Cap-weighted mean of member changes: caps 300 and 100 at +2% and -2% give (600 -
             // 200) / 400 = +1%. sectorCap is above zero because zero-cap sectors were filtered
@@ -201,8 +201,8 @@ public static class Heatmap
                 };
                 ToolTip.SetTip(cell, $"{q.Symbol} · {q.Name}\n${q.Price:N2}  {q.ChangePct:+0.00;-0.00}%\nMarket cap {ResearchData.Big(q.MarketCap)}\nClick for chart");
                 // The symbol is copied into a local so each handler captures its own value.
-                var sym_copy = q.Symbol;
-                cell.PointerPressed += (_, _) => onClick(sym_copy);
+                var symbol = q.Symbol;
+                cell.PointerPressed += (_, _) => onClick(symbol);
                 Canvas.SetLeft(cell, r.X);
                 Canvas.SetTop(cell, r.Y);
                 canvas.Children.Add(cell);
