@@ -157,10 +157,8 @@ public partial class IndustriesView : UserControl
             $"News: {p.NewsThisWeek} stories this week vs {p.NewsLastWeek} last week. Score {p.Score:+0;-0}.";
 
         TickerChips.Children.Clear();
-        foreach (var (t, r1) in p.TickerRet1M)
+        foreach (var (sym, r1) in p.TickerRet1M)
         {
-            // Copied into a local so each chip's click handler captures its own symbol.
-            string sym = t;
             var b = new Button
             {
                 Content = $"{sym} {Pct(r1)}", Padding = new(8, 2), FontSize = 11.5,
