@@ -133,12 +133,12 @@ public static partial class EdgeFinder
                       .Select(e => (Event: e, Words: Words(e.Title))).ToList();
 
         var rows = new List<EdgeRow>();
-        foreach (var (ke, ka) in kalshi)
+        foreach (var (ke, kw) in kalshi)
         {
             foreach (var (pe, pw) in poly)
             {
-                int overlap = ka.Intersect(pw).Count();
-                double jac = Jaccard(ka, pw);
+                int overlap = kw.Intersect(pw).Count();
+                double jac = Jaccard(kw, pw);
                 // Both tests must pass: three shared words stops two-word titles from pairing on a
                 // single word, and the Jaccard floor stops long titles from pairing on a few
                 // common words. For example, 3 shared words out of 5 distinct gives 0.6 and
@@ -147,14 +147,14 @@ public static partial class EdgeFinder
 
                 // Same event? Critical words (who/what/over/above/winner) must
                 // match in both titles — generic overlap alone is not enough.
-                var aC = ka.Where(Critical.Contains).ToHashSet();
+                var aC = kw.Where(Critical.Contains).ToHashSet();
                 var pC = pw.Where(Critical.Contains).ToHashSet();
                 // Both sets may be empty, and two empty sets count as equal, so titles with no
                 // critical word can still pair.
                 if (!aC.SetEquals(pC)) continue;
 
                 // "Won 2024" vs "Won 2020" — numbers name the event just as surely.
-                var aN = ka.Where(w => char.IsDigit(w[0])).ToHashSet();
+                var aN = kw.Where(w => char.IsDigit(w[0])).ToHashSet();
                 var pN = pw.Where(w => char.IsDigit(w[0])).ToHashSet();
                 // Numeric tokens are any word starting with a digit, so years, thresholds and
                 // decimals all have to agree exactly.
