@@ -114,9 +114,9 @@ public sealed class AiResearch
             }
             if (sources.Count > 0)
             {
-                var list = "\n\nSources:\n" + string.Join("\n", sources.Select((u, i) => $"[{i + 1}] {u}"));
-                answer.Append(list);
-                onText(list);
+                var sourcesText = "\n\nSources:\n" + string.Join("\n", sources.Select((u, i) => $"[{i + 1}] {u}"));
+                answer.Append(sourcesText);
+                onText(sourcesText);
             }
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or IOException)
