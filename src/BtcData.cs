@@ -111,16 +111,16 @@ public static class BtcData
         string tipsJson = await Http.GetStringAsync("https://mempool.space/api/v1/blocks", ct);
         using var tips = JsonDocument.Parse(tipsJson);
         // Blocks come newest first, so taking `blocksBack` items keeps the most recent ones.
-        var hashes = tips.RootElement.EnumerateArray().Take(blocksBack)
+        var blocks = tips.RootElement.EnumerateArray().Take(blocksBack)
                          .Select(b => (Hash: Util.Str(b, "id"), Height: b.GetProperty("height").GetInt32(),
                                        Time: DateTimeOffset.FromUnixTimeSeconds(b.GetProperty("timestamp").GetInt64()).LocalDateTime))
                          .ToList();
 
         var found = new List<BtcTransfer>();
         int done = 0;
-        foreach (var (hash, height, time) in hashes)
+        foreach (var (hash, height, time) in blocks)
         {
-            progress?.Report($"Scanning block {++done}/{hashes.Count} ({height:N0})…");
+            progress?.Report($"Scanning block {++done}/{blocks.Count} ({height:N0})…");
             await using var stream = await Http.GetStreamAsync(
                 "https://blockchain.info/rawblock/" + hash, ct);
             // Parsing from the stream avoids holding the whole raw-block text as one string on top
