@@ -216,14 +216,14 @@ public sealed class BotHost
             () => new HyperliquidTraderSource(cfg.CopyTraders));
 
         KalshiClient kalshi = null;
-        KalshiAutoBettor kalshiBetter = null;
+        KalshiAutoBettor kalshiBettor = null;
         try
         {
             kalshi = new KalshiClient(cfg.Kalshi);
             // The bettor is built only when the client is connected and some rule is still
             // unfinished; otherwise Engine.Kalshi stays null.
             if (kalshi.Connected && cfg.Kalshi.Rules.Any(r => !r.Done))
-                kalshiBetter = new KalshiAutoBettor(cfg.Kalshi, kalshi, state,
+                kalshiBettor = new KalshiAutoBettor(cfg.Kalshi, kalshi, state,
                     // Persist rule status whenever the bettor reports a change, so the next launch doesn't
                     // see finished bets as unfired.
                     () => SaveRuleStatus(configPath, cfg.Kalshi.Rules));
@@ -235,7 +235,7 @@ public sealed class BotHost
             ConfigPath = configPath, CacheDir = cacheDir, Config = cfg,
             Alpaca = alpaca, State = state, Sources = sources, Kalshi = kalshi,
             Engine = new Engine(cfg, alpaca, state, sources, dryRun)
-                { Kalshi = kalshiBetter, KalshiDryRun = forceDryRun || modeText == "dryrun" },
+                { Kalshi = kalshiBettor, KalshiDryRun = forceDryRun || modeText == "dryrun" },
             DryRun = dryRun, Live = live, Problems = problems,
         };
     }
