@@ -73,10 +73,10 @@ public sealed class StrategyContext
         {
             Op.Below      => a < b,
             Op.Above      => a > b,
-            Op.CrossesAbove => Value(c.Left, i - 1) is var qa && Value(c.Right, i - 1) is var qb
-                               && !double.IsNaN(qa) && !double.IsNaN(qb) && qa <= qb && a > b,
-            _               => Value(c.Left, i - 1) is var pa && Value(c.Right, i - 1) is var pb
-                               && !double.IsNaN(pa) && !double.IsNaN(pb) && pa >= pb && a < b,
+            Op.CrossesAbove => Value(c.Left, i - 1) is var prevLeft && Value(c.Right, i - 1) is var prevRight
+                               && !double.IsNaN(prevLeft) && !double.IsNaN(prevRight) && prevLeft <= prevRight && a > b,
+            _               => Value(c.Left, i - 1) is var prevLeft && Value(c.Right, i - 1) is var prevRight
+                               && !double.IsNaN(prevLeft) && !double.IsNaN(prevRight) && prevLeft >= prevRight && a < b,
         };
     }
 
