@@ -118,8 +118,7 @@ public static class Scanner
                     {
                         // A rule qualifies only if it holds on the newest bar; the backward search
                         // below then finds the signal date.
-                        var hit = RuleEngine.EvalAt(rule, candles, candles.Count - 1);
-                        if (!hit) continue;
+                        if (!RuleEngine.EvalAt(rule, candles, candles.Count - 1)) continue;
                         ScanHit? match = null;
                         // The search starts at the newest bar and walks back, within the last
                         // lookbackBars bars, to the first bar where the rule held.
