@@ -125,14 +125,14 @@ public static class Scanner
                         for (var i = candles.Count - 1; i >= Math.Max(0, candles.Count - lookbackBars); i--)
                         {
                             if (!RuleEngine.EvalAt(rule, candles, i)) continue;
-                            var e = Backtester.Run(rule, candles);
+                            var backtest = Backtester.Run(rule, candles);
                             // No settled round trip = no evidence of a working pattern.
-                            if (e == null || e.Trades == 0) break;
+                            if (backtest == null || backtest.Trades == 0) break;
                             // Attach the price context around the signal bar.
-                            e = OpinionEngine.AttachPriceContext(e, Indicators.Close(candles), candles, i);
+                            backtest = OpinionEngine.AttachPriceContext(backtest, Indicators.Close(candles), candles, i);
                             // Most recent past signal:
                             match = new ScanHit(sym, rule, last.Close,
-                                candles[i].Time > DateTime.MinValue ? candles[i].Time : DateTime.UtcNow, e);
+                                candles[i].Time > DateTime.MinValue ? candles[i].Time : DateTime.UtcNow, backtest);
                             // Only the most recent matching bar is used.
                             break;
                         }
