@@ -80,7 +80,7 @@ public static class Scanner
         IProgress<(int Done, int Total)>? progress = null,
         int lookbackBars = 2, CancellationToken ct = default)
     {
-        // Only Signals strategies that have at least one entry condition can fire. The Enabled
+        // Only Rules strategies that have at least one entry condition can fire. The Enabled
         // flag is not checked here.
         var rules = strategies.Where(s => s.Kind == StrategyKind.Rules && s.Entry.Count > 0).ToList();
         // Symbols are de-duplicated ignoring case, so "spy" and "SPY" are fetched only once.

@@ -31,7 +31,7 @@ public enum Series
 public enum Op { Below, Above, CrossesAbove, CrossesBelow }
 
 /// <summary>
-/// One side of a comparison — always carries its OWN period, so the Signals builder can
+/// One side of a comparison — always carries its OWN period, so the Rules builder can
 /// offer "EMA 12" and "EMA 50" at the same time instead of one shared "Period" box.
 /// <paramref name="Period"/> doubles as the constant when <c>Kind == Series.Number</c>.
 /// Evaluation lives in <see cref="RuleEngine"/>; this class stays declarative.
@@ -131,10 +131,10 @@ public sealed class Strategy
     /// </summary>
     public bool Enabled { get; set; }
 
-    // --- Signals -----------------------------------------------------------
+    // --- Rules -------------------------------------------------------------
     public string Symbol { get; set; } = "SPY";
     /// <summary>
-    /// This amount means different things by kind: per trade for Signals, per buy for DCA, per
+    /// This amount means different things by kind: per trade for Rules, per buy for DCA, per
     /// level for Grid, and the total for a Basket.
     /// </summary>
     public decimal UsdPerTrade { get; set; } = 500m;
