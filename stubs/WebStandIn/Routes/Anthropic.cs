@@ -142,10 +142,10 @@ public static class Anthropic
         }
         // A plain answer: the facts the prompt gave, quoted back in order.
         var on = Regex.Match(user, @"THRONE's own data on ([A-Z][A-Z./]*):");
-        var facts2 = on.Success ? Lines(user[(on.Index + on.Length)..], 5) : Lines(user, 5);
+        var quotedFacts = on.Success ? Lines(user[(on.Index + on.Length)..], 5) : Lines(user, 5);
         var question = on.Success ? Lines(user[..on.Index], 1).FirstOrDefault() ?? "" : "";
         var text = (question.Length > 0 ? $"On \"{Cut(question, 100)}\": " : "From what you gave me: ") +
-                   string.Join(" ", facts2.Select(f => Cut(f, 160).TrimEnd('.') + ".")) + " That is all the information I was given, so weigh it with care.";
+                   string.Join(" ", quotedFacts.Select(f => Cut(f, 160).TrimEnd('.') + ".")) + " That is all the information I was given, so weigh it with care.";
         return (text, on.Success ? [on.Groups[1].Value] : []);
     }
 
