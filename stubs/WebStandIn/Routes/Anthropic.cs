@@ -150,11 +150,11 @@ public static class Anthropic
     }
 
     static List<(string Symbol, string Why)> Picks(string brief) =>
-        Setup.Matches(brief).Select(m => (m.Groups[1].Value, Rank: int.Parse(m.Groups[3].Value) + int.Parse(m.Groups[4].Value) / 10.0,
+        Setup.Matches(brief).Select(m => (Symbol: m.Groups[1].Value, Rank: int.Parse(m.Groups[3].Value) + int.Parse(m.Groups[4].Value) / 10.0,
                 Why: $"{m.Groups[2].Value} setup, {m.Groups[3].Value}% wins over {m.Groups[4].Value} trades"))
-            .Concat(Score.Matches(brief).Select(m => (m.Groups[1].Value, Rank: double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) * 10,
+            .Concat(Score.Matches(brief).Select(m => (Symbol: m.Groups[1].Value, Rank: double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) * 10,
                 Why: $"smart-money score {m.Groups[2].Value}")))
-            .OrderByDescending(x => x.Rank).DistinctBy(x => x.Item1).Select(x => (x.Item1, x.Why)).ToList();
+            .OrderByDescending(x => x.Rank).DistinctBy(x => x.Symbol).Select(x => (x.Symbol, x.Why)).ToList();
 
     /// <summary>The Autopilot's plan: up to two of the brief's strongest picks it doesn't hold (crypto only
     /// while the stock market is closed), each for the per-trade cap or half the free budget.</summary>
