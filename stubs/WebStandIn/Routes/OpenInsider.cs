@@ -26,8 +26,8 @@ public static class OpenInsider
         r.Add("openinsider.com", "GET", "/latest-cluster-buys", (_, _) => Clusters());
     }
 
-    static CultureInfo Us => CultureInfo.InvariantCulture;
-    static string Money(decimal v, bool sign = false) => (sign ? (v < 0 ? "-" : "+") : "") + "$" + Math.Abs(v).ToString(v % 1 == 0 ? "N0" : "N2", Us);
+    static CultureInfo Inv => CultureInfo.InvariantCulture;
+    static string Money(decimal v, bool sign = false) => (sign ? (v < 0 ? "-" : "+") : "") + "$" + Math.Abs(v).ToString(v % 1 == 0 ? "N0" : "N2", Inv);
 
     /// <summary>fd/td = filed/traded within that many days (0 = any), xp/xs = purchases/sales, vl/vh = value bounds in $k, s = ticker; cnt and page.</summary>
     static Response Screener(Request q)
@@ -39,10 +39,10 @@ public static class OpenInsider
                 && (!(xp || xs) || (xp && t.Buy) || (xs && !t.Buy)) && t.Value >= vl && (vh == 0 || t.Value <= vh)
                 && (q.Q("s").Length == 0 || q.Q("s").Equals((string)t.J["ticker"]!, StringComparison.OrdinalIgnoreCase)))
             .OrderByDescending(t => t.Filed).Skip((page - 1) * cnt).Take(cnt)
-            .Select(t => new[] { "", $"<a href=\"{t.Link}\" target=\"_blank\">{t.Filed:yyyy-MM-dd HH:mm:ss}</a>", t.Traded.ToString("yyyy-MM-dd", Us), Tick(t),
+            .Select(t => new[] { "", $"<a href=\"{t.Link}\" target=\"_blank\">{t.Filed:yyyy-MM-dd HH:mm:ss}</a>", t.Traded.ToString("yyyy-MM-dd", Inv), Tick(t),
                 $"<a href=\"/{t.J["ticker"]}\">{Enc(t.J["company"])}</a>", $"<a href=\"/insider/{Uri.EscapeDataString((string)t.J["insider"]!)}\">{Enc(t.J["insider"])}</a>",
-                Enc(t.J["title"]), Enc(t.J["type"]), Money((decimal)t.J["price"]!), ((decimal)t.J["qty"]! * (t.Buy ? 1 : -1)).ToString("+#,0;-#,0", Us),
-                ((decimal)t.J["owned"]!).ToString("N0", Us), Delta(t), Money(t.Value * (t.Buy ? 1 : -1), true), "", "", "", "" });
+                Enc(t.J["title"]), Enc(t.J["type"]), Money((decimal)t.J["price"]!), ((decimal)t.J["qty"]! * (t.Buy ? 1 : -1)).ToString("+#,0;-#,0", Inv),
+                ((decimal)t.J["owned"]!).ToString("N0", Inv), Delta(t), Money(t.Value * (t.Buy ? 1 : -1), true), "", "", "", "" });
         return Table(["X", "Filing Date", "Trade Date", "Ticker", "Company Name", "Insider Name", "Title", "Trade Type", "Price", "Qty", "Owned", "ΔOwn", "Value", "1d", "1w", "1m", "6m"], rows);
     }
 
@@ -55,9 +55,9 @@ public static class OpenInsider
             {
                 var f = g.OrderByDescending(t => t.Filed).First();
                 decimal qty = g.Sum(t => (decimal)t.J["qty"]!), value = g.Sum(t => t.Value);
-                return new[] { "", $"<a href=\"{f.Link}\" target=\"_blank\">{f.Filed:yyyy-MM-dd HH:mm:ss}</a>", g.Max(t => t.Traded).ToString("yyyy-MM-dd", Us), Tick(f),
+                return new[] { "", $"<a href=\"{f.Link}\" target=\"_blank\">{f.Filed:yyyy-MM-dd HH:mm:ss}</a>", g.Max(t => t.Traded).ToString("yyyy-MM-dd", Inv), Tick(f),
                     $"<a href=\"/{g.Key}\">{Enc(f.J["company"])}</a>", Enc(f.J["industry"]), g.Select(t => (string)t.J["insider"]!).Distinct().Count().ToString(), "P - Purchase",
-                    Money(Math.Round(value / qty, 2)), qty.ToString("+#,0", Us), g.Sum(t => (decimal)t.J["owned"]!).ToString("N0", Us), Delta(f), Money(value, true), "", "", "", "" };
+                    Money(Math.Round(value / qty, 2)), qty.ToString("+#,0", Inv), g.Sum(t => (decimal)t.J["owned"]!).ToString("N0", Inv), Delta(f), Money(value, true), "", "", "", "" };
             });
         return Table(["X", "Filing Date", "Trade Date", "Ticker", "Company Name", "Industry", "Ins", "Trade Type", "Price", "Qty", "Owned", "ΔOwn", "Value", "1d", "1w", "1m", "6m"], rows);
     }
@@ -67,7 +67,7 @@ public static class OpenInsider
     static string Delta(Trade t)
     {
         decimal owned = (decimal)t.J["owned"]!, qty = (decimal)t.J["qty"]!, before = t.Buy ? owned - qty : owned + qty;
-        return before <= 0 ? "New" : ((t.Buy ? qty : -qty) / before * 100).ToString("+0;-0", Us) + "%";
+        return before <= 0 ? "New" : ((t.Buy ? qty : -qty) / before * 100).ToString("+0;-0", Inv) + "%";
     }
 
     static Response Table(string[] head, IEnumerable<string[]> rows)
