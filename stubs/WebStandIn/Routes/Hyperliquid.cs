@@ -40,8 +40,8 @@ public static class Hyperliquid
 
     static Response Leaderboard()
     {
-        var rows = Doc["traders"]!.AsArray().Select(t => ((string)t!["address"]!, (string?)t["name"], (double)t["account"]!,
-            t["pnl"]!.AsArray().Select(p => (double)p!).ToArray(), (double)t["roi_month"]!)).ToList();
+        var rows = Doc["traders"]!.AsArray().Select(t => (Address: (string)t!["address"]!, Name: (string?)t["name"], Account: (double)t["account"]!,
+            Pnl: t["pnl"]!.AsArray().Select(p => (double)p!).ToArray(), RoiMonth: (double)t["roi_month"]!)).ToList();
         for (var i = 0; i < 80; i++)
         {
             // Account values from ~$9k to ~$9M; month profit swings with the index.
@@ -53,9 +53,9 @@ public static class Hyperliquid
         {
             ["leaderboardRows"] = new JsonArray(rows.Select(x => (JsonNode?)new JsonObject
             {
-                ["ethAddress"] = x.Item1, ["accountValue"] = S(x.Item3), ["displayName"] = x.Item2, ["prize"] = 0,
+                ["ethAddress"] = x.Address, ["accountValue"] = S(x.Account), ["displayName"] = x.Name, ["prize"] = 0,
                 ["windowPerformances"] = new JsonArray(new[] { "day", "week", "month", "allTime" }.Select((w, k) =>
-                    (JsonNode?)new JsonArray(w, Window(x.Item4[k], w == "month" ? x.Item5 : x.Item4[k] / x.Item3))).ToArray()),
+                    (JsonNode?)new JsonArray(w, Window(x.Pnl[k], w == "month" ? x.RoiMonth : x.Pnl[k] / x.Account))).ToArray()),
             }).ToArray()),
         });
     }
