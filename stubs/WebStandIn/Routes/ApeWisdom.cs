@@ -12,9 +12,9 @@ public static class ApeWisdom
     {
         bool crypto = filter.Contains("crypto", StringComparison.OrdinalIgnoreCase);
         return Prices.All.Where(i => crypto ? i.Crypto : i.Type == "EQUITY")
-            .Select(i => (i, crypto ? i.Symbol.Replace("-USD", "") + ".X" : i.Symbol,
-                (int)Math.Round(3000 * Math.Pow(i.Vol, 3) * Math.Exp(0.6 * Prices.Z(filter + "|" + i.Symbol + "|" + day.ToString("yyyyMMdd"))))))
-            .Where(x => x.Item3 > 0).OrderByDescending(x => x.Item3).ToList();
+            .Select(i => (i, Ticker: crypto ? i.Symbol.Replace("-USD", "") + ".X" : i.Symbol,
+                Mentions: (int)Math.Round(3000 * Math.Pow(i.Vol, 3) * Math.Exp(0.6 * Prices.Z(filter + "|" + i.Symbol + "|" + day.ToString("yyyyMMdd"))))))
+            .Where(x => x.Mentions > 0).OrderByDescending(x => x.Mentions).ToList();
     }
 
     public static void Register(Router r) => r.Add("apewisdom.io", "GET", "/api/v1.0/filter/([A-Za-z0-9_-]+)(?:/page/(\\d+))?/?", (_, m) =>
