@@ -10,8 +10,8 @@ public static class Imgflip
     static string Code(string name) => Convert.ToString((long)(Prices.U("imgflip|" + name) * 2e9), 16);
 
     static IEnumerable<(Dictionary<string, string> R, long Captions)> Templates() => Data.Csv("trends", "imgflip.csv")
-        .Select(r => (r, (long)(20_000 + 900_000 * Prices.U(r["name"] + "|" + DateTime.UtcNow.ToString("yyyyMMdd")))))
-        .OrderByDescending(x => x.Item2);
+        .Select(r => (r, Captions: (long)(20_000 + 900_000 * Prices.U(r["name"] + "|" + DateTime.UtcNow.ToString("yyyyMMdd")))))
+        .OrderByDescending(x => x.Captions);
 
     public static void Register(Router r)
     {
