@@ -49,8 +49,8 @@ public static class Sec13F
     {
         if (Filers().FirstOrDefault(f => f.Cik == cik).Filer is not { } filer) return Response.Text("<Error><Code>NoSuchKey</Code></Error>", "application/xml", 404);
         var list = Filings().Where(f => f.Cik == cik).Select(f => (f.Form, f.Accession, f.Filed, Period: Period(f.Filed).ToString("yyyy-MM-dd"), Doc: "primary_doc.xml"))
-            .Concat((filer["other_forms"]?.AsArray() ?? []).Select((o, i) => ((string)o![0]!, $"0000950170-25-{900 + i:D6}", DateTime.Now.AddDays(-(double)o[1]!), "", "doc.htm")))
-            .OrderByDescending(f => f.Item3).ToList();
+            .Concat((filer["other_forms"]?.AsArray() ?? []).Select((o, i) => (Form: (string)o![0]!, Accession: $"0000950170-25-{900 + i:D6}", Filed: DateTime.Now.AddDays(-(double)o[1]!), Period: "", Doc: "doc.htm")))
+            .OrderByDescending(f => f.Filed).ToList();
         JsonArray Col<T>(Func<(string Form, string Acc, DateTime Filed, string Period, string Doc), T> pick) => new(list.Select(x => JsonValue.Create(pick(x))).ToArray<JsonNode?>());
         return Response.Json(new JsonObject
         {
