@@ -112,24 +112,24 @@ public static class Yahoo
     // id → (title, which instruments, order); every screen is cut to the count asked for.
     static readonly Dictionary<string, (string Title, Func<Snap, bool> Keep, Func<Snap, double> Order)> Screens = new()
     {
-        ["day_gainers"] = ("Day Gainers", s => Eq(s) && s.ChangePct > 0, s => -s.ChangePct),
-        ["day_losers"] = ("Day Losers", s => Eq(s) && s.ChangePct < 0, s => s.ChangePct),
-        ["most_actives"] = ("Most Actives", Eq, s => -s.Day.Volume * s.Price),
-        ["undervalued_growth_stocks"] = ("Undervalued Growth Stocks", s => Eq(s) && s.I.Fpe is > 0 and < 25 && s.I.Fpe < s.I.Pe, s => s.I.Fpe ?? 0),
-        ["growth_technology_stocks"] = ("Growth Technology Stocks", s => Eq(s) && s.I.Sector == "Technology", s => -s.Change52wPct),
-        ["undervalued_large_caps"] = ("Undervalued Large Caps", s => Eq(s) && s.I.MarketCapB >= 100 && s.I.Pe is > 0 and < 20, s => s.I.Pe ?? 0),
-        ["aggressive_small_caps"] = ("Aggressive Small Caps", s => Eq(s) && s.I.MarketCapB < 60, s => -s.Change52wPct),
-        ["small_cap_gainers"] = ("Small Cap Gainers", s => Eq(s) && s.I.MarketCapB < 60 && s.ChangePct > 0, s => -s.ChangePct),
-        ["most_shorted_stocks"] = ("Most Shorted Stocks", Eq, s => -Prices.U(s.I.Symbol + "short")),
-        ["fifty_two_wk_gainers"] = ("52 Week Gainers", s => Eq(s) && s.Price >= s.High52 * 0.9, s => -s.Change52wPct),
-        ["fifty_two_wk_losers"] = ("52 Week Losers", s => Eq(s) && s.Price <= s.Low52 * 1.15, s => s.Change52wPct),
-        ["high_yield_high_return"] = ("High Yield High Return", s => Eq(s) && s.I.Div / s.Price >= 0.025, s => -(s.I.Div ?? 0) / s.Price),
-        ["most_watched_tickers"] = ("Most Watched Tickers", Eq, s => -s.I.MarketCapB),
+        ["day_gainers"] = ("Day Gainers", s => IsEquity(s) && s.ChangePct > 0, s => -s.ChangePct),
+        ["day_losers"] = ("Day Losers", s => IsEquity(s) && s.ChangePct < 0, s => s.ChangePct),
+        ["most_actives"] = ("Most Actives", IsEquity, s => -s.Day.Volume * s.Price),
+        ["undervalued_growth_stocks"] = ("Undervalued Growth Stocks", s => IsEquity(s) && s.I.Fpe is > 0 and < 25 && s.I.Fpe < s.I.Pe, s => s.I.Fpe ?? 0),
+        ["growth_technology_stocks"] = ("Growth Technology Stocks", s => IsEquity(s) && s.I.Sector == "Technology", s => -s.Change52wPct),
+        ["undervalued_large_caps"] = ("Undervalued Large Caps", s => IsEquity(s) && s.I.MarketCapB >= 100 && s.I.Pe is > 0 and < 20, s => s.I.Pe ?? 0),
+        ["aggressive_small_caps"] = ("Aggressive Small Caps", s => IsEquity(s) && s.I.MarketCapB < 60, s => -s.Change52wPct),
+        ["small_cap_gainers"] = ("Small Cap Gainers", s => IsEquity(s) && s.I.MarketCapB < 60 && s.ChangePct > 0, s => -s.ChangePct),
+        ["most_shorted_stocks"] = ("Most Shorted Stocks", IsEquity, s => -Prices.U(s.I.Symbol + "short")),
+        ["fifty_two_wk_gainers"] = ("52 Week Gainers", s => IsEquity(s) && s.Price >= s.High52 * 0.9, s => -s.Change52wPct),
+        ["fifty_two_wk_losers"] = ("52 Week Losers", s => IsEquity(s) && s.Price <= s.Low52 * 1.15, s => s.Change52wPct),
+        ["high_yield_high_return"] = ("High Yield High Return", s => IsEquity(s) && s.I.Div / s.Price >= 0.025, s => -(s.I.Div ?? 0) / s.Price),
+        ["most_watched_tickers"] = ("Most Watched Tickers", IsEquity, s => -s.I.MarketCapB),
         ["top_etfs_us"] = ("Top ETFs US", s => s.I.Type == "ETF", s => -s.Change52wPct),
         ["top_mutual_funds"] = ("Top Mutual Funds", s => s.I.Type == "MUTUALFUND", s => -s.Change52wPct),
         ["all_cryptocurrencies_us"] = ("All Cryptocurrencies", s => s.I.Crypto, s => -s.I.MarketCapB),
     };
-    static bool Eq(Snap s) => s.I.Type == "EQUITY";
+    static bool IsEquity(Snap s) => s.I.Type == "EQUITY";
 
     static Response Screener(Request q)
     {
