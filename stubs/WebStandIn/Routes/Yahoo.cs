@@ -303,8 +303,7 @@ public static class Yahoo
     static Response Options(Request q, string symbol)
     {
         var i = Prices.Find(symbol);
-        var empty = Response.Json(new JsonObject { ["optionChain"] = new JsonObject { ["result"] = new JsonArray(), ["error"] = null } });
-        if (i == null) return empty;
+        if (i == null) return Response.Json(new JsonObject { ["optionChain"] = new JsonObject { ["result"] = new JsonArray(), ["error"] = null } });
         var s = Prices.Snapshot(i);
         var quote = QuoteRow(s);
         // Listed options: the ETFs and the tickers with company facts.
