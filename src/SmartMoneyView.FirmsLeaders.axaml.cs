@@ -177,7 +177,7 @@ public partial class SmartMoneyView : UserControl
             _presidentTrades = trades.OrderBy(t => t.TradeDate is null).ThenByDescending(t => t.TradeDate ?? t.ReportDate)
                 .Select(t =>
                 {
-                    var (glyph, colors) = t.Type switch
+                    var (actionFg, actionBg) = t.Type switch
                     {
                         "Purchase" => (Palette.Green, Palette.GreenBg),
                         "Exchange" => (Palette.Blue, Palette.BlueBg),
@@ -186,7 +186,7 @@ public partial class SmartMoneyView : UserControl
                     // Undated trades show their filing date instead, e.g. "filed Mar 4", with no
                     // year.
                     return new ReportedTradeRow(t.TradeDate is { } d ? d.ToString("MMM d, yyyy") : $"filed {t.ReportDate:MMM d}",
-                        t.Type.ToUpperInvariant(), glyph, colors,
+                        t.Type.ToUpperInvariant(), actionFg, actionBg,
                         t.Amount.Length > 0 ? t.Amount : "—", t.Description, t.ReportUrl);
                 }).ToList();
             ReportedList.ItemsSource = _presidentTrades;

@@ -138,7 +138,7 @@ public partial class SmartMoneyView
         // At most 150 rows are shown for any view.
         foreach (var h in rows.Take(150))
         {
-            var (bg, bgc) = h.Status switch
+            var (statusFg, statusBg) = h.Status switch
             {
                 "NEW" or "ADD" => (Palette.Green, Palette.GreenBg),
                 "TRIM" or "SOLD" => (Palette.Red, Palette.RedBg),
@@ -150,7 +150,7 @@ public partial class SmartMoneyView
             // A sold position has no current value, so the last quarter's value is shown.
             var value = h.Status == "SOLD" ? "was $" + LineChart.CompactNumber((double)h.PrevValue)
                       : "$" + LineChart.CompactNumber((double)h.Value);
-            _holdings.Add(new HoldingRow(h.Ticker ?? "—", h.Issuer, value, change, h.Status, bg, bgc, h.Ticker));
+            _holdings.Add(new HoldingRow(h.Ticker ?? "—", h.Issuer, value, change, h.Status, statusFg, statusBg, h.Ticker));
         }
         FundLoading.Text = _holdings.Count == 0
             ? (_fundView == "TOP" ? "No holdings." : "Nothing in this category last quarter.")
