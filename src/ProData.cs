@@ -68,20 +68,20 @@ public static class ProData
 
         // Only dates present in every loaded series are kept. Otherwise each return would span a
         // different gap per symbol and the series would not line up.
-        var idx = loaded.Select(x => new HashSet<DateTime>(x.closes.Keys)).Aggregate((a, b) => { a.IntersectWith(b); return a; })
-                  .OrderBy(d => d).ToList();
+        var commonDates = loaded.Select(x => new HashSet<DateTime>(x.closes.Keys)).Aggregate((a, b) => { a.IntersectWith(b); return a; })
+                          .OrderBy(d => d).ToList();
         var ret = new Dictionary<string, double[]>();
         foreach (var (s, c) in loaded)
         {
-            var r = new double[Math.Max(0, idx.Count - 1)];
+            var r = new double[Math.Max(0, commonDates.Count - 1)];
             // Returns run between consecutive shared dates. A gap in any symbol's data therefore
             // makes that step a multi-day return for all symbols.
-            for (int k = 1; k < idx.Count; k++) r[k - 1] = c[idx[k]] / c[idx[k - 1]] - 1;
+            for (int k = 1; k < commonDates.Count; k++) r[k - 1] = c[commonDates[k]] / c[commonDates[k - 1]] - 1;
             ret[s] = r;
         }
         // The first date has no return, so it is skipped. dates[k] then belongs to the return at
         // index k of every array.
-        return (idx.Skip(1).ToList(), ret);
+        return (commonDates.Skip(1).ToList(), ret);
     }
 
     private static double Corr(double[] a, double[] b)
@@ -301,16 +301,16 @@ public static class ProData
                 hits.Count > 0 ? bars[hits[^1]].Time : null);
         }
 
-        double Drop(int i) => c[i] / c[i - 1] - 1;                        // one-day return
+        double DayReturn(int i) => c[i] / c[i - 1] - 1;                   // one-day return
         // Covers the 252 bars before i, not i itself. That is why "new high" can compare c[i] >
         // High(i).
         double High(int i) => c.Skip(i - 252).Take(252).Max();            // rolling 52w high
 
         var studies = new List<EventStat>
         {
-            Study("Fell 3%+ in a day",             i => Drop(i) <= -0.03),
-            Study("Fell 5%+ in a day",             i => Drop(i) <= -0.05),
-            Study("Rose 3%+ in a day",             i => Drop(i) >= 0.03),
+            Study("Fell 3%+ in a day",             i => DayReturn(i) <= -0.03),
+            Study("Fell 5%+ in a day",             i => DayReturn(i) <= -0.05),
+            Study("Rose 3%+ in a day",             i => DayReturn(i) >= 0.03),
             Study("New 52-week high",              i => i >= 252 && c[i] > High(i), 20),
             Study("Down 20% from 52-week high",    i => i >= 252 && c[i] <= High(i) * 0.8, 20),
             Study("RSI(14) below 30 (oversold)",   i => rsi[i] < 30 && rsi[i - 1] >= 30),
@@ -493,7 +493,7 @@ public static class ProData
                 or System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException) { return (m, bars: new List<Candle>()); }
         }));
 
-        foreach (var ((group, sym, name, unit, note, bad), bars) in mkt.Where(x => x.bars.Count > 25))
+        foreach (var ((group, sym, name, unit, note, riseIsGood), bars) in mkt.Where(x => x.bars.Count > 25))
         {
             double now = bars[^1].Close;
             // The reference point is 21 bars back, about one trading month, or the oldest bar when
@@ -505,7 +505,7 @@ public static class ProData
             var history = bars.Select(b => new ChartPoint(b.Time, b.Close, 0, 0, 0, 0)).ToList();
             // The last tuple flag is true for series where a rise counts as good. For the rest, a
             // fall counts as good.
-            stats.Add(new MacroStat(group, name, shown, change, bad ? now >= m1 : now <= m1, note, history, "Yahoo"));
+            stats.Add(new MacroStat(group, name, shown, change, riseIsGood ? now >= m1 : now <= m1, note, history, "Yahoo"));
         }
 
         // recession watch: 10y-3m spread, inverted when below zero
