@@ -69,14 +69,14 @@ public partial class ProToolsView : UserControl
             var rowCells = new List<(string, IBrush, IBrush?)> { (c.Symbol ?? "", sel ? Amber : Text, sel ? SelBg : null) };
             for (int j = 0; j < rows.Length; j++)
             {
-                var (_, f, higher, fmt) = rows[j];
+                var (_, f, direction, fmt) = rows[j];
                 var v = f(c); IBrush color = Text;
                 // Coloured only when the row has a direction and both value and median exist with
                 // a non-zero median. For lower-is-better rows a value of zero or below stays
                 // uncoloured, so a negative P/E never looks cheap. Green means beating the median,
                 // e.g. P/E 15 against a median of 20.
-                if (higher is { } better && v is { } d && medians[j] is { } m && m != 0 && (!better || d > 0))
-                    color = (better ? d < m : d > m) ? Green : Red;
+                if (direction is { } lowerIsBetter && v is { } d && medians[j] is { } m && m != 0 && (!lowerIsBetter || d > 0))
+                    color = (lowerIsBetter ? d < m : d > m) ? Green : Red;
                 rowCells.Add((fmt(v), color, sel ? SelBg : null));
             }
             cells.Add(rowCells.ToArray());
