@@ -14,7 +14,7 @@ public partial class ProToolsView : UserControl
     /// <summary>
     /// A null fg leaves the value text with the default foreground.
     /// </summary>
-    private void card(string label, string value, string sub, Avalonia.Media.IBrush? fg)
+    private void AddPortCard(string label, string value, string sub, Avalonia.Media.IBrush? fg)
     {
         var card = new Border
         {

@@ -61,16 +61,16 @@ public partial class ProToolsView : UserControl
         StatusText.Text = "Crunching 2 years of daily prices and replaying past crises…";
         var r = await ProData.RiskAsync(holdings);
         PortCards.Children.Clear();
-        card("PORTFOLIO", $"${r.Total:N0}", $"{holdings.Count} holdings", Text);
-        card("VALUE AT RISK (95%)", $"-${r.VaR95:N0}", "a bad day you'd expect about once a month", Red);
-        card("EXPECTED SHORTFALL", $"-${r.ES95:N0}", "average of the worst 5% of days", Red);
+        AddPortCard("PORTFOLIO", $"${r.Total:N0}", $"{holdings.Count} holdings", Text);
+        AddPortCard("VALUE AT RISK (95%)", $"-${r.VaR95:N0}", "a bad day you'd expect about once a month", Red);
+        AddPortCard("EXPECTED SHORTFALL", $"-${r.ES95:N0}", "average of the worst 5% of days", Red);
         // Above 30% yearly volatility is red and above 18% is amber.
-        card("VOLATILITY", $"{r.VolAnnual:P0}", "typical yearly swing", r.VolAnnual > 0.30 ? Red : r.VolAnnual > 0.18 ? Amber : Green);
-        card("BETA VS S&P 500", $"{r.Beta:0.00}", r.Beta > 1.1 ? "moves more than the market" : r.Beta < 0.9 ? "moves less than the market" : "moves with the market", r.Beta > 1.2 ? Amber : Text);
-        card("WORST DROP (2Y)", $"{r.MaxDrawdownPct:0}%", "peak to bottom with today's mix", Red);
+        AddPortCard("VOLATILITY", $"{r.VolAnnual:P0}", "typical yearly swing", r.VolAnnual > 0.30 ? Red : r.VolAnnual > 0.18 ? Amber : Green);
+        AddPortCard("BETA VS S&P 500", $"{r.Beta:0.00}", r.Beta > 1.1 ? "moves more than the market" : r.Beta < 0.9 ? "moves less than the market" : "moves with the market", r.Beta > 1.2 ? Amber : Text);
+        AddPortCard("WORST DROP (2Y)", $"{r.MaxDrawdownPct:0}%", "peak to bottom with today's mix", Red);
         // Color thresholds: above 1 is green, above 0.5 is amber, and anything else, including
         // negative values, is red.
-        card("RETURN / RISK", $"{r.SharpeLike:0.00}", "yearly return ÷ volatility (higher = better)", r.SharpeLike > 1 ? Green : r.SharpeLike > 0.5 ? Amber : Red);
+        AddPortCard("RETURN / RISK", $"{r.SharpeLike:0.00}", "yearly return ÷ volatility (higher = better)", r.SharpeLike > 1 ? Green : r.SharpeLike > 0.5 ? Amber : Red);
         StressList.Children.Clear();
         // Floor of 1 keeps the divisor nonzero when every scenario is flat, and stops tiny moves
         // from stretching to full width. The largest move fills 360 pixels, e.g. -20% against a
