@@ -51,20 +51,20 @@ public static class TrendsData
         {
             // Drops the ".X" marker from crypto tickers so the symbol works in the link and topic.
             var t   = Util.Str(r, "ticker").Replace(".X", "");
-            var men = Num("mentions", r);
-            var m24 = Num("mentions_24h_ago", r);
-            var rk  = Num("rank", r);
-            var rk24 = Num("rank_24h_ago", r);
+            var mentions = Num("mentions", r);
+            var mentionsDayAgo = Num("mentions_24h_ago", r);
+            var rank = Num("rank", r);
+            var rankDayAgo = Num("rank_24h_ago", r);
             // Percent change in mentions over 24 hours, e.g. 150 now against 100 before gives +50;
             // zero when there is no earlier count.
-            var pct = m24 > 0 ? (men - m24) * 100.0 / m24 : 0;
+            var pct = mentionsDayAgo > 0 ? (mentions - mentionsDayAgo) * 100.0 / mentionsDayAgo : 0;
             // Ranks count down from 1, so moving from rank 12 to rank 4 yields 8; no earlier rank
             // gives 0.
-            var rank = rk24 > 0 ? rk24 - rk : 0; // positive = climbed
-            list.Add(new TrendRow($"#{rk} {t}", WebUtility.HtmlDecode(Util.Str(r, "name")),
-                $"{men} mentions ({pct:+0;-0}%)" + (rank > 0 ? $" ▲{rank}" : ""),
+            var climb = rankDayAgo > 0 ? rankDayAgo - rank : 0; // positive = climbed
+            list.Add(new TrendRow($"#{rank} {t}", WebUtility.HtmlDecode(Util.Str(r, "name")),
+                $"{mentions} mentions ({pct:+0;-0}%)" + (climb > 0 ? $" ▲{climb}" : ""),
                 "https://apewisdom.io/stocks/" + t + "/", t,
-                pct > 25 || rank >= 5 ? Green : pct < -25 ? Red : Muted));
+                pct > 25 || climb >= 5 ? Green : pct < -25 ? Red : Muted));
         }
         return list;
     }
