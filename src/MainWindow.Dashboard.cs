@@ -476,16 +476,16 @@ public partial class MainWindow : Window
             {
                 // A position counts as the bot's only if its normalised symbol is in the bot's
                 // state. Anything else is shown as the user's.
-                var mine = host.State.Entries.ContainsKey(Util.Norm(p.Symbol));
+                var botOwned = host.State.Entries.ContainsKey(Util.Norm(p.Symbol));
                 var gain = p.UnrealizedPlPct * 100;
                 _positions.Add(new PositionRow(
                     p.Symbol, p.IsCrypto,
                     $"${p.MarketValue:N2}",
                     $"{gain:+0.0;-0.0;0.0}%",
                     gain > 0 ? Green : gain < 0 ? Red : TextBrush,
-                    mine ? "BOT" : "YOURS",
-                    mine ? Green : Muted,
-                    mine ? GreenBg : MutedBg));
+                    botOwned ? "BOT" : "YOURS",
+                    botOwned ? Green : Muted,
+                    botOwned ? GreenBg : MutedBg));
             }
             PositionsList.SelectedItem = _positions.FirstOrDefault(r => r.Symbol == selected);
             _suppressSelection = false;
