@@ -155,15 +155,15 @@ public partial class MoneyView : UserControl
         // All five feeds start here before the first await, so they download at the same time and
         // the total wait is about the slowest feed, not the sum of all five.
         var g = SafeFetchAsync(TrendsData.GoogleTrendsAsync);
-        var rS = SafeFetchAsync(() => TrendsData.RedditTickersAsync(false));
-        var rv = SafeFetchAsync(() => TrendsData.RedditTickersAsync(true));
+        var redditStocks = SafeFetchAsync(() => TrendsData.RedditTickersAsync(false));
+        var redditCrypto = SafeFetchAsync(() => TrendsData.RedditTickersAsync(true));
         var st = SafeFetchAsync(TrendsData.StockTwitsAsync);
         var w = SafeFetchAsync(TrendsData.WikipediaAsync);
         GoogleTrendList.ItemsSource = await g;
-        RedditList.ItemsSource = await rS;
+        RedditList.ItemsSource = await redditStocks;
         // The StockTwits list gets at most 10 wallstreetbets tickers appended after it, so
         // Reddit's second feed shares a list instead of needing its own.
-        TwitsList.ItemsSource = (await st).Concat((await rv).Take(10)).ToList();
+        TwitsList.ItemsSource = (await st).Concat((await redditCrypto).Take(10)).ToList();
         WikiList.ItemsSource = await w;
         StatusText.Text = $"Trends updated {DateTime.Now:HH:mm}";
     }
