@@ -114,7 +114,7 @@ public partial class MarketsView : UserControl
 
         var watchList = Styled(Named(new ListBox(), "WatchList"), "rows");
         watchList.SelectionChanged += view.Watch_Selected;
-        watchList.ItemTemplate = Template(XamlClosure_12.Build_1);
+        watchList.ItemTemplate = Template(RowTemplates.WatchRowTemplate);
         // The list is the last child added to the dock, so it fills the height left under the
         // header, search box and filters. LastChildFill is on by default.
         watchDock.Children.Add(watchList);
@@ -200,7 +200,7 @@ public partial class MarketsView : UserControl
         }, "TermLeft");
         DockPanel.SetDock(termLeft, Dock.Left);
         chartDock.Children.Add(termLeft);
-        termLeft.Child = Named(new ItemsControl { ItemTemplate = Template(XamlClosure_12.Build_2) }, "TermStats");
+        termLeft.Child = Named(new ItemsControl { ItemTemplate = Template(RowTemplates.StatRowTemplate) }, "TermStats");
 
         var termNews = Named(new Border
         {
@@ -232,7 +232,7 @@ public partial class MarketsView : UserControl
         var termNewsList = Named(new ListBox
         {
             Background = new ImmutableSolidColorBrush(0x00FFFFFF),
-            ItemTemplate = Template(XamlClosure_12.Build_3)
+            ItemTemplate = Template(RowTemplates.ActivityRowTemplate)
         }, "TermNewsList");
         termNewsList.SelectionChanged += view.TermNews_Selected;
         newsDock.Children.Add(termNewsList);
@@ -652,7 +652,7 @@ public partial class MarketsView : UserControl
         ordersPanel.Children.Add(Styled(Named(new ListBox
         {
             MaxHeight = 400,
-            ItemTemplate = Template(XamlClosure_12.Build_4)
+            ItemTemplate = Template(RowTemplates.RestingOrderRowTemplate)
         }, "OrderList"), "rows"));
 
         var alertsPanel = Named(new DockPanel { IsVisible = false }, "AlertsPanel");
@@ -687,7 +687,7 @@ public partial class MarketsView : UserControl
         alertsPanel.Children.Add(Styled(Named(new ListBox
         {
             MaxHeight = 300,
-            ItemTemplate = Template(XamlClosure_12.Build_5)
+            ItemTemplate = Template(RowTemplates.RuleRowTemplate)
         }, "AlertList"), "rows"));
 
         var whoPanel = Named(new DockPanel(), "WhoPanel");
@@ -720,7 +720,7 @@ public partial class MarketsView : UserControl
         whoPanel.Children.Add(Styled(Named(new ListBox
         {
             MaxHeight = 400,
-            ItemTemplate = Template(XamlClosure_12.Build_6)
+            ItemTemplate = Template(RowTemplates.WhoRowTemplate)
         }, "WhoList"), "rows"));
 
         // The movers list is added last with no dock set, so when it is visible it fills the
@@ -728,7 +728,7 @@ public partial class MarketsView : UserControl
         var moversList = Styled(Named(new ListBox(), "MoversList"), "rows");
         moversList.SelectionChanged += view.Mover_Selected;
         moversList.IsVisible = false;
-        moversList.ItemTemplate = Template(XamlClosure_12.Build_7);
+        moversList.ItemTemplate = Template(RowTemplates.MoverRowTemplate);
         panelsDock.Children.Add(moversList);
 
         // The scope is attached to the view first and completed last. Once Complete runs, further

@@ -101,16 +101,16 @@ public partial class MarketsView : UserControl
     }
 
     // The layout's item templates: the row builders of MarketsView.PanelRows.axaml.cs and MarketsView.WatchRow.cs.
-    private static class XamlClosure_12
+    private static class RowTemplates
     {
         private static MarketsView View(IServiceProvider sp) => (MarketsView)((IRootObjectProvider)sp.GetService(typeof(IRootObjectProvider))!).RootObject;
-        public static object Build_1(IServiceProvider sp) => BuildWatchRow();
-        public static object Build_2(IServiceProvider sp) => View(sp).BuildStatRow();
-        public static object Build_3(IServiceProvider sp) => View(sp).BuildActivityRow();
-        public static object Build_4(IServiceProvider sp) => View(sp).BuildRestingOrderRow();
-        public static object Build_5(IServiceProvider sp) => View(sp).BuildRuleRow();
-        public static object Build_6(IServiceProvider sp) => View(sp).BuildWhoRow();
-        public static object Build_7(IServiceProvider sp) => BuildWatchRow();
+        public static object WatchRowTemplate(IServiceProvider sp) => BuildWatchRow();
+        public static object StatRowTemplate(IServiceProvider sp) => View(sp).BuildStatRow();
+        public static object ActivityRowTemplate(IServiceProvider sp) => View(sp).BuildActivityRow();
+        public static object RestingOrderRowTemplate(IServiceProvider sp) => View(sp).BuildRestingOrderRow();
+        public static object RuleRowTemplate(IServiceProvider sp) => View(sp).BuildRuleRow();
+        public static object WhoRowTemplate(IServiceProvider sp) => View(sp).BuildWhoRow();
+        public static object MoverRowTemplate(IServiceProvider sp) => BuildWatchRow();
     }
 
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
