@@ -9,14 +9,14 @@ namespace TalnoVio.Desktop
 {
     public partial class TerminalView : UserControl
     {
-        private partial class XamlClosure_21
+        private partial class RowTemplates
         {
             /// <summary>
             /// Builds one calendar row; every binding path is resolved against the row's data
             /// context, so the item type must expose Day, When, Country, ImpactBg, Impact, Title,
             /// Actual, Forecast and Previous.
             /// </summary>
-            public static object Build_24(IServiceProvider serviceProvider)
+            public static object BuildEconRow(IServiceProvider serviceProvider)
             {
                 // Only the fifth column is star-sized, so the title absorbs all leftover width
                 // while the other seven keep fixed pixel widths; adding a column means updating
@@ -126,7 +126,7 @@ namespace TalnoVio.Desktop
             /// <summary>
             /// Builds the horizontal panel for the list of small items.
             /// </summary>
-            public static object Build_25(IServiceProvider serviceProvider)
+            public static object BuildEarnDaysPanel(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // Template priority lets a style or local value on the panel still override

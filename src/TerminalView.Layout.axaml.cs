@@ -798,7 +798,7 @@ public partial class TerminalView : UserControl
     private ITemplate<Panel?> SectorGridPanel() => PanelOf(BuildThreeColumnPanel);
     private IDataTemplate SectorTemplate() => Template(() =>
     {
-        var tile = (Button)XamlClosure_21.Build_9(NoServices);
+        var tile = (Button)RowTemplates.BuildSectorTile(NoServices);
         tile.Click += Sector_Click;
         return tile;
     });
@@ -812,8 +812,8 @@ public partial class TerminalView : UserControl
     private ITemplate<Panel?> TenorPanel() => PanelOf(BuildSingleRowPanel);
     private IDataTemplate TenorTemplate() => Template(BuildTenorCell);
     private IDataTemplate TvTemplate() => Template(BuildSourceHeader);
-    private IDataTemplate EconTemplate() => Template(() => (Control)XamlClosure_21.Build_24(NoServices));
-    private ITemplate<Panel?> EarnDaysPanel() => PanelOf(() => (Panel)XamlClosure_21.Build_25(NoServices));
+    private IDataTemplate EconTemplate() => Template(() => (Control)RowTemplates.BuildEconRow(NoServices));
+    private ITemplate<Panel?> EarnDaysPanel() => PanelOf(() => (Panel)RowTemplates.BuildEarnDaysPanel(NoServices));
     private IDataTemplate EarnTemplate() => Template(BuildEarningsRow);
 
     /// <summary>A podcast: artwork tile, name, blurb and its episodes, each a button that plays the episode.</summary>

@@ -13,9 +13,9 @@ namespace TalnoVio.Desktop;
 
 public partial class TerminalView : UserControl
 {
-    private partial class XamlClosure_21
+    private partial class RowTemplates
     {
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildBoardQuoteRow(IServiceProvider serviceProvider)
         {
             // Columns are name, chart, price and badge. The name column takes leftover width and
             // trims with an ellipsis, so a long name never pushes the price or badge out of view.
@@ -88,7 +88,7 @@ public partial class TerminalView : UserControl
             return row;
         }
 
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildThreeColumnGrid(IServiceProvider serviceProvider)
         {
             var panel = new UniformGrid();
             // Template priority lets a local value or style set on the panel override the
@@ -97,7 +97,7 @@ public partial class TerminalView : UserControl
             return panel;
         }
 
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildSectorTile(IServiceProvider serviceProvider)
         {
             var button = new Button
             {
