@@ -9,10 +9,10 @@ namespace TalnoVio.Desktop;
 
 public partial class SmartMoneyView : UserControl
 {
-    private partial class XamlClosure_19
+    private partial class RowTemplates
     {
         // Builds one holder row of the smart money list.
-        public static object Build_12(IServiceProvider serviceProvider)
+        public static object BuildHolderRow(IServiceProvider serviceProvider)
         {
             // Seven columns in the order of the cells below: rank, name cell, ticker, holdings,
             // value, share of supply, gain. Only column 1 is star-sized, so it alone shrinks when

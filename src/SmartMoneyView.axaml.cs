@@ -97,7 +97,7 @@ public partial class SmartMoneyView : UserControl
         InsiderList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEventRow());
         ClusterList.ItemTemplate = CompactRowTemplate;
         FundList.ItemTemplate = ManagerRowTemplate;
-        FirmList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_19.Build_12(null!));
+        FirmList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)RowTemplates.BuildHolderRow(null!));
         FirmTrades.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildInsiderTradeRow());
         BtcList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildWalletRow());
         LeaderList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLeaderRow());
