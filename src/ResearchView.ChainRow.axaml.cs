@@ -14,14 +14,14 @@ namespace TalnoVio.Desktop
 {
     public partial class ResearchView : UserControl
     {
-        private partial class XamlClosure_18
+        private partial class RowTemplates
         {
             /// <summary>
             /// Builds one chain row: a rounded border whose background comes from the item's RowBg,
             /// holding a six-column grid. Bindings have no Source, so each path resolves against
             /// the row's DataContext.
             /// </summary>
-            public static object Build_15(IServiceProvider serviceProvider)
+            public static object BuildCallRow(IServiceProvider serviceProvider)
             {
                 var border = new Border
                 {
@@ -89,10 +89,10 @@ namespace TalnoVio.Desktop
             }
 
             /// <summary>
-            /// Identical in layout and bindings to Build_15, so a change to one row template has to
+            /// Identical in layout and bindings to BuildCallRow, so a change to one row template has to
             /// be made in both or the two row kinds will stop lining up.
             /// </summary>
-            public static object Build_16(IServiceProvider serviceProvider)
+            public static object BuildPutRow(IServiceProvider serviceProvider)
             {
                 var border = new Border
                 {
