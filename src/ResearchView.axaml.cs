@@ -151,19 +151,19 @@ public partial class ResearchView : UserControl
     /// This maps v from [min, max] onto the band width, leaving 8 pixels of padding at each end.
     /// With min 100, max 200 and w 216, v = 150 maps to 108.
     /// </summary>
-    private double fx(double v, ref Band b) => 8 + (v - b.min) / (b.max - b.min) * (b.w - 16);
+    private double BandX(double v, ref Band b) => 8 + (v - b.min) / (b.max - b.min) * (b.w - 16);
 
     private void Tick(double v, IBrush brush, string label, bool above, ref Band b)
     {
         var dot = new Avalonia.Controls.Shapes.Ellipse { Width = 14, Height = 14, Fill = brush };
-        Canvas.SetLeft(dot, fx(v, ref b) - 7);
+        Canvas.SetLeft(dot, BandX(v, ref b) - 7);
         Canvas.SetTop(dot, 25);
         TargetCanvas.Children.Add(dot);
         var lab = new TextBlock { Text = label, FontSize = 11, Foreground = brush, FontWeight = FontWeight.SemiBold };
         lab.Measure(Size.Infinity);
         // The label stays centred on its dot but is clamped so it never runs past either edge of
         // the band.
-        Canvas.SetLeft(lab, Math.Clamp(fx(v, ref b) - lab.DesiredSize.Width / 2, 0, Math.Max(0, b.w - lab.DesiredSize.Width)));
+        Canvas.SetLeft(lab, Math.Clamp(BandX(v, ref b) - lab.DesiredSize.Width / 2, 0, Math.Max(0, b.w - lab.DesiredSize.Width)));
         Canvas.SetTop(lab, above ? 6 : 44);
         TargetCanvas.Children.Add(lab);
     }

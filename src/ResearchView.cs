@@ -169,7 +169,7 @@ public partial class ResearchView : UserControl
         if (_co is not { TargetLow: double lo, TargetMean: double mean, TargetHigh: double hi } co || TargetCanvas.Bounds.Width < 100) return;
         var b = new Band { min = Math.Min(lo, co.Price), max = Math.Max(hi, co.Price), w = TargetCanvas.Bounds.Width };
         if (b.max <= b.min) return;
-        TargetCanvas.Children.Add(new Avalonia.Controls.Shapes.Rectangle { Width = fx(hi, ref b) - fx(lo, ref b), Height = 6, RadiusX = 3, RadiusY = 3, Fill = MutedBg }.At(left: fx(lo, ref b), top: 29));
+        TargetCanvas.Children.Add(new Avalonia.Controls.Shapes.Rectangle { Width = BandX(hi, ref b) - BandX(lo, ref b), Height = 6, RadiusX = 3, RadiusY = 3, Fill = MutedBg }.At(left: BandX(lo, ref b), top: 29));
         Tick(lo, Red, $"Low {lo:0.##}", false, ref b);
         Tick(hi, Green, $"High {hi:0.##}", false, ref b);
         Tick(mean, Blue, $"Avg {mean:0.##}", true, ref b);
