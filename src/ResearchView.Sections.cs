@@ -34,7 +34,7 @@ public partial class ResearchView : UserControl
         double pad = (pmax - pmin) * 0.10 + 1; pmin -= pad; pmax += pad;
         double Py(double p) => MT + (pmax - p) / (pmax - pmin) * (h - MT - MB);
         double X(double s) => ML + (s - lo) / (hi - lo) * (w - ML - MR);
-        PayoffCanvas.Children.Add(new Line { StartPoint = new Point(60, Py(0)), EndPoint = new Point(w, Py(0)), Stroke = Muted, StrokeThickness = 1 });
+        PayoffCanvas.Children.Add(new Line { StartPoint = new Point(ML, Py(0)), EndPoint = new Point(w, Py(0)), Stroke = Muted, StrokeThickness = 1 });
         // Labels mark the unpadded top and bottom P&L, i.e. the real max and min of the plotted
         // curve.
         foreach (double yl in new[] { pmax - pad, pmin + pad })
