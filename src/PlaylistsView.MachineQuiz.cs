@@ -283,8 +283,8 @@ public partial class PlaylistsView : UserControl
         PlDesc.Text = string.Join(" · ", _mix.Select(m => $"{m.P.Emoji} {m.P.Name} {m.Pct}%"));
         // Only the first 12 orders are listed, with an ellipsis for the rest. The count and total
         // cover all of them.
-        ShowConfirm($"Buy {_pendingOrders.Count} positions (${_pendingOrders.Sum(o => o.Item2):N2} total) in {AccountLabel}? " +
-            string.Join(", ", _pendingOrders.Take(12).Select(o => $"{o.Item1} ${o.Item2:N0}")) + (_pendingOrders.Count > 12 ? "…" : ""));
+        ShowConfirm($"Buy {_pendingOrders.Count} positions (${_pendingOrders.Sum(o => o.Usd):N2} total) in {AccountLabel}? " +
+            string.Join(", ", _pendingOrders.Take(12).Select(o => $"{o.Symbol} ${o.Usd:N0}")) + (_pendingOrders.Count > 12 ? "…" : ""));
         await Task.CompletedTask;
     }
 }

@@ -18,7 +18,7 @@ public partial class PlaylistsView : UserControl
     private List<Playlist> _mine = PlaylistsData.LoadMine();
     private PlaylistStats? _stats;
     private List<(Playlist P, int Pct)> _mix = new();
-    private List<(string pl, decimal amt)>? _pendingOrders;
+    private List<(string Symbol, decimal Usd)>? _pendingOrders;
     private double _tmAmount;
     private readonly List<CheckBox> _interests = new();
 
