@@ -136,14 +136,14 @@ public partial class PlaylistsView : UserControl
         TmResult.Text = "Looking that far back…";
         TmNote.Text = "";
         TmResult.Foreground = Muted;
-        ((Panel)TmCanvas).Children.Clear();
+        TmCanvas.Children.Clear();
 
         decimal? pnl;
         List<HistoryBar> hb;
         var tk = (TmTicker.Text ?? "").Trim();
         if (tk.Length > 0)
         {
-            pnl = await MarketData.GetPnlAsync(tk, (DateTimeOffset?)null, (TmWhen.SelectedItem as ComboBoxItem)?.Content as string);
+            pnl = await MarketData.GetPnlAsync(tk, null, (TmWhen.SelectedItem as ComboBoxItem)?.Content as string);
             hb = await MarketData.GetHistoryAsync(tk, _tmDays);
             TmNote.Text = $"If you'd put {(TmAmount.Value ?? 1000):N0} into {tk.ToUpperInvariant()}:";
         }
@@ -186,7 +186,7 @@ public partial class PlaylistsView : UserControl
 
     private void DrawMachine()
     {
-        ((Panel)TmCanvas).Children.Clear();
+        TmCanvas.Children.Clear();
         if (_tmCurve.Count > 1) DrawGrowth(TmCanvas, _tmCurve, _tmSpy, _tmLabel, _tmAmount);
     }
 

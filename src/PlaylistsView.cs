@@ -80,7 +80,7 @@ public partial class PlaylistsView : UserControl
     {
         if (PlaylistList.SelectedItem is not PlaylistRow row) return;
         _sel = row.Pl;
-        InvestMsg.Text = ""; ((Visual)ConfirmPanel).IsVisible = false; _pendingOrders = null; _sel = row.Pl;
+        InvestMsg.Text = ""; ConfirmPanel.IsVisible = false; _pendingOrders = null; _sel = row.Pl;
         CoverEmoji.Text = row.Pl.Emoji; CoverBox.Background = row.Cover;
         PlTitle.Text = $"{row.Pl.Emoji}  {row.Pl.Name}"; PlDesc.Text = row.Pl.Description;
         TickerChips.Children.Clear();
@@ -184,10 +184,10 @@ public partial class PlaylistsView : UserControl
     private void ShowConfirm(string text)
     {
         if (_host == null) { InvestMsg.Text = "The trading account isn't ready yet - check Settings."; InvestMsg.Foreground = Red; return; }
-        ConfirmText.Text = text; ((Visual)ConfirmPanel).IsVisible = true; InvestMsg.Text = "";
+        ConfirmText.Text = text; ConfirmPanel.IsVisible = true; InvestMsg.Text = "";
     }
     private void CancelInvest_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-    { ((Visual)ConfirmPanel).IsVisible = false; _pendingOrders = null; }
+    { ConfirmPanel.IsVisible = false; _pendingOrders = null; }
 
     private async void ConfirmInvest_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         => await ExecuteAsync(InvestMsg);
@@ -197,7 +197,7 @@ public partial class PlaylistsView : UserControl
         // Takes the pending orders and clears them before submitting, so a second confirm click
         // during the awaits finds null and cannot place the same batch twice.
         var orders = _pendingOrders; if (orders == null || _host == null) return;
-        ((Visual)ConfirmPanel).IsVisible = false; _pendingOrders = null;
+        ConfirmPanel.IsVisible = false; _pendingOrders = null;
         int ok = 0; var failed = new List<string>();
         foreach (var (sym, usd) in orders)
         {
