@@ -218,8 +218,8 @@ public partial class PlaylistsView : UserControl
     private async void Auto_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (_sel == null) return;
-        string cfg = BotHost.EnsureUserConfig();
-        var config = BotConfig.Load(cfg);
+        string configPath = BotHost.EnsureUserConfig();
+        var config = BotConfig.Load(configPath);
         // The bot uses the first ticker as its symbol, so the playlist needs at least one ticker.
         // It rebalances every 30 days with no stop loss and defaults to $100 when no amount is
         // entered.
@@ -229,7 +229,7 @@ public partial class PlaylistsView : UserControl
             Basket = _sel.Tickers.ToList(), TopN = 0, RebalanceDays = 30, UsdPerTrade = InvestAmount.Value ?? 100,
             StopLossPct = 0, Enabled = true, Description = _sel.Description
         });
-        config.Save(cfg);
+        config.Save(configPath);
         InvestMsg.Text = $"🔁 Created a monthly-rebalancing bot for {_sel.Name} with ${InvestAmount.Value:N0}. It buys while the bot is running (▶ Start bot) - manage it in 🤖 Bots.";
         InvestMsg.Foreground = Green;
         // Lets the host reload the saved config so the new bot is picked up.
