@@ -97,7 +97,7 @@ public static class PharmaData
     public static async System.Threading.Tasks.Task<System.Collections.Generic.List<PharmaRow>> CompaniesAsync()
     {
         var (cached, _) = LoadLobbyCache();
-        var tickers = await System.Threading.Tasks.Task.WhenAll(Companies.Select(async c =>
+        var rows = await System.Threading.Tasks.Task.WhenAll(Companies.Select(async c =>
         {
             double? m1 = null, y1 = null;
             // Passing back = Count − 1 measures against the first bar, so y1 covers the whole
@@ -109,7 +109,7 @@ public static class PharmaData
             // every cached figure, including 0.
             return cached.TryGetValue(c.Name, out var v) ? new PharmaRow(c.Name, c.Ticker, m1, y1, v.Item1, v.Item2) : new PharmaRow(c.Name, c.Ticker, m1, y1, -1, 0);
         }));
-        return tickers.OrderByDescending(r => r.Lobbying).ToList();
+        return rows.OrderByDescending(r => r.Lobbying).ToList();
     }
 
     private static System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string, (double, int)>>? _refresh;
@@ -200,8 +200,7 @@ public static class PharmaData
         };
         // Items older than 45 days are dropped. Duplicate titles across queries keep the first
         // item in query order, and at most 120 items remain, newest first.
-        var all = (await System.Threading.Tasks.Task.WhenAll(tasks)).SelectMany(x => x)
+        return (await System.Threading.Tasks.Task.WhenAll(tasks)).SelectMany(x => x)
             .Where(x => x.Time > System.DateTime.Now.AddDays(-45)).GroupBy(x => x.Title).Select(g => g.First()).OrderByDescending(x => x.Time).Take(120).ToList();
-        return all;
     }
 }
