@@ -144,7 +144,7 @@ public partial class MarketsView : UserControl
             ("1", "GP", "Price chart (candles)", () => CandleMode.IsChecked = true),
             ("2", "GIP", "Intraday", () => R1D.IsChecked = true),
             ("3", "HP", "1-year history", () => R1Y.IsChecked = true),
-            ("4", "COMP", "Compare with another ticker", () => ((InputElement)CompareBox).Focus()),
+            ("4", "COMP", "Compare with another ticker", () => CompareBox.Focus()),
             ("5", "FIB", "Fibonacci levels", () => FibToggle.IsChecked = !(FibToggle.IsChecked ?? false)),
             ("6", "TCH", "Trend channel", () => ChanToggle.IsChecked = !(ChanToggle.IsChecked ?? false)),
             ("7", "MA", "Moving averages", () => MaToggle.IsChecked = !(MaToggle.IsChecked ?? false)),
