@@ -13,7 +13,7 @@ public sealed class ArenaAgent
     /// <summary>
     /// Each agent starts with 100000 in paper cash.
     /// </summary>
-    public double Cash { get; set; } = 100000;
+    public double Cash { get; set; } = Arena.StartCash;
     public Dictionary<string, ArenaPos> Positions { get; set; } = new();
     public List<ArenaTrade> Trades { get; set; } = new();
     /// <summary>
