@@ -61,7 +61,7 @@ public partial class ProToolsView : UserControl
             ("1Y chg",     (c => c.Change52w),    false, Pct),
         };
         // One median per row, worked out over all fetched companies including the selected one.
-        var medians = rows.Select(r => Ro.Median(comps.Select(r.Item2))).ToArray();
+        var medians = rows.Select(r => ColumnStats.Median(comps.Select(r.Item2))).ToArray();
         var cells = new List<(string text, IBrush color, IBrush? bg)[]>();
         foreach (var c in comps)
         {

@@ -1,7 +1,7 @@
 namespace TalnoVio.Desktop;
 
 /// <summary>Small statistics over columns with gaps.</summary>
-public static class Ro
+public static class ColumnStats
 {
     /// <summary>Median of the values present (nulls and NaN left out); null when none is.</summary>
     public static double? Median(IEnumerable<double?> values)

@@ -57,9 +57,9 @@ public class MarketDataTests
         Assert.DoesNotContain("AAPL", peers);
         var comps = await Task.WhenAll(peers.Select(ResearchData.CompAsync));
         Assert.All(comps, c => Assert.True(c.MarketCap > 0 && c.Beta > 0 && c.Change52w is > -1 and < 10));
-        Assert.Equal(2, Ro.Median([3, null, 1, double.NaN, 2]));
-        Assert.Equal(2.5, Ro.Median([4, 1, 3, 2]));
-        Assert.Null(Ro.Median([null]));
+        Assert.Equal(2, ColumnStats.Median([3, null, 1, double.NaN, 2]));
+        Assert.Equal(2.5, ColumnStats.Median([4, 1, 3, 2]));
+        Assert.Null(ColumnStats.Median([null]));
     }
 
     [Fact]
