@@ -86,7 +86,7 @@ public partial class SmartMoneyView : UserControl
             var folders = await sec.LatestFoldersAsync(3);
             // Rebuilt after the OpenInsider merge, so filings that feed already supplied are
             // skipped here too.
-            var known2 = _insiderBuys.Select(b => b.Accession).ToHashSet();
+            var knownAccessions = _insiderBuys.Select(b => b.Accession).ToHashSet();
             int done = 0;
             foreach (string folder in folders)
             {
@@ -96,8 +96,8 @@ public partial class SmartMoneyView : UserControl
                 // folders.
                 try { filing = await sec.ReadAsync(folder); }
                 catch { continue; }
-                // Only purchases (Bought > 0) are kept, and known2.Add keeps each accession once.
-                if (filing != null && filing.Bought > 0 && known2.Add(filing.Accession))
+                // Only purchases (Bought > 0) are kept, and knownAccessions.Add keeps each accession once.
+                if (filing != null && filing.Bought > 0 && knownAccessions.Add(filing.Accession))
                 {
                     _insiderBuys.Add(filing);
                     ShowInsiders();
