@@ -28,7 +28,7 @@ public partial class SmartMoneyView : UserControl
         // Only stock purchases are scored. Sales and non-stock trades never reach the leaderboard.
         var buys = _politicians.SelectMany(p => p.Trades.Where(t => t.IsStock && t.TxType == "Buy")
             .Select(t => (p, t))).ToList();
-        var tickers = buys.Select(b => b.Item2.Ticker).Append("SPY").Distinct().ToList();
+        var tickers = buys.Select(b => b.t.Ticker).Append("SPY").Distinct().ToList();
         int done = 0;
         // This caps price downloads at six at a time. SPY is appended so the benchmark is fetched
         // in the same pass.
