@@ -152,9 +152,9 @@ public static class PlaylistsData
     /// <summary>"For you": a core fund weighted by the user's 1-10 risk score, plus up to three playlists within that risk, ranked by matching interests, sharing the rest of the weight.</summary>
     public static List<(Playlist P, int Weight)> Recommend(int riskScore, ICollection<string> interests, IEnumerable<Playlist> all)
     {
-        var all2 = all.ToList();
+        var playlists = all.ToList();
         // Risk drives WEIGHTING, not just which playlists show.
-        var core = all2.First(p => p.Name == (riskScore <= 3 ? "Lazy 3-Fund Portfolio" : "Set It & Forget It"));
+        var core = playlists.First(p => p.Name == (riskScore <= 3 ? "Lazy 3-Fund Portfolio" : "Set It & Forget It"));
         // Core weight falls as risk rises: scores up to 3 give 80, 4-5 give 65, 6-7 give 50, 8 and
         // up give 35.
         var coreW = riskScore <= 3 ? 80 : riskScore <= 5 ? 65 : riskScore <= 7 ? 50 : 35;
@@ -162,7 +162,7 @@ public static class PlaylistsData
             riskScore <= 7 ? new[] { "Low", "Medium", "High" } : new[] { "Low", "Medium", "High", "Very high" };
         // Ranking counts how many interests appear anywhere in the name or description, ignoring
         // case; ties go to curated playlists first.
-        var fit = all2.Where(p => p != core && maxRisk.Contains(p.Risk))
+        var fit = playlists.Where(p => p != core && maxRisk.Contains(p.Risk))
             .OrderByDescending(p => interests.Count(i => (p.Name + " " + p.Description).Contains(i, StringComparison.OrdinalIgnoreCase)))
             .ThenBy(p => p.Kind == "Curated" ? 0 : 1).Take(3).ToList();
         var w = new List<(Playlist, int)> { (core, coreW) };
