@@ -176,11 +176,11 @@ public partial class TarotView : UserControl
             var down = last < sma50 && three < 0;
             // The last drawn card is the one weighed against the chart, whatever position the
             // spread gives it.
-            var c3 = Tarot.Deck[_reading!.Cards[^1].CardId];
+            var lastCard = Tarot.Deck[_reading!.Cards[^1].CardId];
             var cardLean = _reading!.Cards[^1].Reversed ? "caution" : "a hopeful outcome";
 
             ChartText.Text = $"📈 The real chart for {sym}: {last:N2}, {three:+0.0;-0.0}% over 3 months, {(last > sma50 ? "above" : "below")} its 50-day average, RSI {rsi:0}.\n" +
-                             $"The cards ({c3.Name}) lean toward {cardLean}; the chart shows {(up ? "an uptrend" : down ? "a downtrend" : "a mixed picture")}. " +
+                             $"The cards ({lastCard.Name}) lean toward {cardLean}; the chart shows {(up ? "an uptrend" : down ? "a downtrend" : "a mixed picture")}. " +
                              $"When they disagree, trust the chart. 😉 For fun only, not financial advice.";
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException)
@@ -246,10 +246,10 @@ public partial class TarotView : UserControl
         QuizOptions.Children.Clear();
 
         // 4 options: the right card + 3 from the same suit or the same rank
-        var wrong = Tarot.Deck.Where(c => c.Id != _quizCard.Id && c.Suit == _quizCard.Suit || c.Rank == _quizCard.Rank && c.Id != _quizCard.Id)
-                              .OrderBy(_ => Random.Shared.Next()).Take(3).ToList();
-        wrong.Add(_quizCard);
-        foreach (var c in wrong.OrderBy(_ => Random.Shared.Next()))
+        var choices = Tarot.Deck.Where(c => c.Id != _quizCard.Id && c.Suit == _quizCard.Suit || c.Rank == _quizCard.Rank && c.Id != _quizCard.Id)
+                                .OrderBy(_ => Random.Shared.Next()).Take(3).ToList();
+        choices.Add(_quizCard);
+        foreach (var c in choices.OrderBy(_ => Random.Shared.Next()))
         {
             var btn = new Button
             {
@@ -325,7 +325,7 @@ public partial class TarotView : UserControl
     {
         var p = new StackPanel { Spacing = 4, Width = 250 };
         p.Children.Add(new TextBlock { Text = title, Classes = { "label" } });
-        p.Children.Add(new TextBlock { Text = n.ToString(), FontSize = 46, FontWeight = FontWeight.Black, Foreground = B(DeckTheme.Item3) });
+        p.Children.Add(new TextBlock { Text = n.ToString(), FontSize = 46, FontWeight = FontWeight.Black, Foreground = B(DeckTheme.accent) });
         if (name.Length > 0) p.Children.Add(new TextBlock { Text = name, FontWeight = FontWeight.Bold, FontSize = 15 });
         p.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 12.5 });
         if (money.Length > 0) p.Children.Add(new TextBlock { Text = money, TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = Green });
