@@ -34,7 +34,7 @@ public partial class TarotView : UserControl
 
     /// <summary>The name assigned to a number, or an empty string when the
     /// number has no entry.</summary>
-    internal static string NumberName(int n) => Tarot.Numbers.TryGetValue(n, out var c) ? c.Item1 : "";
+    internal static string NumberName(int n) => Tarot.Numbers.TryGetValue(n, out var c) ? c.name : "";
 
     /// <summary>
     /// Positions are looked up by draw index i, so i must be within the spread's position count;
