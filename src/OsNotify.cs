@@ -98,17 +98,17 @@ public static class OsNotify
         var info = kind is { } k ? Alerts.Info[k] : null;
         // The link falls back from the explicit link to the alert kind's link, then to the plain
         // open URI.
-        var link_ = link ?? info?.Link ?? "throne://open";
+        var launchLink = link ?? info?.Link ?? "throne://open";
         var sound = info?.Sound ?? "Notification.Default";
         var attr = ModeLabel.Length > 0 ? "THRONE · " + ModeLabel : AppId;
         var hero = haveApp && File.Exists(_iconPath)
             ? $"<image placement=\"appLogoOverride\" hint-crop=\"circle\" src=\"{X(new Uri(_iconPath).AbsoluteUri)}\"/>" : "";
         // Symbol links get a chart button, and anything else opens the app.
-        var btn = link_.StartsWith("throne://symbol/") ? "📈 Open chart" : "Open THRONE";
+        var btn = launchLink.StartsWith("throne://symbol/") ? "📈 Open chart" : "Open THRONE";
         // Scenario only while time-critical (due/fill): reminder toasts stay up until dismissed.
-        var xml = $"<toast launch=\"{X(link_)}\" activationType=\"protocol\"{(kind is AlertKind.Due or AlertKind.Fill ? " scenario=\"reminder\"" : "")}>" +
+        var xml = $"<toast launch=\"{X(launchLink)}\" activationType=\"protocol\"{(kind is AlertKind.Due or AlertKind.Fill ? " scenario=\"reminder\"" : "")}>" +
             $"<visual><binding template=\"ToastGeneric\">{hero}<text>{X(title)}</text><text>{X(body)}</text><text placement=\"attribution\">{X(attr)}</text></binding></visual>" +
-            $"<actions><action content=\"{X(btn)}\" activationType=\"protocol\" arguments=\"{X(link_)}\"/><action content=\"Dismiss\" activationType=\"system\" arguments=\"dismiss\"/></actions>" +
+            $"<actions><action content=\"{X(btn)}\" activationType=\"protocol\" arguments=\"{X(launchLink)}\"/><action content=\"Dismiss\" activationType=\"system\" arguments=\"dismiss\"/></actions>" +
             $"<audio src=\"ms-winsoundevent:{sound}\"{(silent ? " silent=\"true\"" : "")}/></toast>";
         var ps = "[Windows.UI.Notifications.ToastNotificationManager, Windows.UI.Notifications, ContentType = WindowsRuntime] > $null\n" +
                  "[Windows.Data.Xml.Dom.XmlDocument, Windows.Data.Xml.Dom.XmlDocument, ContentType = WindowsRuntime] > $null\n" +
