@@ -439,7 +439,7 @@ public partial class MarketsView : UserControl
 
         Quote range, quote;
         double pct;
-        string point;
+        string periodLabel;
         try
         {
             range = await MarketData.GetAsync(symbol, _range, _host?.Alpaca);
@@ -465,12 +465,12 @@ public partial class MarketsView : UserControl
             pct = _range != "1D" && range.Points.Count >= 2
                 ? (range.Points[^1].Value - range.Points[0].Value) / range.Points[0].Value * 100
                 : quote.ChangePct;
-            point = _range switch
+            periodLabel = _range switch
             {
                 "1D" => "today", "1W" => "1 week", "1M" => "1 month",
                 "3M" => "3 months", "1Y" => "1 year", _ => "5 years",
             };
-            ChangeText.Text = $"{pct:+0.00;-0.00;0.00}%  {point}";
+            ChangeText.Text = $"{pct:+0.00;-0.00;0.00}%  {periodLabel}";
             ChangeText.Foreground = pct >= 0 ? Green : Red;
             ChangeBadge.Background = pct >= 0 ? GreenBg : RedBg;
 
