@@ -291,8 +291,8 @@ public partial class PredictionsView : UserControl
         // it's in the list so the row that was clicked actually appears selected.
         if (preferTicker is not null && _slip.FirstOrDefault(s => s.Ticker == preferTicker) is null)
         {
-            var side = ev.Outcomes.FirstOrDefault(o => o.Ticker == preferTicker);
-            if (side is not null) _slip.Insert(0, new SlipOutcome { Name = side.Name, Ticker = side.Ticker! });
+            var outcome = ev.Outcomes.FirstOrDefault(o => o.Ticker == preferTicker);
+            if (outcome is not null) _slip.Insert(0, new SlipOutcome { Name = outcome.Name, Ticker = outcome.Ticker! });
         }
         // If there is no preferred ticker, or it wasn't found, the first outcome is selected.
         OutcomeList.SelectedItem = _slip.FirstOrDefault(s => s.Ticker == preferTicker) ?? _slip.FirstOrDefault();
