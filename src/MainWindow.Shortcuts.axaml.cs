@@ -178,11 +178,11 @@ public partial class MainWindow
             Stat("DIVIDEND INCOME / YR", $"${divYear:N0}  (${divYear / 12:N0}/mo)", divYear > 0 ? Green : TextBrush, "Estimated from each holding's current annual dividend.");
 
             // Tax-loss harvesting candidates (unrealized losses).
-            var losers = positions.Select((p, i) => (p, prof: profiles[i].Sector)).Select(x => (x.p, x.prof, loss: (double)x.p.MarketValue - (double)x.p.MarketValue / (1 + (double)x.p.UnrealizedPlPct))).Where(x => x.loss < -50).OrderBy(x => x.loss).ToList();
+            var losers = positions.Select((p, i) => (p, sector: profiles[i].Sector)).Select(x => (x.p, x.sector, loss: (double)x.p.MarketValue - (double)x.p.MarketValue / (1 + (double)x.p.UnrealizedPlPct))).Where(x => x.loss < -50).OrderBy(x => x.loss).ToList();
             HarvestList.ItemsSource = losers.Select(x => new HarvestRow(
                 $"{x.p.Symbol}: {(x.loss < 0 ? "-" : "")}${Math.Abs(x.loss):N0} loss → could save ~${Math.Abs(x.loss) * 0.24:N0} in taxes",
                 x.p.IsCrypto ? "Crypto: check the current wash-sale rules for digital assets before re-buying." :
-                SectorSwap.TryGetValue(x.prof, out var alt) ? $"Sell, then hold {alt} (similar exposure, not the same security) for 31+ days to avoid a wash sale." :
+                SectorSwap.TryGetValue(x.sector, out var alt) ? $"Sell, then hold {alt} (similar exposure, not the same security) for 31+ days to avoid a wash sale." :
                 $"Sell, then hold a similar-but-different fund for 31+ days to avoid a wash sale.")).ToList();
             HarvestNote.Text = losers.Count > 0
                 ? $"Total harvestable losses ${Math.Abs(losers.Sum(x => x.loss)):N0} · tax savings shown at a 24% bracket. Only matters in a taxable account; up to $3,000/yr of net losses can offset regular income. Ask a tax pro."
