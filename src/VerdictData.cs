@@ -29,8 +29,8 @@ public static class VerdictData
         var (macd, signal) = Indicators.Macd(c);
         var v = new Verdict { Symbol = symbol, Name = Util.Str(meta, "longName") is { Length: > 0 } n ? n : symbol, Price = price };
 
-        int above = (price > sma50 ? 1 : -1) + (double.IsNaN(sma200) ? 0 : price > sma200 ? 1 : -1);
-        v.Factors.Add(new("Trend", above, $"price {(price > sma50 ? "above" : "below")} the 50-day average ({sma50:0.##})" +
+        int trendScore = (price > sma50 ? 1 : -1) + (double.IsNaN(sma200) ? 0 : price > sma200 ? 1 : -1);
+        v.Factors.Add(new("Trend", trendScore, $"price {(price > sma50 ? "above" : "below")} the 50-day average ({sma50:0.##})" +
             (double.IsNaN(sma200) ? "" : $" and {(price > sma200 ? "above" : "below")} the 200-day ({sma200:0.##})")));
         v.Factors.Add(new("Momentum", Math.Round(Clamp(chg3m / 10), 1) + 0.0, $"{chg3m:+0.0;-0.0;0.0}% over 3 months"));   // + 0.0: −0 shows as 0
         v.Factors.Add(new("RSI", rsi > 70 ? -1 : rsi < 30 ? 1 : 0, $"RSI {rsi:0}" + (rsi > 70 ? ": overbought" : rsi < 30 ? ": oversold" : ": neither stretched nor washed out")));
