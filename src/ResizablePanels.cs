@@ -29,7 +29,7 @@ public static class ResizablePanels
     /// </summary>
     private static readonly IBrush Hover = new SolidColorBrush(Color.Parse("#55" + "2A3340"), 1);
 
-    private static string PathFile => Path.Combine(BotHost.UserDataDir, "layout.json");
+    private static string FilePath => Path.Combine(BotHost.UserDataDir, "layout.json");
 
     private static Dictionary<string, string[]> Load()
     {
@@ -37,8 +37,8 @@ public static class ResizablePanels
         {
             // A missing file, a JSON null or an unreadable file all start with no saved widths
             // rather than failing startup.
-            return File.Exists(PathFile)
-                ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(PathFile)) ?? new()
+            return File.Exists(FilePath)
+                ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(FilePath)) ?? new()
                 : new();
         }
         catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException) { return new(); }
@@ -51,7 +51,7 @@ public static class ResizablePanels
             Directory.CreateDirectory(BotHost.UserDataDir);
             // The whole dictionary is rewritten on every drag, so the file always holds every key
             // seen this session.
-            File.WriteAllText(PathFile, System.Text.Json.JsonSerializer.Serialize(_saved));
+            File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(_saved));
         }
         catch (IOException) { }
     }
@@ -187,7 +187,7 @@ public static class ResizablePanels
         _saved.Clear();
         // Deleting the file keeps the next launch on XAML defaults even though grids not yet
         // visited were never reset.
-        try { if (File.Exists(PathFile)) File.Delete(PathFile); }
+        try { if (File.Exists(FilePath)) File.Delete(FilePath); }
         catch (IOException) { }
     }
 }

@@ -11,7 +11,7 @@ namespace TalnoVio.Desktop;
 /// </summary>
 public sealed class SocialLinks
 {
-    private static string PathFile => Path.Combine(BotHost.UserDataDir, "social.json");
+    private static string FilePath => Path.Combine(BotHost.UserDataDir, "social.json");
 
     public string DiscordInvite { get; set; } = "";
     public string XHandle { get; set; } = "";
@@ -22,8 +22,8 @@ public sealed class SocialLinks
         {
             // A missing, null or unreadable file yields empty links, which the sign-in screen can
             // treat as nothing to show.
-            return File.Exists(PathFile)
-                ? JsonSerializer.Deserialize<SocialLinks>(File.ReadAllText(PathFile)) ?? new()
+            return File.Exists(FilePath)
+                ? JsonSerializer.Deserialize<SocialLinks>(File.ReadAllText(FilePath)) ?? new()
                 : new();
         }
         catch (Exception ex) when (ex is IOException or JsonException) { return new(); }
@@ -35,7 +35,7 @@ public sealed class SocialLinks
         {
             Directory.CreateDirectory(BotHost.UserDataDir);
             // Failure to write is silent; the in-memory values stay in use for this run.
-            File.WriteAllText(PathFile, JsonSerializer.Serialize(this));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
         }
         catch (IOException) { }
     }
