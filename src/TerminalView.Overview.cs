@@ -32,22 +32,22 @@ public partial class TerminalView : UserControl
             if (!_overviewLoaded) StatusText.Text = "Loading world markets…";
             // Sector symbols may also sit in a board group; Distinct keeps each symbol to a single
             // request.
-            var all = TerminalData.Groups.SelectMany(g => g.Item2.Select(i => i.Item1)).Concat(TerminalData.Sectors.Select(s => s.Item1)).Distinct().ToList();
+            var all = TerminalData.Groups.SelectMany(g => g.Items.Select(i => i.Symbol)).Concat(TerminalData.Sectors.Select(s => s.Symbol)).Distinct().ToList();
             using var gate = new SemaphoreSlim(8);
             var quotes = new Dictionary<string, TerminalData.LiteQuote>();
             // At most eight quote requests run at once. The callbacks can finish on different
             // threads, so writes to the shared dictionary are locked.
             await Task.WhenAll(all.Select(async s => { await gate.WaitAsync(); try { var q = await TerminalData.QuoteAsync(s); lock (quotes) quotes[s] = q; } finally { gate.Release(); } }));
 
-            Groups.ItemsSource = TerminalData.Groups.Select(g => new BoardGroup(g.Item1, g.Item2.Select(i =>
+            Groups.ItemsSource = TerminalData.Groups.Select(g => new BoardGroup(g.Title, g.Items.Select(i =>
             {
                 // A symbol whose quote failed or came back null still gets a row, shown with
                 // dashes in muted colours, so the board layout never loses entries.
-                if (!quotes.TryGetValue(i.Item1, out var q) || q == null) return new BoardQuoteRow(i.Item1, i.Item2, "—", "—", Palette.Muted, Palette.MutedBg);
+                if (!quotes.TryGetValue(i.Symbol, out var q) || q == null) return new BoardQuoteRow(i.Symbol, i.Name, "—", "—", Palette.Muted, Palette.MutedBg);
                 var move = ChangeColors(q.ChangePct);
                 // A sparkline needs at least two points; with fewer, none is passed and the row
                 // shows price and change only.
-                return new BoardQuoteRow(i.Item1, i.Item2, TerminalData.FormatPrice(i.Item1, q.Price), $"{q.ChangePct:+0.00;-0.00;0.00}%",
+                return new BoardQuoteRow(i.Symbol, i.Name, TerminalData.FormatPrice(i.Symbol, q.Price), $"{q.ChangePct:+0.00;-0.00;0.00}%",
                     move.fg, move.bg, q.Points.Count >= 2 ? q.Points : null, q.PrevClose);
             }).ToList())).ToList();
 
@@ -55,13 +55,13 @@ public partial class TerminalView : UserControl
             SectorGrid.ItemsSource = TerminalData.Sectors.Select(s =>
             {
                 // A sector with no quote counts as a 0% move and paints as the dimmest green tile.
-                var pct = quotes.GetValueOrDefault(s.Item1)?.ChangePct ?? 0;
+                var pct = quotes.GetValueOrDefault(s.Symbol)?.ChangePct ?? 0;
                 // Intensity t is clamped to 0..1, so a move of 1% gives t = 0.5 and anything at or
                 // beyond 2% either way is full brightness.
                 double t = Math.Min(1, Math.Abs(pct) / 2);
                 var bg = pct >= 0 ? Color.FromRgb((byte)(20 + 0 * t), (byte)(60 + 110 * t), (byte)(40 + 20 * t))
                                    : Color.FromRgb((byte)(70 + 130 * t), (byte)(30 + 10 * t), (byte)(35 + 10 * t));
-                return new SectorTile(s.Item1, s.Item2, $"{pct:+0.00;-0.00;0.00}%", new SolidColorBrush(bg, 1));
+                return new SectorTile(s.Symbol, s.Name, $"{pct:+0.00;-0.00;0.00}%", new SolidColorBrush(bg, 1));
             }).ToList();
 
             // Mood gauges: VIX level + label, crypto fear & greed index 0-100.
@@ -213,7 +213,7 @@ public partial class TerminalView : UserControl
         var movers = TerminalData.Sectors.ToList(); movers.Add(("BTC-USD", "Bitcoin")); movers.Add(("ETH-USD", "Ethereum")); movers.Add(("GC=F", "Gold")); movers.Add(("CL=F", "Oil"));
         var moves = new List<(string sym, string name, double pct)>();
         // Instruments without a quote are left out of the ranking rather than counted as flat.
-        await Task.WhenAll(movers.Select(async s => { var q = await TerminalData.QuoteAsync(s.Item1); if (q != null) lock (moves) moves.Add((s.Item1, s.Item2, q.ChangePct)); }));
+        await Task.WhenAll(movers.Select(async s => { var q = await TerminalData.QuoteAsync(s.Symbol); if (q != null) lock (moves) moves.Add((s.Symbol, s.Name, q.ChangePct)); }));
         var ranked = moves.OrderByDescending(m => m.pct).ToList();
         // Laggers are the bottom four in ascending order, and only those with a negative move, so
         // a day where everything is up shows no "lagging" rows and nothing is listed twice as
