@@ -127,19 +127,19 @@ public partial class PlaylistsView : UserControl
         double left = 64, right = 10, bottom = 24, top = 14;
         // The divisor is floored at a tiny value so a curve whose first and last dates match does
         // not divide by zero.
-        double icx(DateTime t) => left + (t - t0).TotalDays / Math.Max(1e-9, (t1 - t0).TotalDays) * (w - left - right);
-        double icp(double g) => top + (1 - (g - lo) / Math.Max(1e-12, hi - lo)) * (h - top - bottom);
+        double TimeToX(DateTime t) => left + (t - t0).TotalDays / Math.Max(1e-9, (t1 - t0).TotalDays) * (w - left - right);
+        double GrowthToY(double g) => top + (1 - (g - lo) / Math.Max(1e-12, hi - lo)) * (h - top - bottom);
 
         for (int i = 0; i <= 4; i++)
         {
             // Five gridlines from lo to hi. With the default basis of 100 the labels read growth
             // as percent, e.g. 1.25 shows "+25%"; any other basis shows dollars, g times basis.
-            double g = lo + (hi - lo) * i / 4, y = icp(g);
+            double g = lo + (hi - lo) * i / 4, y = GrowthToY(g);
             c.Children.Add(new Line { StartPoint = new Point(left, y), EndPoint = new Point(w, y), Stroke = Grid1, StrokeThickness = 1 });
             var t = new TextBlock { Text = basis == 100 ? $"{(g - 1) * 100:+0;-0;0}%" : $"${g * basis:N0}", FontSize = 10, Foreground = Muted };
             Canvas.SetLeft(t, 0); Canvas.SetTop(t, y - 7); c.Children.Add(t);
         }
-        Point ppt((DateTime d, double g) x) => new(icx(x.d), icp(x.g));
+        Point ToPoint((DateTime d, double g) x) => new(TimeToX(x.d), GrowthToY(x.g));
         // The benchmark is drawn first so the gold playlist line sits on top.
         foreach (var (pts, brush, th) in new[] { (bench, Muted, 1.4), (main, Gold, 3) })
         {
@@ -147,7 +147,7 @@ public partial class PlaylistsView : UserControl
             // Thins long series to about 800 points, always keeping the last point so the line
             // ends on the final value.
             int step = Math.Max(1, pts.Count / 800);
-            c.Children.Add(new Polyline { Points = pts.Where((_, i) => i % step == 0 || i == pts.Count - 1).Select(ppt).ToList(),
+            c.Children.Add(new Polyline { Points = pts.Where((_, i) => i % step == 0 || i == pts.Count - 1).Select(ToPoint).ToList(),
                 Stroke = brush, StrokeThickness = th });
         }
         var lab = new TextBlock { FontSize = 11.5 };
@@ -159,7 +159,7 @@ public partial class PlaylistsView : UserControl
             var t = new TextBlock { Text = d.ToString((t1 - t0).TotalDays > 500 ? "MMM yyyy" : "MMM d"), FontSize = 10, Foreground = Muted };
             t.Measure(Size.Infinity);
             // Measures each date label and clamps it so the first and last stay inside the chart.
-            Canvas.SetLeft(t, Math.Clamp(icx(d) - t.DesiredSize.Width / 2, left, w - t.DesiredSize.Width));
+            Canvas.SetLeft(t, Math.Clamp(TimeToX(d) - t.DesiredSize.Width / 2, left, w - t.DesiredSize.Width));
             Canvas.SetTop(t, h - bottom + 5); c.Children.Add(t);
         }
     }
