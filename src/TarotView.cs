@@ -51,23 +51,23 @@ public partial class TarotView : UserControl
 
     private void Ask_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
-        var _ask = AskBox.Text?.Trim() ?? "";
-        if (_ask.Length == 0 || _askPending != null) return;
+        var question = AskBox.Text?.Trim() ?? "";
+        if (question.Length == 0 || _askPending != null) return;
         AskBox.Text = "";
-        AddBubble(true, _ask);
+        AddBubble(true, question);
         // New cards are drawn when the user asks for them, when no cards are on the table yet, or
         // when this is the first message of the chat; otherwise the follow-up is answered from the
         // current draw.
         var keep = AskNewCards.IsChecked == true || _askDraw.Count == 0 || _chat.Count == 0;
-        _chat.Add((true, _ask));
+        _chat.Add((true, question));
         if (keep)
         {
             // With manual picking the answer is deferred until the cards are chosen, so this
             // returns before AnswerAsync.
-            if (AskPickOwn.IsChecked == true) { StartAskPick(_ask); return; }
+            if (AskPickOwn.IsChecked == true) { StartAskPick(question); return; }
             DrawForQuestion();
         }
-        AnswerAsync(_ask);
+        AnswerAsync(question);
     }
 
     private string LocalReading(string numbers)
@@ -86,7 +86,7 @@ public partial class TarotView : UserControl
             : "The cards lean practical: steady, everyday choices will decide this.";
         // Only a position named exactly "Advice" adds this sentence; spreads without one get
         // nothing extra.
-        var advice = _askDraw.FirstOrDefault(x => x.Position == "Advice").Card is { } A ? " The advice card, " + Tarot.Deck[A.CardId].Name + ", says: " + Tarot.Deck[A.CardId].Upright : "";
+        var advice = _askDraw.FirstOrDefault(x => x.Position == "Advice").Card is { } adviceCard ? " The advice card, " + Tarot.Deck[adviceCard.CardId].Name + ", says: " + Tarot.Deck[adviceCard.CardId].Upright : "";
         // The numerology sentence is appended only when numbers is non-empty.
         var note = numbers.Length > 0 ? "\n\n🔢 " + numbers + "." : "";
         return string.Join("\n", lines) + "\n\n" + mood + advice + note;
