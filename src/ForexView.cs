@@ -248,10 +248,10 @@ public partial class ForexView : UserControl
         var (pair, range) = (_pair, _range);
         try
         {
-            var chart = await MarketData.GetAsync(pair.Yahoo, range);
+            var history = await MarketData.GetAsync(pair.Yahoo, range);
             if (pair != _pair || range != _range) return;
             Chart.Intraday = range is "1D" or "1W";
-            Chart.Points = chart.Points.Count >= 2 ? chart.Points : null;
+            Chart.Points = history.Points.Count >= 2 ? history.Points : null;
             Chart.Message = "No chart data for this range.";
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or System.Text.Json.JsonException)
